@@ -1,0 +1,23 @@
+using Newtonsoft.Json;
+using System;
+
+namespace ValnoTix.Storage.Reporting
+{
+    /// <summary>
+    /// Represents an application icon stored within a usage-report blob.
+    /// </summary>
+    public sealed class IconReportRecord
+    {
+        [JsonProperty("v")]
+        public int SchemaVersion { get; set; } = 1;
+
+        [JsonProperty("id")]
+        public string Id { get; set; }
+
+        [JsonProperty("start")]
+        public DateTime LastSeenUtc { get; set; }
+
+        [JsonProperty("png")]
+        public string PngBase64 { get; set; }
+    }
+}
