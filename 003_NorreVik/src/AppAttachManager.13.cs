@@ -5,7 +5,6 @@ using System.DirectoryServices.AccountManagement;
 using System.IO;
 using System.Linq;
 using System.Security.Principal;
-using ValnoTix_Storage;
 
 namespace NorreVik
 {

@@ -104,7 +104,7 @@ namespace NorreVik
                     }
                     if (state == 0)
                     {
-                        NorreVik.MainLog.Write(ResourceStringTable.GetString(140109) + Source + ResourceStringTable.GetString(140678) + ex.Message, (EventLogEntryType)ConstantTable.Get(6), ConstantTable.Get(1118));
+                        NorreVik.MainLog.WriteEntryWithId(ResourceStringTable.GetString(140109) + Source + ResourceStringTable.GetString(140678) + ex.Message, (EventLogEntryType)ConstantTable.Get(6), ConstantTable.Get(1118));
                     }
                 }
             }
@@ -130,7 +130,7 @@ namespace NorreVik
                 }
                 catch (Exception ex)
                 {
-                    NorreVik.MainLog.Write(ResourceStringTable.GetString(140708) + WindowsIdentity.GetCurrent().Name + ResourceStringTable.GetString(140636) + ex.Message, (EventLogEntryType)ConstantTable.Get(6), ConstantTable.Get(1231));
+                    NorreVik.MainLog.WriteEntryWithId(ResourceStringTable.GetString(140708) + WindowsIdentity.GetCurrent().Name + ResourceStringTable.GetString(140636) + ex.Message, (EventLogEntryType)ConstantTable.Get(6), ConstantTable.Get(1231));
                 }
             }
         }
@@ -282,7 +282,7 @@ namespace NorreVik
                 }
                 if (logState == 0)
                 {
-                    NorreVik.SessionLog.Write(ResourceStringTable.GetString(140322) + WindowsIdentity.GetCurrent().Name, (EventLogEntryType)ConstantTable.Get(6), ConstantTable.Get(1232));
+                    NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(140322) + WindowsIdentity.GetCurrent().Name, (EventLogEntryType)ConstantTable.Get(6), ConstantTable.Get(1232));
                 }
                 // One runspace serves both queries. It is disposed in finally even when a query or
                 // a member lookup throws.
@@ -344,7 +344,7 @@ namespace NorreVik
                 }
                 catch (Exception ex)
                 {
-                    NorreVik.SessionLog.Write(ResourceStringTable.GetString(135907) + WindowsIdentity.GetCurrent().Name + ResourceStringTable.GetString(135741) + ex.Message, (EventLogEntryType)ConstantTable.Get(6), ConstantTable.Get(1233));
+                    NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(135907) + WindowsIdentity.GetCurrent().Name + ResourceStringTable.GetString(135741) + ex.Message, (EventLogEntryType)ConstantTable.Get(6), ConstantTable.Get(1233));
                 }
                 finally
                 {
@@ -722,7 +722,7 @@ namespace NorreVik
                 }
                 if (state == 0)
                 {
-                    NorreVik.SessionLog.Write(ResourceStringTable.GetString(142306) + WindowsIdentity.GetCurrent().Name, (EventLogEntryType)ConstantTable.Get(6), ConstantTable.Get(302));
+                    NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(142306) + WindowsIdentity.GetCurrent().Name, (EventLogEntryType)ConstantTable.Get(6), ConstantTable.Get(302));
                 }
                 Output = Shell.Invoke();
             }

@@ -401,7 +401,7 @@ namespace NorreVik
 
 				if (LogWriters.TryGetValue(key.ToLower(), out var writer))
 				{
-					writer.e(message);
+					writer.WriteLine(message);
 				}
 			}
 			catch

@@ -13,10 +13,6 @@ namespace NorreVik;
 
 internal static partial class AppAttachManager
 {
-    [DllImport("secur32.dll", EntryPoint = "GetUserNameEx", CharSet = CharSet.Unicode, SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.I1)]
-    private static extern bool GetUserNameEx(int nameFormat, StringBuilder nameBuffer, ref uint size);
-
     /// <summary>
     /// Runs the identity capture inside the session user's security context and returns what it
     /// recorded. On any failure the returned request is the empty one created here.

@@ -129,7 +129,7 @@ namespace NorreVik
                 {
                     // A failed lookup keeps every named record rather than dropping them all, so a
                     // storage or logon error cannot suppress registrations.
-                    NorreVik.MainLog.b(ResourceStringTable.GetString(106166) + ex.Message, (EventLogEntryType)ConstantTable.e(6), ConstantTable.e(959));
+                    NorreVik.MainLog.WriteEntryWithId(ResourceStringTable.GetString(106166) + ex.Message, (EventLogEntryType)ConstantTable.e(6), ConstantTable.e(959));
                     // On failure, include all (don't suppress registrations due to detection error)
                     foreach (var name in names)
                     {

@@ -24,18 +24,18 @@ namespace NorreVik
         /// run. Every other problem is recorded in result and returns true, so the next rule can
         /// proceed.
         /// </summary>
-        internal static bool AddPathToArchive(ZipArchive archive, CaptureRule rule, Endpoints endpoints, cv quota, cw result)
+        internal static bool AddPathToArchive(ZipArchive archive, CaptureRule rule, Endpoints endpoints, ExportSettings quota, ResultEntry result)
         {
             if (!PathUtil.TryResolveRelative(rule, endpoints, out var sourcePath, out var storageRoot, out var error))
             {
-                result.n = error;
+                result.Status = error;
                 return true;
             }
 
             var outputPath = PathUtil.TrimPathToRule(sourcePath, rule.Kind);
             if (!PathUtil.IsInsideProfile(outputPath, endpoints, out var resolvedOutput))
             {
-                result.n = "Ausgabeordner ist ungültig bzw. außerhalb des freigegebenen Speichers: " + outputPath;
+                result.Status = "Ausgabeordner ist ungültig bzw. außerhalb des freigegebenen Speichers: " + outputPath;
                 return true;
             }
 
@@ -44,7 +44,7 @@ namespace NorreVik
             outputPath = resolvedOutput.TrimEnd('\\');
             if (ContainsUnsafeLink(outputPath, storageRoot))
             {
-                result.n = "Ausgabeordner ist außerhalb des privaten Rechnerspeichers: " + outputPath;
+                result.Status = "Ausgabeordner ist außerhalb des privaten Rechnerspeichers: " + outputPath;
                 return true;
             }
 
@@ -56,7 +56,7 @@ namespace NorreVik
             }
             catch (Exception ex)
             {
-                result.n = "Container konnte nicht gelesen werden: " + ex.Message;
+                result.Status = "Container konnte nicht gelesen werden: " + ex.Message;
                 return true;
             }
 
@@ -67,12 +67,12 @@ namespace NorreVik
                 // outside the output folder.
                 if (!PathUtil.IsInsideProfile(path, endpoints, out var resolvedPath) || !PathUtil.IsPathUnder(resolvedPath, outputPath))
                 {
-                    result.m.Add(path + ": nicht freigegeben oder außerhalb des Exportordners");
+                    result.Warnings.Add(path + ": nicht freigegeben oder außerhalb des Exportordners");
                 }
                 else if (rule.Kind == CaptureRuleKind.Folder)
                 {
                     if (ContainsUnsafeLink(resolvedPath, outputPath))
-                        result.m.Add(path + ": Zugriff auf privaten Rechnerbereich verweigert");
+                        result.Warnings.Add(path + ": Zugriff auf privaten Rechnerbereich verweigert");
                     else if (!AddDirectoryToArchive(archive, resolvedPath, outputPath, entryPrefix, rule, endpoints, quota, result))
                         return false;
                 }
@@ -84,7 +84,7 @@ namespace NorreVik
                         // For a single file only its folder chain is walked. The file itself was
                         // already filtered by SystemFilter.d.
                         if (ContainsUnsafeLink(Path.GetDirectoryName(resolvedPath), outputPath))
-                            result.m.Add(path + ": Zugriff auf privaten Rechnerbereich verweigert");
+                            result.Warnings.Add(path + ": Zugriff auf privaten Rechnerbereich verweigert");
                         else if (!AddFileToArchive(archive, file, resolvedPath, outputPath, entryPrefix, quota, result))
                             return false;
                     }
@@ -153,7 +153,7 @@ namespace NorreVik
             return false;
         }
 
-        private static bool AddDirectoryToArchive(ZipArchive archive, string startPath, string rootPath, string entryPrefix, CaptureRule rule, Endpoints endpoints, cv quota, cw result)
+        private static bool AddDirectoryToArchive(ZipArchive archive, string startPath, string rootPath, string entryPrefix, CaptureRule rule, Endpoints endpoints, ExportSettings quota, ResultEntry result)
         {
             // An explicit stack is used instead of recursion, so a deep tree does not exhaust the
             // call stack. Depth is kept per directory and capped by MaxDirectoryDepth.
@@ -174,7 +174,7 @@ namespace NorreVik
                 }
                 catch (Exception ex)
                 {
-                    result.m.Add(directory + ": nicht lesbar: " + ex.Message);
+                    result.Warnings.Add(directory + ": nicht lesbar: " + ex.Message);
                     continue;
                 }
 
@@ -192,7 +192,7 @@ namespace NorreVik
                         }
                         catch (Exception ex)
                         {
-                            result.m.Add(directory + ": nicht lesbar: " + ex.Message);
+                            result.Warnings.Add(directory + ": nicht lesbar: " + ex.Message);
                             break;
                         }
 
@@ -212,7 +212,7 @@ namespace NorreVik
                                 continue;
                             // Folders at the depth limit are reported and not descended into.
                             if (depth >= MaxDirectoryDepth)
-                                result.m.Add(relativePath + ": maximale Verzeichnistiefe von " + MaxDirectoryDepth + " überschritten");
+                                result.Warnings.Add(relativePath + ": maximale Verzeichnistiefe von " + MaxDirectoryDepth + " überschritten");
                             else
                                 subDirectories.Add(fullPath);
                         }
@@ -237,34 +237,34 @@ namespace NorreVik
             return true;
         }
 
-        internal static void ExtractArchive(ZipArchive archive, CaptureRule rule, Endpoints endpoints, cx result)
+        internal static void ExtractArchive(ZipArchive archive, CaptureRule rule, Endpoints endpoints, ImportOptions result)
         {
             var filter = new PrefixFilter { Prefix = "Apps_collection" + rule.Id + "/" };
             var entries = archive.Entries.Where(filter.MatchesPrefix).ToList();
             if (entries.Count == 0)
                 return;
-            // Every entry of this rule is counted once in result.d when the output folder cannot
+            // Every entry of this rule is counted once in result.SkippedCount when the output folder cannot
             // be used.
             if (!PathUtil.TryResolveRelative(rule, endpoints, out var sourcePath, out var storageRoot, out var error))
             {
-                result.f.Add("[NOTOBJ]" + rule.Pattern + " fehlgeschlagen: " + error);
-                result.d += entries.Count;
+                result.Errors.Add("[NOTOBJ]" + rule.Pattern + " fehlgeschlagen: " + error);
+                result.SkippedCount += entries.Count;
                 return;
             }
 
             var outputPath = PathUtil.TrimPathToRule(sourcePath, rule.Kind);
             if (!PathUtil.IsInsideProfile(outputPath, endpoints, out var resolvedOutput))
             {
-                result.f.Add("[NOTOBJ]" + rule.Pattern + " fehlgeschlagen, Ausgabeordner ist ungültig bzw außerhalb des freigegebenen Speicher: " + outputPath);
-                result.d += entries.Count;
+                result.Errors.Add("[NOTOBJ]" + rule.Pattern + " fehlgeschlagen, Ausgabeordner ist ungültig bzw außerhalb des freigegebenen Speicher: " + outputPath);
+                result.SkippedCount += entries.Count;
                 return;
             }
 
             outputPath = resolvedOutput.TrimEnd('\\');
             if (ContainsUnsafeLink(outputPath, storageRoot))
             {
-                result.f.Add("[NOTOBJ]" + rule.Pattern + " fehlgeschlagen, Ausgabeordner ist außerhalb des privaten Rechnerspeichers: " + outputPath);
-                result.d += entries.Count;
+                result.Errors.Add("[NOTOBJ]" + rule.Pattern + " fehlgeschlagen, Ausgabeordner ist außerhalb des privaten Rechnerspeichers: " + outputPath);
+                result.SkippedCount += entries.Count;
                 return;
             }
 
@@ -283,7 +283,7 @@ namespace NorreVik
                 // separators and invalid name characters, before any path is built.
                 if (!IsSafeRelativePath(relativePath))
                 {
-                    result.d += 1;
+                    result.SkippedCount += 1;
                     continue;
                 }
 
@@ -294,7 +294,7 @@ namespace NorreVik
                 }
                 catch
                 {
-                    ++result.d;
+                    ++result.SkippedCount;
                     continue;
                 }
 
@@ -302,7 +302,7 @@ namespace NorreVik
                 // equal to the folder itself is rejected too.
                 if (!PathUtil.IsPathUnder(targetPath, outputPath) || targetPath.Equals(outputPath, StringComparison.OrdinalIgnoreCase))
                 {
-                    ++result.d;
+                    ++result.SkippedCount;
                     continue;
                 }
 
@@ -317,7 +317,7 @@ namespace NorreVik
                         // link that leads out of the output folder.
                         if (ContainsUnsafeLink(targetDirectory, outputPath))
                         {
-                            ++result.d;
+                            ++result.SkippedCount;
                             continue;
                         }
 
@@ -334,7 +334,7 @@ namespace NorreVik
                     // of this rule.
                     if (entry.Length > 4194304L || totalBytes + entry.Length > 20971520L)
                     {
-                        ++result.d;
+                        ++result.SkippedCount;
                         continue;
                     }
 
@@ -345,7 +345,7 @@ namespace NorreVik
                         var attributes = File.GetAttributes(longTargetPath);
                         if (SystemFilter.c(longTargetPath, attributes))
                         {
-                            ++result.d;
+                            ++result.SkippedCount;
                             continue;
                         }
 
@@ -386,16 +386,16 @@ namespace NorreVik
                     {
                     }
 
-                    ++result.c;
+                    ++result.FileCount;
                 }
                 catch (Exception ex)
                 {
-                    result.f.Add(relativePath + " fehlgeschlagen: " + ex.Message);
+                    result.Errors.Add(relativePath + " fehlgeschlagen: " + ex.Message);
                 }
             }
         }
 
-        private static bool AddFileToArchive(ZipArchive archive, FileInfo file, string fullPath, string rootPath, string entryPrefix, cv quota, cw result)
+        private static bool AddFileToArchive(ZipArchive archive, FileInfo file, string fullPath, string rootPath, string entryPrefix, ExportSettings quota, ResultEntry result)
         {
             var relativePath = fullPath.Length > rootPath.Length + 1 ? fullPath.Substring(rootPath.Length + 1) : file.Name;
             long length;
@@ -405,18 +405,18 @@ namespace NorreVik
             }
             catch (Exception ex)
             {
-                result.m.Add(relativePath + ": " + ex.Message);
+                result.Warnings.Add(relativePath + ": " + ex.Message);
                 return true;
             }
 
             // A refused quota stops the whole archive run, not just this file.
-            if (!quota.a(length, relativePath))
+            if (!quota.Reserve(length, relativePath))
                 return false;
 
             FileStream source = e(PathUtil.ToLongPath(fullPath), out var openError);
             if (source == null)
             {
-                result.m.Add(relativePath + ": " + openError);
+                result.Warnings.Add(relativePath + ": " + openError);
                 return true;
             }
 
@@ -430,8 +430,8 @@ namespace NorreVik
                     source.CopyTo(target);
             }
 
-            ++result.k;
-            result.l += length;
+            ++result.ItemCount;
+            result.ByteCount += length;
             return true;
         }
 

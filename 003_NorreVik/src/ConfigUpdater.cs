@@ -31,7 +31,7 @@ namespace NorreVik
                 // Set before any work, and cleared at the end only on the normal path. An
                 // exception escaping the method would leave it set and block every later run.
                 IsRunning = true;
-                NorreVik.MainLog.b("START: Getting list of applications installed via shell for all users.", System.Diagnostics.EventLogEntryType.Information, 732);
+                NorreVik.MainLog.WriteEntryWithId("START: Getting list of applications installed via shell for all users.", System.Diagnostics.EventLogEntryType.Information, 732);
                 Boolean canContinue = true;
                 // If the directory cannot be accessed, nothing is read or written, and only a
                 // warning is logged.
@@ -51,9 +51,9 @@ namespace NorreVik
                         {
                             canContinue = false;
                             if (NorreVik.IsConsoleMode == true)
-                                NorreVik.MainLog.b("MANUAL SIMULATION: Cannot open file, \"" + PathConfiguration.StatePath + "\", because: " + removeError, System.Diagnostics.EventLogEntryType.Warning, 733);
+                                NorreVik.MainLog.WriteEntryWithId("MANUAL SIMULATION: Cannot open file, \"" + PathConfiguration.StatePath + "\", because: " + removeError, System.Diagnostics.EventLogEntryType.Warning, 733);
                             else
-                                NorreVik.MainLog.b(String.Concat(ResourceStringTable.GetString(68988), PathConfiguration.StatePath, ResourceStringTable.GetString(68730), removeError), System.Diagnostics.EventLogEntryType.Warning, 734);
+                                NorreVik.MainLog.WriteEntryWithId(String.Concat(ResourceStringTable.GetString(68988), PathConfiguration.StatePath, ResourceStringTable.GetString(68730), removeError), System.Diagnostics.EventLogEntryType.Warning, 734);
                         }
                     }
                     else
@@ -63,9 +63,9 @@ namespace NorreVik
                         {
                             canContinue = false;
                             if (NorreVik.IsConsoleMode == true)
-                                NorreVik.MainLog.b("MANUAL SIMULATION: Cannot delete existing file, \"" + PathConfiguration.StatePath + "\", because: " + writeError, System.Diagnostics.EventLogEntryType.Warning, 735);
+                                NorreVik.MainLog.WriteEntryWithId("MANUAL SIMULATION: Cannot delete existing file, \"" + PathConfiguration.StatePath + "\", because: " + writeError, System.Diagnostics.EventLogEntryType.Warning, 735);
                             else
-                                NorreVik.MainLog.b(String.Concat(ResourceStringTable.GetString(94844), PathConfiguration.StatePath, ResourceStringTable.GetString(94724), writeError), System.Diagnostics.EventLogEntryType.Warning, 736);
+                                NorreVik.MainLog.WriteEntryWithId(String.Concat(ResourceStringTable.GetString(94844), PathConfiguration.StatePath, ResourceStringTable.GetString(94724), writeError), System.Diagnostics.EventLogEntryType.Warning, 736);
                         }
                     }
                 }
@@ -75,9 +75,9 @@ namespace NorreVik
                     // message takes all of its wording from the resource table.
                     canContinue = false;
                     if (NorreVik.IsConsoleMode == true)
-                        NorreVik.MainLog.b(ResourceStringTable.GetString(95563) + PathConfiguration.StatePath + "\", because another instance (or manual simulation) is writing to it.", System.Diagnostics.EventLogEntryType.Warning, 737);
+                        NorreVik.MainLog.WriteEntryWithId(ResourceStringTable.GetString(95563) + PathConfiguration.StatePath + "\", because another instance (or manual simulation) is writing to it.", System.Diagnostics.EventLogEntryType.Warning, 737);
                     else
-                        NorreVik.MainLog.b(ResourceStringTable.GetString(95563) + PathConfiguration.StatePath + ResourceStringTable.GetString(95233), System.Diagnostics.EventLogEntryType.Warning, 738);
+                        NorreVik.MainLog.WriteEntryWithId(ResourceStringTable.GetString(95563) + PathConfiguration.StatePath + ResourceStringTable.GetString(95233), System.Diagnostics.EventLogEntryType.Warning, 738);
                 }
 
                 if (canContinue == true)
@@ -278,18 +278,18 @@ namespace NorreVik
                     {
                         // Only the message of the exception is logged. IsRunning is still cleared
                         // after this, because the exception does not leave the method.
-                        NorreVik.MainLog.b(String.Concat(ResourceStringTable.GetString(82589), ex.Message), System.Diagnostics.EventLogEntryType.Error, 739);
+                        NorreVik.MainLog.WriteEntryWithId(String.Concat(ResourceStringTable.GetString(82589), ex.Message), System.Diagnostics.EventLogEntryType.Error, 739);
                     }
                 }
 
-                NorreVik.MainLog.b("END: Getting list of applications installed via shell for all users.", System.Diagnostics.EventLogEntryType.Information, 740);
+                NorreVik.MainLog.WriteEntryWithId("END: Getting list of applications installed via shell for all users.", System.Diagnostics.EventLogEntryType.Information, 740);
                 IsRunning = false;
                 return;
             }
 
             // Reached only when a run is already in progress. The request is dropped rather than
             // queued.
-            NorreVik.MainLog.b(ResourceStringTable.GetString(104139), System.Diagnostics.EventLogEntryType.Warning, 741);
+            NorreVik.MainLog.WriteEntryWithId(ResourceStringTable.GetString(104139), System.Diagnostics.EventLogEntryType.Warning, 741);
         }
     }
 }

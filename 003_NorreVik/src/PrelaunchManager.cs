@@ -383,7 +383,7 @@ namespace NorreVik
 			{
 				// Trace failures are swallowed so logging can never interrupt a launch.
 				if (trace != null)
-					trace.e(DateTime.Now.ToString() + " -> " + message);
+					trace.WriteLine(DateTime.Now.ToString() + " -> " + message);
 			}
 			catch
 			{

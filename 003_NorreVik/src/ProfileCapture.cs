@@ -7,7 +7,6 @@ using System.IO.Compression;
 using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Security.Principal;
-using ZetaLongPaths;
 using Newtonsoft.Json;
 using ValnoTix.Storage;
 namespace NorreVik

@@ -37,7 +37,7 @@ namespace NorreVik
 		[DllImport("advapi32.dll", EntryPoint = "RegQueryInfoKeyW", ExactSpelling = true, CharSet = CharSet.Unicode)]
 		private static extern int RegQueryInfoKey(SafeRegistryHandle hKey, StringBuilder className, IntPtr classNameLength, IntPtr reserved, out int subKeyCount, out int maxSubKeyLength, out int maxClassLength, out int valueCount, out int maxValueNameLength, out int maxValueLength, out int securityDescriptorLength, out System.Runtime.InteropServices.ComTypes.FILETIME lastWriteTime);
 
-		internal static XmlDocument ExportKeyToXml(string rootPath, CaptureRule rule, cv options, cw stats)
+		internal static XmlDocument ExportKeyToXml(string rootPath, CaptureRule rule, ExportSettings options, ResultEntry stats)
 		{
 			XmlDocument xmlDocument = null;
 			XmlElement xmlElement = null;
@@ -59,7 +59,7 @@ namespace NorreVik
 						ExportKey(registryKey, rootPath, current, rule.IsEnabled, xmlDocument, xmlElement, options, stats);
 						// A set cancel flag returns null rather than a partial document, so
 						// callers never see half an export.
-						if (options.j)
+						if (options.Cancelled)
 						{
 							return null;
 						}
@@ -85,9 +85,9 @@ namespace NorreVik
 			}
 		}
 
-		private static void ExportKey(RegistryKey rootKey, string rootPath, string keyPath, bool recurse, XmlDocument document, XmlElement parent, cv options, cw stats)
+		private static void ExportKey(RegistryKey rootKey, string rootPath, string keyPath, bool recurse, XmlDocument document, XmlElement parent, ExportSettings options, ResultEntry stats)
 		{
-			if (options.j || IsExcluded(keyPath))
+			if (options.Cancelled || IsExcluded(keyPath))
 			{
 				return;
 			}
@@ -95,7 +95,7 @@ namespace NorreVik
 			// because they could not be written to the document.
 			if (!IsValidXml(keyPath))
 			{
-				stats.m.Add("[HKEY_CLASSES_ROOT]" + keyPath + " contains invalid XML characters, skipping");
+				stats.Warnings.Add("[HKEY_CLASSES_ROOT]" + keyPath + " contains invalid XML characters, skipping");
 				return;
 			}
 			RegistryKey registryKey = null;
@@ -105,7 +105,7 @@ namespace NorreVik
 			}
 			catch (Exception ex)
 			{
-				stats.m.Add("[HKEY_CLASSES_ROOT]" + keyPath + " cannot be opened by ValnoTix, skipping. Reason: " + ex.Message + ResourceStringTable.GetString(149657));
+				stats.Warnings.Add("[HKEY_CLASSES_ROOT]" + keyPath + " cannot be opened by ValnoTix, skipping. Reason: " + ex.Message + ResourceStringTable.GetString(149657));
 				return;
 			}
 			if (registryKey == null)
@@ -121,7 +121,7 @@ namespace NorreVik
 				parent.AppendChild(xmlElement);
 				// The same counter is bumped for keys here and for values in ExportValues, so it
 				// holds a combined total of both.
-				stats.k++;
+				stats.ItemCount++;
 				if (!ExportValues(registryKey2, keyPath, document, xmlElement, options, stats))
 				{
 					return;
@@ -135,7 +135,7 @@ namespace NorreVik
 					}
 					catch (Exception ex)
 					{
-						stats.m.Add("[HKEY_CLASSES_ROOT]" + keyPath + ResourceStringTable.GetString(177264) + ex.Message + ResourceStringTable.GetString(149657));
+						stats.Warnings.Add("[HKEY_CLASSES_ROOT]" + keyPath + ResourceStringTable.GetString(177264) + ex.Message + ResourceStringTable.GetString(149657));
 						return;
 					}
 					for (int i = 0; i < subKeyNames.Length; i++)
@@ -152,7 +152,7 @@ namespace NorreVik
 						// flat. Each Key element carries its full relative path instead of being
 						// nested.
 						ExportKey(rootKey, rootPath, keyPath + "\\" + text, true, document, parent, options, stats);
-						if (options.j)
+						if (options.Cancelled)
 						{
 							return;
 						}
@@ -168,7 +168,7 @@ namespace NorreVik
 			}
 		}
 
-		private static bool ExportValues(RegistryKey key, string keyPath, XmlDocument document, XmlElement keyElement, cv options, cw stats)
+		private static bool ExportValues(RegistryKey key, string keyPath, XmlDocument document, XmlElement keyElement, ExportSettings options, ResultEntry stats)
 		{
 			int valueType = 0;
 			int dataSize = 0;
@@ -194,7 +194,7 @@ namespace NorreVik
 				index++;
 				if (status != ERROR_SUCCESS && status != ERROR_MORE_DATA)
 				{
-					stats.m.Add("[HKEY_CLASSES_ROOT]" + keyPath + ResourceStringTable.GetString(178339) + (index - 1).ToString() + ResourceStringTable.GetString(179055) + status.ToString() + ResourceStringTable.GetString(179038));
+					stats.Warnings.Add("[HKEY_CLASSES_ROOT]" + keyPath + ResourceStringTable.GetString(178339) + (index - 1).ToString() + ResourceStringTable.GetString(179055) + status.ToString() + ResourceStringTable.GetString(179038));
 					continue;
 				}
 				string text = stringBuilder.ToString();
@@ -208,13 +208,13 @@ namespace NorreVik
 						byte[] array = QueryValue(key.Handle, text, dataSize, out valueType);
 						if (array == null)
 						{
-							stats.m.Add("[HKEY_CLASSES_ROOT]" + keyPath + "\\" + text + " cannot be queried, skipping");
+							stats.Warnings.Add("[HKEY_CLASSES_ROOT]" + keyPath + "\\" + text + " cannot be queried, skipping");
 						}
 						else if (valueType != REG_LINK)
 						{
 							// The size check runs before the value is added. A false result aborts
 							// the whole key, including its subkeys, and not only this one value.
-							if (!options.a(array.Length, "[HKEY_CLASSES_ROOT]" + keyPath + "\\" + text + " exceeds the size limit, skipping"))
+							if (!options.Reserve(array.Length, "[HKEY_CLASSES_ROOT]" + keyPath + "\\" + text + " exceeds the size limit, skipping"))
 							{
 								return false;
 							}
@@ -223,8 +223,8 @@ namespace NorreVik
 							xmlElement.SetAttribute("Type", valueType.ToString());
 							xmlElement.InnerText = Convert.ToBase64String(array);
 							keyElement.AppendChild(xmlElement);
-							stats.k++;
-							stats.l += array.Length;
+							stats.ItemCount++;
+							stats.ByteCount += array.Length;
 						}
 					}
 				}
@@ -266,7 +266,7 @@ namespace NorreVik
 			return null;
 		}
 
-		internal static void ImportKeysFromXml(string rootPath, CaptureRule rule, XmlDocument document, cx stats)
+		internal static void ImportKeysFromXml(string rootPath, CaptureRule rule, XmlDocument document, ImportOptions stats)
 		{
 			XmlNodeList xmlNodeList = document.SelectNodes(".//Key");
 			// The rule pattern is split into segments once, and each segment is matched against
@@ -302,7 +302,7 @@ namespace NorreVik
 						// are counted as skipped.
 						if (!MatchesRulePath(text2, array, rule.IsEnabled) || IsExcluded(text2))
 						{
-							stats.d++;
+							stats.SkippedCount++;
 							continue;
 						}
 						try
@@ -312,10 +312,10 @@ namespace NorreVik
 							{
 								if (key == null)
 								{
-									stats.f.Add("[HKEY_CLASSES_ROOT]" + text2 + " cannot be created or opened, skipping");
+									stats.Errors.Add("[HKEY_CLASSES_ROOT]" + text2 + " cannot be created or opened, skipping");
 									continue;
 								}
-								stats.a++;
+								stats.KeyCount++;
 								XmlNodeList xmlNodeList2 = xmlNode.SelectNodes("Value");
 								if (xmlNodeList2 == null)
 								{
@@ -359,7 +359,7 @@ namespace NorreVik
 										// never exported.
 										if (!int.TryParse(text5, out var result) || result == REG_LINK)
 										{
-											stats.d++;
+											stats.SkippedCount++;
 											continue;
 										}
 										byte[] array2;
@@ -376,16 +376,16 @@ namespace NorreVik
 										}
 										catch
 										{
-											stats.d++;
+											stats.SkippedCount++;
 											continue;
 										}
 										int num = RegSetValueEx(key.Handle, text4, 0, result, array2, array2.Length);
 										if (num == ERROR_SUCCESS)
 										{
-											stats.b++;
+											stats.ValueCount++;
 											continue;
 										}
-										stats.f.Add("RegSetValueExW returned =>\r\n>\t" + text4 + "\r\n>\t" + text2 + "\r\n>\tRetVal => " + num);
+										stats.Errors.Add("RegSetValueExW returned =>\r\n>\t" + text4 + "\r\n>\t" + text2 + "\r\n>\tRetVal => " + num);
 									}
 								}
 								finally
@@ -406,7 +406,7 @@ namespace NorreVik
 						}
 						catch (Exception ex)
 						{
-							stats.f.Add("[HKEY_CLASSES_ROOT]" + text2 + " cannot be created or opened, skipping. Reason: " + ex.Message);
+							stats.Errors.Add("[HKEY_CLASSES_ROOT]" + text2 + " cannot be created or opened, skipping. Reason: " + ex.Message);
 						}
 					}
 				}

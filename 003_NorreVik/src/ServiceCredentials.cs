@@ -18,7 +18,7 @@ namespace NorreVik
         /// </summary>
         internal static void ApplyStoredCredentials()
         {
-            NorreVik.MainLog.b(ResourceStringTable.GetString(65006), EventLogEntryType.Information, 2);
+            NorreVik.MainLog.WriteEntryWithId(ResourceStringTable.GetString(65006), EventLogEntryType.Information, 2);
             string plain = Password;
             if (string.IsNullOrEmpty(plain) && !string.IsNullOrEmpty(EncryptedPassword))
             {
@@ -28,14 +28,14 @@ namespace NorreVik
                 }
                 catch
                 {
-                    NorreVik.MainLog.b(ResourceStringTable.GetString(64777), EventLogEntryType.Error, ConstantTable.e(326));
+                    NorreVik.MainLog.WriteEntryWithId(ResourceStringTable.GetString(64777), EventLogEntryType.Error, ConstantTable.e(326));
                     NorreVik.IsStartupBlocked = true;
                     return;
                 }
             }
             if (string.IsNullOrEmpty(plain))
             {
-                NorreVik.MainLog.b(ResourceStringTable.GetString(64618), EventLogEntryType.Error, ConstantTable.e(686));
+                NorreVik.MainLog.WriteEntryWithId(ResourceStringTable.GetString(64618), EventLogEntryType.Error, ConstantTable.e(686));
                 return;
             }
             // Returns without clearing Password when parsing fails, so the plain value stays in
@@ -43,7 +43,7 @@ namespace NorreVik
             if (!ParseCredentials(plain)) return;
             if (NorreVik.SuppressLogs)
             {
-                NorreVik.MainLog.b(ResourceStringTable.GetString(58699) + UserName + ResourceStringTable.GetString(79481) + Domain, EventLogEntryType.Warning, ConstantTable.e(687));
+                NorreVik.MainLog.WriteEntryWithId(ResourceStringTable.GetString(58699) + UserName + ResourceStringTable.GetString(79481) + Domain, EventLogEntryType.Warning, ConstantTable.e(687));
             }
             // The plain copy is dropped after it has been moved into SecurePassword.
             Password = null;
@@ -53,7 +53,7 @@ namespace NorreVik
         {
             if (string.IsNullOrEmpty(credentials))
             {
-                NorreVik.MainLog.b(ResourceStringTable.GetString(79445), EventLogEntryType.Error, ConstantTable.e(688));
+                NorreVik.MainLog.WriteEntryWithId(ResourceStringTable.GetString(79445), EventLogEntryType.Error, ConstantTable.e(688));
                 return false;
             }
             return ParseCredentials(credentials);
@@ -66,7 +66,7 @@ namespace NorreVik
             int separator = credentials.IndexOf((char)ConstantTable.e(632));
             if (separator < 0)
             {
-                NorreVik.MainLog.b(ResourceStringTable.GetString(80285), EventLogEntryType.Error, ConstantTable.e(689));
+                NorreVik.MainLog.WriteEntryWithId(ResourceStringTable.GetString(80285), EventLogEntryType.Error, ConstantTable.e(689));
                 return false;
             }
             string account = credentials.Substring(0, separator);
@@ -87,7 +87,7 @@ namespace NorreVik
             }
             else
             {
-                NorreVik.MainLog.b(ResourceStringTable.GetString(81395), EventLogEntryType.Error, ConstantTable.e(689));
+                NorreVik.MainLog.WriteEntryWithId(ResourceStringTable.GetString(81395), EventLogEntryType.Error, ConstantTable.e(689));
                 return false;
             }
 

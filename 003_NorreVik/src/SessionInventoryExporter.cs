@@ -21,7 +21,7 @@ namespace NorreVik
             if(!hasRun)
             {
                 hasRun = true;
-                NorreVik.MainLog.b("[UserLog] SubProcess Logic Initialized", EventLogEntryType.Information, 1234);
+                NorreVik.MainLog.WriteEntryWithId("[UserLog] SubProcess Logic Initialized", EventLogEntryType.Information, 1234);
                 bool canProceed = true;
                 bool canAccess = ReportStorage.CanAccessDirectory();
                 IStorageProvider sp = StorageProvider.ForPath(PathConfiguration.StatePath);
@@ -41,11 +41,11 @@ namespace NorreVik
                             // differ so the two cases can be told apart.
                             if(NorreVik.IsConsoleMode)
                             {
-                                NorreVik.MainLog.b("[UserLog] Unable to find the applications config. Disabling UserLog: " + removeError, EventLogEntryType.Error, 1235);
+                                NorreVik.MainLog.WriteEntryWithId("[UserLog] Unable to find the applications config. Disabling UserLog: " + removeError, EventLogEntryType.Error, 1235);
                             }
                             else
                             {
-                                NorreVik.MainLog.b("[UserLog] Unable to find the applications config. Disabling all scheduling: " + removeError, EventLogEntryType.Error, 1236);
+                                NorreVik.MainLog.WriteEntryWithId("[UserLog] Unable to find the applications config. Disabling all scheduling: " + removeError, EventLogEntryType.Error, 1236);
                             }
                         }
                     }
@@ -60,11 +60,11 @@ namespace NorreVik
                             canProceed = false;
                             if(NorreVik.IsConsoleMode)
                             {
-                                NorreVik.MainLog.b("[UserLog] Unable to find the applications config. Disabling UserLog: " + writeError, EventLogEntryType.Error, 1237);
+                                NorreVik.MainLog.WriteEntryWithId("[UserLog] Unable to find the applications config. Disabling UserLog: " + writeError, EventLogEntryType.Error, 1237);
                             }
                             else
                             {
-                                NorreVik.MainLog.b("[UserLog] Unable to find the applications config. Disabling all scheduling: " + writeError, EventLogEntryType.Error, 1238);
+                                NorreVik.MainLog.WriteEntryWithId("[UserLog] Unable to find the applications config. Disabling all scheduling: " + writeError, EventLogEntryType.Error, 1238);
                             }
                         }
                     }
@@ -74,11 +74,11 @@ namespace NorreVik
                     canProceed = false;
                     if(NorreVik.IsConsoleMode)
                     {
-                        NorreVik.MainLog.b("[UserLog] Unable to find the applications config. Disabling UserLog: " + PathConfiguration.StatePath + " Likley due to global_values.json is not correct", EventLogEntryType.Error, 1239);
+                        NorreVik.MainLog.WriteEntryWithId("[UserLog] Unable to find the applications config. Disabling UserLog: " + PathConfiguration.StatePath + " Likley due to global_values.json is not correct", EventLogEntryType.Error, 1239);
                     }
                     else
                     {
-                        NorreVik.MainLog.b("[UserLog] Unable to find the applications config. Disabling all scheduling: " + PathConfiguration.StatePath + " Likley due to global_values.json is not correct", EventLogEntryType.Error, 1240);
+                        NorreVik.MainLog.WriteEntryWithId("[UserLog] Unable to find the applications config. Disabling all scheduling: " + PathConfiguration.StatePath + " Likley due to global_values.json is not correct", EventLogEntryType.Error, 1240);
                     }
                 }
                 // At this point sp already refers to a state file that exists, because it was
@@ -117,7 +117,7 @@ namespace NorreVik
                                     if(person.UserAccount != null)
                                     {
                                         string sId = person.UserAccount.ToString();
-                                        NorreVik.MainLog.b("[UserLog] User Session Detected for: " + sId, EventLogEntryType.Information, 1241);
+                                        NorreVik.MainLog.WriteEntryWithId("[UserLog] User Session Detected for: " + sId, EventLogEntryType.Information, 1241);
                                         // The host from this lookup is passed to every package
                                         // query. target.User is later written as the session user,
                                         // which may differ from the account string.
@@ -260,13 +260,13 @@ namespace NorreVik
                                                 }
                                                 catch(Exception ex)
                                                 {
-                                                    NorreVik.MainLog.b("[UserLog] Logic Exception: " + ex.Message, EventLogEntryType.Warning, 1242);
+                                                    NorreVik.MainLog.WriteEntryWithId("[UserLog] Logic Exception: " + ex.Message, EventLogEntryType.Warning, 1242);
                                                 }
                                             }
                                         }
                                         userInit.AppendChild(userApps);
 
-                                        NorreVik.MainLog.b("[UserLog] Writing logging XML for: " + sId, EventLogEntryType.Information, 1243);
+                                        NorreVik.MainLog.WriteEntryWithId("[UserLog] Writing logging XML for: " + sId, EventLogEntryType.Information, 1243);
                                     }
                                 }
                                 // userLogNode comes from the case-sensitive "//UserLog" query,
@@ -291,10 +291,10 @@ namespace NorreVik
                     }
                     catch(Exception ex)
                     {
-                        NorreVik.MainLog.b("[UserLog] TerminalServices Exception: " + ex.Message, EventLogEntryType.Warning, 1244);
+                        NorreVik.MainLog.WriteEntryWithId("[UserLog] TerminalServices Exception: " + ex.Message, EventLogEntryType.Warning, 1244);
                     }
                 }
-                NorreVik.MainLog.b("[UserLog] End SubProcess Main", EventLogEntryType.Information, 1245);
+                NorreVik.MainLog.WriteEntryWithId("[UserLog] End SubProcess Main", EventLogEntryType.Information, 1245);
                 // The flag is reset only on this path. An exception thrown before this point and
                 // outside the inner try, such as a failed load or a missing state file, leaves
                 // hasRun true, and every later call then logs error 1246 and does nothing.
@@ -302,7 +302,7 @@ namespace NorreVik
             }
             else
             {
-                NorreVik.MainLog.b("Last running instance of Service Logic has not completed", EventLogEntryType.Error, 1246);
+                NorreVik.MainLog.WriteEntryWithId("Last running instance of Service Logic has not completed", EventLogEntryType.Error, 1246);
             }
         }
     }

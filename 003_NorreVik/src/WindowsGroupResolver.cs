@@ -41,7 +41,7 @@ namespace NorreVik
                     {
                         if (!NorreVik.SuppressLogs)
                         {
-                            NorreVik.MainLog.b(ResourceStringTable.GetString(110989) + identity.Name + ResourceStringTable.GetString(110825), EventLogEntryType.Warning, 0x1B);
+                            NorreVik.MainLog.WriteEntryWithId(ResourceStringTable.GetString(110989) + identity.Name + ResourceStringTable.GetString(110825), EventLogEntryType.Warning, 0x1B);
                         }
 
                         return list;
@@ -109,7 +109,7 @@ namespace NorreVik
             }
             catch (Exception ex)
             {
-                if (!NorreVik.SuppressLogs) NorreVik.MainLog.b(ResourceStringTable.GetString(113149) + ex.Message, EventLogEntryType.Warning, 0x1B);
+                if (!NorreVik.SuppressLogs) NorreVik.MainLog.WriteEntryWithId(ResourceStringTable.GetString(113149) + ex.Message, EventLogEntryType.Warning, 0x1B);
             }
             return list;
         }
@@ -160,7 +160,7 @@ namespace NorreVik
             }
             catch (Exception ex)
             {
-                if (!NorreVik.SuppressLogs) NorreVik.MainLog.b(ResourceStringTable.GetString(106543) + ex.Message, EventLogEntryType.Warning, 0x1B);
+                if (!NorreVik.SuppressLogs) NorreVik.MainLog.WriteEntryWithId(ResourceStringTable.GetString(106543) + ex.Message, EventLogEntryType.Warning, 0x1B);
                 return null;
             }
             finally

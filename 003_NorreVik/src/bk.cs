@@ -87,7 +87,7 @@ namespace NorreVik
             {
                 // Any failure, including a Win32Exception from a nonzero status, is logged with
                 // its message and turns into a null result, so callers must handle null.
-                NorreVik.MainLog.b(ResourceStringTable.GetString(107126) + ex.Message, (System.Diagnostics.EventLogEntryType)ConstantTable.e(5), ConstantTable.e(826));
+                NorreVik.MainLog.WriteEntryWithId(ResourceStringTable.GetString(107126) + ex.Message, (System.Diagnostics.EventLogEntryType)ConstantTable.e(5), ConstantTable.e(826));
                 result = null;
             }
             return result;

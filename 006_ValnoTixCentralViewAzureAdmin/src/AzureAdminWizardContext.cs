@@ -101,10 +101,10 @@ namespace ValnoTix.CentralView.AzureAdmin
                 if (!HasStorageSelection) return false;
                 if (AuthMode == null) return false;
 
-                // The SharedKey branch requires the tenant, client ID and thumbprint, and no SAS
+                // The Certificate branch requires the tenant, client ID and thumbprint, and no SAS
                 // strings. Every other mode falls through and requires all three SAS strings,
                 // including InventorySas, even though InventoryContainer itself is optional.
-                if (AuthMode.Value == AzureConfigBlob.AuthMode.SharedKey)
+                if (AuthMode.Value == AzureConfigBlob.AuthMode.Certificate)
                 {
                     return !string.IsNullOrEmpty(TenantId)
                         && !string.IsNullOrEmpty(ClientId)

@@ -45,7 +45,7 @@ public sealed class CodeSigningAccountService
             return;
 
         // Register the provider
-        var registerUrl = $"{providerPath}?api-version={ArmApiVersion}&registerResource=true";
+        var registerUrl = $"{providerPath}/register?api-version={ArmApiVersion}";
         // The POST response body is not inspected; only a success status matters, because
         // readiness is judged solely by the polling loop below.
         await SendManagementRequestAsync(HttpMethod.Post, registerUrl, null, cancellationToken).ConfigureAwait(false);
@@ -277,19 +277,18 @@ public sealed class CodeSigningAccountService
         // instead of throwing.
         var name = element.TryGetProperty("name", out var nameProp) ? nameProp.GetString() : null;
         var location = element.TryGetProperty("location", out var locProp) ? locProp.GetString() : null;
-        string? skuName = null;
+        string? accountUri = null;
 
-        // The SKU name is read from the top-level "sku" object, not from "properties", whereas the
-        // create request sends it inside "properties".
-        if (element.TryGetProperty("sku", out var skuProp))
+        // The endpoint is the account URI from the nested "properties" object.
+        if (element.TryGetProperty("properties", out var props))
         {
-            if (skuProp.TryGetProperty("name", out var skuNameProp))
+            if (props.TryGetProperty("accountUri", out var uriProp))
             {
-                skuName = skuNameProp.GetString();
+                accountUri = uriProp.GetString();
             }
         }
 
-        return new CodeSigningAccountSummary(name, location, skuName);
+        return new CodeSigningAccountSummary(name, location, accountUri);
     }
 
     private static CertificateProfileSummary ParseCertificateProfile(JsonElement element)

@@ -45,7 +45,7 @@ namespace ValnoTix.CentralView.AzureAdmin
             }
 
             BlobServiceClient client = new BlobServiceClient(
-                new Uri("https://" + storageAccountName + ".blob.core.windows.net"),
+                new Uri(AzureStorageConfig.OnlineStoragePath(storageAccountName)),
                 new StorageSharedKeyCredential(storageAccountName, accountKey));
 
             return await SeedMissingAsync(client, machineGroupsContainerName, publishingContainerName, cancellationToken)
@@ -84,7 +84,7 @@ namespace ValnoTix.CentralView.AzureAdmin
             }
 
             BlobServiceClient client = new BlobServiceClient(
-                new Uri("https://" + storageAccountName + ".blob.core.windows.net"),
+                new Uri(AzureStorageConfig.OnlineStoragePath(storageAccountName)),
                 session.Credential);
 
             return await SeedMissingAsync(client, machineGroupsContainerName, publishingContainerName, cancellationToken)
@@ -103,7 +103,7 @@ namespace ValnoTix.CentralView.AzureAdmin
         {
             List<string> created = new List<string>();
             // Seeds are processed one at a time in the order EnumerateSeeds yields them. An
-            // exception other than 412, or cancellation, ends the loop, so documents seeded before
+            // exception other than 409/412, or cancellation, ends the loop, so documents seeded before
             // it stay written but their names are not returned.
             foreach (KeyValuePair<string, string> seed in EnumerateSeeds())
             {
@@ -164,8 +164,8 @@ namespace ValnoTix.CentralView.AzureAdmin
             BlobClient blob = container.GetBlobClient(blobName);
             using (System.IO.MemoryStream stream = new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(json)))
             {
-                // A 412 means the blob already existed when the upload ran, so the existing
-                // document is left as it is and is not reported as created.
+                // A 412, or a 409 BlobAlreadyExists, means the blob already existed when the upload
+                // ran, so the existing document is left as it is and is not reported as created.
                 try
                 {
                     // IfNoneMatch set to ETag.All makes the upload conditional on no blob existing
@@ -190,7 +190,7 @@ namespace ValnoTix.CentralView.AzureAdmin
                     // reported as not created.
                     return upload.GetRawResponse().Status == 201;
                 }
-                catch (RequestFailedException ex) when (ex.Status == 412)
+                catch (RequestFailedException ex) when (ex.Status == 412 || (ex.Status == 409 && ex.ErrorCode == "BlobAlreadyExists"))
                 {
                     return false;
                 }

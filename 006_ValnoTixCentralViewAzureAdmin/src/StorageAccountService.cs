@@ -132,7 +132,7 @@ public sealed class StorageAccountService
         var rg = GetResourceGroup(subscriptionId, resourceGroupName);
         var account = await rg.GetStorageAccountAsync(accountName, null, cancellationToken).ConfigureAwait(false);
         var containers = account.Value.GetBlobService().GetBlobContainers();
-        await foreach (var container in containers.GetAllAsync(null, null, null, cancellationToken).ConfigureAwait(false))
+        await foreach (var container in containers.GetAllAsync(maxpagesize: (string)null, filter: null, include: null, cancellationToken: cancellationToken).ConfigureAwait(false))
             results.Add(container.Data.Name);
 
         // Container names are sorted the same way as account names for consistent display.
@@ -198,7 +198,7 @@ public sealed class StorageAccountService
 
         var rg = GetResourceGroup(subscriptionId, resourceGroupName);
         var account = await rg.GetStorageAccountAsync(accountName, null, cancellationToken).ConfigureAwait(false);
-        var keys = await account.Value.GetKeysAsync(null, cancellationToken).ConfigureAwait(false);
+        var keys = await account.Value.GetKeysAsync((ListKeysRequestExpand?)null, cancellationToken).ConfigureAwait(false);
         // Each level of the listKeys response is null-checked. Keys with empty values are skipped,
         // and the first usable one in the returned order wins.
         if (keys?.Value?.Keys != null)
@@ -267,10 +267,10 @@ public sealed class StorageAccountService
     {
         if (string.IsNullOrEmpty(accountName)) throw new ArgumentNullException(nameof(accountName));
 
-        // The Blob endpoint is built from the account name on the public-cloud blob suffix, and
-        // the session credential must be accepted by that endpoint. The ARM-reported blob URI is
+        // The Blob endpoint is built from the account name with AzureStorageConfig.BlobEndpointFormat,
+        // and the session credential must be accepted by that endpoint. The ARM-reported blob URI is
         // not consulted here.
-        var serviceUri = new Uri($"https://{accountName}.blob.core.windows.net/");
+        var serviceUri = new Uri(ValnoTix.Storage.AzureStorageConfig.OnlineStoragePath(accountName) + "/");
         var blobServiceClient = new BlobServiceClient(serviceUri, _session.Credential);
         // The call authenticates with the session's token credential, not an account key. It fails
         // if that identity lacks the delegation-key permission described on the bundle method.

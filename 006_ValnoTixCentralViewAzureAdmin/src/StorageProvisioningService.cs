@@ -8,8 +8,6 @@ using System.Threading.Tasks;
 using Azure;
 using Azure.Core;
 using Azure.ResourceManager;
-using Azure.ResourceManager.Authorization;
-using Azure.ResourceManager.Authorization.Models;
 using Azure.ResourceManager.Resources;
 using Azure.ResourceManager.Storage;
 using Azure.ResourceManager.Storage.Models;
@@ -17,6 +15,7 @@ using Azure.Storage;
 using Azure.Storage.Blobs;
 using Azure.Storage.Blobs.Models;
 using Azure.Storage.Blobs.Specialized;
+using ValnoTix.Storage;
 
 namespace ValnoTix.CentralView.AzureAdmin
 {
@@ -120,12 +119,10 @@ namespace ValnoTix.CentralView.AzureAdmin
             if (string.IsNullOrEmpty(accountKey))
                 throw new ArgumentNullException("accountKey");
 
-            const string Endpoint = "https://";
-            const string BlobSuffix = ".blob.core.windows.net";
-            // The blob endpoint is always built on the public cloud suffix, so this overload
-            // reaches only accounts under that domain.
+            // The blob endpoint comes from AzureStorageConfig.BlobEndpointFormat (public cloud by
+            // default), so this overload reaches only accounts under that endpoint.
             var client = new BlobServiceClient(
-                new Uri(Endpoint + storageAccountName + BlobSuffix),
+                new Uri(AzureStorageConfig.OnlineStoragePath(storageAccountName)),
                 new StorageSharedKeyCredential(storageAccountName, accountKey));
 
             return await VerifyAsync(
@@ -160,7 +157,7 @@ namespace ValnoTix.CentralView.AzureAdmin
             // The endpoint is built the same way as in the key overload, so both paths check the
             // same account for a given name.
             var client = new Azure.Storage.Blobs.BlobServiceClient(
-                new Uri("https://" + storageAccountName + ".blob.core.windows.net"),
+                new Uri(AzureStorageConfig.OnlineStoragePath(storageAccountName)),
                 session.Credential);
             return await VerifyAsync(
                 client,
@@ -213,7 +210,7 @@ namespace ValnoTix.CentralView.AzureAdmin
             var missingBlobs = new List<string>();
             // Only the machine-groups and publishing containers feed the expected blob list. The
             // content, inventory and central view containers are checked for existence only.
-            var expectedBlobs = ConfigBootstrapService.CreateExpectedBlobs(
+            var expectedBlobs = ConfigBootstrapService.EnumerateSeedTargets(
                 machineGroupsContainer,
                 publishingContainer);
             foreach (var expectedBlob in expectedBlobs)

@@ -10,6 +10,12 @@ namespace ValnoTix.Storage
         /// <summary>The URI scheme prefix.</summary>
         public const string Scheme = "azure://";
 
+        /// <summary>Separator of blob paths.</summary>
+        public const char AzureSeparator = '/';
+
+        /// <summary>Separator of UNC and drive paths.</summary>
+        public const char FilesystemSeparator = '\\';
+
         /// <summary>Storage account name (e.g. "mystorageacct").</summary>
         public string Account;
 

@@ -77,7 +77,7 @@ public static class AzureBlobProbe
         {
             var credential = new ClientCertificateCredential(tenantId, clientId, cert);
             // The URI already names the container, so the client is scoped to that container only.
-            Uri serviceUri = new Uri("https://" + storageAccount + ".blob.core.windows.net/" + configContainer);
+            Uri serviceUri = new Uri(AzureStorageConfig.OnlineStoragePath(storageAccount) + "/" + configContainer);
             var container = new BlobContainerClient(serviceUri, credential, ProbeOptions());
             return RunListProbe(container, out failureReason);
         }
@@ -111,7 +111,7 @@ public static class AzureBlobProbe
             string token = configSas.StartsWith("?", StringComparison.Ordinal) ? configSas.Substring(1) : configSas;
             // The token becomes the query string and is the only authentication, so this client is
             // built without a credential.
-            string baseUri = "https://" + storageAccount + ".blob.core.windows.net/" + configContainer + "?" + token;
+            string baseUri = AzureStorageConfig.OnlineStoragePath(storageAccount) + "/" + configContainer + "?" + token;
             var container = new BlobContainerClient(new Uri(baseUri), ProbeOptions());
             return RunListProbe(container, out failureReason);
         }

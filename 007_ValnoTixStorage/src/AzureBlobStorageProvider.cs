@@ -340,6 +340,61 @@ namespace ValnoTix.Storage
             }
         }
 
+        /// <summary>
+        /// Returns the blob's entry with its current ETag, or null when the blob does not exist.
+        /// </summary>
+        public StorageEntry GetInfo(string path)
+        {
+            AzureBlobPath azurePath = AzureBlobPath.Parse(path);
+            BlobClient blob = GetContainer(azurePath).GetBlobClient(azurePath.BlobPath);
+
+            try
+            {
+                BlobProperties properties = blob.GetProperties().Value;
+                return new StorageEntry
+                {
+                    FullPath = path,
+                    Name = GetName(azurePath.BlobPath),
+                    Length = properties.ContentLength,
+                    LastWriteTimeUtc = properties.LastModified.UtcDateTime,
+                    ETag = properties.ETag.ToString()
+                };
+            }
+            catch (RequestFailedException ex) when (ex.Status == 404)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Writes <paramref name="content"/> only if the blob is still at <paramref name="etag"/>;
+        /// a null ETag means the blob must not exist yet. Returns false on a conflict.
+        /// </summary>
+        public bool TryWriteConditional(string path, byte[] content, string etag)
+        {
+            AzureBlobPath azurePath = AzureBlobPath.Parse(path);
+            BlobClient blob = GetContainer(azurePath).GetBlobClient(azurePath.BlobPath);
+
+            BlobRequestConditions conditions = etag == null
+                ? new BlobRequestConditions { IfNoneMatch = ETag.All }
+                : new BlobRequestConditions { IfMatch = new ETag(etag) };
+
+            try
+            {
+                using (MemoryStream stream = new MemoryStream(content, false))
+                {
+                    blob.Upload(stream, new BlobUploadOptions { Conditions = conditions });
+                }
+
+                return true;
+            }
+            catch (RequestFailedException ex) when (ex.Status == 409 || ex.Status == 412)
+            {
+                // 409 BlobAlreadyExists answers a create-only write; 412 a stale ETag.
+                return false;
+            }
+        }
+
         private static BlobContainerClient GetContainer(AzureBlobPath azurePath)
         {
             return AzureStorageConfig.GetContainerClient(
@@ -419,7 +474,7 @@ namespace ValnoTix.Storage
             return blobName;
         }
 
-        private static Regex CreateSearchPatternRegex(string searchPattern)
+        internal static Regex CreateSearchPatternRegex(string searchPattern)
         {
             // Returning null means no filtering, and callers treat it as match-all.
             if (string.IsNullOrEmpty(searchPattern) || searchPattern == "*")

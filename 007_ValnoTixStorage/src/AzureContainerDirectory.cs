@@ -12,8 +12,8 @@ namespace ValnoTix.Storage
         /// Any other mode reports false.
         /// </summary>
         public static bool CanListOrCreate =>
-            AzureStorageConfig.Mode == AzureStorageConfig.AuthMode.ConnectionString
-            || AzureStorageConfig.Mode == AzureStorageConfig.AuthMode.EntraId;
+            AzureStorageConfig.Mode == AzureStorageConfig.AuthMode.TokenCredential
+            || AzureStorageConfig.Mode == AzureStorageConfig.AuthMode.ClientCertificate;
 
         /// <summary>
         /// List every container in the storage account. Returns container names in

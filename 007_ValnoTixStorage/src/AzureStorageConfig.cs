@@ -304,7 +304,14 @@ namespace ValnoTix.Storage
             throw new InvalidOperationException("AzureStorageConfig is in NotConfigured mode.");
         }
 
-        private static string OnlineStoragePath(string accountName)
-            => "https://" + accountName + ".blob.core.windows.net";
+        /// <summary>
+        /// Blob service endpoint of an account; <c>{0}</c> stands for the account name. The
+        /// default is the public cloud; an emulator or another cloud is set here.
+        /// </summary>
+        public static string BlobEndpointFormat { get; set; } = "https://{0}.blob.core.windows.net";
+
+        /// <summary>Blob service endpoint of <paramref name="accountName"/>, without a trailing slash.</summary>
+        public static string OnlineStoragePath(string accountName)
+            => string.Format(BlobEndpointFormat, accountName).TrimEnd('/');
     }
 }

@@ -67,7 +67,7 @@ namespace ValnoTix.Storage
          if (AzureBlobPath.IsAzurePath(path))
          {
             // Don't chop into the Azure path prefix.
-            minIndex = AzureBlobPath.UncPrefix.Length;
+            minIndex = AzureBlobPath.Scheme.Length;
          }
 
          int lastSep = -1;

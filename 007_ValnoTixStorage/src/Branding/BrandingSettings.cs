@@ -382,7 +382,7 @@ namespace ValnoTix.Storage.Branding
             // TextColor and AccentColor below.
             TryParseColor(BackgroundColor, out a, out r, out g, out b);
 
-            byte midpoint = Luminance(r, g, b) > 145.0 ? (byte)0 : (byte)255;
+            byte midpoint = Luminance(r, g, b) > 0.5 ? (byte)0 : (byte)255;
 
             return new[]
             {
@@ -442,6 +442,35 @@ namespace ValnoTix.Storage.Branding
                 value = 255.0;
             // Math.Round rounds halves to even, so 88.5 gives 88.
             return (byte)Math.Round(value);
+        }
+
+        /// <summary>
+        /// True for a PNG (signature, then an IHDR chunk) whose sides are 1..MaxLogoDimension
+        /// pixels and whose Base64 form fits MaxStoredLogoBase64Length.
+        /// </summary>
+        public static bool IsValidLogoPng(byte[] png)
+        {
+            byte[] signature = { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A };
+            if (png == null || png.Length < 24 || (png.Length + 2) / 3 * 4 > MaxStoredLogoBase64Length)
+                return false;
+
+            for (int i = 0; i < signature.Length; i++)
+            {
+                if (png[i] != signature[i])
+                    return false;
+            }
+
+            if (Encoding.ASCII.GetString(png, 12, 4) != "IHDR")
+                return false;
+
+            long width = ReadBigEndian(png, 16);
+            long height = ReadBigEndian(png, 20);
+            return width >= 1 && width <= MaxLogoDimension && height >= 1 && height <= MaxLogoDimension;
+        }
+
+        private static long ReadBigEndian(byte[] bytes, int offset)
+        {
+            return ((long)bytes[offset] << 24) | ((long)bytes[offset + 1] << 16) | ((long)bytes[offset + 2] << 8) | bytes[offset + 3];
         }
 
         private static double Luminance(byte r, byte g, byte b)

@@ -6,7 +6,7 @@ namespace ValnoTix.Storage.Reporting
     /// <summary>
     /// Represents a compact event log record for usage-report blobs.
     /// </summary>
-    public sealed class EventReportRecord
+    public sealed class EventReportRecord : ReportRecordBase
     {
         [JsonProperty("v")]
         public int SchemaVersion { get; set; } = 1;
@@ -34,5 +34,9 @@ namespace ValnoTix.Storage.Reporting
 
         [JsonProperty("machine")]
         public string Machine { get; set; }
+
+        protected override string GetFingerprint() => Id;
+
+        protected override DateTime GetTimestampUtc() => TimeCreatedUtc;
     }
 }

@@ -6,7 +6,7 @@ namespace ValnoTix.Storage.Reporting
     /// <summary>
     /// Represents an application icon stored within a usage-report blob.
     /// </summary>
-    public sealed class IconReportRecord
+    public sealed class IconReportRecord : ReportRecordBase
     {
         [JsonProperty("v")]
         public int SchemaVersion { get; set; } = 1;
@@ -19,5 +19,9 @@ namespace ValnoTix.Storage.Reporting
 
         [JsonProperty("png")]
         public string PngBase64 { get; set; }
+
+        protected override string GetFingerprint() => Id;
+
+        protected override DateTime GetTimestampUtc() => LastSeenUtc;
     }
 }

@@ -11,8 +11,11 @@ namespace ValnoTix.Storage.Reporting
     /// or analytics purposes. All properties are read-write, allowing for flexible population from various data
     /// sources. This class is suitable for scenarios such as telemetry, auditing, or monitoring application
     /// usage.</remarks>
-    public sealed class UsageReportRecord
+    public sealed class UsageReportRecord : ReportRecordBase
     {
+        /// <summary>Shortest retention window, in days, that trimming and merging accept.</summary>
+        public const int MinRetentionDays = 1;
+
         [JsonProperty("v")]
         public int SchemaVersion { get; set; } = 1;
 
@@ -51,5 +54,9 @@ namespace ValnoTix.Storage.Reporting
 
         [JsonProperty("ic", NullValueHandling = NullValueHandling.Ignore)]
         public string IconId { get; set; }
+
+        protected override string GetFingerprint() => Id;
+
+        protected override DateTime GetTimestampUtc() => StartTimeUtc;
     }
 }

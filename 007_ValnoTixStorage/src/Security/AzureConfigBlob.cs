@@ -11,6 +11,9 @@ namespace ValnoTix.Storage.Security
         public const string Prefix = "AZURE";
         public const string Version = "v1";
 
+        /// <summary>Storage-mode value that selects the Azure backend; compared ignoring case.</summary>
+        public const string ModeAzure = "Azure";
+
         /// <summary>
         /// Each value is checked by Reject to not contain this character, so a value can never add
         /// a slot or shift the indices that Unpack reads by position.
