@@ -165,7 +165,7 @@ namespace Windows.Management.Deployment
             string name = (string)identity.Attribute("Name");
             string publisher = (string)identity.Attribute("Publisher");
             if (string.IsNullOrEmpty(name) || string.IsNullOrEmpty(publisher)
-                || !System.Version.TryParse((string)identity.Attribute("Version"), out Version version))
+                || !global::System.Version.TryParse((string)identity.Attribute("Version"), out Version version))
             {
                 throw new InvalidDataException("The manifest Identity needs Name, Publisher and Version.");
             }
@@ -194,7 +194,7 @@ namespace Windows.Management.Deployment
 
             foreach (XElement dependency in root.Descendants().Where(e => e.Name.LocalName == "PackageDependency"))
             {
-                System.Version.TryParse((string)dependency.Attribute("MinVersion"), out Version minVersion);
+                global::System.Version.TryParse((string)dependency.Attribute("MinVersion"), out Version minVersion);
                 record.Dependencies.Add(new PackageDependencyInfo
                 {
                     Name = (string)dependency.Attribute("Name"),
@@ -354,6 +354,10 @@ namespace Windows.Management.Deployment
                     try
                     {
                         Directory.Delete(record.InstallPath, true);
+                        if (!Directory.EnumerateFileSystemEntries(UnpackRoot).Any())
+                        {
+                            Directory.Delete(UnpackRoot);
+                        }
                     }
                     catch (IOException)
                     {

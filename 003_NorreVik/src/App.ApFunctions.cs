@@ -89,7 +89,7 @@ namespace NorreVik
                     // The folders must be read while impersonating the session's user; run as the
                     // service account, GetFolderPath would return the service's own Documents and
                     // Desktop.
-                    SafeAccessTokenHandle safeAccessTokenHandle = Uimp.TokenAccessor.AccquireToken(sessionid);
+                    SafeAccessTokenHandle safeAccessTokenHandle = Uimp.TokenAccessor.GetUserToken(sessionid);
                     WindowsIdentity.RunImpersonated(safeAccessTokenHandle, myClass.LoadFolders);
                     // The token is released right after the impersonated call, so it is held no
                     // longer than LoadFolders runs.

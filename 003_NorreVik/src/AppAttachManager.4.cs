@@ -145,7 +145,7 @@ namespace NorreVik
 			{
 				NorreVik.MainLog.WriteEntryWithId($"{ResourceStringTable.GetString(213642)}{label}", EventLogEntryType.Information, 1058);
 
-				string result = global::NorreVik.Uimp.ProcessLauncher.f(sessionId, ResourceStringTable.GetString(213591), null, null, true);
+				string result = global::NorreVik.Uimp.ProcessLauncher.CreateProcessAsUser(sessionId, ResourceStringTable.GetString(213591), null, null, true);
 
 				if (result != null)
 				{
@@ -235,7 +235,7 @@ namespace NorreVik
 		{
 			try
 			{
-				string result = global::NorreVik.Uimp.ProcessLauncher.f(sessionId, ResourceStringTable.GetString(214257), ResourceStringTable.GetString(214180), null, true);
+				string result = global::NorreVik.Uimp.ProcessLauncher.CreateProcessAsUser(sessionId, ResourceStringTable.GetString(214257), ResourceStringTable.GetString(214180), null, true);
 
 				if (result != null)
 				{

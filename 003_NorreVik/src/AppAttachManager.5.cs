@@ -40,7 +40,7 @@ namespace NorreVik
                     SafeAccessTokenHandle userToken = new SafeAccessTokenHandle(IntPtr.Zero);
                     try
                     {
-                        userToken = NorreVik.Uimp.TokenAccessor.b(sessionId);
+                        userToken = Uimp.TokenAccessor.GetUserToken(sessionId);
                         // Token-derived groups seed the list. If this throws, Accounts stays the
                         // empty list set above and the directory path still runs.
                         state.Accounts = ValueMapper.a(userToken, state.Name);
@@ -173,7 +173,7 @@ namespace NorreVik
                             // Fetch again before impersonating.
                             if (userToken == null || userToken.IsInvalid)
                             {
-                                userToken = NorreVik.Uimp.TokenAccessor.b(sessionId);
+                                userToken = Uimp.TokenAccessor.GetUserToken(sessionId);
                             }
                             // request.Run executes under the user's identity. FoundAccounts is
                             // read only after it returns, because it is reset to false above and
@@ -274,7 +274,7 @@ namespace NorreVik
                         {
                             ImpersonatedLookup lookup = new ImpersonatedLookup();
                             lookup.Result = state;
-                            userToken = NorreVik.Uimp.TokenAccessor.b(sessionId);
+                            userToken = Uimp.TokenAccessor.GetUserToken(sessionId);
                             state.Accounts = ValueMapper.a(userToken, state.Name);
                             // Report is cleared before Run so a value seen afterwards can only
                             // come from this run.

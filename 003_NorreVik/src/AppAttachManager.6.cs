@@ -23,11 +23,11 @@ internal static partial class AppAttachManager
         capture.Source = userName;
         capture.Target = new SessionRequest();
         // Starts from a handle wrapping zero so the finally block always has a handle to close,
-        // even when TokenAccessor.b throws before assigning one.
+        // even when TokenAccessor.GetUserToken throws before assigning one.
         var token = new SafeAccessTokenHandle(IntPtr.Zero);
         try
         {
-            token = NorreVik.Uimp.TokenAccessor.b(sessionId);
+            token = Uimp.TokenAccessor.GetUserToken(sessionId);
             // RunImpersonated reverts to the service identity when the callback returns or throws.
             // The callback's result comes back only through capture.Target.
             WindowsIdentity.RunImpersonated(token, capture.CaptureIdentity);
@@ -119,7 +119,7 @@ internal static partial class AppAttachManager
         var token = new SafeAccessTokenHandle(IntPtr.Zero);
         try
         {
-            token = NorreVik.Uimp.TokenAccessor.b(sessionId);
+            token = Uimp.TokenAccessor.GetUserToken(sessionId);
             WindowsIdentity.RunImpersonated(token, capture.CaptureIdentityFallback);
         }
         catch (Exception ex)
@@ -350,7 +350,7 @@ internal static partial class AppAttachManager
             var token = new SafeAccessTokenHandle(IntPtr.Zero);
             try
             {
-                token = NorreVik.Uimp.TokenAccessor.b(sessionId);
+                token = Uimp.TokenAccessor.GetUserToken(sessionId);
                 WindowsIdentity.RunImpersonated(token, loader.LoadPackages);
             }
             catch (Exception ex)

@@ -105,7 +105,7 @@ namespace NorreVik
                         // With LOGON32_LOGON_NEW_CREDENTIALS, the stored credentials apply only to
                         // outbound network access. The local identity is unchanged, so the lookups
                         // below can reach protected shares.
-                        NorreVik.Nimp.LogonSession session = NorreVik.Nimp.LogonSession.b(ServiceCredentials.Domain, ServiceCredentials.UserName, ServiceCredentials.SecurePassword, NorreVik.Nimp.LogonType.LOGON32_LOGON_NEW_CREDENTIALS);
+                        Nimp.LogonSession session = Nimp.LogonSession.Create(ServiceCredentials.Domain, ServiceCredentials.UserName, ServiceCredentials.SecurePassword, Nimp.LogonType.NewCredentials);
                         try
                         {
                             foreach (var name in names)

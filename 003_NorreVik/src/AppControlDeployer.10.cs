@@ -415,59 +415,6 @@ namespace NorreVik
                 return item != null && !string.IsNullOrEmpty(item.Contentshareunc) && string.Equals(item.Contentshareunc, ContentShareUnc, StringComparison.OrdinalIgnoreCase);
             }
         }
-
-        private sealed partial class PathEnumerator : IEnumerable<string>, IEnumerable, IEnumerator<string>, IDisposable, IEnumerator
-        {
-            private int state;
-            private string current;
-            private int threadId;
-            private string currentPath;
-            public string InitialPath;
-            private string currentFile;
-            public string SearchPattern;
-            private string sourceName;
-            public string SourceName;
-            private List<string> excludedNames;
-            public List<string> ExcludedNames;
-            private Stack<string> directoryStack;
-            private string currentDirectory;
-            private IEnumerator<global::ValnoTix.Storage.StorageEntry> entryEnumerator;
-            private string[] directories;
-            private int StateHelper;
-
-            [DebuggerHidden]
-            public PathEnumerator(int state)
-            {
-                this.state = state;
-                // Records the creating thread so that GetEnumerator can hand back this same
-                // instance only on that thread before enumeration starts, and a fresh copy
-                // otherwise.
-                this.threadId = Environment.CurrentManagedThreadId;
-            }
-
-            [DebuggerHidden]
-            void IDisposable.Dispose()
-            {
-                int currentState = this.state;
-                if (currentState == -3 || currentState == 1)
-                {
-                    try
-                    {
-                    }
-                    finally
-                    {
-                        this.CloseEnumerator();
-                    }
-                }
-                this.directoryStack = null;
-                this.currentDirectory = null;
-                this.entryEnumerator = null;
-                this.directories = null;
-                // State -2 marks the enumerator as finished; MoveNext and GetEnumerator treat it
-                // as no longer usable.
-                this.state = -2;
-            }
-        }
     }
 }
 #pragma warning restore 1591

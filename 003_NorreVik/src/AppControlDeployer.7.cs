@@ -343,25 +343,12 @@ namespace NorreVik
 
         internal static IEnumerable<string> ReadPackageNames(string initialPath, string searchPattern, List<string> excludedNames, string sourceName)
         {
-            return new PathEnumerator(-2)
-            {
-                InitialPath = initialPath,
-                SearchPattern = searchPattern,
-                ExcludedNames = excludedNames,
-                SourceName = sourceName
-            };
+            return EnumerateFilesRecursive(initialPath, searchPattern, sourceName, excludedNames);
         }
 
         internal static Task ApplyPackagesAsync(bool isVerbose)
         {
-            BatchRunner runner = default(BatchRunner);
-
-            runner.builder = AsyncTaskMethodBuilder.Create();
-            runner.isVerbose = isVerbose;
-            runner.state = -1;
-            runner.builder.Start(ref runner);
-
-            return runner.builder.Task;
+            return ValidatePathsAsync(isVerbose);
         }
     }
 }

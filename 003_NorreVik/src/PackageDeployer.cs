@@ -584,7 +584,7 @@ namespace NorreVik
 
             try
             {
-                using (LogonSession session = LogonSession.Logon(ServiceCredentials.Domain, ServiceCredentials.UserName, ServiceCredentials.SecurePassword, LogonType.NewCredentials))
+                using (LogonSession session = LogonSession.Create(ServiceCredentials.Domain, ServiceCredentials.UserName, ServiceCredentials.SecurePassword, LogonType.NewCredentials))
                 {
                     action();
                 }

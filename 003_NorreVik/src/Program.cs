@@ -360,7 +360,7 @@ namespace NorreVik
                                                         // The logon session is disposed when the using block
                                                         // ends. A failure to log on is caught below and
                                                         // logged as a warning without stopping the record.
-                                                        using (LogonSession logonToken = LogonSession.b(ServiceCredentials.Domain, ServiceCredentials.UserName, ServiceCredentials.SecurePassword, LogonType.NewCredentials))
+                                                        using (LogonSession logonToken = LogonSession.Create(ServiceCredentials.Domain, ServiceCredentials.UserName, ServiceCredentials.SecurePassword, LogonType.NewCredentials))
                                                         {
                                                             string script = ResolveInstallPath(record.Detail, record.Summary);
                                                             if (ServiceFileManager.FileExists2(script))
@@ -461,7 +461,7 @@ namespace NorreVik
                                                     {
                                                         try
                                                         {
-                                                            using (LogonSession logonToken = LogonSession.b(ServiceCredentials.Domain, ServiceCredentials.UserName, ServiceCredentials.SecurePassword, LogonType.NewCredentials))
+                                                            using (LogonSession logonToken = LogonSession.Create(ServiceCredentials.Domain, ServiceCredentials.UserName, ServiceCredentials.SecurePassword, LogonType.NewCredentials))
                                                             {
                                                                 Item manifest = ReadPackageManifest(record, State.Message);
                                                                 if (manifest != null)

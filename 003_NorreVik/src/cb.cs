@@ -120,7 +120,7 @@ namespace NorreVik
             try
             {
                 SafeAccessTokenHandle token = new SafeAccessTokenHandle(IntPtr.Zero);
-                token = NorreVik.Uimp.TokenAccessor.b(sessionId);
+                token = Uimp.TokenAccessor.GetUserToken(sessionId);
                 // Execute runs under the session user's token. Inside it,
                 // WindowsIdentity.GetCurrent() reports that user, and per-user cmdlets act on that
                 // user's profile.

@@ -85,7 +85,7 @@ namespace NorreVik.Authentication
                 {
                     // New-credentials logon applies the account only to outbound network access,
                     // so the existence check below runs against the share with those credentials.
-                    using (var session = LogonSession.b(domainName, userName, securePassword, LogonType.LOGON32_LOGON_NEW_CREDENTIALS))
+                    using (var session = LogonSession.Create(domainName, userName, securePassword, LogonType.NewCredentials))
                     {
                         if (System.IO.Directory.Exists(sharePath))
                         {
