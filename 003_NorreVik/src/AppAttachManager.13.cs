@@ -56,7 +56,7 @@ namespace NorreVik
                         // deferred state's attempt count and flags.
                         if (!match.Record.IsHidden)
                         {
-                            if (AppAttachManager.ExecuteWithCache(match.Record, Filters.Context.DeferredState.TargetName, Filters.Context.PolicyContext.d, Filters.Context.DeferredState.Attempts, Settings2.IsHeartbeatOn, Filters.Context.DeferredState.IsDeferred))
+                            if (AppAttachManager.ExecuteWithCache(match.Record, Filters.Context.DeferredState.TargetName, Filters.Context.PolicyContext.Host, Filters.Context.DeferredState.Attempts, Settings2.IsHeartbeatOn, Filters.Context.DeferredState.IsDeferred))
                             {
                                 changed = true;
                             }
@@ -100,7 +100,7 @@ namespace NorreVik
                         {
                             // The result is discarded, so pending installs never make
                             // ProcessActiveItems return true.
-                            AppAttachManager.ExecuteWithCache(match.Record, Filters.Context.DeferredState.TargetName, Filters.Context.PolicyContext.d, Filters.Context.DeferredState.Attempts, Settings2.IsHeartbeatOn, Filters.Context.DeferredState.IsDeferred);
+                            AppAttachManager.ExecuteWithCache(match.Record, Filters.Context.DeferredState.TargetName, Filters.Context.PolicyContext.Host, Filters.Context.DeferredState.Attempts, Settings2.IsHeartbeatOn, Filters.Context.DeferredState.IsDeferred);
                         }
                         else
                         {

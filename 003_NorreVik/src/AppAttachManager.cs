@@ -10,6 +10,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Text;
+using Microsoft.Win32;
 namespace NorreVik
 {
     internal static partial class AppAttachManager
@@ -37,6 +38,27 @@ namespace NorreVik
         private static extern bool GetUserNameEx(int nameFormat, StringBuilder nameBuffer, ref uint size);
 
         private const int RetryLimit = 3;
+
+        /// <summary>
+        /// Logs the Appx policy values that decide whether users who are not administrators may
+        /// install packages; a missing key or value is logged as such.
+        /// </summary>
+        internal static void LogRegistryStatus()
+        {
+            try
+            {
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(AppxPolicyKey))
+                {
+                    object block = key?.GetValue(BlockNonAdminUserInstall);
+                    object msixDisabled = key?.GetValue(MSIXBlockNonAdminUserInstallDisabled);
+                    NorreVik.ClientLog.WriteEntry(@"HKLM\" + AppxPolicyKey + ": " + BlockNonAdminUserInstall + " = " + (block ?? "(not set)") + ", " + MSIXBlockNonAdminUserInstallDisabled + " = " + (msixDisabled ?? "(not set)"), EventLogEntryType.Information);
+                }
+            }
+            catch (Exception ex)
+            {
+                NorreVik.ClientLog.WriteEntry(@"HKLM\" + AppxPolicyKey + ": " + ex.Message, EventLogEntryType.Warning);
+            }
+        }
 
         internal static List<string> GetDistinctEntryNames()
         {
@@ -82,8 +104,8 @@ namespace NorreVik
         private static List<SessionRecord> ExcludeDuplicatePackages(List<SessionRecord> records)
         {
             // Names are compared case-insensitively, so "Pkg" and "pkg" are checked only once.
-            var names = new HashSet<string>(records.Where(r => !string.IsNullOrEmpty(r.o))
-                .Select(r => r.o).Distinct(StringComparer.OrdinalIgnoreCase), StringComparer.OrdinalIgnoreCase);
+            var names = new HashSet<string>(records.Where(r => !string.IsNullOrEmpty(r.Location))
+                .Select(r => r.Location).Distinct(StringComparer.OrdinalIgnoreCase), StringComparer.OrdinalIgnoreCase);
             var found = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             if (names.Count > 0)
@@ -141,7 +163,7 @@ namespace NorreVik
             // Only records whose name resolved, or every named record after a failure, are kept.
             // Records with an empty or null name are always dropped, since no such name is ever
             // added to the found set.
-            return records.Where(r => found.Contains(r.o)).ToList();
+            return records.Where(r => found.Contains(r.Location)).ToList();
         }
     }
 }

@@ -58,7 +58,7 @@ namespace NorreVik
 
                 // A load that reports success but yields a null cache is treated the same as a
                 // failed load.
-                if (!SharedContentCacheLoader.TryLoad(cacheFilePath, ref cacheFile, ref loadError) || cacheFile == null)
+                if (!SharedContentCacheLoader.TryLoad(cacheFilePath, out cacheFile, out loadError) || cacheFile == null)
                 {
                     NorreVik.MainLog.WriteEntryWithId("Shared content cache missing or invalid while processing legacy registry marker. " +
                                 "SharedContentCacheFile=" + cacheFilePath +
@@ -309,7 +309,7 @@ namespace NorreVik
                     // The same cache and loadError variables are reused for every folder. Unlike
                     // ImportShare, an unreadable file is deleted here so it is not loaded again on
                     // the next pass.
-                    if (!SharedContentCacheLoader.TryLoad(path, ref cache, ref loadError) || cache == null)
+                    if (!SharedContentCacheLoader.TryLoad(path, out cache, out loadError) || cache == null)
                     {
                         try
                         {

@@ -1,7 +1,7 @@
 namespace NorreVik
 {
     // Health-check states.
-    internal enum MsixHealthState { Broken = 2, Unknown = 1, Ok = 0 }
+    internal enum MsixHealthState { Broken = 2, Unknown = 1, Ok = 0, Blocked = 3, Installed = 4, NotInstalled = 5, Corrupted = 6, Unhealthy = 7 }
     /// <summary>
     /// Starts as Unknown, so a check that never sets State still counts as needing attention.
     /// </summary>

@@ -266,6 +266,19 @@ namespace NorreVik
         }
 
         /// <summary>
+        /// Startup may go on only once the launcher path is reachable; the configuration paths are
+        /// then derived from it again.
+        /// </summary>
+        private bool InitializeEnvironment()
+        {
+            if (!WatchdogHelper.WaitForPathReady())
+                return false;
+
+            PathConfiguration.Initialize();
+            return true;
+        }
+
+        /// <summary>
         /// Returns true when the service is fully set up or has been stopped because startup is
         /// blocked. Returns false only when initialization failed or the license check did not
         /// pass, which makes RunRetryLoop try again.
@@ -328,7 +341,7 @@ namespace NorreVik
                         ClientLog.WriteEntryWithId(Text(170), EventLogEntryType.Information, ConstantTable.e(25));
                 }
 
-                ConfigFlagReader.Load();
+                ConfigFlagReader.IsMarkerPresent();
 
                 if (Settings2.IsMirrored)
                     SessionMode = ServiceJobs.ReadConfigFile();

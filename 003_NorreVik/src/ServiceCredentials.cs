@@ -24,7 +24,7 @@ namespace NorreVik
             {
                 try
                 {
-                    plain = CredentialCipher.Decrypt(EncryptedPassword);
+                    plain = TokenCipher.DecryptBase64Payload(EncryptedPassword);
                 }
                 catch
                 {

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Threading;
+using ValnoTix.Storage;
 
 namespace NorreVik
 {
@@ -28,14 +29,14 @@ namespace NorreVik
 			}
 			try
 			{
-				if (!ServiceFileManager.TryDirectoryExists(NorreVik.LauncherPath, out string firstError))
+				if (!StorageDiagnostics.TryDirectoryExists(NorreVik.LauncherPath, out string firstError))
 				{
 					try
 					{
 						// A second immediate probe runs before the timed wait, so a share that
 						// answers on a retry is reported as available without starting the
 						// stopwatch.
-						if (!ServiceFileManager.TryDirectoryExists(NorreVik.LauncherPath, out string secondError))
+						if (!StorageDiagnostics.TryDirectoryExists(NorreVik.LauncherPath, out string secondError))
 						{
 							string reason;
 							// Prefer the newest non-empty error; fall back to the first probe's
@@ -73,7 +74,7 @@ namespace NorreVik
 								{
 									NorreVik.MainLog.WriteEntryWithId(ResourceStringTable.GetString(14430) + NorreVik.LauncherPath, EventLogEntryType.Warning, ConstantTable.e(259));
 								}
-								if (ServiceFileManager.TryDirectoryExists(NorreVik.LauncherPath, out string currentError))
+								if (StorageDiagnostics.TryDirectoryExists(NorreVik.LauncherPath, out string currentError))
 								{
 									available = true;
 								}
