@@ -98,7 +98,7 @@ namespace NorreVik
 			{
 				lock (AppControlDeployer.AllItems)
 				{
-					result = AppControlDeployer.AllItems.Any((Item item) => item.AppvItemVersionId.ToLower() == versionId.ToLower());
+					result = AppControlDeployer.AllItems.Any((Item item) => item.AppvItemVersionId != null && item.AppvItemVersionId.ToLower() == versionId.ToLower());
 				}
 			}
 			else

@@ -511,6 +511,34 @@ namespace NorreVik
             return true;
         }
 
+        /// <summary>
+        /// Opens a file for reading while other programs may still write it. A sharing or lock
+        /// violation is retried with a doubling pause; any other failure, or the last retry,
+        /// gives null and the reason in error.
+        /// </summary>
+        private static FileStream e(string path, out string error)
+        {
+            error = null;
+            var delay = RetryBaseDelay;
+            for (var attempt = 0; ; ++attempt)
+            {
+                try
+                {
+                    return new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+                }
+                catch (IOException ex) when ((ex.HResult == SharingViolationHResult || ex.HResult == LockViolationHResult) && attempt < OpenRetryCount)
+                {
+                    System.Threading.Thread.Sleep(delay);
+                    delay = Math.Min(delay * 2, RetryMaxDelay);
+                }
+                catch (Exception ex)
+                {
+                    error = ex.Message;
+                    return null;
+                }
+            }
+        }
+
         static ArchiveWriter()
         {
             var fileNames = new string[8]

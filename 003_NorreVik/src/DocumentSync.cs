@@ -395,6 +395,80 @@ namespace NorreVik
             }
         }
 
+        // Restores one document from the user's stored state once per logon: not while one of its
+        // processes runs, and not when the archive fails its checks.
+        private static void RestoreDocument(ImpersonationContext context, string key, string name, List<CaptureRule> rules,
+            LogWriter log, List<string> processNames)
+        {
+            object lockObject = GetLock(context.SourceName);
+            lock (lockObject)
+            {
+                string markerPath = context.GetPath(key + ResourceStringTable.GetString(186285));
+                DeleteStaleRestoreMarker(context, markerPath);
+                if (File.Exists(markerPath))
+                    return;
+                string running = FindRunningProcess(processNames, context.SessionId);
+                if (running != null)
+                {
+                    LogWarning(ConstantTable.GetInt32(109), "Restore of " + name + " for " + context.Label + " skipped: " + running + " is running");
+                    return;
+                }
+                string statePath = UserStateStorage.BuildStatePath(context.Label, key);
+                if (statePath == null)
+                    return;
+
+                string downloadPath = context.GetPath(key + ResourceStringTable.GetString(182204));
+                string plainPath = downloadPath;
+                try
+                {
+                    CaptureManifest manifest = UserStateStorage.ReadStateFile(statePath, downloadPath);
+                    if (manifest == null)
+                        return;
+                    long size;
+                    if (!string.Equals(UserStateStorage.ComputeFileHash(downloadPath, out size), manifest.Sha256, StringComparison.OrdinalIgnoreCase) || size != manifest.SizeBytes)
+                    {
+                        LogWarning(ConstantTable.GetInt32(1418), "Stored state of " + name + " for " + context.Label + " does not match its manifest");
+                        return;
+                    }
+                    if (manifest.Encrypted)
+                    {
+                        CredentialStore.Load(ServiceFileManager.ConfigCopyPath);
+                        CredentialRecord credential = manifest.KeyId.HasValue ? CredentialStore.Find(manifest.KeyId.Value) : null;
+                        if (credential == null)
+                        {
+                            LogWarning(ConstantTable.GetInt32(1285), "No key for the stored state of " + name + " for " + context.Label);
+                            return;
+                        }
+                        plainPath = downloadPath + ResourceStringTable.GetString(186213);
+                        FileCopier.DecryptFile(downloadPath, plainPath, credential.Data, context.SourceName, key);
+                    }
+
+                    ImportOptions options = new ImportOptions();
+                    using (ZipArchive archive = ZipFile.OpenRead(plainPath))
+                    {
+                        string reason;
+                        if (!ValidateArchive(archive, out reason))
+                        {
+                            LogWarning(ConstantTable.GetInt32(1418), "Stored state of " + name + " for " + context.Label + " refused: " + reason);
+                            return;
+                        }
+                        context.RunAsUser(() => RestoreArchiveContents(archive, rules, context, options));
+                    }
+                    WriteRestoreMarker(context, key, markerPath);
+                    WriteLog(log, "Restored " + name);
+                    LogInformation(ConstantTable.GetInt32(70), string.Concat("Restored ", name, " for ", context.Label, ": ",
+                        options.KeyCount.ToString(), " keys, ", options.ValueCount.ToString(), " values, ", options.FileCount.ToString(), " files, ",
+                        options.SkippedCount.ToString(), " skipped",
+                        options.Errors.Count == 0 ? "" : "; errors: " + string.Join("; ", options.Errors)));
+                }
+                finally
+                {
+                    DeleteFileQuietly(downloadPath);
+                    DeleteFileQuietly(plainPath);
+                }
+            }
+        }
+
         // Records a restore for the current session, in the marker store and in a local marker file.
         private static void WriteRestoreMarker(ImpersonationContext context, string key, string markerPath)
         {
@@ -1343,17 +1417,17 @@ namespace NorreVik
 
         private static void LogInformation(int eventId, string message)
         {
-            NorreVik.ServiceLogMirror.WriteEntry(message, EventLogEntryType.Information, eventId);
+            NorreVik.ErrorLog.WriteEntryWithId(message, EventLogEntryType.Information, eventId);
         }
 
         private static void LogWarning(int eventId, string message)
         {
-            NorreVik.ServiceLogMirror.WriteEntry(message, EventLogEntryType.Warning, eventId);
+            NorreVik.ErrorLog.WriteEntryWithId(message, EventLogEntryType.Warning, eventId);
         }
 
         private static void LogError(int eventId, string message)
         {
-            NorreVik.ServiceLogMirror.WriteEntry(message, EventLogEntryType.Error, eventId);
+            NorreVik.ErrorLog.WriteEntryWithId(message, EventLogEntryType.Error, eventId);
         }
 
         // Per-user working state: the user's folder, token and profile paths.

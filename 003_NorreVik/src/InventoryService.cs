@@ -1,5 +1,6 @@
 using ValnoTix.Storage;
 using ValnoTixPackages.SharedPackages.Utilities;
+using Utilities = ValnoTixPackages.SharedPackages.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -202,10 +203,9 @@ namespace NorreVik
                                                     msixRecord.MsixItemName = package.Id.Name;
                                                 }
 
-                                                if (package.Id.Version.ToString() != null)
-                                                {
-                                                    msixRecord.MsixItemVersion = package.Id.Version.ToString();
-                                                }
+                                                // PackageVersion.ToString() gives the type name, so the
+                                                // version is written as Major.Minor.Build.Revision.
+                                                msixRecord.MsixItemVersion = package.Id.Version.Major + "." + package.Id.Version.Minor + "." + package.Id.Version.Build + "." + package.Id.Version.Revision;
 
                                                 if (package.Id.FullName != null)
                                                 {

@@ -549,10 +549,8 @@ namespace NorreVik
 			else if (text2.StartsWith("CLSID\\", StringComparison.OrdinalIgnoreCase))
 			{
 				text = rootPath + "\\CLSID";
-				// The slice skips "CLSID\" by the length of "HKEY_CLASSES_ROOT\CLSID" plus one,
-				// not by the length of the prefix that was matched, so the two lengths must be
-				// kept in step with each other.
-				text2 = text2.Substring("HKEY_CLASSES_ROOT\\CLSID".Length + 1);
+				// The slice skips exactly the "CLSID\" prefix that was matched.
+				text2 = text2.Substring("CLSID\\".Length);
 			}
 			string name = ((text2.Length == 0) ? text : (text + "\\" + text2));
 			if (!create)

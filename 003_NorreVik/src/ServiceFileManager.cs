@@ -24,6 +24,13 @@ namespace NorreVik
         internal static readonly string SharedFilePath = Path.Combine(DataDirectory, "SharedConfig.xml");
 
         /// <summary>
+        /// Local copies of the user-state roaming rules and key file (SettingsSync.PrepareStorageDirectory).
+        /// </summary>
+        internal static readonly string CacheFilePath = Path.Combine(DataDirectory, ConfigPaths.UserStateRoamingRulesFileName);
+
+        internal static readonly string ConfigCopyPath = Path.Combine(DataDirectory, ConfigPaths.UserStateKeyFileName);
+
+        /// <summary>
         /// The agent's settings file, shipped beside the executable.
         /// </summary>
         internal static readonly string ConfigFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NorreVik.settings.xml");

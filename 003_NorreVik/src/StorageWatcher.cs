@@ -52,40 +52,63 @@ namespace NorreVik
             thread = null;
         }
 
+        /// <summary>
+        /// The next instance is created before the connected one is answered and closed, so a
+        /// client never finds the pipe name without a listener.
+        /// </summary>
         private void Serve()
         {
             bool failureReported = false;
+            NamedPipeServerStream server = null;
             while (!stopping)
             {
                 try
                 {
-                    using (NamedPipeServerStream server = new NamedPipeServerStream(pipeName, PipeDirection.Out, 1, PipeTransmissionMode.Byte))
-                    {
-                        server.WaitForConnection();
-                        if (stopping)
-                            return;
-                        byte[] content = ReadContent();
-                        server.Write(content, 0, content.Length);
-                        server.Flush();
-                        try
-                        {
-                            server.WaitForPipeDrain();
-                        }
-                        catch
-                        {
-                        }
-                    }
+                    if (server == null)
+                        server = CreateServer();
+                    server.WaitForConnection();
+                    if (stopping)
+                        break;
+                    NamedPipeServerStream connected = server;
+                    server = null;
+                    server = CreateServer();
+                    Answer(connected);
                     failureReported = false;
                 }
                 catch (Exception ex)
                 {
+                    server?.Dispose();
+                    server = null;
                     if (stopping)
-                        return;
+                        break;
                     // One report per outage; the pause keeps a broken pipe from spinning.
                     if (!failureReported)
                         NorreVik.MainLog.WriteEntryWithId(pipeName + ": " + ex.Message, EventLogEntryType.Warning, ConstantTable.e(16));
                     failureReported = true;
                     Thread.Sleep(1000);
+                }
+            }
+            server?.Dispose();
+        }
+
+        private NamedPipeServerStream CreateServer()
+        {
+            return new NamedPipeServerStream(pipeName, PipeDirection.Out, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte);
+        }
+
+        private void Answer(NamedPipeServerStream connected)
+        {
+            using (connected)
+            {
+                byte[] content = ReadContent();
+                connected.Write(content, 0, content.Length);
+                connected.Flush();
+                try
+                {
+                    connected.WaitForPipeDrain();
+                }
+                catch
+                {
                 }
             }
         }
