@@ -1,5 +1,5 @@
 // Stand-in for the WinRT types of Windows.Management.Deployment that the agent calls: PackageManager
-// (find, stage, register by full name, remove, find users), DeploymentResult, DeploymentProgress,
+// (find, stage, add, register by full name, remove, find users), DeploymentResult, DeploymentProgress,
 // DeploymentOptions, RemovalOptions and PackageUserInformation. On Windows they come from the
 // Windows SDK projection (Microsoft.Windows.SDK.Contracts, not served here).
 // This stand-in deploys nothing into Windows: it remembers, in memory and for this process only,
@@ -126,6 +126,39 @@ namespace Windows.Management.Deployment
                         PackageStore.Stage(dependency);
                     }
                     PackageStore.Stage(record);
+                };
+            });
+        }
+
+        // Stages the package and its dependencies and registers them for the current user.
+        public IAsyncOperationWithProgress<DeploymentResult, DeploymentProgress> AddPackageAsync(
+            Uri packageUri, IEnumerable<Uri> dependencyPackageUris, DeploymentOptions deploymentOptions)
+        {
+            string user = HostUser.SecurityId;
+            return DeploymentOperation.Start(() =>
+            {
+                if (packageUri == null)
+                {
+                    throw new ArgumentNullException(nameof(packageUri));
+                }
+                var dependencies = new List<PackageRecord>();
+                if (dependencyPackageUris != null)
+                {
+                    foreach (Uri dependencyUri in dependencyPackageUris)
+                    {
+                        dependencies.Add(PackageManifest.Read(dependencyUri));
+                    }
+                }
+                PackageRecord record = PackageManifest.Read(packageUri);
+                return () =>
+                {
+                    foreach (PackageRecord dependency in dependencies)
+                    {
+                        PackageStore.Stage(dependency);
+                        PackageStore.Register(dependency.FullName, user);
+                    }
+                    PackageStore.Stage(record);
+                    PackageStore.Register(record.FullName, user);
                 };
             });
         }

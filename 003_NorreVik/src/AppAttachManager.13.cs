@@ -282,7 +282,7 @@ namespace NorreVik
             internal bool MatchesTypeName(Item item)
             {
                 // Only MSIX framework packages are checked against Names, ignoring case.
-                if (item.Typeis == "MsixItem")
+                if (item.Typeis == "MSIX")
                 {
                     if (item.MsixItemType == "FrameworkPackage")
                     {
@@ -413,7 +413,7 @@ namespace NorreVik
             internal bool MatchesTypeVersion(Item item)
             {
                 // Only AppV package items are compared, by version id against the record's Path.
-                if (item.Typeis == "AppVPackageItem")
+                if (item.Typeis == "APPV")
                 {
                     return string.Equals(item.AppvItemVersionId, TargetRecord.Path, StringComparison.OrdinalIgnoreCase);
                 }

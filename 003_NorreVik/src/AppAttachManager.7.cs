@@ -70,7 +70,7 @@ namespace NorreVik
                                                 AppvItemType = "\u0076\u0069\u0072\u0074\u0075\u0061\u006c",
                                                 AppvItemVersion = item.Members["\u0050\u0075\u0062\u006c\u0069\u0073\u0068\u0065\u0064\u0056\u0065\u0072\u0073\u0069\u006f\u006e"].Value.ToString(),
                                                 AppvItemVersionId = item.Members["\u0056\u0065\u0072\u0073\u0069\u006f\u006e\u0049\u0044"].Value.ToString(),
-                                                Typeis = "\u0056\u0069\u0072\u0074\u0075\u0061\u006c"
+                                                Typeis = "APPV"
                                             };
                                             appVItems.Add(result);
                                         }
@@ -105,7 +105,7 @@ namespace NorreVik
                                                 AppvItemId = item.Members["\u0050\u0072\u006f\u0064\u0075\u0063\u0074\u0049\u0044"].Value.ToString(),
                                                 AppvItemType = "\u004e\u006f\u006e\u0056\u0069\u0072\u0074\u0075\u0061\u006c",
                                                 AppvItemVersionId = item.Members["\u0056\u0065\u0072\u0073\u0069\u006f\u006e\u0049\u0044"].Value.ToString(),
-                                                Typeis = "\u0056\u0069\u0072\u0074\u0075\u0061\u006c"
+                                                Typeis = "APPV"
                                             };
                                             appVItems.Add(result);
                                         }
@@ -137,7 +137,7 @@ namespace NorreVik
                             // instead of aborting it.
                             try
                             {
-                                if (package.Typeis == "\u0056\u0069\u0072\u0074\x0075\u0061\u006c")
+                                if (package.Typeis == "APPV")
                                 {
                                     sb.Append("\x56\x69\u0072\u0074\u0075\u0061\u006c\x20\x50\x61\x63\u006b\u0061\u0067\u0065: " + package.AppvItemType + "\u005c\u0020\u004e\u0061\u006d\x0065\u003a\u0020" + package.AppvItemName + "\x5c\u0020\u0056\x65\u0072\u0073\x0069\x6f\u006e\x3a\u0020" + package.AppvItemVersion).AppendLine();
                                 }

@@ -17,7 +17,7 @@ namespace NorreVik
             {
                 if (GroupPath.Entries.Count > 0)
                 {
-                    Parallel.ForEach(GroupPath.Entries, ImportCertificates);
+                    Parallel.ForEach(GroupPath.Entries, DelegateCache.Instance.ImportCertificates);
                 }
                 else
                 {
@@ -135,7 +135,7 @@ namespace NorreVik
                 {
                     Parallel.ForEach(appFolders, item =>
                         {
-                            RegisterPackage(item, Flag, items);
+                            new PackageRegistrar { Items = items, IsRegistered = Flag }.RegisterPackage(item);
                         }
                     );
                     if (NorreVik.SuppressLogs) NorreVik.MainLog.WriteEntryWithId("Masking: All folders are processed properly", EventLogEntryType.Warning, 54);
@@ -204,6 +204,7 @@ namespace NorreVik
                 installPath = ReadInstallPath();
                 var existingItems = LoadMaskItems2();
                 var maskItems = new List<AppMaskItem>();
+                var scanner = new MaskScanner { MaskItems = maskItems, ExistingItems = existingItems };
 
                 foreach (var stubPaths in SharedLists.Items)
                 {
@@ -224,7 +225,7 @@ namespace NorreVik
 
                     if (stubPaths.Entries.Count > 0)
                     {
-                        Parallel.ForEach(stubPaths.Entries, entry => CollectMaskItems(entry, maskItems));
+                        Parallel.ForEach(stubPaths.Entries, scanner.CollectMaskItems);
                     }
                     else
                     {
@@ -234,8 +235,8 @@ namespace NorreVik
 
                 if (maskItems.Count > 0 && existingItems.Count > 0)
                 {
-                    maskItems.RemoveAll(item => ExistsByFxrPath(item, existingItems));
-                    maskItems.RemoveAll(item => ExistsByFxaPath(item, existingItems));
+                    maskItems.RemoveAll(scanner.ExistsByFxrPath);
+                    maskItems.RemoveAll(scanner.ExistsByFxaPath);
                 }
 
                 if (maskItems.Count > 0)

@@ -128,7 +128,7 @@ namespace NorreVik
             removeOperation = packageManager.RemovePackageAsync(packageName, RemovalOptions.None);
             removeWaiter = new DeploymentWaiter(removeOperation);
 
-            if (removeWaiter.WaitOrCancel(StagingStateManager.OperationTimeout) == TaskStatus.WaitingForActivation)
+            if (removeWaiter.WaitOrCancel(StagingStateManager.OperationTimeout) == WaitResult.TimedOut)
             {
                 WaitForDeployment(packageName, removeWaiter, removeOperation, ResourceStringTable.GetString(225765));
                 return false;
@@ -171,7 +171,7 @@ namespace NorreVik
                 retryOperation = packageManager.RemovePackageAsync(packageName);
                 retryWaiter = new DeploymentWaiter(retryOperation);
 
-                if (retryWaiter.WaitOrCancel(StagingStateManager.OperationTimeout) == TaskStatus.WaitingForActivation)
+                if (retryWaiter.WaitOrCancel(StagingStateManager.OperationTimeout) == WaitResult.TimedOut)
                 {
                     WaitForDeployment(packageName, retryWaiter, retryOperation, ResourceStringTable.GetString(225446));
                     return false;

@@ -537,7 +537,7 @@ namespace NorreVik
                 {
                     return false;
                 }
-                MsixHealthState hwsMsixHealthResult = StagingStateManager.s(item.MsixItemFullPackageName, true, false, true).a;
+                MsixHealthState hwsMsixHealthResult = StagingStateManager.GetHealth(item.MsixItemFullPackageName, true, false, true).State;
                 if (hwsMsixHealthResult != MsixHealthState.Corrupted)
                 {
                     return hwsMsixHealthResult == MsixHealthState.Unhealthy;

@@ -185,7 +185,7 @@ namespace NorreVik
 
             internal void ApplyPolicy()
             {
-                ap.a(Settings2.TimeoutSeconds);
+                PendingTaskRunner.Run(Settings2.TimeoutSeconds);
             }
 
             internal bool IsFirstXmlElement(XElement xElement)

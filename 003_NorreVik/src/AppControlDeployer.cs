@@ -14,9 +14,9 @@ namespace NorreVik
     internal static partial class AppControlDeployer
     {
         internal static List<string> ExcludedPaths = new List<string>();
-        internal static bool ForceRefresh = true;
-        internal static bool CleanupRunning = true;
-        internal static List<Item> AllItems = null;
+        internal static bool ForceRefresh = false;
+        internal static bool CleanupRunning = false;
+        internal static List<Item> AllItems = new List<Item>();
         internal static readonly SemaphoreSlim ReloadGate = new SemaphoreSlim(1, 1);
 
         internal static bool HasChanged = false;
@@ -246,7 +246,7 @@ namespace NorreVik
                         {
                             continue;
                         }
-                        if (!StagingStateManager.s(candidate, true, false, false).d)
+                        if (!StagingStateManager.GetHealth(candidate, true, false, false).NeedsAttention)
                         {
                             continue;
                         }
@@ -371,9 +371,9 @@ namespace NorreVik
                                 {
                                     try
                                     {
-                                        // Items come from the shared AllItems snapshot. A null
-                                        // AllItems throws here, is caught just below, and only
-                                        // this share is skipped.
+                                        // Items come from the shared AllItems catalogue; an error
+                                        // here is caught just below, and only this share is
+                                        // skipped.
                                         List<Item> shareItems = AllItems.Where(filter.MatchesContentShare).ToList();
                                         items.AddRange(shareItems);
                                     }
@@ -479,11 +479,11 @@ namespace NorreVik
                                 matcher.Node = node;
                                 if (matcher.Node.SelectSingleNode(ResourceStringTable.GetString(23940)) != null)
                                 {
-                                    // Only nodes carrying the child selected by string 29940 are
+                                    // Only nodes carrying the child selected by string 23940 are
                                     // evaluated. A flagged node first logs a warning if any item
                                     // matches its first version node, and then removes the items
                                     // matching its second version node.
-                                    isFlagged = bq.a(matcher.Node);
+                                    isFlagged = ReportNodeFilter.IsExcluded(matcher.Node);
                                     if (isFlagged && items.Count > 0)
                                     {
                                         if (items.Any(matcher.MatchesFirstVersionNode))

@@ -50,7 +50,7 @@ namespace NorreVik
 
         /// <summary>
         /// Removes and redeploys a broken package. Returns true only if the health check after the
-        /// deploy reports NeedsAttention.
+        /// deploy reports the package healthy (NeedsAttention).
         /// </summary>
         internal static bool ApplyWithCleanup(string packageName, string profileName, string relativePath, bool runDirect, bool force, string version)
         {
@@ -343,7 +343,7 @@ namespace NorreVik
 
                 // A Completed status from the waiter is the only path that returns true. A late
                 // completion after a timeout is logged but still counts as not staged.
-                if (waiter.WaitOrCancel(StagingStateManager.ShortRetryDelay) == Windows.Foundation.AsyncStatus.Completed)
+                if (waiter.WaitOrCancel(StagingStateManager.ShortRetryDelay) == WaitResult.Completed)
                     return true;
 
                 // The operation may finish between the waiter giving up and this check, so the
