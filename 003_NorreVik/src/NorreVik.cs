@@ -434,16 +434,16 @@ namespace NorreVik
                     HeartbeatTimer.Start();
                 }
 
-                // These two timers are configured but not started here; they are left for other
-                // code to enable.
                 if (Settings2.IsDebugMode)
                 {
                     SessionScanTimer.AutoReset = true;
                     SessionScanTimer.Interval = ConstantTable.h(5);
                     SessionScanTimer.Elapsed += OnSessionScanElapsed;
+                    SessionScanTimer.Start();
                     PollTimer.AutoReset = true;
                     PollTimer.Interval = ConstantTable.h(6);
                     PollTimer.Elapsed += OnSecondaryScanElapsed;
+                    PollTimer.Start();
                 }
 
                 // Checked again here because startup steps above can set IsStartupBlocked.
@@ -655,6 +655,9 @@ namespace NorreVik
 
             if (PollTimer.Enabled)
                 PollTimer.Stop();
+
+            if (HeartbeatTimer.Enabled)
+                HeartbeatTimer.Stop();
 
             // Failures while stopping the restart timer or the process monitor are ignored, so the
             // shutdown continues.
@@ -1273,7 +1276,7 @@ namespace NorreVik
                     // outer catch then logs the error only when SuppressLogs is set.
                     if (root.SelectSingleNode(Text(76971)) != null)
                     {
-                        command = LicenseChecker.DecryptPayload(root.SelectSingleNode(Text(76971)).InnerText);
+                        command = LicenseChecker.DecryptPayload(root.SelectSingleNode(Text(76971)).InnerText) ?? "";
 
                         if (SuppressLogs)
                             MainLog.WriteEntryWithId(Text(76905) + command, EventLogEntryType.Warning, ConstantTable.e(54));

@@ -90,6 +90,71 @@ namespace NorreVik
             }
         }
 
+        /// <summary>
+        /// Runs the queued prelaunch entries in order: an ExecProcess entry starts the program in
+        /// its Path option (with its Arguments option); the others are logged for the process.
+        /// </summary>
+        internal static void RunScriptFile(List<ServiceSettings2> entries, int processId, string processAlias)
+        {
+            foreach (ServiceSettings2 entry in entries)
+            {
+                try
+                {
+                    string path;
+                    if (entry.UserName == "ExecProcess" && entry.Options != null && entry.Options.TryGetValue("Path", out path))
+                    {
+                        string arguments;
+                        entry.Options.TryGetValue("Arguments", out arguments);
+                        Process.Start(path, arguments ?? "")?.Dispose();
+                    }
+                    NorreVik.ErrorLog.WriteEntryWithId("Prelaunch " + processAlias + " (session " + processId.ToString() + "): " + entry.UserName + " " + entry.DatabaseName, EventLogEntryType.Information, 1379);
+                }
+                catch (Exception ex)
+                {
+                    NorreVik.ErrorLog.WriteEntryWithId("Prelaunch " + processAlias + ": " + entry.DatabaseName + " failed: " + ex.Message, EventLogEntryType.Warning, 1379);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Writes the registry descriptors (Entry elements with Key, Name, Value and Kind children)
+        /// under the given key. A descriptor marked SelfHeal is left out and reported.
+        /// </summary>
+        internal static void ApplyRegistrySettings(XmlNodeList descriptors, Microsoft.Win32.RegistryKey root, string name, string id, string processAlias, bool overwrite, List<string> errors, ref bool needsSelfHeal, out int succeeded, out int failed)
+        {
+            succeeded = 0;
+            failed = 0;
+            foreach (XmlNode descriptor in descriptors)
+            {
+                try
+                {
+                    if (descriptor.SelectSingleNode("SelfHeal") != null)
+                    {
+                        needsSelfHeal = true;
+                        continue;
+                    }
+                    string valueName = descriptor.SelectSingleNode("Name")?.InnerText ?? "";
+                    using (Microsoft.Win32.RegistryKey key = root.CreateSubKey(descriptor.SelectSingleNode("Key")?.InnerText ?? ""))
+                    {
+                        if (!overwrite && key.GetValue(valueName) != null)
+                            continue;
+                        Microsoft.Win32.RegistryValueKind kind;
+                        if (!Enum.TryParse(descriptor.SelectSingleNode("Kind")?.InnerText, true, out kind))
+                            kind = Microsoft.Win32.RegistryValueKind.String;
+                        string text = descriptor.SelectSingleNode("Value")?.InnerText ?? "";
+                        object value = kind == Microsoft.Win32.RegistryValueKind.DWord ? (object)int.Parse(text) : kind == Microsoft.Win32.RegistryValueKind.QWord ? (object)long.Parse(text) : text;
+                        key.SetValue(valueName, value, kind);
+                    }
+                    succeeded++;
+                }
+                catch (Exception ex)
+                {
+                    failed++;
+                    errors?.Add(name + " (" + id + ", " + processAlias + "): " + ex.Message);
+                }
+            }
+        }
+
         private static void CopyLocal(string source, string target)
         {
             try

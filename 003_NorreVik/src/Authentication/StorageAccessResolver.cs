@@ -113,7 +113,7 @@ namespace NorreVik.Authentication
         {
             string failureReason;
             if (ValnoTix.Storage.AzureBlobProbe.TryProbeCertificate(
-                clientId, tenantId, certificateBase64, certificateObjectId, storageAccountName,
+                tenantId, clientId, certificateBase64, storageAccountName, certificateObjectId,
                 out failureReason))
             {
                 return AccessResult.Failure();
@@ -126,7 +126,7 @@ namespace NorreVik.Authentication
         {
             string failureReason;
             if (ValnoTix.Storage.AzureBlobProbe.TryProbeSas(
-                sasUrl, containerName, storageAccountName, out failureReason))
+                storageAccountName, containerName, sasUrl, out failureReason))
             {
                 return AccessResult.Failure();
             }
