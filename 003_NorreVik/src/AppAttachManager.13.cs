@@ -550,12 +550,12 @@ namespace NorreVik
                         {
                             Groups = GroupCacheConverter.ConvertToCacheGroups(Result.Accounts),
                         };
-                        var fileName = Path.Combine(directory, "UserGroups.xml");
+                        var fileName = Path.Combine(directory, CacheFile.GetJsonFileName(true));
                         if (CacheFile.h(fileName, cache, out var error))
                         {
-                            // The "~UserGroups.xml" file is deleted only after "UserGroups.xml"
-                            // has been saved.
-                            CacheFile.TryDeleteCacheFile(Path.Combine(directory, "~UserGroups.xml"));
+                            // The "~" temp copy of the cache file is deleted only after the cache
+                            // file (the one TryLoadCache reads) has been saved.
+                            CacheFile.TryDeleteCacheFile(Path.Combine(directory, "~" + CacheFile.GetJsonFileName(true)));
                             if (NorreVik.SuppressLogs)
                             {
                                 NorreVik.MainLog.WriteEntryWithId("Found " + cache.Groups.Count + " groups for user " + WindowsIdentity.GetCurrent().Name + " GroupXML saved at " + fileName, EventLogEntryType.Information, 1226);

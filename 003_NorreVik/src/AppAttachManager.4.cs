@@ -57,7 +57,7 @@ namespace NorreVik
 
 						// Only packages for which the staging check's flag is set can be removal
 						// candidates.
-						if (!global::NorreVik.StagingStateManager.s(fpn, true, false, false).d)
+						if (!global::NorreVik.StagingStateManager.GetHealth(fpn, true, false, false).NeedsAttention)
 						{
 							continue;
 						}

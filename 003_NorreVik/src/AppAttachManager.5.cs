@@ -68,11 +68,11 @@ namespace NorreVik
                             {
                                 foundInDirectory = true;
                                 // If the match is not exact, the directory list replaces the token
-                                // list. @as is given both lists and the name before the
-                                // replacement, while the token list is still reachable.
+                                // list. The token groups are merged into it first, while the token
+                                // list is still reachable.
                                 if (!exactMatch)
                                 {
-                                    @as(directoryAccounts, state.Accounts, state.Name);
+                                    MergeGroups(directoryAccounts, state.Accounts);
                                     state.Accounts = directoryAccounts;
                                 }
                                 else
@@ -102,7 +102,7 @@ namespace NorreVik
                                 foundInDirectory = true;
                                 if (!domainExactMatch)
                                 {
-                                    @as(domainAccounts, state.Accounts, state.Name);
+                                    MergeGroups(domainAccounts, state.Accounts);
                                     state.Accounts = domainAccounts;
                                 }
                                 else
@@ -130,7 +130,7 @@ namespace NorreVik
                                             foundInDirectory = true;
                                             if (!serviceExactMatch)
                                             {
-                                                @as(serviceAccounts, state.Accounts, state.Name);
+                                                MergeGroups(serviceAccounts, state.Accounts);
                                                 state.Accounts = serviceAccounts;
                                             }
                                             else

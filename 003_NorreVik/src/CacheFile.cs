@@ -234,6 +234,47 @@ namespace NorreVik
         }
 
         /// <summary>
+        /// Writes the cache as the JSON that TryLoadJsonCache reads, stamped with the current UTC
+        /// time: first to "~" + the file name in the same folder, then moved over the file, so a
+        /// reader never sees a half-written cache. Returns false with a reason in error instead of
+        /// throwing.
+        /// </summary>
+        public static bool h(string fileName, CacheFile cache, out string error)
+        {
+            error = null;
+            if (string.IsNullOrEmpty(fileName))
+            {
+                error = "path empty";
+                return false;
+            }
+            try
+            {
+                string directory = Path.GetDirectoryName(fileName);
+                if (!string.IsNullOrEmpty(directory))
+                {
+                    Directory.CreateDirectory(directory);
+                }
+                string tempPath = Path.Combine(directory ?? "", "~" + Path.GetFileName(fileName));
+                cache.WrittenUtc = DateTime.UtcNow;
+                File.WriteAllText(tempPath, JsonConvert.SerializeObject(cache, BuildSettings()), new UTF8Encoding(false));
+                if (File.Exists(fileName))
+                {
+                    File.Replace(tempPath, fileName, null);
+                }
+                else
+                {
+                    File.Move(tempPath, fileName);
+                }
+                return true;
+            }
+            catch (Exception ex)
+            {
+                error = "Write failed: " + ex.GetType().Name + " — " + ex.Message;
+                return false;
+            }
+        }
+
+        /// <summary>
         /// Returns false both when the file is absent and when deletion throws; errors are
         /// swallowed.
         /// </summary>

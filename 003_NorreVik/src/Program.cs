@@ -153,7 +153,7 @@ namespace NorreVik
                             // FindPackage succeeds.
                             if (!record.IsFlagged && record.Status == ResourceStringTable.GetString(102009))
                             {
-                                health = StagingStateManager.s(record.Notes, true, false, true);
+                                health = StagingStateManager.GetHealth(record.Notes, true, false, true);
                                 // When the health state equals this code and staging is still in
                                 // progress for the same package, the code waits for the concurrent
                                 // staging and then reads the health again, this time with the last
@@ -165,7 +165,7 @@ namespace NorreVik
                                     // and judged as it is.
                                     if (WaitForPackage(record.Notes, State.Message))
                                     {
-                                        health = StagingStateManager.s(record.Notes, true, false, false);
+                                        health = StagingStateManager.GetHealth(record.Notes, true, false, false);
                                     }
                                 }
                                 // A package that does not need attention is treated as not
@@ -398,7 +398,7 @@ namespace NorreVik
                                         // record is dispatched only if the package now exists and
                                         // the fresh health read says it needs attention.
                                         Windows.ApplicationModel.Package packageFinal = packageManager.FindPackage(record.Notes);
-                                        if (packageFinal != null && StagingStateManager.s(record.Notes, true, false, false).NeedsAttention)
+                                        if (packageFinal != null && StagingStateManager.GetHealth(record.Notes, true, false, false).NeedsAttention)
                                         {
                                             text = packageFinal.Id.FullName;
                                             var packageInfo = new ServiceSettings
@@ -553,6 +553,80 @@ namespace NorreVik
                     // The record is always removed, whichever path returned.
                     Log?.Remove2(record);
                 }
+            }
+
+            /// <summary>
+            /// Hands one MSIX request to a PackageWorker as the user of session code (directly in
+            /// console mode): Deploy registers or removes it, and a registration that failed
+            /// (Package set) is tried once more with RegisterPackage. With enabled set, the
+            /// worker's last note goes to the user's text log.
+            /// </summary>
+            private void t(ServiceSettings request, int code, string message, bool pending, bool enabled)
+            {
+                PackageWorker worker = new PackageWorker();
+                worker.Context = new InstallContext { Request = request, DisplayName = message, Force = pending, IsQuiet = enabled };
+                Action work = () =>
+                {
+                    worker.Deploy();
+                    if (worker.Package != null)
+                    {
+                        worker.RegisterPackage();
+                    }
+                };
+                try
+                {
+                    if (NorreVik.IsConsoleMode)
+                    {
+                        work();
+                    }
+                    else
+                    {
+                        using (Microsoft.Win32.SafeHandles.SafeAccessTokenHandle token = Uimp.TokenAccessor.GetUserToken(code))
+                        {
+                            System.Security.Principal.WindowsIdentity.RunImpersonated(token, work);
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    NorreVik.MainLog.WriteEntryWithId("Package request " + request.GroupName + " for " + message + " failed: " + ex.Message, EventLogEntryType.Warning, ConstantTable.e(348));
+                }
+                if (enabled)
+                {
+                    WriteLog(message, worker.Context.Log);
+                }
+            }
+
+            /// <summary>
+            /// Waits while another worker stages the package. False when it is still being staged
+            /// after OperationTimeout.
+            /// </summary>
+            private bool WaitForPackage(string packageName, string message)
+            {
+                if (StagingStateManager.WaitUntilNotStaging(packageName, StagingStateManager.OperationTimeout))
+                {
+                    return true;
+                }
+                NorreVik.ClientLog.WriteEntryWithId(packageName + " is still being staged after " + StagingStateManager.OperationTimeout.TotalMinutes.ToString() + " minutes, for " + message, EventLogEntryType.Warning, ConstantTable.e(987));
+                return false;
+            }
+
+            /// <summary>
+            /// The share content item of the record's package (Notes) with App Attach disk fields,
+            /// completed by EnsureAttachMetadata; null when there is none or it is unusable.
+            /// </summary>
+            private Item ReadPackageManifest(SessionRecord record, string message)
+            {
+                Item item;
+                lock (AppControlDeployer.AllItems)
+                {
+                    item = AppControlDeployer.AllItems.Find(entry => entry != null && !string.IsNullOrEmpty(entry.AppAttachDiskpath) && string.Equals(entry.MsixItemFullPackageName, record.Notes, StringComparison.OrdinalIgnoreCase));
+                }
+                if (item == null || !AppControlDeployer.EnsureAttachMetadata(item))
+                {
+                    return null;
+                }
+                return item;
             }
         }
     }

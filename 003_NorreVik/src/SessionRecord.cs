@@ -8,30 +8,30 @@ namespace NorreVik
     /// </summary>
     internal class SessionRecord
     {
-        internal string Title { get; set; }
-        internal string Status { get; set; }
-        internal string Schedule { get; set; }
-        internal string Owner { get; set; }
-        internal string Category { get; set; }
-        internal string Source { get; set; }
-        internal string Target { get; set; }
-        internal string Mode { get; set; }
-        internal string Path { get; set; }
-        internal string Location { get; set; }
-        internal string Reason { get; set; }
-        internal string Detail { get; set; }
-        internal string Summary { get; set; }
-        internal string Label { get; set; }
-        internal string Notes { get; set; }
-        internal bool IsRequired { get; set; }
-        internal bool IsHidden { get; set; }
-        internal bool IsLocked { get; set; }
-        internal bool IsFlagged { get; set; }
-        internal List<string> Tags { get; set; }
-        internal List<string> Members { get; set; }
-        internal IEnumerable<string> Includes { get; set; }
-        internal IEnumerable<string> Excludes { get; set; }
-        internal List<DeploymentStep> EventLogHelper { get; set; }
+        public string Title { get; set; }
+        public string Status { get; set; }
+        public string Schedule { get; set; }
+        public string Owner { get; set; }
+        public string Category { get; set; }
+        public string Source { get; set; }
+        public string Target { get; set; }
+        public string Mode { get; set; }
+        public string Path { get; set; }
+        public string Location { get; set; }
+        public string Reason { get; set; }
+        public string Detail { get; set; }
+        public string Summary { get; set; }
+        public string Label { get; set; }
+        public string Notes { get; set; }
+        public bool IsRequired { get; set; }
+        public bool IsHidden { get; set; }
+        public bool IsLocked { get; set; }
+        public bool IsFlagged { get; set; }
+        public List<string> Tags { get; set; }
+        public List<string> Members { get; set; }
+        public IEnumerable<string> Includes { get; set; }
+        public IEnumerable<string> Excludes { get; set; }
+        public List<DeploymentStep> EventLogHelper { get; set; }
     }
 
     /// <summary>
