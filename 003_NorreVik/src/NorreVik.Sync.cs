@@ -10,7 +10,8 @@ namespace NorreVik
         /// file, through StartWorkers). The share caches are refreshed first because every later
         /// pass reads AppControlDeployer.AllItems; certificates come before the MSIX pass so the
         /// packages they sign can be staged; the shared package containers follow the packages
-        /// they group. IsRunning keeps two sequences from overlapping and is set only after the
+        /// they group; the App-V reconcile and the shared-configuration registration follow the
+        /// App-V publish. IsRunning keeps two sequences from overlapping and is set only after the
         /// refresh, since RefreshIfDue skips while it is set. isFirstRun adds the certificate
         /// import; isQuietRun leaves out the start and end entries in the main log.
         /// </summary>
@@ -34,6 +35,8 @@ namespace NorreVik
                 RunStep(AppControlDeployer.RunSync);
                 RunStep(SharedContainerSync.SyncSafely);
                 RunStep(AppControlDeployer.LocalStore);
+                RunStep(AppAttachManager.SyncAppvItems);
+                RunStep(AppAttachManager.Synchronize);
                 RunStep(RunItemSyncWithTimeout);
                 RunStep(AppAttachManager.RefreshPackageRegistry);
                 if (!isQuietRun)
