@@ -239,48 +239,57 @@ namespace NorreVik
                     maskItems.RemoveAll(scanner.ExistsByFxaPath);
                 }
 
-                if (maskItems.Count > 0)
-                {
-                    if (LicenseChecker.IsLicensed || LicenseChecker.CustomerName == "Evaluation")
-                    {
-                        if (maskItems.Count > 2)
-                        {
-                            NorreVik.UpdateLog.WriteEntryWithId("Mask item count exceeded 2 , only the first 2 are applied", EventLogEntryType.Warning, 477);
-                            maskItems = maskItems.Take(2).ToList();
-                        }
-                    }
-
-                    foreach (var rule in maskItems)
-                    {
-                        try
-                        {
-                            if (!string.IsNullOrEmpty(rule.FXRPath))
-                            {
-                                NorreVik.UpdateLog.WriteEntryWithId($"Applying Mask rule {rule.FXRPath} updated at {rule.LastWriteTimeFXR}", EventLogEntryType.Information, 478);
-                                ServiceFileManager.CopyFileWithTimestamp(rule.FXRPath, installPath + "\\" + Path.GetFileName(rule.FXRPath));
-                            }
-
-                            if (!string.IsNullOrEmpty(rule.FXAPath))
-                            {
-                                NorreVik.UpdateLog.WriteEntryWithId($"Applying Mask assignment {rule.FXAPath} updated at {rule.LastWriteTimeFXA}", EventLogEntryType.Information, 478);
-                                ServiceFileManager.CopyFileWithTimestamp(rule.FXAPath, installPath + "\\" + Path.GetFileName(rule.FXAPath));
-                            }
-                        }
-                        catch (Exception ex)
-                        {
-                            var failedPath = string.IsNullOrEmpty(rule.FXRPath) ? rule.FXAPath : rule.FXRPath;
-                            NorreVik.UpdateLog.WriteEntryWithId($"Error copying {failedPath} to {installPath} : {ex.Message}", EventLogEntryType.Warning, 479);
-                        }
-                    }
-                }
-                else
-                {
-                    NorreVik.UpdateLog.WriteEntryWithId("No App chosen for Masking", EventLogEntryType.Information, 480);
-                }
+                CopyMaskRules(maskItems, installPath);
             }
             catch (Exception ex)
             {
                 NorreVik.UpdateLog.WriteEntryWithId($"Error Get Mask Items : {ex.Message}", EventLogEntryType.Warning, 481);
+            }
+        }
+
+        /// <summary>
+        /// Copies each rule's .fxr and .fxa files to the install path, at most two rules under an
+        /// evaluation or licensed install; used for the share rules and the machine-group rules.
+        /// </summary>
+        private static void CopyMaskRules(List<AppMaskItem> maskItems, string installPath)
+        {
+            if (maskItems.Count > 0)
+            {
+                if (LicenseChecker.IsLicensed || LicenseChecker.CustomerName == "Evaluation")
+                {
+                    if (maskItems.Count > 2)
+                    {
+                        NorreVik.UpdateLog.WriteEntryWithId("Mask item count exceeded 2 , only the first 2 are applied", EventLogEntryType.Warning, 477);
+                        maskItems = maskItems.Take(2).ToList();
+                    }
+                }
+
+                foreach (var rule in maskItems)
+                {
+                    try
+                    {
+                        if (!string.IsNullOrEmpty(rule.FXRPath))
+                        {
+                            NorreVik.UpdateLog.WriteEntryWithId($"Applying Mask rule {rule.FXRPath} updated at {rule.LastWriteTimeFXR}", EventLogEntryType.Information, 478);
+                            ServiceFileManager.CopyFileWithTimestamp(rule.FXRPath, installPath + "\\" + Path.GetFileName(rule.FXRPath));
+                        }
+
+                        if (!string.IsNullOrEmpty(rule.FXAPath))
+                        {
+                            NorreVik.UpdateLog.WriteEntryWithId($"Applying Mask assignment {rule.FXAPath} updated at {rule.LastWriteTimeFXA}", EventLogEntryType.Information, 478);
+                            ServiceFileManager.CopyFileWithTimestamp(rule.FXAPath, installPath + "\\" + Path.GetFileName(rule.FXAPath));
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        var failedPath = string.IsNullOrEmpty(rule.FXRPath) ? rule.FXAPath : rule.FXRPath;
+                        NorreVik.UpdateLog.WriteEntryWithId($"Error copying {failedPath} to {installPath} : {ex.Message}", EventLogEntryType.Warning, 479);
+                    }
+                }
+            }
+            else
+            {
+                NorreVik.UpdateLog.WriteEntryWithId("No App chosen for Masking", EventLogEntryType.Information, 480);
             }
         }
 

@@ -105,36 +105,7 @@ namespace NorreVik
                 present.Candidates = existingItems;
                 rules.RemoveAll(rule => present.MatchesBothPaths(rule));
 
-                if (rules.Count > 0)
-                {
-                    if (LicenseChecker.IsLicensed || LicenseChecker.CustomerName == "Evaluation")
-                    {
-                        if (rules.Count > 2)
-                        {
-                            NorreVik.UpdateLog.WriteEntryWithId("Mask item count exceeded 2 , only the first 2 are applied", EventLogEntryType.Warning, 477);
-                            rules = rules.Take(2).ToList();
-                        }
-                    }
-
-                    foreach (AppMaskItem rule in rules)
-                    {
-                        try
-                        {
-                            NorreVik.UpdateLog.WriteEntryWithId($"Applying Mask rule {rule.FXRPath} updated at {rule.LastWriteTimeFXR}", EventLogEntryType.Information, 478);
-                            ServiceFileManager.CopyFileWithTimestamp(rule.FXRPath, installPath + "\\" + Path.GetFileName(rule.FXRPath));
-                            NorreVik.UpdateLog.WriteEntryWithId($"Applying Mask assignment {rule.FXAPath} updated at {rule.LastWriteTimeFXA}", EventLogEntryType.Information, 478);
-                            ServiceFileManager.CopyFileWithTimestamp(rule.FXAPath, installPath + "\\" + Path.GetFileName(rule.FXAPath));
-                        }
-                        catch (Exception ex)
-                        {
-                            NorreVik.UpdateLog.WriteEntryWithId($"Error copying {rule.FXRPath} to {installPath} : {ex.Message}", EventLogEntryType.Warning, 479);
-                        }
-                    }
-                }
-                else
-                {
-                    NorreVik.UpdateLog.WriteEntryWithId("No App chosen for Masking", EventLogEntryType.Information, 480);
-                }
+                CopyMaskRules(rules, installPath);
             }
             catch (Exception ex)
             {
