@@ -104,61 +104,46 @@ namespace Windows.Management.Deployment
         public IAsyncOperationWithProgress<DeploymentResult, DeploymentProgress> StagePackageAsync(
             Uri packageUri, IEnumerable<Uri> dependencyPackageUris, DeploymentOptions deploymentOptions)
         {
-            return DeploymentOperation.Start(() =>
-            {
-                if (packageUri == null)
-                {
-                    throw new ArgumentNullException(nameof(packageUri));
-                }
-                var dependencies = new List<PackageRecord>();
-                if (dependencyPackageUris != null)
-                {
-                    foreach (Uri dependencyUri in dependencyPackageUris)
-                    {
-                        dependencies.Add(PackageManifest.Read(dependencyUri));
-                    }
-                }
-                PackageRecord record = PackageManifest.Read(packageUri);
-                return () =>
-                {
-                    foreach (PackageRecord dependency in dependencies)
-                    {
-                        PackageStore.Stage(dependency);
-                    }
-                    PackageStore.Stage(record);
-                };
-            });
+            return Deploy(packageUri, dependencyPackageUris, null);
         }
 
         // Stages the package and its dependencies and registers them for the current user.
         public IAsyncOperationWithProgress<DeploymentResult, DeploymentProgress> AddPackageAsync(
             Uri packageUri, IEnumerable<Uri> dependencyPackageUris, DeploymentOptions deploymentOptions)
         {
-            string user = HostUser.SecurityId;
+            return Deploy(packageUri, dependencyPackageUris, HostUser.SecurityId);
+        }
+
+        // Reads the dependencies and the package from their manifests; the operation stages them in
+        // that order and, when a user is given, registers each for that user.
+        private static IAsyncOperationWithProgress<DeploymentResult, DeploymentProgress> Deploy(
+            Uri packageUri, IEnumerable<Uri> dependencyPackageUris, string user)
+        {
             return DeploymentOperation.Start(() =>
             {
                 if (packageUri == null)
                 {
                     throw new ArgumentNullException(nameof(packageUri));
                 }
-                var dependencies = new List<PackageRecord>();
+                var packages = new List<PackageRecord>();
                 if (dependencyPackageUris != null)
                 {
                     foreach (Uri dependencyUri in dependencyPackageUris)
                     {
-                        dependencies.Add(PackageManifest.Read(dependencyUri));
+                        packages.Add(PackageManifest.Read(dependencyUri));
                     }
                 }
-                PackageRecord record = PackageManifest.Read(packageUri);
+                packages.Add(PackageManifest.Read(packageUri));
                 return () =>
                 {
-                    foreach (PackageRecord dependency in dependencies)
+                    foreach (PackageRecord package in packages)
                     {
-                        PackageStore.Stage(dependency);
-                        PackageStore.Register(dependency.FullName, user);
+                        PackageStore.Stage(package);
+                        if (user != null)
+                        {
+                            PackageStore.Register(package.FullName, user);
+                        }
                     }
-                    PackageStore.Stage(record);
-                    PackageStore.Register(record.FullName, user);
                 };
             });
         }
