@@ -142,7 +142,7 @@ namespace NorreVik
             return items;
         }
 
-        private static string ComputeSha256(string file)
+        internal static string ComputeSha256(string file)
         {
             try
             {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Security.Cryptography;
 
 namespace NorreVik
 {
@@ -28,17 +27,7 @@ namespace NorreVik
                 item.CachedPath = file;
                 item.PolicyType = "Active";
                 item.LastWriteTime = File.GetLastWriteTime(file);
-                try
-                {
-                    using (SHA256 sha = SHA256.Create())
-                    using (FileStream stream = File.OpenRead(file))
-                    {
-                        item.Sha256 = BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "");
-                    }
-                }
-                catch
-                {
-                }
+                item.Sha256 = AppControlDeployer.ComputeSha256(file);
                 items.Add(item);
             }
             return items;
