@@ -76,23 +76,7 @@ namespace ValnoTix.Tests.Storage
         [Fact]
         public void TokenCipherDecryptsTripleDesPayloadsAndRejectsGarbage()
         {
-            byte[] key;
-            using (MD5 md5 = MD5.Create())
-            {
-                key = md5.ComputeHash(Encoding.UTF8.GetBytes("<encryption-passphrase>"));
-            }
-
-            string encrypted;
-            using (TripleDES des = TripleDES.Create())
-            {
-                des.Key = key;
-                des.Mode = CipherMode.ECB;
-                des.Padding = PaddingMode.PKCS7;
-                byte[] plain = Encoding.UTF8.GetBytes("payload");
-                encrypted = Convert.ToBase64String(des.CreateEncryptor().TransformFinalBlock(plain, 0, plain.Length));
-            }
-
-            Assert.Equal("payload", TokenCipher.DecryptBase64Payload(encrypted));
+            Assert.Equal("payload", TokenCipher.DecryptBase64Payload(PayloadCipher.Encrypt("payload")));
             Assert.Null(TokenCipher.DecryptBase64Payload("not base64!"));
         }
 
@@ -126,6 +110,30 @@ namespace ValnoTix.Tests.Storage
             finally
             {
                 File.Delete(path);
+            }
+        }
+    }
+    /// <summary>
+    /// The command-file payload format that TokenCipher reads (TripleDES-ECB under the MD5 of its
+    /// passphrase, Base64), for writing test command files.
+    /// </summary>
+    internal static class PayloadCipher
+    {
+        internal static string Encrypt(string text)
+        {
+            byte[] key;
+            using (MD5 md5 = MD5.Create())
+            {
+                key = md5.ComputeHash(Encoding.UTF8.GetBytes("<encryption-passphrase>"));
+            }
+
+            using (TripleDES des = TripleDES.Create())
+            {
+                des.Key = key;
+                des.Mode = CipherMode.ECB;
+                des.Padding = PaddingMode.PKCS7;
+                byte[] plain = Encoding.UTF8.GetBytes(text);
+                return Convert.ToBase64String(des.CreateEncryptor().TransformFinalBlock(plain, 0, plain.Length));
             }
         }
     }
