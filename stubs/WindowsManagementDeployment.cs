@@ -91,6 +91,15 @@ namespace Windows.Management.Deployment
             return PackageStore.FindAll(record => record.Users.Contains(user));
         }
 
+        // Null when the package is not installed for the user; an empty ID means the current user.
+        public Package FindPackageForUser(string userSecurityId, string packageFullName)
+        {
+            string user = string.IsNullOrEmpty(userSecurityId) ? HostUser.SecurityId : userSecurityId;
+            return PackageStore.UsersOf(packageFullName).Exists(known => string.Equals(known, user, StringComparison.OrdinalIgnoreCase))
+                ? PackageStore.Find(packageFullName)
+                : null;
+        }
+
         public IEnumerable<PackageUserInformation> FindUsers(string packageFullName)
         {
             var users = new List<PackageUserInformation>();

@@ -14,6 +14,7 @@ using System.Windows.Threading;
 using System.Xml;
 using Microsoft.Graph;
 using Microsoft.Identity.Client;
+using Microsoft.Identity.Client.Broker;
 using Microsoft.Kiota.Abstractions.Authentication;
 
 namespace MiviTo
@@ -50,8 +51,8 @@ namespace MiviTo
             ShowInTaskbar = false;
             WindowState = WindowState.Minimized;
 
-            groupCacheFile = Path.Combine(NorreVik.GroupCacheFile.GetDefaultCachePath(), StringResolver.LookupString(4601));
-            legacyGroupCacheFile = Path.Combine(NorreVik.GroupCacheFile.GetDefaultCachePath(), StringResolver.LookupString(4424));
+            groupCacheFile = Path.Combine(NorreVik.CacheFile.GetCacheDirectory(), StringResolver.LookupString(4601));
+            legacyGroupCacheFile = Path.Combine(NorreVik.CacheFile.GetCacheDirectory(), StringResolver.LookupString(4424));
 
             accessToken_Textbox.Visibility = Visibility.Hidden;
             currentUrl_Textbox.Visibility = Visibility.Hidden;
@@ -282,7 +283,7 @@ namespace MiviTo
         {
             try
             {
-                var doc = new NorreVik.GroupCacheFile();
+                var doc = new NorreVik.CacheFile();
 
                 // Duplikate vermeiden (case-insensitive)
                 var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -295,7 +296,7 @@ namespace MiviTo
                     var trimmed = id.Trim();
                     if (seen.Add(trimmed))
                     {
-                        doc.Groups.Add(new NorreVik.GroupEntry
+                        doc.Groups.Add(new NorreVik.CachedGroup
                         {
                             Id = trimmed
                         });
@@ -305,9 +306,9 @@ namespace MiviTo
                 string err;
                 // Failures are logged and never rethrown, so the sign-in flow goes on and closes
                 // normally.
-                if (NorreVik.GroupCacheFile.WriteGroupIdCache(groupCacheFile, doc, out err))
+                if (NorreVik.CacheFile.h(groupCacheFile, doc, out err))
                 {
-                    NorreVik.GroupCacheFile.TryDeleteFile(legacyGroupCacheFile);
+                    NorreVik.CacheFile.TryDeleteCacheFile(legacyGroupCacheFile);
                 }
                 else
                 {

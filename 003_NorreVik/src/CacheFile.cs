@@ -234,8 +234,8 @@ namespace NorreVik
         }
 
         /// <summary>
-        /// Writes the cache as the JSON that TryLoadJsonCache reads, stamped with the current UTC
-        /// time: first to "~" + the file name in the same folder, then moved over the file, so a
+        /// Writes the cache as the JSON that TryLoadJsonCache reads, stamped with the current schema
+        /// version and UTC time: first to "~" + the file name in the same folder, then moved over the file, so a
         /// reader never sees a half-written cache. Returns false with a reason in error instead of
         /// throwing.
         /// </summary>
@@ -255,6 +255,7 @@ namespace NorreVik
                     Directory.CreateDirectory(directory);
                 }
                 string tempPath = Path.Combine(directory ?? "", "~" + Path.GetFileName(fileName));
+                cache.SchemaVersion = CurrentSchemaVersion;
                 cache.WrittenUtc = DateTime.UtcNow;
                 File.WriteAllText(tempPath, JsonConvert.SerializeObject(cache, BuildSettings()), new UTF8Encoding(false));
                 if (File.Exists(fileName))

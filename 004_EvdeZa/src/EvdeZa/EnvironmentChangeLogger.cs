@@ -9,7 +9,7 @@ namespace EvdeZa
         /// Returns true only when the registry was actually written; failures are logged and then
         /// rethrown to the caller.
         /// </summary>
-        private static bool ApplyVariable(string name, string value, bool append)
+        internal static bool ApplyVariable(string name, string value, bool append)
         {
             try
             {

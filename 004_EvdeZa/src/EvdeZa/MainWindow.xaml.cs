@@ -360,7 +360,9 @@ namespace EvdeZa
 
                 Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
                 {
+                    // The flag keeps a later pipe result from starting a second timer.
                     StartCountdownTimer();
+                    isCountdownStarted = true;
                 }));
             }
             else

@@ -158,5 +158,43 @@ namespace EvdeZa
             // separator string goes before the index and before the payload.
             return ResourceStringTable.LookupString(8215) + settingId + ResourceStringTable.LookupString(8220) + entryIndex.ToString() + ResourceStringTable.LookupString(8220) + encoded;
         }
+
+        /// <summary>
+        /// Reads back an argument made by BuildLauncherArguments: the setting id runs to the first
+        /// separator, the entry index to the second, and the rest is the Base64 JSON. Returns null
+        /// when the argument does not have that form.
+        /// </summary>
+        public static PrelaunchRequest TryParse(string argument)
+        {
+            try
+            {
+                string prefix = ResourceStringTable.LookupString(8215);
+                string separator = ResourceStringTable.LookupString(8220);
+                if (argument == null || !argument.StartsWith(prefix, StringComparison.Ordinal))
+                    return null;
+
+                int first = argument.IndexOf(separator, prefix.Length, StringComparison.Ordinal);
+                int second = first < 0 ? -1 : argument.IndexOf(separator, first + separator.Length, StringComparison.Ordinal);
+                if (second < 0)
+                    return null;
+
+                PrelaunchRequest request = new PrelaunchRequest();
+                request.SettingId = argument.Substring(prefix.Length, first - prefix.Length);
+                request.EntryIndex = int.Parse(argument.Substring(first + separator.Length, second - first - separator.Length));
+
+                JObject json = JObject.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(argument.Substring(second + separator.Length))));
+                request.TargetPath = (string)json[ResourceStringTable.LookupString(9073)];
+                request.Arguments = (string)json[ResourceStringTable.LookupString(8399)];
+                request.WorkingDirectory = (string)json[ResourceStringTable.LookupString(8434)];
+                request.ShortcutName = (string)json[ResourceStringTable.LookupString(8432)];
+                request.HasPrelaunch = (bool?)json[ResourceStringTable.LookupString(8416)] ?? request.HasPrelaunch;
+                request.HasPostlaunch = (bool?)json[ResourceStringTable.LookupString(8428)] ?? request.HasPostlaunch;
+                return request;
+            }
+            catch
+            {
+                return null;
+            }
+        }
     }
 }

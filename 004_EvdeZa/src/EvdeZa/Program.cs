@@ -106,7 +106,7 @@ namespace EvdeZa
         /// 実行処理の処理
         /// </summary>
         /// <param name="executionItem">実行処理データ</param>
-        private static void ProcessExecution(UserSettingExecutionData executionItem)
+        internal static void ProcessExecution(UserSettingExecutionData executionItem)
         {
             try
             {
@@ -498,7 +498,7 @@ namespace EvdeZa
         /// ファイル名形式: 「{prefix}_生成世代.stat」例: App-X1_0, App-X1_1, App-X1_2, ...
         /// この形式に合致しない .stat ファイルは削除対象外。数値部分のみで比較（文字列比較不使用）。
         /// </remarks>
-        private static void DeleteBackupstatFilesGreaterThan(string prefix, int MinBackUp)
+        internal static void DeleteBackupstatFilesGreaterThan(string prefix, int MinBackUp)
         {
 
             try

@@ -1,0 +1,14 @@
+namespace EvdeZa
+{
+    /// <summary>
+    /// The refresh program's number table. The values are not part of the tree, so the table holds
+    /// no data: every key gives itself.
+    /// </summary>
+    internal static class IntLookup
+    {
+        internal static int pu(int key)
+        {
+            return key;
+        }
+    }
+}

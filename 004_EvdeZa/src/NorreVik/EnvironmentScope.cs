@@ -1,0 +1,12 @@
+namespace NorreVik
+{
+    /// <summary>
+    /// Which registry environment EnvironmentVariableStore writes: HKCU\Environment or the
+    /// machine's Session Manager\Environment.
+    /// </summary>
+    internal enum EnvironmentScope
+    {
+        User,
+        Machine
+    }
+}
