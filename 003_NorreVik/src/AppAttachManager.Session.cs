@@ -46,7 +46,8 @@ namespace NorreVik
         /// <summary>
         /// The logon and unlock work for one user: identity, groups, the user's records, the App-V
         /// records through PackageSyncJob, the MSIX records through GroupWorker, the user's
-        /// settings and deployment steps, and last the removal of records no longer assigned.
+        /// settings and deployment steps, the App Control policies, and last the removal of records
+        /// no longer assigned.
         /// The session id is released at the end, so a later logon in the same session can run.
         /// </summary>
         internal static void ProcessUserSession(string userName, int sessionId, bool isDeferred, bool isFirstPass, bool writeLog, bool isPending, bool isSilent)
@@ -103,6 +104,7 @@ namespace NorreVik
 
                 queue.ProcessQueue();
                 queue.FlushDeferred();
+                queue.DeferredState.Invoke();
                 job.ExecuteCleanup();
             }
             catch (Exception ex)

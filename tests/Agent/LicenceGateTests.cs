@@ -55,6 +55,8 @@ namespace ValnoTix.Tests.Agent
                 global::NorreVik.NorreVik.IsConsoleMode = console;
             }
             Assert.Contains(ResourceStringTable.GetString(53012), AgentLog.Read(log));
+            // The stop ends the uploads for good; the other tests run them again.
+            typeof(DocumentSync).GetField("BackupUploadStopRequested", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
         }
 
         [Fact]

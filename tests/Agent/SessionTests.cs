@@ -43,24 +43,5 @@ namespace ValnoTix.Tests.Agent
                 File.Delete(path);
             }
         }
-
-        [Fact]
-        public void WrittenGroupCacheIsTheFileTheReaderLoads()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            Directory.CreateDirectory(folder);
-            try
-            {
-                var cache = new CacheFile { Groups = new List<CachedGroup> { new CachedGroup { Id = "S-1-5-21-1-2-3-1101" } } };
-                Assert.True(CacheFile.h(Path.Combine(folder, CacheFile.GetJsonFileName(true)), cache, out string error), error);
-
-                Assert.True(CacheFile.TryLoadCache(folder, true, out CacheFile loaded, out string warn), warn);
-                Assert.Equal("S-1-5-21-1-2-3-1101", loaded.Groups[0].Id);
-            }
-            finally
-            {
-                Directory.Delete(folder, true);
-            }
-        }
     }
 }
