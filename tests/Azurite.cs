@@ -34,11 +34,17 @@ namespace ValnoTix.Tests
         public static void ConfigureSas()
         {
             AzureStorageConfig.BlobEndpointFormat = EndpointFormat;
-            AzureStorageConfig.ConfigureSas((account, container) => "?" + new BlobSasBuilder(BlobContainerSasPermissions.All, DateTimeOffset.UtcNow.AddHours(1))
+            AzureStorageConfig.ConfigureSas((account, container) => "?" + ContainerSas(container));
+        }
+
+        /// <summary>A SAS token for one container of the development account, signed by its key.</summary>
+        public static string ContainerSas(string container)
+        {
+            return new BlobSasBuilder(BlobContainerSasPermissions.All, DateTimeOffset.UtcNow.AddHours(1))
             {
                 BlobContainerName = container,
                 Resource = "c"
-            }.ToSasQueryParameters(new StorageSharedKeyCredential(account, Key)));
+            }.ToSasQueryParameters(new StorageSharedKeyCredential(Account, Key)).ToString();
         }
     }
 }

@@ -3,20 +3,24 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.Reflection;
+using System.Security.Cryptography.X509Certificates;
 using System.Xml;
+using ValnoTix.Storage;
+using ValnoTix.Storage.Security;
 
 namespace NorreVik
 {
     /// <summary>
     /// Loads the agent's settings file (ServiceFileManager.ConfigFilePath) at startup:
     /// &lt;NorreVik&gt;
-    ///   &lt;LauncherPath/&gt; &lt;EncryptedPassword/&gt;
+    ///   &lt;LauncherPath/&gt; &lt;EncryptedPassword/&gt; &lt;AzureConfig/&gt;
     ///   &lt;Settings2&gt; one element per Settings2 property, named as the property &lt;/Settings2&gt;
     ///   &lt;SharedLists&gt; &lt;ConnectionSettings Host Endpoint Token Domain Timeout IsEnabled&gt;
     ///     &lt;RuleEntry Label IsActive/&gt; &lt;/ConnectionSettings&gt; &lt;/SharedLists&gt;
     /// &lt;/NorreVik&gt;
     /// A missing or broken file leaves the defaults and is logged. An empty launcher path means the
-    /// agent's own data folder.
+    /// agent's own data folder. AzureConfig holds the Azure storage settings (AzureConfigBlob),
+    /// encrypted like the stored password; without it azure:// paths stay unconfigured.
     /// </summary>
     internal static class ServiceBootstrap2
     {
@@ -33,6 +37,7 @@ namespace NorreVik
 
                 NorreVik.LauncherPath = ReadText(root, "LauncherPath");
                 ServiceCredentials.EncryptedPassword = ReadText(root, "EncryptedPassword");
+                ConfigureAzureStorage(ReadText(root, "AzureConfig"));
 
                 XmlNode settings = root.SelectSingleNode("Settings2");
                 if (settings != null)
@@ -98,6 +103,43 @@ namespace NorreVik
             foreach (XmlElement entry in element.SelectNodes("RuleEntry"))
                 settings.Entries.Add(new RuleEntry { Label = entry.GetAttribute("Label"), IsActive = ReadBool(entry, "IsActive") });
             return settings;
+        }
+
+        /// <summary>
+        /// SAS mode gives each of the four containers its own token; certificate mode signs in with
+        /// the certificate of that thumbprint from the machine's store.
+        /// </summary>
+        private static void ConfigureAzureStorage(string payload)
+        {
+            if (string.IsNullOrEmpty(payload))
+                return;
+            AzureConfigBlob.AzureSettings azure;
+            if (!AzureConfigBlob.TryUnpack(LicenseChecker.DecryptPayload(payload), out azure))
+            {
+                NorreVik.MainLog.WriteEntry(ServiceFileManager.ConfigFilePath + ": AzureConfig is not an Azure storage configuration", EventLogEntryType.Warning);
+                return;
+            }
+            if (azure.Mode == AzureConfigBlob.AuthMode.Sas)
+            {
+                Dictionary<string, string> tokens = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                tokens[azure.MachineGroupsContainer] = azure.MachineGroupsSas;
+                tokens[azure.PublishingContainer] = azure.PublishingSas;
+                tokens[azure.ContentContainer] = azure.ContentSas;
+                if (!string.IsNullOrEmpty(azure.InventoryContainer))
+                    tokens[azure.InventoryContainer] = azure.InventorySas;
+                AzureStorageConfig.ConfigureSas((account, container) =>
+                    string.Equals(account, azure.StorageAccount, StringComparison.OrdinalIgnoreCase) && tokens.TryGetValue(container, out string sas) ? sas : null);
+                return;
+            }
+            using (X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine))
+            {
+                store.Open(OpenFlags.ReadOnly);
+                X509Certificate2Collection found = store.Certificates.Find(X509FindType.FindByThumbprint, azure.CertThumbprint, false);
+                if (found.Count == 0)
+                    NorreVik.MainLog.WriteEntry(ServiceFileManager.ConfigFilePath + ": AzureConfig certificate " + azure.CertThumbprint + " is not in the machine's store", EventLogEntryType.Warning);
+                else
+                    AzureStorageConfig.ConfigureClientCertificate(azure.TenantId, azure.ClientId, found[0]);
+            }
         }
 
         private static bool ReadBool(XmlElement element, string name)

@@ -4,6 +4,7 @@ using System.Text;
 using System.Xml;
 using NorreVik;
 using ValnoTix.Storage;
+using ValnoTix.Storage.Security;
 using ValnoTix.Tests.Storage;
 using Xunit;
 
@@ -49,6 +50,35 @@ namespace ValnoTix.Tests.Agent
             PathConfiguration.SettingsPath = StoragePath.Combine(tag, new[] { S(7681), Environment.MachineName, S(507) });
             PathConfiguration.StatePath = StoragePath.Combine(tag, new[] { S(7681), Environment.MachineName, S(494) });
             PathConfiguration.WorkingDirectory = StoragePath.Combine(tag, new[] { S(7681), Environment.MachineName, S(450) });
+        }
+
+        /// <summary>
+        /// The agent's settings file with Azure storage settings in SAS mode, the container's token
+        /// among them, loaded as the start loads it; the shipped file is put back.
+        /// </summary>
+        private static void LoadAzureSettings(string container)
+        {
+            string shipped = File.ReadAllText(ServiceFileManager.ConfigFilePath);
+            string launcher = global::NorreVik.NorreVik.LauncherPath;
+            try
+            {
+                var document = new XmlDocument();
+                document.LoadXml(shipped);
+                document.DocumentElement.AppendChild(document.CreateElement("AzureConfig")).InnerText = PayloadCipher.Encrypt(AzureConfigBlob.Pack(new AzureConfigBlob.AzureSettings
+                {
+                    Mode = AzureConfigBlob.AuthMode.Sas, StorageAccount = Azurite.Account,
+                    MachineGroupsContainer = "groups", PublishingContainer = "publishing", ContentContainer = container, InventoryContainer = "inventory",
+                    MachineGroupsSas = "sv=0", PublishingSas = "sv=0", ContentSas = Azurite.ContainerSas(container), InventorySas = "sv=0"
+                }));
+                document.Save(ServiceFileManager.ConfigFilePath);
+                AzureStorageConfig.BlobEndpointFormat = Azurite.EndpointFormat;
+                ServiceBootstrap2.LoadStartupConfiguration();
+            }
+            finally
+            {
+                File.WriteAllText(ServiceFileManager.ConfigFilePath, shipped);
+                global::NorreVik.NorreVik.LauncherPath = launcher;
+            }
         }
 
         private static void Write(string path, string xml)
@@ -105,8 +135,9 @@ namespace ValnoTix.Tests.Agent
         [Fact]
         public void SessionExportCommandOnAzureReplacesTheUserLog()
         {
-            Azurite.ConfigureSas();
-            UseRoot("azure://" + Azurite.Account + "/" + Azurite.NewContainer());
+            string container = Azurite.NewContainer();
+            LoadAzureSettings(container);
+            UseRoot("azure://" + Azurite.Account + "/" + container);
             Write(PathConfiguration.StatePath, "<" + S(93212) + "><UserLog><USERLOG>earlier</USERLOG></UserLog></" + S(93212) + ">");
 
             RunCommand(PayloadCipher.Encrypt(S(77606)));
