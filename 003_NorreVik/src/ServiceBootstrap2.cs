@@ -5,6 +5,7 @@ using System.Globalization;
 using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml;
+using NorreVik.Authentication;
 using ValnoTix.Storage;
 using ValnoTix.Storage.Security;
 
@@ -107,7 +108,8 @@ namespace NorreVik
 
         /// <summary>
         /// SAS mode gives each of the four containers its own token; certificate mode signs in with
-        /// the certificate of that thumbprint from the machine's store.
+        /// the certificate of that thumbprint from the machine's store. Either way the machine
+        /// groups container is probed once.
         /// </summary>
         private static void ConfigureAzureStorage(string payload)
         {
@@ -129,6 +131,7 @@ namespace NorreVik
                     tokens[azure.InventoryContainer] = azure.InventorySas;
                 AzureStorageConfig.ConfigureSas((account, container) =>
                     string.Equals(account, azure.StorageAccount, StringComparison.OrdinalIgnoreCase) && tokens.TryGetValue(container, out string sas) ? sas : null);
+                ReportAccess(StorageAccessResolver.ProbeSasAccess(azure.MachineGroupsSas, azure.MachineGroupsContainer, azure.StorageAccount));
                 return;
             }
             using (X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine))
@@ -138,8 +141,20 @@ namespace NorreVik
                 if (found.Count == 0)
                     NorreVik.MainLog.WriteEntry(ServiceFileManager.ConfigFilePath + ": AzureConfig certificate " + azure.CertThumbprint + " is not in the machine's store", EventLogEntryType.Warning);
                 else
+                {
                     AzureStorageConfig.ConfigureClientCertificate(azure.TenantId, azure.ClientId, found[0]);
+                    ReportAccess(StorageAccessResolver.ProbeCertificateAccess(azure.ClientId, azure.TenantId, azure.CertThumbprint, azure.MachineGroupsContainer, azure.StorageAccount));
+                }
             }
+        }
+
+        /// <summary>
+        /// Logs why the configured storage cannot be reached; a reachable one is not logged.
+        /// </summary>
+        private static void ReportAccess(StorageAccessResolver.AccessResult access)
+        {
+            if (!access.Succeeded)
+                NorreVik.MainLog.WriteEntry(ServiceFileManager.ConfigFilePath + ": " + access.Message, EventLogEntryType.Warning);
         }
 
         private static bool ReadBool(XmlElement element, string name)

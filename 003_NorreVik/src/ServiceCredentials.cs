@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Security;
+using NorreVik.Authentication;
 using ValnoTix.Storage.Security;
 
 namespace NorreVik
@@ -41,6 +42,10 @@ namespace NorreVik
             // Returns without clearing Password when parsing fails, so the plain value stays in
             // memory in that case.
             if (!ParseCredentials(plain)) return;
+            // The launcher share is checked once with these credentials; a failure is only logged.
+            StorageAccessResolver.AccessResult share = StorageAccessResolver.ResolveFileShareAccess(plain, NorreVik.LauncherPath);
+            if (!share.Succeeded)
+                NorreVik.MainLog.WriteEntry(share.Message, EventLogEntryType.Warning);
             if (NorreVik.SuppressLogs)
             {
                 NorreVik.MainLog.WriteEntryWithId(ResourceStringTable.GetString(58699) + UserName + ResourceStringTable.GetString(79481) + Domain, EventLogEntryType.Warning, ConstantTable.e(687));

@@ -52,11 +52,20 @@ namespace ValnoTix.Tests.Agent
             PathConfiguration.WorkingDirectory = StoragePath.Combine(tag, new[] { S(7681), Environment.MachineName, S(450) });
         }
 
+        [Fact]
+        public void AzureSettingsWhoseGroupsContainerRefusesTheTokenAreLogged()
+        {
+            long log = AgentLog.Enable();
+            LoadAzureSettings(Azurite.NewContainer(), "sv=0");
+            Assert.Contains(ServiceFileManager.ConfigFilePath + ": azure-auth-", AgentLog.Read(log));
+        }
+
         /// <summary>
-        /// The agent's settings file with Azure storage settings in SAS mode, the container's token
-        /// among them, loaded as the start loads it; the shipped file is put back.
+        /// The agent's settings file with Azure storage settings in SAS mode, the machine groups
+        /// container and its token among them, loaded as the start loads it; the shipped file is put
+        /// back.
         /// </summary>
-        private static void LoadAzureSettings(string container)
+        private static void LoadAzureSettings(string container, string sas)
         {
             string shipped = File.ReadAllText(ServiceFileManager.ConfigFilePath);
             string launcher = global::NorreVik.NorreVik.LauncherPath;
@@ -67,8 +76,8 @@ namespace ValnoTix.Tests.Agent
                 document.DocumentElement.AppendChild(document.CreateElement("AzureConfig")).InnerText = PayloadCipher.Encrypt(AzureConfigBlob.Pack(new AzureConfigBlob.AzureSettings
                 {
                     Mode = AzureConfigBlob.AuthMode.Sas, StorageAccount = Azurite.Account,
-                    MachineGroupsContainer = "groups", PublishingContainer = "publishing", ContentContainer = container, InventoryContainer = "inventory",
-                    MachineGroupsSas = "sv=0", PublishingSas = "sv=0", ContentSas = Azurite.ContainerSas(container), InventorySas = "sv=0"
+                    MachineGroupsContainer = container, PublishingContainer = "publishing", ContentContainer = "content", InventoryContainer = "inventory",
+                    MachineGroupsSas = sas, PublishingSas = "sv=0", ContentSas = "sv=0", InventorySas = "sv=0"
                 }));
                 document.Save(ServiceFileManager.ConfigFilePath);
                 AzureStorageConfig.BlobEndpointFormat = Azurite.EndpointFormat;
@@ -136,7 +145,7 @@ namespace ValnoTix.Tests.Agent
         public void SessionExportCommandOnAzureReplacesTheUserLog()
         {
             string container = Azurite.NewContainer();
-            LoadAzureSettings(container);
+            LoadAzureSettings(container, Azurite.ContainerSas(container));
             UseRoot("azure://" + Azurite.Account + "/" + container);
             Write(PathConfiguration.StatePath, "<" + S(93212) + "><UserLog><USERLOG>earlier</USERLOG></UserLog></" + S(93212) + ">");
 
