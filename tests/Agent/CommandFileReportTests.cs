@@ -160,6 +160,26 @@ namespace ValnoTix.Tests.Agent
         }
 
         [Fact]
+        public void RestartTimerPushesTheSessionStateIntoTheMachinesStateFile()
+        {
+            Write(PathConfiguration.StatePath, "<" + S(93212) + "><UserLog><USERLOG>earlier</USERLOG></UserLog></" + S(93212) + ">");
+            bool console = global::NorreVik.NorreVik.IsConsoleMode;
+            global::NorreVik.NorreVik.IsConsoleMode = true;
+            try
+            {
+                new global::NorreVik.NorreVik().OnRestartTimerElapsed(null, null);
+                // The timer's work runs on its own thread and saves the file when done.
+                for (int i = 0; i < 100 && File.ReadAllText(PathConfiguration.StatePath).Contains("earlier"); i++)
+                    System.Threading.Thread.Sleep(100);
+                Assert.Null(State().SelectSingleNode("//USERLOG"));
+            }
+            finally
+            {
+                global::NorreVik.NorreVik.IsConsoleMode = console;
+            }
+        }
+
+        [Fact]
         public void ShellAppsCommandDropsTheEarlierEntryAndStopsAtPowerShell()
         {
             Write(PathConfiguration.StatePath, "<" + S(93212) + "><" + S(67615) + ">earlier</" + S(67615) + "></" + S(93212) + ">");

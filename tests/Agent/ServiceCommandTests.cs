@@ -107,6 +107,18 @@ namespace ValnoTix.Tests.Agent
         }
 
         [Fact]
+        public void BootPurgeEmptiesTheAppvPackageStore()
+        {
+            string package = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "App-V", Guid.NewGuid().ToString());
+            Directory.CreateDirectory(Path.Combine(package, "Root"));
+            File.WriteAllText(Path.Combine(package, "Root", "app.exe"), "");
+
+            ServiceJobs.PurgeAppvDirectory();
+
+            Assert.False(Directory.Exists(package));
+        }
+
+        [Fact]
         public void BootRemovesTheAttachedMsixPackagesAndKeepsInstalledOnesAndFrameworks()
         {
             string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
