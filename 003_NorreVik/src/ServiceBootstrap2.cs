@@ -14,14 +14,15 @@ namespace NorreVik
     /// <summary>
     /// Loads the agent's settings file (ServiceFileManager.ConfigFilePath) at startup:
     /// &lt;NorreVik&gt;
-    ///   &lt;LauncherPath/&gt; &lt;EncryptedPassword/&gt; &lt;AzureConfig/&gt;
+    ///   &lt;LauncherPath/&gt; &lt;EncryptedPassword/&gt; &lt;AzureConfig/&gt; &lt;SessionMode/&gt;
     ///   &lt;Settings2&gt; one element per Settings2 property, named as the property &lt;/Settings2&gt;
     ///   &lt;SharedLists&gt; &lt;ConnectionSettings Host Endpoint Token Domain Timeout IsEnabled&gt;
     ///     &lt;RuleEntry Label IsActive/&gt; &lt;/ConnectionSettings&gt; &lt;/SharedLists&gt;
     /// &lt;/NorreVik&gt;
     /// A missing or broken file leaves the defaults and is logged. An empty launcher path means the
     /// agent's own data folder. AzureConfig holds the Azure storage settings (AzureConfigBlob),
-    /// encrypted like the stored password; without it azure:// paths stay unconfigured.
+    /// encrypted like the stored password; without it azure:// paths stay unconfigured. SessionMode
+    /// is read at start by ServiceJobs.ReadConfigFile when Settings2.IsMirrored is set.
     /// </summary>
     internal static class ServiceBootstrap2
     {

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Xml;
 using Microsoft.Win32;
 using Windows.Management.Deployment;
 
@@ -99,8 +100,8 @@ namespace NorreVik
         private const string BootCleanupValueName = "BootCleanupRunning";
 
         /// <summary>
-        /// The session mode written in the local configuration file (its first non-empty line);
-        /// the current mode when the file is missing or empty.
+        /// The session mode written in the agent's settings file (its SessionMode element); the
+        /// current mode when the file or the element is missing or empty.
         /// </summary>
         internal static string ReadConfigFile()
         {
@@ -108,9 +109,11 @@ namespace NorreVik
             {
                 if (File.Exists(ServiceFileManager.ConfigFilePath))
                 {
-                    string line = File.ReadLines(ServiceFileManager.ConfigFilePath).Select(l => l.Trim()).FirstOrDefault(l => l.Length > 0);
-                    if (line != null)
-                        return line;
+                    XmlDocument document = new XmlDocument();
+                    document.Load(ServiceFileManager.ConfigFilePath);
+                    string mode = document.DocumentElement.SelectSingleNode("SessionMode")?.InnerText.Trim();
+                    if (!string.IsNullOrEmpty(mode))
+                        return mode;
                 }
             }
             catch (Exception ex)

@@ -107,6 +107,26 @@ namespace ValnoTix.Tests.Agent
         }
 
         [Fact]
+        public void BootSessionModeComesFromTheSettingsFileOrStaysAsItWas()
+        {
+            string shipped = File.ReadAllText(ServiceFileManager.ConfigFilePath);
+            try
+            {
+                Assert.Equal(global::NorreVik.NorreVik.SessionMode, ServiceJobs.ReadConfigFile());
+
+                var document = new System.Xml.XmlDocument();
+                document.LoadXml(shipped);
+                document.DocumentElement.AppendChild(document.CreateElement("SessionMode")).InnerText = ResourceStringTable.GetString(65485);
+                document.Save(ServiceFileManager.ConfigFilePath);
+                Assert.Equal(ResourceStringTable.GetString(65485), ServiceJobs.ReadConfigFile());
+            }
+            finally
+            {
+                File.WriteAllText(ServiceFileManager.ConfigFilePath, shipped);
+            }
+        }
+
+        [Fact]
         public void BootPurgeEmptiesTheAppvPackageStore()
         {
             string package = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "App-V", Guid.NewGuid().ToString());
