@@ -266,55 +266,58 @@ namespace EvdeZa
             await Task.Run(() => HandleWorkspaceForegroundRefresh());
         }
 
-        private void HandleWorkspaceForegroundRefresh()
+        /// <summary>
+        /// Leaves the per-user marker file and sends the service its custom command; returns the
+        /// cancel reason, or null when both were done. RefreshWindowSmall asks the same way.
+        /// </summary>
+        internal static string RequestRefresh()
         {
-            bool performedAnyForegroundRefresh = true;
             try
             {
                 // Ensure the local agent folder exists
-                if (System.IO.Directory.Exists(LocalAgentFolder))
-                {
-                    // The file name ends with the raw user name. The pipe name in
-                    // ListenForRefreshToFinish uses the lower-cased user name instead.
-                    userRefreshFile = LocalAgentFolder + @"\refresh-pending-for-user-" + Environment.UserName;
+                if (!System.IO.Directory.Exists(LocalAgentFolder))
+                    return ResourceStringTable.LookupString(1117);
 
-                    // Create the file if it doesn't exist
-                    if (!System.IO.File.Exists(userRefreshFile))
-                    {
-                        System.IO.File.Create(userRefreshFile).Close();
-                    }
-                }
-                else
+                // The file name ends with the raw user name. The pipe name in
+                // ListenForRefreshToFinish uses the lower-cased user name instead.
+                userRefreshFile = LocalAgentFolder + @"\refresh-pending-for-user-" + Environment.UserName;
+
+                // Create the file if it doesn't exist
+                if (!System.IO.File.Exists(userRefreshFile))
                 {
-                    performedAnyForegroundRefresh = false;
-                    cancelReason = ResourceStringTable.LookupString(1117);
+                    System.IO.File.Create(userRefreshFile).Close();
                 }
             }
             catch (Exception ex)
             {
-                performedAnyForegroundRefresh = false;
-                cancelReason = ResourceStringTable.LookupString(1459) + ex.Message;
+                return ResourceStringTable.LookupString(1459) + ex.Message;
             }
 
             // Start the ValnoTix Workspace Refresh service
-            if (performedAnyForegroundRefresh)
+            try
             {
-                try
+                using (ServiceController serviceController = new ServiceController("EvdeZa"))
                 {
-                    using (ServiceController serviceController = new ServiceController("EvdeZa"))
-                    {
-                        // Custom service control codes must be between 128 and 255. Any failure,
-                        // such as the service being missing or access being denied, is turned into
-                        // a cancel reason rather than thrown.
-                        serviceController.ExecuteCommand(128);
-                    }
-                }
-                catch
-                {
-                    performedAnyForegroundRefresh = false;
-                    cancelReason = "Workspace Refresh service could not be refreshed from the GUI.";
+                    // Custom service control codes must be between 128 and 255. Any failure,
+                    // such as the service being missing or access being denied, is turned into
+                    // a cancel reason rather than thrown.
+                    serviceController.ExecuteCommand(128);
                 }
             }
+            catch
+            {
+                return "Workspace Refresh service could not be refreshed from the GUI.";
+            }
+
+            return null;
+        }
+
+        private void HandleWorkspaceForegroundRefresh()
+        {
+            string reason = RequestRefresh();
+            bool performedAnyForegroundRefresh = reason == null;
+            if (!performedAnyForegroundRefresh)
+                cancelReason = reason;
 
             if (performedAnyForegroundRefresh)
             {

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
-using System.ServiceProcess;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -105,7 +104,7 @@ namespace EvdeZa
             statusIcon.Visibility = Visibility.Collapsed;
             progressBar.Visibility = Visibility.Visible;
 
-            string cancelReason = await Task.Run(() => RequestRefresh());
+            string cancelReason = await Task.Run(() => MainWindow.RequestRefresh());
             if (cancelReason != null)
             {
                 refreshText.Text = ResourceStringTable.LookupString(184) + cancelReason;
@@ -121,41 +120,6 @@ namespace EvdeZa
 
             refreshText.Text = finishedWithWarnings.Value ? Strings.RefreshFinishedWithWarnings : Strings.RefreshFinishedSuccessfully;
             return ShowStatus(!finishedWithWarnings.Value);
-        }
-
-        /// <summary>
-        /// Leaves the per-user marker file and sends the service its custom command; returns the
-        /// cancel reason, or null when both were done.
-        /// </summary>
-        private static string RequestRefresh()
-        {
-            try
-            {
-                if (!Directory.Exists(MainWindow.LocalAgentFolder))
-                    return ResourceStringTable.LookupString(1117);
-
-                string userRefreshFile = MainWindow.LocalAgentFolder + @"\refresh-pending-for-user-" + Environment.UserName;
-                if (!File.Exists(userRefreshFile))
-                    File.Create(userRefreshFile).Close();
-            }
-            catch (Exception ex)
-            {
-                return ResourceStringTable.LookupString(1459) + ex.Message;
-            }
-
-            try
-            {
-                using (ServiceController serviceController = new ServiceController("EvdeZa"))
-                {
-                    serviceController.ExecuteCommand(128);
-                }
-            }
-            catch
-            {
-                return "Workspace Refresh service could not be refreshed from the GUI.";
-            }
-
-            return null;
         }
 
         /// <summary>
