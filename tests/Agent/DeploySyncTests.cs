@@ -40,16 +40,20 @@ namespace ValnoTix.Tests.Agent
         // A package folder with its manifest; returns the manifest path.
         private string WritePackage(string folder, string name, string version)
         {
-            string path = Path.Combine(root, folder);
+            return WriteManifest(Path.Combine(root, folder), name, version, false);
+        }
+
+        internal static string WriteManifest(string path, string name, string version, bool framework)
+        {
             Directory.CreateDirectory(path);
             File.WriteAllText(Path.Combine(path, "AppxManifest.xml"),
                 "<Package xmlns=\"http://schemas.microsoft.com/appx/manifest/foundation/windows10\">" +
                 "<Identity Name=\"" + name + "\" Publisher=\"CN=Contoso\" Version=\"" + version + "\" ProcessorArchitecture=\"x64\"/>" +
-                "<Properties/></Package>");
+                "<Properties><Framework>" + framework.ToString().ToLowerInvariant() + "</Framework></Properties></Package>");
             return Path.Combine(path, "AppxManifest.xml");
         }
 
-        private static string Stage(string manifest)
+        internal static string Stage(string manifest)
         {
             PackageManager manager = new PackageManager();
             new DeploymentWaiter(manager.StagePackageAsync(new Uri(manifest), null, DeploymentOptions.None)).WaitOrCancel(TimeSpan.FromSeconds(30));

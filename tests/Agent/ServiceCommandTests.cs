@@ -146,9 +146,9 @@ namespace ValnoTix.Tests.Agent
             try
             {
                 ServiceBootstrap.AdapterName = Path.Combine(folder, "root");
-                string attached = StagePackage(Path.Combine(folder, "image", "Contoso.Attached"), "Contoso.Attached", false);
-                string framework = StagePackage(Path.Combine(folder, "image", "Contoso.Runtime"), "Contoso.Runtime", true);
-                string installed = StagePackage(Path.Combine(folder, "root", "Contoso.Installed"), "Contoso.Installed", false);
+                string attached = DeploySyncTests.Stage(DeploySyncTests.WriteManifest(Path.Combine(folder, "image", "Contoso.Attached"), "Contoso.Attached", "1.0.0.0", false));
+                string framework = DeploySyncTests.Stage(DeploySyncTests.WriteManifest(Path.Combine(folder, "image", "Contoso.Runtime"), "Contoso.Runtime", "1.0.0.0", true));
+                string installed = DeploySyncTests.Stage(DeploySyncTests.WriteManifest(Path.Combine(folder, "root", "Contoso.Installed"), "Contoso.Installed", "1.0.0.0", false));
 
                 ServiceJobs.RemoveMsixPackages();
 
@@ -235,20 +235,6 @@ namespace ValnoTix.Tests.Agent
                 File.Delete(pending);
                 global::NorreVik.NorreVik.IsConsoleMode = console;
             }
-        }
-
-        private static string StagePackage(string folder, string name, bool framework)
-        {
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "AppxManifest.xml"),
-                "<Package xmlns=\"http://schemas.microsoft.com/appx/manifest/foundation/windows10\">" +
-                "<Identity Name=\"" + name + "\" Publisher=\"CN=Contoso\" Version=\"1.0.0.0\" ProcessorArchitecture=\"x64\" />" +
-                "<Properties><Framework>" + framework.ToString().ToLowerInvariant() + "</Framework></Properties></Package>");
-            var manager = new PackageManager();
-            var operation = manager.StagePackageAsync(new Uri(Path.Combine(folder, "AppxManifest.xml")), null, DeploymentOptions.None);
-            for (int i = 0; i < 100 && operation.Status == Windows.Foundation.AsyncStatus.Started; i++)
-                Thread.Sleep(20);
-            return manager.FindPackages().Single(p => p.Id.Name == name).Id.FullName;
         }
     }
 }
