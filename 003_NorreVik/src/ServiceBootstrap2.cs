@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
+using System.Threading;
 using System.Xml;
 using NorreVik.Authentication;
 using ValnoTix.Storage;
@@ -132,7 +133,7 @@ namespace NorreVik
                     tokens[azure.InventoryContainer] = azure.InventorySas;
                 AzureStorageConfig.ConfigureSas((account, container) =>
                     string.Equals(account, azure.StorageAccount, StringComparison.OrdinalIgnoreCase) && tokens.TryGetValue(container, out string sas) ? sas : null);
-                ReportAccess(StorageAccessResolver.ProbeSasAccess(azure.MachineGroupsSas, azure.MachineGroupsContainer, azure.StorageAccount));
+                ReportAccess(() => StorageAccessResolver.ProbeSasAccess(azure.MachineGroupsSas, azure.MachineGroupsContainer, azure.StorageAccount));
                 return;
             }
             using (X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine))
@@ -144,18 +145,23 @@ namespace NorreVik
                 else
                 {
                     AzureStorageConfig.ConfigureClientCertificate(azure.TenantId, azure.ClientId, found[0]);
-                    ReportAccess(StorageAccessResolver.ProbeCertificateAccess(azure.ClientId, azure.TenantId, azure.CertThumbprint, azure.MachineGroupsContainer, azure.StorageAccount));
+                    ReportAccess(() => StorageAccessResolver.ProbeCertificateAccess(azure.ClientId, azure.TenantId, azure.CertThumbprint, azure.MachineGroupsContainer, azure.StorageAccount));
                 }
             }
         }
 
         /// <summary>
-        /// Logs why the configured storage cannot be reached; a reachable one is not logged.
+        /// Runs the probe on its own thread, so the start does not wait on the network, and logs
+        /// why the configured storage cannot be reached; a reachable one is not logged.
         /// </summary>
-        private static void ReportAccess(StorageAccessResolver.AccessResult access)
+        internal static void ReportAccess(Func<StorageAccessResolver.AccessResult> probe)
         {
-            if (!access.Succeeded)
-                NorreVik.MainLog.WriteEntry(ServiceFileManager.ConfigFilePath + ": " + access.Message, EventLogEntryType.Warning);
+            new Thread(() =>
+            {
+                StorageAccessResolver.AccessResult access = probe();
+                if (!access.Succeeded)
+                    NorreVik.MainLog.WriteEntry(ServiceFileManager.ConfigFilePath + ": " + access.Message, EventLogEntryType.Warning);
+            }) { IsBackground = true }.Start();
         }
 
         private static bool ReadBool(XmlElement element, string name)

@@ -43,9 +43,7 @@ namespace NorreVik
             // memory in that case.
             if (!ParseCredentials(plain)) return;
             // The launcher share is checked once with these credentials; a failure is only logged.
-            StorageAccessResolver.AccessResult share = StorageAccessResolver.ResolveFileShareAccess(plain, NorreVik.LauncherPath);
-            if (!share.Succeeded)
-                NorreVik.MainLog.WriteEntry(share.Message, EventLogEntryType.Warning);
+            ServiceBootstrap2.ReportAccess(() => StorageAccessResolver.ResolveFileShareAccess(plain, NorreVik.LauncherPath));
             if (NorreVik.SuppressLogs)
             {
                 NorreVik.MainLog.WriteEntryWithId(ResourceStringTable.GetString(58699) + UserName + ResourceStringTable.GetString(79481) + Domain, EventLogEntryType.Warning, ConstantTable.e(687));

@@ -57,6 +57,9 @@ namespace ValnoTix.Tests.Agent
         {
             long log = AgentLog.Enable();
             LoadAzureSettings(Azurite.NewContainer(), "sv=0");
+            // The probe runs on its own thread.
+            for (int i = 0; i < 100 && !AgentLog.Read(log).Contains(ServiceFileManager.ConfigFilePath + ": azure-auth-"); i++)
+                System.Threading.Thread.Sleep(100);
             Assert.Contains(ServiceFileManager.ConfigFilePath + ": azure-auth-", AgentLog.Read(log));
         }
 
