@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using DorriTra;
 using NorreVik;
+using ValnoTix.Storage.Branding;
 using Windows.ApplicationModel;
 using Windows.Foundation;
 using Windows.Management.Deployment;
@@ -59,7 +60,8 @@ namespace ValnoTix.Tests.DorriTra
         {
             string file = Path.GetTempFileName();
             File.WriteAllText(file, E(21524,
-                E(21291, E(21277, "pc1"), E(21323), E(21628, E(21651, "5"), E(21709, "false")))).ToString());
+                E(21291, E(21277, "pc1"), E(21323), E(21628, E(21651, "5"), E(21709, "false"),
+                    new XElement(BrandingSettings.NodeName, new XElement("AccentColor", "#FF112233"))))).ToString());
             StorageWatcher agent = new StorageWatcher(StringLookup.ju(21516), file);
             agent.Start();
             try
@@ -70,6 +72,7 @@ namespace ValnoTix.Tests.DorriTra
 
                 Assert.Equal(IntegerLookup.ju(19), config.RefreshInterval);
                 Assert.False(config.IsEnabled);
+                Assert.Equal("#FF112233", config.Branding.AccentColor);
             }
             finally
             {

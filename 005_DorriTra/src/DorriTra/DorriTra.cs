@@ -69,7 +69,9 @@ namespace DorriTra
             {
                 // Branding is parsed on its own, so it stays null if this throws, while the
                 // settings below are still read from the same text.
-                config.Branding = BrandingSettings.FromMachineGroupsXml(xml);
+                XmlDocument brandingDoc = new XmlDocument { XmlResolver = null };
+                brandingDoc.LoadXml(xml);
+                config.Branding = BrandingSettings.FromBrandingNode(brandingDoc.SelectSingleNode("//" + BrandingSettings.NodeName));
             }
             catch
             {
