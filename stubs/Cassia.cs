@@ -1,6 +1,7 @@
 // Stand-in for the outside library Cassia (a .NET wrapper of the Windows Terminal Services API;
 // no served package gives it). Only the members the agent calls. The local server lists one
-// session: the user running this process, as an active session with this process's session ID.
+// session: the user running this process, as an active session with this process's session ID,
+// logged on when this process started.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -21,6 +22,8 @@ namespace Cassia
         NTAccount UserAccount { get; }
 
         ConnectionState ConnectionState { get; }
+
+        DateTime? LoginTime { get; }
     }
 
     public interface ITerminalServer : IDisposable
@@ -64,7 +67,7 @@ namespace Cassia
             {
                 return current;
             }
-            return new TerminalServicesSession(sessionId, null, ConnectionState.Disconnected);
+            return new TerminalServicesSession(sessionId, null, ConnectionState.Disconnected, null);
         }
 
         public void Dispose()
@@ -83,17 +86,18 @@ namespace Cassia
                 sessionId = 0;
             }
             var account = new NTAccount(Environment.UserDomainName, Environment.UserName);
-            return new TerminalServicesSession(sessionId, account, ConnectionState.Active);
+            return new TerminalServicesSession(sessionId, account, ConnectionState.Active, Process.GetCurrentProcess().StartTime);
         }
     }
 
     internal sealed class TerminalServicesSession : ITerminalServicesSession
     {
-        internal TerminalServicesSession(int sessionId, NTAccount userAccount, ConnectionState connectionState)
+        internal TerminalServicesSession(int sessionId, NTAccount userAccount, ConnectionState connectionState, DateTime? loginTime)
         {
             SessionId = sessionId;
             UserAccount = userAccount;
             ConnectionState = connectionState;
+            LoginTime = loginTime;
         }
 
         public int SessionId { get; }
@@ -101,5 +105,7 @@ namespace Cassia
         public NTAccount UserAccount { get; }
 
         public ConnectionState ConnectionState { get; }
+
+        public DateTime? LoginTime { get; }
     }
 }

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
+using Cassia;
 using Newtonsoft.Json;
 using ValnoTix.Storage;
 
@@ -97,13 +98,18 @@ namespace NorreVik
         private static readonly object SyncRoot = new object();
 
         /// <summary>
-        /// The session's logon time is not known from the session list here, so ticks are 0 and
-        /// markers then match on the session id alone.
+        /// The session's logon time from the session list, in UTC ticks; 0 when the list gives
+        /// none, and markers then match on the session id alone.
         /// </summary>
         internal static long GetSessionLoginTicks(int sessionId, out DateTime? logonUtc)
         {
-            logonUtc = null;
-            return 0;
+            using (ITerminalServer server = new TerminalServicesManager().GetLocalServer())
+            {
+                server.Open();
+                DateTime? logon = server.GetSession(sessionId)?.LoginTime;
+                logonUtc = logon.HasValue ? logon.Value.ToUniversalTime() : (DateTime?)null;
+            }
+            return logonUtc.HasValue ? logonUtc.Value.Ticks : 0;
         }
 
         internal static bool MatchesSession(SessionMarker marker, int sessionId, long loginTicks)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Security.Cryptography;
@@ -165,11 +166,15 @@ namespace ValnoTix.Tests.Agent
             UserStateStorage.WriteStateToPath(manifest, new CaptureManifest { UserAccount = @"CONTOSO\anna", CapturedUtc = DateTime.UtcNow, Sha256 = UserStateStorage.ComputeFileHash(zip, out long size), SizeBytes = size });
             UserStateStorage.WriteStateFile(UserStateStorage.BuildStatePath(@"CONTOSO\anna", key), zip, manifest, DateTime.UtcNow, TimeSpan.Zero, out _);
 
-            SettingsSync.ApplySettings(@"CONTOSO\anna", 3, new SessionRequest { Host = host, User = @"CONTOSO\anna" }, null, false, true, false);
+            // The marker carries the session's logon time from the session list, so an earlier logon
+            // in the same session id (other ticks) does not count as this one.
+            Process process = Process.GetCurrentProcess();
+            SettingsSync.ApplySettings(@"CONTOSO\anna", process.SessionId, new SessionRequest { Host = host, User = @"CONTOSO\anna" }, null, false, true, false);
 
             Assert.True(File.Exists(Path.Combine(hostFolder, key + ResourceStringTable.GetString(186285))));
-            Assert.Contains(siteId, SessionMarkerStore.GetMatchingSessionIds(host, 3, 0));
-            Assert.DoesNotContain(siteId, SessionMarkerStore.GetMatchingSessionIds(host, 4, 0));
+            Assert.Contains(siteId, SessionMarkerStore.GetMatchingSessionIds(host, process.SessionId, process.StartTime.ToUniversalTime().Ticks));
+            Assert.DoesNotContain(siteId, SessionMarkerStore.GetMatchingSessionIds(host, process.SessionId, 0));
+            Assert.DoesNotContain(siteId, SessionMarkerStore.GetMatchingSessionIds(host, process.SessionId + 1, process.StartTime.ToUniversalTime().Ticks));
             Assert.Empty(Directory.GetFiles(hostFolder, key + ResourceStringTable.GetString(182204)));
         }
 
