@@ -1,8 +1,8 @@
 namespace MiviTo
 {
     /// <summary>
-    /// MiviTo's number table. The values are not part of the tree, so the table holds no data: every
-    /// key gives itself, converted to the type asked for.
+    /// MiviTo's number table. It holds no data: every key gives itself, converted to the type asked
+    /// for.
     /// </summary>
     internal static class NumericLookup
     {

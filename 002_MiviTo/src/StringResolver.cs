@@ -1,8 +1,8 @@
 namespace MiviTo
 {
     /// <summary>
-    /// MiviTo's text table. The texts are not part of the tree, so the table holds no data: every id
-    /// gives the placeholder "s" + id, which is a valid XML, file and pipe name.
+    /// MiviTo's text table. It holds no data: every id gives the placeholder "s" + id, which is a
+    /// valid XML, file and pipe name.
     /// </summary>
     internal static class StringResolver
     {

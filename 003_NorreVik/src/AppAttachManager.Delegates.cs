@@ -6,7 +6,7 @@ namespace NorreVik
     internal static partial class AppAttachManager
     {
         /// <summary>
-        /// The lambdas of this class that capture nothing (the decompiled &lt;&gt;c cache). Record
+        /// The lambdas of this class that capture nothing, in one shared instance. Record
         /// kinds and statuses are the table values that SyncAppvItems (.8) and ProcessAppvItem (.3)
         /// use; every ordering key is the record's Label.
         /// </summary>

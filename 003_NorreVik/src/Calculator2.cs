@@ -9,7 +9,7 @@ namespace NorreVik
     internal static class Calculator2
     {
         /// <summary>
-        /// What each kind does is not in the tree yet: the word is logged and left unapplied. It
+        /// No kind is applied: the word is logged and left unapplied. It
         /// returns normally, so the command file is still deleted afterwards.
         /// </summary>
         internal static void Apply(string kind, string command)

@@ -78,7 +78,7 @@ namespace NorreVik
         }
 
         /// <summary>
-        /// What this command does is not in the tree: it is logged and left unapplied.
+        /// This command is logged and left unapplied.
         /// </summary>
         internal static void Start2()
         {

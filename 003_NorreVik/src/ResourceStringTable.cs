@@ -1,8 +1,8 @@
 namespace NorreVik
 {
     /// <summary>
-    /// The agent's text table. The texts are not part of the tree, so the table holds no data: every
-    /// id gives the placeholder "s" + id, which is a valid XML, file, registry and pipe name.
+    /// The agent's text table. It holds no data: every id gives the placeholder "s" + id, which is a
+    /// valid XML, file, registry and pipe name.
     /// </summary>
     internal static class ResourceStringTable
     {

@@ -1,8 +1,7 @@
 namespace EvdeZa
 {
     /// <summary>
-    /// The refresh program's number table. The values are not part of the tree, so the table holds
-    /// no data: every key gives itself.
+    /// The refresh program's number table. It holds no data: every key gives itself.
     /// </summary>
     internal static class IntLookup
     {

@@ -3,8 +3,8 @@ using System;
 namespace DorriTra
 {
     /// <summary>
-    /// The wrapper's number table, read under several names. The values are not part of the tree,
-    /// so the table holds no data: every key gives itself, converted to the type asked for.
+    /// The wrapper's number table, read under several names. It holds no data: every key gives
+    /// itself, converted to the type asked for.
     /// </summary>
     internal static class IntegerLookup
     {

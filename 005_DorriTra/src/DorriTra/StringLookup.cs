@@ -1,9 +1,8 @@
 namespace DorriTra
 {
     /// <summary>
-    /// The wrapper's text table, read under two names. The texts are not part of the tree, so the
-    /// table holds no data: every id gives the placeholder "s" + id, which is a valid XML, file,
-    /// registry and pipe name.
+    /// The wrapper's text table, read under two names. It holds no data: every id gives the
+    /// placeholder "s" + id, which is a valid XML, file, registry and pipe name.
     /// </summary>
     internal static class StringLookup
     {
