@@ -211,8 +211,15 @@ namespace ValnoTix.Tests.Agent
         [Fact]
         public void LogoffCleanupRunsThroughAndReleasesItsGuard()
         {
+            long log = AgentLog.Enable();
             AppControlDeployer.LogOffUserSessions();
 
+            // The stand-in lists one session, so the work waits for none to be left, and no attached
+            // package is pending removal.
+            string logged = AgentLog.Read(log);
+            Assert.Contains(S(203420) + "0", logged);
+            Assert.Contains(S(204490), logged);
+            Assert.Contains(S(197045), logged);
             Assert.False(AppControlDeployer.CleanupRunning);
         }
 
@@ -279,7 +286,8 @@ namespace ValnoTix.Tests.Agent
             {
                 RuntimeInstaller.InstallPendingItems(new List<Item> { new Item { MsixItemTargetLocation = S(16535), MsixItemFullPackageName = childName } }, "test");
 
-                Package runtime = new PackageManager().FindPackages(S(17442), publisher).Single();
+                Package runtime = Assert.Single(new PackageManager().FindPackages(S(17442), publisher));
+                Assert.StartsWith(S(17442) + "_1.4.1.0_", runtime.Id.FullName);
                 AppControlDeployer.RemovePackageIfPresent(runtime.Id.FullName);
             }
             finally

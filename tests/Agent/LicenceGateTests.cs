@@ -124,6 +124,9 @@ namespace ValnoTix.Tests.Agent
 
         internal static string Read(long from)
         {
+            // Nothing is logged yet where the agent has not made its folder.
+            if (!File.Exists(AgentLogger.LogFilePath))
+                return "";
             using (var stream = new FileStream(AgentLogger.LogFilePath, FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite))
             using (var reader = new StreamReader(stream))
             {

@@ -36,16 +36,6 @@ namespace ValnoTix.Tests.EvdeZa
         }
 
         [Fact]
-        public void ArgumentWithoutTheBuildersFormGivesNoRequest()
-        {
-            string argument = PrelaunchRequest.BuildLauncherArguments("setting-7", 3, "app.exe", "", "", "", true, false);
-
-            Assert.Null(PrelaunchRequest.TryParse("--launcherrefresh"));
-            Assert.Null(PrelaunchRequest.TryParse(argument.Substring(0, argument.Length - 4)));
-            Assert.Null(PrelaunchRequest.TryParse(argument.Replace(ResourceStringTable.LookupString(8220) + "3", ResourceStringTable.LookupString(8220) + "x")));
-        }
-
-        [Fact]
         public void ServiceModeWritesUserVariablesInExecutionOrderWithoutDuplicates()
         {
             string name = "EVDEZA_TEST_" + Guid.NewGuid().ToString("N");

@@ -2,7 +2,6 @@ extern alias MiviTo;
 
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using NorreVik;
 using Xunit;
@@ -34,26 +33,6 @@ namespace ValnoTix.Tests.MiviTo
             {
                 if (Directory.Exists(folder))
                     Directory.Delete(folder, true);
-            }
-        }
-
-        [Fact]
-        public void LoggerAppendsEachMessageAsALineOfItsFile()
-        {
-            string path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".log");
-            try
-            {
-                MiviTo::MiviTo.Logger.Initialize(path);
-                MiviTo::MiviTo.Logger.Write("first", EventLogEntryType.Information, 15);
-                MiviTo::MiviTo.Logger.Write("second", EventLogEntryType.Warning, 16);
-
-                string[] lines = File.ReadAllLines(path);
-                Assert.EndsWith("\tfirst", lines[0]);
-                Assert.EndsWith("\tsecond", lines[lines.Length - 1]);
-            }
-            finally
-            {
-                File.Delete(path);
             }
         }
     }

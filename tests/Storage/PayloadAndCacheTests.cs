@@ -12,7 +12,7 @@ namespace ValnoTix.Tests.Storage
     public class PayloadAndCacheTests
     {
         [Fact]
-        public void SasSettingsRoundTripThroughThePayload()
+        public void SasAndCertificateSettingsRoundTripThroughThePayloadAndTheSeparatorAndTruncatedPayloadsAreRejected()
         {
             var settings = new AzureConfigBlob.AzureSettings
             {
@@ -34,24 +34,12 @@ namespace ValnoTix.Tests.Storage
             Assert.Equal(AzureConfigBlob.AuthMode.Sas, back.Mode);
             Assert.Equal("sv=1&sig=d", back.InventorySas);
             Assert.Null(back.TenantId);
-        }
 
-        [Fact]
-        public void CertificateSettingsRejectTheSeparatorAndTruncatedPayloads()
-        {
-            var settings = new AzureConfigBlob.AzureSettings
-            {
-                Mode = AzureConfigBlob.AuthMode.Certificate,
-                StorageAccount = "acct",
-                MachineGroupsContainer = "mg",
-                PublishingContainer = "pub",
-                ContentContainer = "con",
-                InventoryContainer = "inv",
-                TenantId = "t",
-                ClientId = "c",
-                CertThumbprint = "AB"
-            };
-            string packed = AzureConfigBlob.Pack(settings);
+            settings.Mode = AzureConfigBlob.AuthMode.Certificate;
+            settings.TenantId = "t";
+            settings.ClientId = "c";
+            settings.CertThumbprint = "AB";
+            packed = AzureConfigBlob.Pack(settings);
             Assert.Equal("AB", AzureConfigBlob.Unpack(packed).CertThumbprint);
 
             Assert.False(AzureConfigBlob.TryUnpack(packed.Substring(0, packed.LastIndexOf('\u001F')), out _));

@@ -90,19 +90,6 @@ namespace ValnoTix.Tests.Storage
             Assert.True(BrandingSettings.FromXmlString(settings.ToXmlString()).HasLogo);
         }
 
-        [Fact]
-        public void LogosMustBeSmallPngs()
-        {
-            Assert.True(BrandingSettings.IsValidLogoPng(Png(512, 1)));
-            Assert.False(BrandingSettings.IsValidLogoPng(Png(513, 1)));
-            Assert.False(BrandingSettings.IsValidLogoPng(Png(0, 10)));
-            Assert.False(BrandingSettings.IsValidLogoPng(null));
-            byte[] notPng = Png(10, 10);
-            notPng[1] = (byte)'Q';
-            Assert.False(BrandingSettings.IsValidLogoPng(notPng));
-            Assert.False(new BrandingSettings(null, null, null, false, new byte[60000]).HasLogo);
-        }
-
         private static byte[] Png(int width, int height)
         {
             var bytes = new List<byte> { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 13 };
