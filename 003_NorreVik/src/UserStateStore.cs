@@ -106,10 +106,9 @@ namespace NorreVik
             using (ITerminalServer server = new TerminalServicesManager().GetLocalServer())
             {
                 server.Open();
-                DateTime? logon = server.GetSession(sessionId)?.LoginTime;
-                logonUtc = logon.HasValue ? logon.Value.ToUniversalTime() : (DateTime?)null;
+                logonUtc = server.GetSession(sessionId)?.LoginTime?.ToUniversalTime();
             }
-            return logonUtc.HasValue ? logonUtc.Value.Ticks : 0;
+            return logonUtc?.Ticks ?? 0;
         }
 
         internal static bool MatchesSession(SessionMarker marker, int sessionId, long loginTicks)

@@ -169,12 +169,13 @@ namespace ValnoTix.Tests.Agent
             // The marker carries the session's logon time from the session list, so an earlier logon
             // in the same session id (other ticks) does not count as this one.
             Process process = Process.GetCurrentProcess();
+            long logonTicks = process.StartTime.ToUniversalTime().Ticks;
             SettingsSync.ApplySettings(@"CONTOSO\anna", process.SessionId, new SessionRequest { Host = host, User = @"CONTOSO\anna" }, null, false, true, false);
 
             Assert.True(File.Exists(Path.Combine(hostFolder, key + ResourceStringTable.GetString(186285))));
-            Assert.Contains(siteId, SessionMarkerStore.GetMatchingSessionIds(host, process.SessionId, process.StartTime.ToUniversalTime().Ticks));
+            Assert.Contains(siteId, SessionMarkerStore.GetMatchingSessionIds(host, process.SessionId, logonTicks));
             Assert.DoesNotContain(siteId, SessionMarkerStore.GetMatchingSessionIds(host, process.SessionId, 0));
-            Assert.DoesNotContain(siteId, SessionMarkerStore.GetMatchingSessionIds(host, process.SessionId + 1, process.StartTime.ToUniversalTime().Ticks));
+            Assert.DoesNotContain(siteId, SessionMarkerStore.GetMatchingSessionIds(host, process.SessionId + 1, logonTicks));
             Assert.Empty(Directory.GetFiles(hostFolder, key + ResourceStringTable.GetString(182204)));
         }
 

@@ -67,23 +67,15 @@ namespace DorriTra
 
             try
             {
-                // Branding is parsed on its own, so it stays null if this throws, while the
-                // settings below are still read from the same text.
-                XmlDocument brandingDoc = new XmlDocument { XmlResolver = null };
-                brandingDoc.LoadXml(xml);
-                config.Branding = BrandingSettings.FromBrandingNode(brandingDoc.SelectSingleNode("//" + BrandingSettings.NodeName));
-            }
-            catch
-            {
-            }
-
-            try
-            {
                 XmlDocument doc = new XmlDocument();
                 // With no resolver, external entities and DTDs named in the document are not
                 // fetched while loading.
                 doc.XmlResolver = null;
                 doc.LoadXml(xml);
+
+                // FromBrandingNode contains its own parse errors and gives null, so the settings
+                // below are still read.
+                config.Branding = BrandingSettings.FromBrandingNode(doc.SelectSingleNode("//" + BrandingSettings.NodeName));
 
                 XmlNode machine = SelectMachineNode(doc.SelectSingleNode(StringLookup.ju(21524)));
                 XmlNode settings = machine != null ? machine.SelectSingleNode(StringLookup.ju(21628)) : null;
