@@ -7,7 +7,7 @@ namespace MiviTo
 {
     internal static class TokenCacheHandler
     {
-        public static string CachePath { get; private set; } = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\AppBraleRia\MiviTo.bin3";
+        public static string CachePath { get; private set; } = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\AppBraleRia\MiviTo.bin3";
 
         private static readonly object fileLock = new Object();
 
@@ -29,6 +29,7 @@ namespace MiviTo
             if (args.HasStateChanged)
             {
                 lock (fileLock) {
+                    Directory.CreateDirectory(Path.GetDirectoryName(CachePath));
                     File.WriteAllBytes(CachePath, ProtectedData.Protect(args.TokenCache.SerializeMsalV3(), null, DataProtectionScope.CurrentUser));
                 }
             }
