@@ -280,11 +280,11 @@ namespace NorreVik
 
                         // Assigning Completed after the call has started is allowed. WinRT invokes
                         // the handler at once if the operation has already finished, so the event
-                        // is still set. The wait has no timeout, so a removal that never completes
-                        // blocks this thread.
+                        // is still set. The wait is bounded by PendingCheckDelay, and a removal that
+                        // is still running afterwards is reported by the status branches below.
                         signal.Signal = new ManualResetEvent(false);
                         removal.Completed = signal.OnCompleted;
-                        signal.Signal.WaitOne();
+                        signal.Signal.WaitOne(StagingStateManager.PendingCheckDelay);
                         stopwatch.Stop();
 
                         if (removal.Status == AsyncStatus.Error)
