@@ -88,9 +88,9 @@ namespace NorreVik
             if (StoragePath.IsFullPath(path)) return path; // Already full
 
             var locations = GetDistinctEntryNames();
-            // Locations starting with \\ are skipped, so only non-UNC locations are searched. The
+            // Every location is searched, including UNC locations starting with \\. The
             // first location holding the file wins, in SharedLists order.
-            foreach(var location in locations.Where(p => !p.StartsWith(@"\\", StringComparison.OrdinalIgnoreCase)).ToList())
+            foreach(var location in locations.ToList())
             {
                 var full = StoragePath.Combine(location, path);
                 if (ServiceFileManager.FileExists2(full)) return full;
