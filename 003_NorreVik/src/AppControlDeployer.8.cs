@@ -335,20 +335,24 @@ namespace NorreVik
                     }
                     if (cache.Items != null)
                     {
+                        List<Item> shareItems = new List<Item>();
                         foreach (SharedContentCacheItem item in cache.Items)
                         {
                             Item item2 = ConvertItem(item, contentShare);
                             if (item2 != null)
                             {
-                                // Items are appended without the lock and without removing earlier
-                                // entries for the same share, so running this again, or after
-                                // ImportShare has loaded the same share, adds the same items a
-                                // second time.
-                                AllItems.Add(item2);
+                                // Items are collected first and swapped in under the lock below,
+                                // replacing earlier entries for the same share.
+                                shareItems.Add(item2);
                                 // Counts only converted items; a null entry in the file is skipped
                                 // and not counted.
                                 count++;
                             }
+                        }
+                        lock (AllItems)
+                        {
+                            AllItems.RemoveAll((Item x) => string.Equals(x.Contentshareunc, contentShare, StringComparison.OrdinalIgnoreCase));
+                            AllItems.AddRange(shareItems);
                         }
                     }
                 }

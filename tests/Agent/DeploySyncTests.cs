@@ -163,6 +163,8 @@ namespace ValnoTix.Tests.Agent
             Settings2.Description = root;
 
             AppControlDeployer.ReportCleanup();
+            // A second load replaces the share's items instead of adding them again.
+            AppControlDeployer.ReportCleanup();
 
             Assert.Equal("known", AppControlDeployer.AllItems.Single().Path);
             Assert.False(File.Exists(broken));
