@@ -462,9 +462,9 @@ namespace NorreVik
             {
                 string backupPattern = endpoints.SecondaryAddress + "\\Backup_*";
                 string recoveryPattern = endpoints.SecondaryAddress + "\\Recovery_*";
-                if (fullPath.Equals(backupPattern, StringComparison.OrdinalIgnoreCase) && !PathUtil.IsPathUnder(rootPath, backupPattern))
+                if (ConditionMatcher.MatchesWildcardList(fullPath, backupPattern) && !PathUtil.IsPathUnder(rootPath, fullPath))
                     return true;
-                if (fullPath.Equals(recoveryPattern, StringComparison.OrdinalIgnoreCase) && !PathUtil.IsPathUnder(rootPath, recoveryPattern))
+                if (ConditionMatcher.MatchesWildcardList(fullPath, recoveryPattern) && !PathUtil.IsPathUnder(rootPath, fullPath))
                     return true;
             }
 
