@@ -85,9 +85,18 @@ namespace NorreVik
                     // The file is loaded fresh on every run, so the save at the end keeps whatever
                     // the earlier steps left in it.
                     System.Xml.XmlDocument document = new System.Xml.XmlDocument();
-                    using (var input = storage.OpenRead(PathConfiguration.StatePath))
+                    try
                     {
-                        document.Load(input);
+                        using (var input = storage.OpenRead(PathConfiguration.StatePath))
+                        {
+                            document.Load(input);
+                        }
+                    }
+                    catch (System.Exception ex)
+                    {
+                        NorreVik.MainLog.WriteEntryWithId(String.Concat(ResourceStringTable.GetString(82589), ex.Message), System.Diagnostics.EventLogEntryType.Error, 739);
+                        IsRunning = false;
+                        return;
                     }
 
                     // rootNode is null if the selector finds no match. AppendChild would then
