@@ -807,6 +807,8 @@ namespace NorreVik
 
                 if (folderCreated == true)
                 {
+                    try
+                    {
                     XmlDocument doc = new XmlDocument();
                     using (var stream = storageproviderfolder.OpenRead(PathConfiguration.StatePath)) { doc.Load(stream); }
 
@@ -846,9 +848,14 @@ namespace NorreVik
                     }
 
                     root.AppendChild(parentNode);
-                    // The read and the write are not wrapped in a try. An exception here leaves
-                    // HasRun set to true, so later calls only log the in-progress warning.
+                    // An exception in the read or the write is logged, and HasRun is still
+                    // cleared below.
                     using (var stream = storageproviderfolder.OpenWrite(PathConfiguration.StatePath)) { doc.Save(stream); };
+                    }
+                    catch (Exception e)
+                    {
+                        NorreVik.MainLog.WriteEntryWithId(Utilities.Constants.IniDocError + e.Message, EventLogEntryType.Warning, 4007);
+                    }
                 }
                 else
                 {
