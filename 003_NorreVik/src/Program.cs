@@ -505,7 +505,7 @@ namespace NorreVik
                                                 {
                                                     LogonName = ResourceStringTable.GetString(102118),
                                                     DisplayName = ResourceStringTable.GetString(120972),
-                                                    GroupName = record.Notes,
+                                                    GroupName = text,
                                                     IsDefault = true,
                                                     SessionKey = record.Source,
                                                     ComputerName = record.Target,
