@@ -86,9 +86,17 @@ namespace NorreVik
                 if(canProceed)
                 {
                     XmlDocument doc = new XmlDocument();
-                    using(var stream = sp.OpenRead(PathConfiguration.StatePath))
+                    try
                     {
-                        doc.Load(stream);
+                        using(var stream = sp.OpenRead(PathConfiguration.StatePath))
+                        {
+                            doc.Load(stream);
+                        }
+                    }
+                    catch
+                    {
+                        hasRun = false;
+                        throw;
                     }
                     XmlNode userLogNode = doc.SelectSingleNode("//UserLog");
                     XmlNode userInit = doc.CreateElement("USERLOG");
@@ -159,10 +167,10 @@ namespace NorreVik
                                         userApps.AppendChild(userAccountNode);
                                         userApps.AppendChild(sessionUserNode);
                                         // A user's items are written only when the package list
-                                        // has more than two entries. With two or fewer, the
+                                        // has at least one entry. With none, the
                                         // USERAPPS element still holds only the account and
                                         // session user names.
-                                        if(config.Count > 2)
+                                        if(config.Count > 0)
                                         {
                                             foreach(Item list in config)
                                             {
@@ -295,8 +303,8 @@ namespace NorreVik
                     }
                 }
                 NorreVik.MainLog.WriteEntryWithId("[UserLog] End SubProcess Main", EventLogEntryType.Information, 1245);
-                // The flag is reset only on this path. An exception thrown before this point and
-                // outside the inner try, such as a failed load or a missing state file, leaves
+                // The flag is reset on this path and when loading the state file fails. Any other
+                // exception thrown before this point and outside the inner try leaves
                 // hasRun true, and every later call then logs error 1246 and does nothing.
                 hasRun = false;
             }
