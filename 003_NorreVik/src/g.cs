@@ -148,9 +148,10 @@ namespace NorreVik
                         }
                         catch (Exception ex)
                         {
-                            // An unreadable definition is skipped without marking the run as
+                            // An unreadable definition is skipped and marks the run as
                             // incomplete.
                             NorreVik.ClientLog.WriteEntryWithId(ResourceStringTable.GetString(58106) + path + ResourceStringTable.GetString(58064) + ex.Message, EventLogEntryType.Warning, 676);
+                            hasErrors = true;
                             continue;
                         }
 
