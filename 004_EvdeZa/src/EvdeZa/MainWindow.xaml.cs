@@ -235,15 +235,14 @@ namespace EvdeZa
 
 					// The configuration counts as present only when at least one
 					// /UserContent/Appearance node exists. ShowProgressDetails is read from
-					// /UserSettings, and since an XML document has a single root element, only one
-					// of these two paths can match in any given response.
+					// /UserContent/Appearance as well.
 					var appearanceNode = doc.SelectNodes("/UserContent/Appearance");
 					if (appearanceNode != null && appearanceNode.Count > 0)
 					{
 						localIsLoaded = true;
 					}
 
-					var showProgressNode = doc.SelectSingleNode("/UserSettings/ShowProgressDetails");
+					var showProgressNode = doc.SelectSingleNode("/UserContent/Appearance/ShowProgressDetails");
 					// A missing node or text that is not a boolean leaves isRefreshEnabled at its
 					// default of true.
 					if (bool.TryParse(showProgressNode?.InnerText, out bool showProgress))
