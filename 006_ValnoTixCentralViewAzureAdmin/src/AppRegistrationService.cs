@@ -36,14 +36,14 @@ namespace ValnoTix.CentralView.AzureAdmin
                 config =>
                 {
                     config.QueryParameters.Select = new[] { "id", "appId", "displayName" };
-                    // Only one page of at most 200 is read; the next-page link is not followed, so
-                    // larger tenants return a partial list.
+                    // Pages of at most 200 are read; the next-page link is followed below until
+                    // every registration has been listed.
                     config.QueryParameters.Top = 200;
                 },
                 cancellationToken).ConfigureAwait(false);
 
             var summaries = new List<AppRegistrationSummary>();
-            if (response?.Value is not null)
+            while (response?.Value is not null)
             {
                 foreach (var app in response.Value)
                 {
@@ -57,6 +57,11 @@ namespace ValnoTix.CentralView.AzureAdmin
                     // non-null strings.
                     summaries.Add(new AppRegistrationSummary(app.Id!, app.AppId!, app.DisplayName ?? "(unnamed)"));
                 }
+                if (string.IsNullOrEmpty(response.OdataNextLink))
+                {
+                    break;
+                }
+                response = await Graph.Applications.WithUrl(response.OdataNextLink).GetAsync(cancellationToken: cancellationToken).ConfigureAwait(false);
             }
             // The sort is done locally and ignores case, giving a stable order for display
             // whatever order Graph returns.
