@@ -205,11 +205,11 @@ public sealed class AzureAdminSession
                 }
             }
 
-            // This prompt always uses the system browser with account selection and no parent
-            // window, whatever the constructor chose.
+            // This prompt uses the browser mode the constructor chose, with account selection and
+            // no parent window.
             var result = await app
                 .AcquireTokenInteractive(scopes)
-                .WithUseEmbeddedWebView(false)
+                .WithUseEmbeddedWebView(!_useSystemBrowser)
                 .WithPrompt(Prompt.SelectAccount)
                 .ExecuteAsync(cancellationToken)
                 .ConfigureAwait(false);
