@@ -141,7 +141,7 @@ namespace ValnoTix.Storage.Security
                     cert = new X509Certificate2(
                         bundle.PfxBytes,
                         bundle.Password ?? string.Empty,
-                        X509KeyStorageFlags.PersistKeySet);
+                        X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.MachineKeySet);
                 }
                 catch (Exception ex)
                 {
