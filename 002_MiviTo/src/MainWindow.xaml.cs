@@ -306,7 +306,7 @@ namespace MiviTo
                 string err;
                 // Failures are logged and never rethrown, so the sign-in flow goes on and closes
                 // normally.
-                if (NorreVik.CacheFile.h(groupCacheFile, doc, out err))
+                if (NorreVik.CacheFile.TryWriteJsonCache(groupCacheFile, doc, out err))
                 {
                     NorreVik.CacheFile.TryDeleteCacheFile(legacyGroupCacheFile);
                 }

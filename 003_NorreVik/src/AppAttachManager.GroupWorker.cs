@@ -102,7 +102,7 @@ namespace NorreVik
                                         IsDefault = false
                                     };
                                     Log?.Update(record, ResourceStringTable.GetString(120965) + record.Source + ResourceStringTable.GetString(102195) + pkg.ComputerName);
-                                    t(pkg, State.Code, State.Message, State.IsPending, State.IsEnabled);
+                                    DispatchRequest(pkg, State.Code, State.Message, State.IsPending, State.IsEnabled);
                                     // Returning here skips the PackageManager lookup. The finally
                                     // block still removes the record from Log.
                                     return;
@@ -316,7 +316,7 @@ namespace NorreVik
                                             IsDefault = record.IsFlagged
                                         };
                                         Log?.Update(record, ResourceStringTable.GetString(120965) + record.Source + ResourceStringTable.GetString(102195) + record.Target);
-                                        t(pkg, State.Code, State.Message, State.IsPending, State.IsEnabled);
+                                        DispatchRequest(pkg, State.Code, State.Message, State.IsPending, State.IsEnabled);
                                     }
                                 }
                                 // This point is reached when the package was missing, was judged
@@ -414,7 +414,7 @@ namespace NorreVik
                                                 IsDefault = false
                                             };
                                             Log?.Update(record, ResourceStringTable.GetString(120965) + record.Source + ResourceStringTable.GetString(102195) + record.Target);
-                                            t(packageInfo, State.Code, State.Message, State.IsPending, State.IsEnabled);
+                                            DispatchRequest(packageInfo, State.Code, State.Message, State.IsPending, State.IsEnabled);
                                             deployed = true;
                                         }
                                         // Failure is reported both to the event log and, when
@@ -511,7 +511,7 @@ namespace NorreVik
                                                     ComputerName = record.Target,
                                                     IsEnabled = record.IsLocked
                                                 };
-                                                t(pkg, State.Code, State.Message, State.IsPending, State.IsEnabled);
+                                                DispatchRequest(pkg, State.Code, State.Message, State.IsPending, State.IsEnabled);
                                             }
                                             else
                                             {
@@ -536,7 +536,7 @@ namespace NorreVik
                                 DisplayName = ResourceStringTable.GetString(156759),
                                 GroupName = text
                             };
-                            t(pkg, State.Code, State.Message, State.IsPending, State.IsEnabled);
+                            DispatchRequest(pkg, State.Code, State.Message, State.IsPending, State.IsEnabled);
                         }
                         return;
                     }
@@ -561,7 +561,7 @@ namespace NorreVik
             /// (Package set) is tried once more with RegisterPackage. With enabled set, the
             /// worker's last note goes to the user's text log.
             /// </summary>
-            private void t(ServiceSettings request, int code, string message, bool pending, bool enabled)
+            private void DispatchRequest(ServiceSettings request, int code, string message, bool pending, bool enabled)
             {
                 PackageWorker worker = new PackageWorker();
                 worker.Context = new InstallContext { Request = request, DisplayName = message, Force = pending, IsQuiet = enabled };

@@ -43,7 +43,7 @@ namespace NorreVik
                         userToken = Uimp.TokenAccessor.GetUserToken(sessionId);
                         // Token-derived groups seed the list. If this throws, Accounts stays the
                         // empty list set above and the directory path still runs.
-                        state.Accounts = ValueMapper.a(userToken, state.Name);
+                        state.Accounts = TokenGroupReader.GetGroups(userToken, state.Name);
                         if (NorreVik.SuppressLogs)
                         {
                             NorreVik.MainLog.WriteEntryWithId(string.Concat(ResourceStringTable.GetString(235259), state.Accounts.Count.ToString(), ResourceStringTable.GetString(235236), state.Name), EventLogEntryType.Warning, ConstantTable.e(302));
@@ -275,7 +275,7 @@ namespace NorreVik
                             ImpersonatedLookup lookup = new ImpersonatedLookup();
                             lookup.Result = state;
                             userToken = Uimp.TokenAccessor.GetUserToken(sessionId);
-                            state.Accounts = ValueMapper.a(userToken, state.Name);
+                            state.Accounts = TokenGroupReader.GetGroups(userToken, state.Name);
                             // Report is cleared before Run so a value seen afterwards can only
                             // come from this run.
                             lookup.Report = null;

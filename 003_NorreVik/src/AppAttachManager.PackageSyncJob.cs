@@ -551,7 +551,7 @@ namespace NorreVik
                             Groups = GroupCacheConverter.ConvertToCacheGroups(Result.Accounts),
                         };
                         var fileName = Path.Combine(directory, CacheFile.GetJsonFileName(true));
-                        if (CacheFile.h(fileName, cache, out var error))
+                        if (CacheFile.TryWriteJsonCache(fileName, cache, out var error))
                         {
                             // The "~" temp copy of the cache file is deleted only after the cache
                             // file (the one TryLoadCache reads) has been saved.

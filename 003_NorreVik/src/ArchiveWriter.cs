@@ -79,10 +79,10 @@ namespace NorreVik
                 else
                 {
                     var file = new FileInfo(PathUtil.ToLongPath(resolvedPath));
-                    if (file.Exists && !SystemFilter.d(file.FullName, file.Attributes))
+                    if (file.Exists && !SystemFilter.IsSkippedOnCapture(file.FullName, file.Attributes))
                     {
                         // For a single file only its folder chain is walked. The file itself was
-                        // already filtered by SystemFilter.d.
+                        // already filtered by SystemFilter.IsSkippedOnCapture.
                         if (ContainsUnsafeLink(Path.GetDirectoryName(resolvedPath), outputPath))
                             result.Warnings.Add(path + ": Zugriff auf privaten Rechnerbereich verweigert");
                         else if (!AddFileToArchive(archive, file, resolvedPath, outputPath, entryPrefix, quota, result))
@@ -96,7 +96,7 @@ namespace NorreVik
 
         /// <summary>
         /// Walks from path up through its parents and returns true as soon as a level is flagged by
-        /// SystemFilter.c, or cannot be inspected or split. It returns false on reaching rootPath
+        /// SystemFilter.IsLink, or cannot be inspected or split. It returns false on reaching rootPath
         /// or a drive root, or after the fixed number of levels. A null argument counts as empty.
         /// </summary>
         private static bool ContainsUnsafeLink(string path, string rootPath)
@@ -120,7 +120,7 @@ namespace NorreVik
                 try
                 {
                     string longPath = PathUtil.ToLongPath(current);
-                    if (SystemFilter.c(longPath, File.GetAttributes(longPath)))
+                    if (SystemFilter.IsLink(longPath, File.GetAttributes(longPath)))
                         return true;
                 }
                 catch (FileNotFoundException)
@@ -197,7 +197,7 @@ namespace NorreVik
                         }
 
                         var item = enumerator.Current;
-                        if (item == null || SystemFilter.d(item.FullName, item.Attributes))
+                        if (item == null || SystemFilter.IsSkippedOnCapture(item.FullName, item.Attributes))
                             continue;
                         var fullPath = PathUtil.FromLongPath(item.FullName);
                         // Gives the path relative to rootPath. For example, root "C:\out" and
@@ -343,7 +343,7 @@ namespace NorreVik
                     if (File.Exists(longTargetPath))
                     {
                         var attributes = File.GetAttributes(longTargetPath);
-                        if (SystemFilter.c(longTargetPath, attributes))
+                        if (SystemFilter.IsLink(longTargetPath, attributes))
                         {
                             ++result.SkippedCount;
                             continue;
@@ -413,7 +413,7 @@ namespace NorreVik
             if (!quota.Reserve(length, relativePath))
                 return false;
 
-            FileStream source = e(PathUtil.ToLongPath(fullPath), out var openError);
+            FileStream source = OpenSharedRead(PathUtil.ToLongPath(fullPath), out var openError);
             if (source == null)
             {
                 result.Warnings.Add(relativePath + ": " + openError);
@@ -516,7 +516,7 @@ namespace NorreVik
         /// violation is retried with a doubling pause; any other failure, or the last retry,
         /// gives null and the reason in error.
         /// </summary>
-        private static FileStream e(string path, out string error)
+        private static FileStream OpenSharedRead(string path, out string error)
         {
             error = null;
             var delay = RetryBaseDelay;

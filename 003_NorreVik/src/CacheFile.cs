@@ -239,7 +239,7 @@ namespace NorreVik
         /// reader never sees a half-written cache. Returns false with a reason in error instead of
         /// throwing.
         /// </summary>
-        public static bool h(string fileName, CacheFile cache, out string error)
+        public static bool TryWriteJsonCache(string fileName, CacheFile cache, out string error)
         {
             error = null;
             if (string.IsNullOrEmpty(fileName))

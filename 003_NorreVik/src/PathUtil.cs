@@ -204,7 +204,7 @@ namespace NorreVik
         /// <summary>
         /// A link or junction: following it could lead out of the profile.
         /// </summary>
-        internal static bool c(string path, FileAttributes attributes)
+        internal static bool IsLink(string path, FileAttributes attributes)
         {
             return (attributes & FileAttributes.ReparsePoint) != 0;
         }
@@ -212,7 +212,7 @@ namespace NorreVik
         /// <summary>
         /// Links, system files and devices are skipped when capturing.
         /// </summary>
-        internal static bool d(string path, FileAttributes attributes)
+        internal static bool IsSkippedOnCapture(string path, FileAttributes attributes)
         {
             return (attributes & (FileAttributes.ReparsePoint | FileAttributes.System | FileAttributes.Device)) != 0;
         }

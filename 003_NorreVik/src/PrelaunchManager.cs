@@ -253,7 +253,7 @@ namespace NorreVik
 						// Locals are captured per iteration, so each thread gets its own values;
 						// the background flag means these threads won't keep the service process
 						// alive on shutdown.
-						Thread thread = new Thread(() => f(sessionUser, sessionId, tag, commandId, mode, runningFile));
+						Thread thread = new Thread(() => RunPrelaunch(sessionUser, sessionId, tag, commandId, mode, runningFile));
 						thread.IsBackground = true;
 						thread.Start();
 					}

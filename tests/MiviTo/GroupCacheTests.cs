@@ -22,7 +22,7 @@ namespace ValnoTix.Tests.MiviTo
                     SchemaVersion = 0,
                     Groups = new List<MiviTo::NorreVik.CachedGroup> { new MiviTo::NorreVik.CachedGroup { Id = "6f1c2d3e-4b5a-4c6d-8e7f-9a0b1c2d3e4f" } },
                 };
-                Assert.True(MiviTo::NorreVik.CacheFile.h(Path.Combine(folder, CacheFile.GetJsonFileName(false)), written, out string error), error);
+                Assert.True(MiviTo::NorreVik.CacheFile.TryWriteJsonCache(Path.Combine(folder, CacheFile.GetJsonFileName(false)), written, out string error), error);
 
                 Assert.True(CacheFile.TryLoadCache(folder, false, out CacheFile loaded, out string warn), warn);
                 Assert.Equal("6f1c2d3e-4b5a-4c6d-8e7f-9a0b1c2d3e4f", loaded.Groups[0].Id);

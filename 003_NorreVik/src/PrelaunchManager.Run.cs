@@ -16,7 +16,7 @@ namespace NorreVik
 		/// descriptors of each customization for user modes and runs the entries in action order.
 		/// The ".running" file is removed at the end whatever happened.
 		/// </summary>
-		private static void f(string sessionUser, int sessionId, string tag, Guid commandId, AccessKind mode, string runningFile)
+		private static void RunPrelaunch(string sessionUser, int sessionId, string tag, Guid commandId, AccessKind mode, string runningFile)
 		{
 			object gate = launchLocks.GetOrAdd(sessionUser, key => new object());
 			lock (gate)

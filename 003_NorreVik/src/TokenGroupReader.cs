@@ -5,14 +5,14 @@ using Microsoft.Win32.SafeHandles;
 
 namespace NorreVik
 {
-    internal static class ValueMapper
+    internal static class TokenGroupReader
     {
         /// <summary>
         /// The groups of "DOMAIN\user" as GroupMembershipReader reads them, under the user's
         /// token. Only the list is handed back; the caller reads the failure flag from its own
         /// directory lookups.
         /// </summary>
-        internal static List<ManifestSettings> a(SafeAccessTokenHandle token, string userName)
+        internal static List<ManifestSettings> GetGroups(SafeAccessTokenHandle token, string userName)
         {
             string[] separator = new string[] { ResourceStringTable.GetString(235257) };
             string[] parts = userName.Split(separator, StringSplitOptions.None);
