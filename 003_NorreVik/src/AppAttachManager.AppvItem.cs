@@ -66,7 +66,7 @@ namespace NorreVik
                                             if (item.Reason == ResourceStringTable.GetString(169189))
                                             {
                                                 string scriptPath = ResolveInstallPath(item.Detail, item.Summary);
-                                                if (ServiceFileManager.FileExists2(scriptPath))
+                                                if (ServiceFileManager.FileExists(scriptPath))
                                                 {
                                                     NorreVik.SessionLog.WriteEntryWithId(string.Concat(ResourceStringTable.GetString(169185), logPath, ResourceStringTable.GetString(169088), item.Source, ResourceStringTable.GetString(169085), item.Target, ResourceStringTable.GetString(169073), scriptPath), EventLogEntryType.Information, ConstantTable.e(975));
                                                     AppControlDeployer.RunScriptFile(scriptPath);
@@ -166,7 +166,7 @@ namespace NorreVik
 
                                             if (hasLocation)
                                             {
-                                                if (ServiceFileManager.FileExists2(installPath))
+                                                if (ServiceFileManager.FileExists(installPath))
                                                 {
                                                     localCopy = ServiceFileManager.ResolveLocalCopy(installPath);
                                                     string quotedCopy = string.Concat(ResourceStringTable.GetString(170099), localCopy, ResourceStringTable.GetString(170099));
@@ -364,7 +364,7 @@ namespace NorreVik
                                         if (item.Reason == ResourceStringTable.GetString(169189))
                                         {
                                             string scriptPath = ResolveInstallPath(item.Detail, item.Summary);
-                                            if (ServiceFileManager.FileExists2(scriptPath))
+                                            if (ServiceFileManager.FileExists(scriptPath))
                                             {
                                                 NorreVik.SessionLog.WriteEntryWithId(string.Concat(ResourceStringTable.GetString(166695), item.Source, ResourceStringTable.GetString(169085), item.Target, ResourceStringTable.GetString(169073), scriptPath), EventLogEntryType.Information, ConstantTable.e(992));
                                                 AppControlDeployer.RunScriptFile(scriptPath);
@@ -450,7 +450,7 @@ namespace NorreVik
                                         if (item.Reason == ResourceStringTable.GetString(169189))
                                         {
                                             string scriptPath = ResolveInstallPath(item.Detail, item.Summary);
-                                            if (ServiceFileManager.FileExists2(scriptPath))
+                                            if (ServiceFileManager.FileExists(scriptPath))
                                             {
                                                 NorreVik.SessionLog.WriteEntryWithId(string.Concat(ResourceStringTable.GetString(186125), logPath, ResourceStringTable.GetString(169088), item.Source, ResourceStringTable.GetString(169073), scriptPath), EventLogEntryType.Information, ConstantTable.e(999));
                                                 AppControlDeployer.RunPowerShellScript(scriptPath);
@@ -616,7 +616,7 @@ namespace NorreVik
                                         if (item.Reason == ResourceStringTable.GetString(169189))
                                         {
                                             string scriptPath = ResolveInstallPath(item.Detail, item.Summary);
-                                            if (ServiceFileManager.FileExists2(scriptPath))
+                                            if (ServiceFileManager.FileExists(scriptPath))
                                             {
                                                 NorreVik.SessionLog.WriteEntryWithId(string.Concat(ResourceStringTable.GetString(181011), item.Source, ResourceStringTable.GetString(169073), scriptPath), EventLogEntryType.Information, ConstantTable.e(1012));
                                                 AppControlDeployer.RunPowerShellScript(scriptPath);

@@ -344,7 +344,7 @@ namespace NorreVik
                                                 if (NorreVik.IsConsoleMode)
                                                 {
                                                     string script = ResolveInstallPath(record.Detail, record.Summary);
-                                                    if (ServiceFileManager.FileExists2(script))
+                                                    if (ServiceFileManager.FileExists(script))
                                                     {
                                                         PackageDeployer.RunDeploymentFlow(record.Notes, null, script, true, true);
                                                     }
@@ -363,7 +363,7 @@ namespace NorreVik
                                                         using (LogonSession logonToken = LogonSession.Create(ServiceCredentials.Domain, ServiceCredentials.UserName, ServiceCredentials.SecurePassword, LogonType.NewCredentials))
                                                         {
                                                             string script = ResolveInstallPath(record.Detail, record.Summary);
-                                                            if (ServiceFileManager.FileExists2(script))
+                                                            if (ServiceFileManager.FileExists(script))
                                                             {
                                                                 PackageDeployer.RunDeploymentFlow(record.Notes, null, script, true, true);
                                                             }
@@ -551,7 +551,7 @@ namespace NorreVik
                 finally
                 {
                     // The record is always removed, whichever path returned.
-                    Log?.Remove2(record);
+                    Log?.Remove(record);
                 }
             }
 

@@ -62,7 +62,7 @@ namespace NorreVik
                 catch { }
             }
 
-            public void Remove2(SessionRecord record)
+            public void Remove(SessionRecord record)
             {
                 try
                 {

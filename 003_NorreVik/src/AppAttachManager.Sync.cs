@@ -24,7 +24,7 @@ namespace NorreVik
 			{
 				NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(259851), EventLogEntryType.Information, ConstantTable.e(1162));
 				global::System.Globalization.CultureInfo cultureInfo = new global::System.Globalization.CultureInfo(ResourceStringTable.GetString(259734));
-				if (ServiceFileManager.FileExists2(PathConfiguration.ProgramDataPath))
+				if (ServiceFileManager.FileExists(PathConfiguration.ProgramDataPath))
 				{
 					ServiceFileManager.RefreshSharedFiles();
 				}

@@ -93,7 +93,7 @@ namespace NorreVik
             foreach(var location in locations.ToList())
             {
                 var full = StoragePath.Combine(location, path);
-                if (ServiceFileManager.FileExists2(full)) return full;
+                if (ServiceFileManager.FileExists(full)) return full;
             }
             // Also returned when the file exists in no location, so a null fallback marks the
             // package as not found.

@@ -220,7 +220,7 @@ namespace NorreVik
                 return false;
             if (string.IsNullOrEmpty(item.AppAttachDiskType))
                 item.AppAttachDiskType = Path.GetExtension(item.AppAttachDiskpath).TrimStart('.').ToLowerInvariant();
-            return ServiceFileManager.FileExists2(item.AppAttachDiskpath);
+            return ServiceFileManager.FileExists(item.AppAttachDiskpath);
         }
 
         /// <summary>

@@ -42,7 +42,7 @@ namespace NorreVik
         /// The App Masking rule files already in the local rule folder, one item per file with its
         /// write time: FXR for rule files, FXA for assignment files.
         /// </summary>
-        internal static List<AppMaskItem> LoadMaskItems2()
+        internal static List<AppMaskItem> LoadLocalMaskItems()
         {
             List<AppMaskItem> items = new List<AppMaskItem>();
             try
@@ -87,7 +87,7 @@ namespace NorreVik
             {
                 string installPath = ReadInstallPath();
                 List<AppMaskItem> rules = LoadMaskItems();
-                List<AppMaskItem> existingItems = LoadMaskItems2();
+                List<AppMaskItem> existingItems = LoadLocalMaskItems();
 
                 foreach (AppMaskItem local in existingItems.Where(DelegateCache.Instance.HasNoPaths).ToList())
                 {

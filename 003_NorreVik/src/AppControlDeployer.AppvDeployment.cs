@@ -69,7 +69,7 @@ namespace NorreVik
             }
         }
 
-        public static void SyncItems2()
+        public static void SyncDeploymentConfigs()
         {
             List<Item> deployableItems = default(List<Item>);
             try
@@ -205,7 +205,7 @@ namespace NorreVik
                         {
                             return false;
                         }
-                        if (!ServiceFileManager.FileExists2(configFile))
+                        if (!ServiceFileManager.FileExists(configFile))
                         {
                             return false;
                         }
@@ -311,7 +311,7 @@ namespace NorreVik
                     return null;
                 }
                 string configFile = item.AppvDeploymentConfigFile.Trim();
-                if (!ServiceFileManager.FileExists2(configFile))
+                if (!ServiceFileManager.FileExists(configFile))
                 {
                     NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(78728) + matcher.Path + ResourceStringTable.GetString(78674) + configFile + ResourceStringTable.GetString(78570), EventLogEntryType.Warning, ConstantTable.e(409));
                     return null;

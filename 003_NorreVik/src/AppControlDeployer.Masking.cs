@@ -181,7 +181,7 @@ namespace NorreVik
         {
             if (ServiceFileManager.DirectoryExists(NorreVik.LauncherPath))
             {
-                if (ServiceFileManager.FileExists2(PathConfiguration.TempPath))
+                if (ServiceFileManager.FileExists(PathConfiguration.TempPath))
                 {
                     ApplyLocalMasks();
                     return;
@@ -202,7 +202,7 @@ namespace NorreVik
             try
             {
                 installPath = ReadInstallPath();
-                var existingItems = LoadMaskItems2();
+                var existingItems = LoadLocalMaskItems();
                 var maskItems = new List<AppMaskItem>();
                 var scanner = new MaskScanner { MaskItems = maskItems, ExistingItems = existingItems };
 
@@ -300,7 +300,7 @@ namespace NorreVik
 
             try
             {
-                if (!ServiceFileManager.FileExists2(PathConfiguration.TempPath))
+                if (!ServiceFileManager.FileExists(PathConfiguration.TempPath))
                 {
                     NorreVik.UpdateLog.WriteEntryWithId("Mask_Location not found", EventLogEntryType.Warning, 494);
                     return items;
@@ -362,7 +362,7 @@ namespace NorreVik
                                         rule.FXAPath = ValnoTix.Storage.StoragePath.Combine(NorreVik.LauncherPath, new[] { "AppMasking", "Rules", rule.RuleName + ".fxa" });
                                     }
 
-                                    if (ServiceFileManager.FileExists2(rule.FXRPath) && ServiceFileManager.FileExists2(rule.FXAPath))
+                                    if (ServiceFileManager.FileExists(rule.FXRPath) && ServiceFileManager.FileExists(rule.FXAPath))
                                     {
                                         rule.LastWriteTimeFXR = ServiceFileManager.GetEntryWriteTime(rule.FXRPath);
                                         rule.LastWriteTimeFXA = ServiceFileManager.GetEntryWriteTime(rule.FXAPath);

@@ -601,7 +601,7 @@ namespace NorreVik
                     {
                         // The deployment flow needs the package file from the content cache, so a
                         // missing file is logged and the package is left as it is.
-                        if (ServiceFileManager.FileExists2(item.Path))
+                        if (ServiceFileManager.FileExists(item.Path))
                         {
                             PackageDeployer.RunDeploymentFlow(item.MsixItemFullPackageName, null, item.Path, true, true);
                             // This return still passes through the finally block, so the claim is

@@ -10,7 +10,7 @@ namespace NorreVik
     /// Result of a variable change: count of duplicate entries dropped, the new value, and whether
     /// the value was written.
     /// </summary>
-    internal class ServiceOptions2
+    internal class VariableChangeResult
     {
         internal int count;
         internal string text;

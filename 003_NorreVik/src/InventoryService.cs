@@ -350,7 +350,7 @@ namespace NorreVik
                             {
                                 if (NorreVik.SuppressLogs) { NorreVik.MainLog.WriteEntryWithId(ResourceStringTable.GetString(176222), EventLogEntryType.Warning, 4001); }
 
-                                fxrFxaInfoList = AppControlDeployer.LoadMaskItems2();
+                                fxrFxaInfoList = AppControlDeployer.LoadLocalMaskItems();
                             }
 
                             if (Scanner == ResourceStringTable.GetString(176178))

@@ -1219,7 +1219,7 @@ namespace NorreVik
 
             IsUpdating = true;
 
-            Thread t = new Thread(() => AppControlDeployer.SyncItems2());
+            Thread t = new Thread(() => AppControlDeployer.SyncDeploymentConfigs());
             t.Start();
 
             // The join only limits how long this caller waits. The sync thread keeps running after

@@ -79,7 +79,7 @@ namespace NorreVik
             void Restore()
             {
                 string packagePath = AppAttachManager.ResolveInstallPath(profileName, relativePath);
-                if (string.IsNullOrEmpty(packagePath) || !ServiceFileManager.FileExists2(packagePath))
+                if (string.IsNullOrEmpty(packagePath) || !ServiceFileManager.FileExists(packagePath))
                 {
                     NorreVik.ClientLog.WriteEntryWithId(
                         ResourceStringTable.GetString(43041) + packageName + ResourceStringTable.GetString(43905) + version + ResourceStringTable.GetString(43880) + packagePath + ResourceStringTable.GetString(44225),

@@ -22,7 +22,7 @@ namespace NorreVik
                 : EnvironmentVariableScope.User;
         }
 
-        internal static ServiceOptions2 ModifyVariable(EnvironmentVariableScope scope, string name, string value, bool merge)
+        internal static VariableChangeResult ModifyVariable(EnvironmentVariableScope scope, string name, string value, bool merge)
         {
             // Machine-scope changes run under one lock so two callers cannot each read, merge and
             // write the shared value over the other.
@@ -33,9 +33,9 @@ namespace NorreVik
             return ApplyPathMountCore(scope, name, value, merge);
         }
 
-        private static ServiceOptions2 ApplyPathMountCore(EnvironmentVariableScope scope, string name, string value, bool merge)
+        private static VariableChangeResult ApplyPathMountCore(EnvironmentVariableScope scope, string name, string value, bool merge)
         {
-            var result = new ServiceOptions2();
+            var result = new VariableChangeResult();
             // A blank name changes nothing and returns a result with no text and enabled false.
             if (string.IsNullOrWhiteSpace(name)) return result;
 

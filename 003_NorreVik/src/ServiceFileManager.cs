@@ -55,7 +55,7 @@ namespace NorreVik
             return StorageDiagnostics.TryDirectoryExists(path, out _);
         }
 
-        internal static bool FileExists2(string path)
+        internal static bool FileExists(string path)
         {
             if (string.IsNullOrEmpty(path))
                 return false;
@@ -110,7 +110,7 @@ namespace NorreVik
         {
             try
             {
-                if (!FileExists2(source))
+                if (!FileExists(source))
                     return;
                 DateTime sourceTime = GetEntryWriteTime(source);
                 if (File.Exists(localCopy) && sourceTime != DateTime.MinValue && File.GetLastWriteTimeUtc(localCopy) >= sourceTime)
@@ -228,7 +228,7 @@ namespace NorreVik
                 return null;
             if (File.Exists(path) && !path.StartsWith(@"\\", StringComparison.Ordinal))
                 return path;
-            if (!FileExists2(path))
+            if (!FileExists(path))
                 return null;
             string copy = Path.Combine(TempDirectory, Guid.NewGuid().ToString("N") + "_" + Path.GetFileName(path.Replace('\\', '/')));
             CopyFileWithTimestamp(path, copy);
@@ -265,12 +265,12 @@ namespace NorreVik
             try
             {
                 string source = StoragePath.Combine(SharedContentCacheFile.GetRootPath(sharePath), SharedContentCacheFile.Filename);
-                if (!FileExists2(source))
+                if (!FileExists(source))
                 {
                     source = StoragePath.Combine(SharedContentCacheFile.GetFallbackPath(sharePath), SharedContentCacheFile.Filename);
                     isAppAttachShare = true;
                 }
-                if (FileExists2(source))
+                if (FileExists(source))
                 {
                     DateTime sourceTime = GetEntryWriteTime(source);
                     if (!File.Exists(cacheFilePath) || sourceTime == DateTime.MinValue || File.GetLastWriteTimeUtc(cacheFilePath) < sourceTime)

@@ -113,7 +113,7 @@ namespace ValnoTix.Tests.Agent
             Directory.CreateDirectory(S(80321));
             global::NorreVik.NorreVik.IsUpdating = true;
 
-            AppControlDeployer.SyncItems2();
+            AppControlDeployer.SyncDeploymentConfigs();
 
             Assert.False(Directory.Exists(S(80321)));
             Assert.False(global::NorreVik.NorreVik.IsUpdating);
