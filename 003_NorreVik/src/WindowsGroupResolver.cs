@@ -136,23 +136,23 @@ namespace NorreVik
                 acceptTask = tcpListener.AcceptTcpClientAsync();
                 tcpClient.Connect(IPAddress.Loopback, port);
                 
-                if (!acceptTask.Wait(15000)) return null;
+                if (!acceptTask.Wait(AuthTimeoutMilliseconds)) return null;
                 serverClient = acceptTask.Result;
 
-                using (NegotiateStream negotiateStream = new NegotiateStream(tcpClient.GetStream(), false))
-                using (NegotiateStream negotiateStream2 = new NegotiateStream(serverClient.GetStream(), false))
+                using (NegotiateStream clientStream = new NegotiateStream(tcpClient.GetStream(), false))
+                using (NegotiateStream serverStream = new NegotiateStream(serverClient.GetStream(), false))
                 {
                     string targetName = ResourceStringTable.GetString(113389) + Dns.GetHostEntry(string.Empty).HostName;
                     // Identification level lets the server side read the client's groups without
                     // being able to impersonate it.
-                    var clientAuth = negotiateStream.AuthenticateAsClientAsync((NetworkCredential)CredentialCache.DefaultCredentials, targetName, ProtectionLevel.EncryptAndSign, TokenImpersonationLevel.Identification);
-                    var serverAuth = negotiateStream2.AuthenticateAsServerAsync();
+                    var clientAuth = clientStream.AuthenticateAsClientAsync((NetworkCredential)CredentialCache.DefaultCredentials, targetName, ProtectionLevel.EncryptAndSign, TokenImpersonationLevel.Identification);
+                    var serverAuth = serverStream.AuthenticateAsServerAsync();
 
                     // Client and server must negotiate concurrently. Waiting on one alone would
                     // stall until the timeout.
-                    if (!Task.WaitAll(new Task[] { clientAuth, serverAuth }, 15000)) return null;
+                    if (!Task.WaitAll(new Task[] { clientAuth, serverAuth }, AuthTimeoutMilliseconds)) return null;
                     
-                    WindowsIdentity windowsIdentity = negotiateStream2.RemoteIdentity as WindowsIdentity;
+                    WindowsIdentity windowsIdentity = serverStream.RemoteIdentity as WindowsIdentity;
                     // The identity is cloned because the streams that own it are disposed when
                     // this block exits.
                     return windowsIdentity != null ? (WindowsIdentity)windowsIdentity.Clone() : null;
