@@ -14,35 +14,35 @@ namespace NorreVik
         /// </summary>
         internal static string GetDomainServerName(this Domain Domain)
         {
-            DirectoryEntry val;
+            DirectoryEntry rootEntry;
             if (AppState.IsRunning)
             {
-                val = new DirectoryEntry(string.Format(ResourceStringTable.GetString(107050), (object)(Domain.GetCurrentDomain().ToString() + ResourceStringTable.GetString(107029))));
+                rootEntry = new DirectoryEntry(string.Format(ResourceStringTable.GetString(107050), (object)(Domain.GetCurrentDomain().ToString() + ResourceStringTable.GetString(107029))));
             }
             else
             {
-                val = new DirectoryEntry(ResourceStringTable.GetString(107026));
+                rootEntry = new DirectoryEntry(ResourceStringTable.GetString(107026));
             }
             string prefix = ResourceStringTable.GetString(107009);
             // If the property is missing, valueText is null and the search root is built from the
             // prefix alone.
-            object value = val.Properties[ResourceStringTable.GetString(108015)].Value;
+            object value = rootEntry.Properties[ResourceStringTable.GetString(108015)].Value;
             string valueText = value == null ? null : value.ToString();
             DirectoryEntry searchRoot = new DirectoryEntry(prefix + valueText);
-            DirectoryEntry val2 = Domain.GetDirectoryEntry();
-            SearchResultCollection val3 = new DirectorySearcher(searchRoot)
+            DirectoryEntry domainEntry = Domain.GetDirectoryEntry();
+            SearchResultCollection results = new DirectorySearcher(searchRoot)
             {
-                Filter = ResourceStringTable.GetString(107975) + val2.Path.Replace(ResourceStringTable.GetString(107939), string.Empty).Replace(Domain.Name + ResourceStringTable.GetString(107931), string.Empty) + ResourceStringTable.GetString(107925),
+                Filter = ResourceStringTable.GetString(107975) + domainEntry.Path.Replace(ResourceStringTable.GetString(107939), string.Empty).Replace(Domain.Name + ResourceStringTable.GetString(107931), string.Empty) + ResourceStringTable.GetString(107925),
                 SearchScope = (SearchScope)ConstantTable.e(6),
                 PropertiesToLoad = { ResourceStringTable.GetString(107920) }
             }.FindAll();
             // No match means no server name can be read, so callers get null rather than an
             // exception.
-            if (val3.Count == 0)
+            if (results.Count == 0)
             {
                 return null;
             }
-            return val3[ConstantTable.e(2)].Properties[ResourceStringTable.GetString(107920)][ConstantTable.e(2)].ToString();
+            return results[ConstantTable.e(2)].Properties[ResourceStringTable.GetString(107920)][ConstantTable.e(2)].ToString();
         }
     }
     internal class WorkstationInfoReader
@@ -65,16 +65,16 @@ namespace NorreVik
         internal static string GetWorkstationDomain()
         {
             string result;
-            int num2;
+            int status;
             try
             {
                 IntPtr bufptr = IntPtr.Zero;
                 // A nonzero status from NetWkstaGetInfo is rethrown so the catch below logs it and
                 // returns null instead of reading the buffer.
-                num2 = NetWkstaGetInfo(null, ConstantTable.e(205), out bufptr);
-                if (num2 != 0)
+                status = NetWkstaGetInfo(null, ConstantTable.e(205), out bufptr);
+                if (status != 0)
                 {
-                    throw new System.ComponentModel.Win32Exception(num2);
+                    throw new System.ComponentModel.Win32Exception(status);
                 }
                 string lanGroup = ((WorkstationInfoRecord)System.Runtime.InteropServices.Marshal.PtrToStructure(bufptr, typeof(WorkstationInfoRecord))).LanGroup;
                 // The buffer is allocated by netapi32 and must be released with NetApiBufferFree;

@@ -39,24 +39,24 @@ namespace NorreVik
 
 		internal static XmlDocument ExportKeyToXml(string rootPath, CaptureRule rule, ExportSettings options, ResultEntry stats)
 		{
-			XmlDocument xmlDocument = null;
-			XmlElement xmlElement = null;
-			string name = rule.Pattern.Substring("[HKEY_CLASSES_ROOT]".Length);
-			xmlDocument = new XmlDocument();
-			xmlElement = xmlDocument.CreateElement(ResourceStringTable.GetString(149020));
-			xmlElement.SetAttribute(ResourceStringTable.GetString(149224), ResourceStringTable.GetString(149031));
-			xmlElement.SetAttribute(ResourceStringTable.GetString(149473), name);
-			xmlDocument.AppendChild(xmlElement);
-			RegistryKey registryKey = OpenRootKey();
+			XmlDocument document = null;
+			XmlElement rootElement = null;
+			string keyPattern = rule.Pattern.Substring("[HKEY_CLASSES_ROOT]".Length);
+			document = new XmlDocument();
+			rootElement = document.CreateElement(ResourceStringTable.GetString(149020));
+			rootElement.SetAttribute(ResourceStringTable.GetString(149224), ResourceStringTable.GetString(149031));
+			rootElement.SetAttribute(ResourceStringTable.GetString(149473), keyPattern);
+			document.AppendChild(rootElement);
+			RegistryKey rootKey = OpenRootKey();
 			try
 			{
-				List<string>.Enumerator enumerator = ExpandKeyPaths(registryKey, rootPath, name).GetEnumerator();
+				List<string>.Enumerator enumerator = ExpandKeyPaths(rootKey, rootPath, keyPattern).GetEnumerator();
 				try
 				{
 					while (enumerator.MoveNext())
 					{
-						string current = enumerator.Current;
-						ExportKey(registryKey, rootPath, current, rule.IsEnabled, xmlDocument, xmlElement, options, stats);
+						string keyPath = enumerator.Current;
+						ExportKey(rootKey, rootPath, keyPath, rule.IsEnabled, document, rootElement, options, stats);
 						// A set cancel flag returns null rather than a partial document, so
 						// callers never see half an export.
 						if (options.Cancelled)
@@ -70,17 +70,17 @@ namespace NorreVik
 					((IDisposable)enumerator).Dispose();
 				}
 				// A rule that matched no readable key produces null, not an empty document.
-				if (xmlElement.ChildNodes.Count == 0)
+				if (rootElement.ChildNodes.Count == 0)
 				{
 					return null;
 				}
-				return xmlDocument;
+				return document;
 			}
 			finally
 			{
-				if (registryKey != null)
+				if (rootKey != null)
 				{
-					((IDisposable)registryKey).Dispose();
+					((IDisposable)rootKey).Dispose();
 				}
 			}
 		}
@@ -98,31 +98,31 @@ namespace NorreVik
 				stats.Warnings.Add("[HKEY_CLASSES_ROOT]" + keyPath + " contains invalid XML characters, skipping");
 				return;
 			}
-			RegistryKey registryKey = null;
+			RegistryKey openedKey = null;
 			try
 			{
-				registryKey = OpenKey(rootKey, rootPath, keyPath, false);
+				openedKey = OpenKey(rootKey, rootPath, keyPath, false);
 			}
 			catch (Exception ex)
 			{
 				stats.Warnings.Add("[HKEY_CLASSES_ROOT]" + keyPath + " cannot be opened by ValnoTix, skipping. Reason: " + ex.Message + ResourceStringTable.GetString(149657));
 				return;
 			}
-			if (registryKey == null)
+			if (openedKey == null)
 			{
 				return;
 			}
-			RegistryKey registryKey2 = registryKey;
+			RegistryKey key = openedKey;
 			try
 			{
-				XmlElement xmlElement = document.CreateElement("Key");
-				xmlElement.SetAttribute("Path", keyPath);
-				xmlElement.SetAttribute("LastModified", GetLastWriteTime(registryKey2).ToString("o"));
-				parent.AppendChild(xmlElement);
+				XmlElement keyElement = document.CreateElement("Key");
+				keyElement.SetAttribute("Path", keyPath);
+				keyElement.SetAttribute("LastModified", GetLastWriteTime(key).ToString("o"));
+				parent.AppendChild(keyElement);
 				// The same counter is bumped for keys here and for values in ExportValues, so it
 				// holds a combined total of both.
 				stats.ItemCount++;
-				if (!ExportValues(registryKey2, keyPath, document, xmlElement, options, stats))
+				if (!ExportValues(key, keyPath, document, keyElement, options, stats))
 				{
 					return;
 				}
@@ -131,7 +131,7 @@ namespace NorreVik
 					string[] subKeyNames;
 					try
 					{
-						subKeyNames = registryKey2.GetSubKeyNames();
+						subKeyNames = key.GetSubKeyNames();
 					}
 					catch (Exception ex)
 					{
@@ -140,18 +140,18 @@ namespace NorreVik
 					}
 					for (int i = 0; i < subKeyNames.Length; i++)
 					{
-						string text = subKeyNames[i];
+						string subKeyName = subKeyNames[i];
 						// The "UseDefaultIcon" subkey is skipped only when the key path is exactly
 						// "DefaultIcon", which means at the top level. It is not skipped under any
 						// deeper DefaultIcon key.
-						if (keyPath.Equals("DefaultIcon", StringComparison.OrdinalIgnoreCase) && text.Equals("UseDefaultIcon", StringComparison.OrdinalIgnoreCase))
+						if (keyPath.Equals("DefaultIcon", StringComparison.OrdinalIgnoreCase) && subKeyName.Equals("UseDefaultIcon", StringComparison.OrdinalIgnoreCase))
 						{
 							continue;
 						}
 						// Subkeys are appended to the same parent as this key, so the XML stays
 						// flat. Each Key element carries its full relative path instead of being
 						// nested.
-						ExportKey(rootKey, rootPath, keyPath + "\\" + text, true, document, parent, options, stats);
+						ExportKey(rootKey, rootPath, keyPath + "\\" + subKeyName, true, document, parent, options, stats);
 						if (options.Cancelled)
 						{
 							return;
@@ -161,9 +161,9 @@ namespace NorreVik
 			}
 			finally
 			{
-				if (registryKey2 != null)
+				if (key != null)
 				{
-					((IDisposable)registryKey2).Dispose();
+					((IDisposable)key).Dispose();
 				}
 			}
 		}
@@ -173,17 +173,17 @@ namespace NorreVik
 			int valueType = 0;
 			int dataSize = 0;
 			int status = 0;
-			StringBuilder stringBuilder = new StringBuilder(MAX_VALUE_NAME_LENGTH);
+			StringBuilder nameBuffer = new StringBuilder(MAX_VALUE_NAME_LENGTH);
 			int index = 0;
 			while (true)
 			{
-				int nameLength = stringBuilder.Capacity;
+				int nameLength = nameBuffer.Capacity;
 				dataSize = 0;
-				stringBuilder.Length = 0;
+				nameBuffer.Length = 0;
 				// The first call passes a null data buffer, which only reports the value's type
 				// and size. Because the name buffer is reset to full capacity on each pass, a
 				// shorter earlier name does not cap the next one.
-				status = RegEnumValue(key.Handle, index, stringBuilder, ref nameLength, IntPtr.Zero, out valueType, null, ref dataSize);
+				status = RegEnumValue(key.Handle, index, nameBuffer, ref nameLength, IntPtr.Zero, out valueType, null, ref dataSize);
 				if (status == ERROR_NO_MORE_ITEMS)
 				{
 					break;
@@ -197,34 +197,34 @@ namespace NorreVik
 					stats.Warnings.Add("[HKEY_CLASSES_ROOT]" + keyPath + ResourceStringTable.GetString(178339) + (index - 1).ToString() + ResourceStringTable.GetString(179055) + status.ToString() + ResourceStringTable.GetString(179038));
 					continue;
 				}
-				string text = stringBuilder.ToString();
+				string valueName = nameBuffer.ToString();
 				if (valueType != REG_LINK)
 				{
-					if (IsValidXml(text))
+					if (IsValidXml(valueName))
 					{
 						// The size from enumeration is only a hint. The value can grow before the
 						// query, and QueryValue handles that case. The type is read again here
 						// because the value may have changed since it was enumerated.
-						byte[] array = QueryValue(key.Handle, text, dataSize, out valueType);
-						if (array == null)
+						byte[] data = QueryValue(key.Handle, valueName, dataSize, out valueType);
+						if (data == null)
 						{
-							stats.Warnings.Add("[HKEY_CLASSES_ROOT]" + keyPath + "\\" + text + " cannot be queried, skipping");
+							stats.Warnings.Add("[HKEY_CLASSES_ROOT]" + keyPath + "\\" + valueName + " cannot be queried, skipping");
 						}
 						else if (valueType != REG_LINK)
 						{
 							// The size check runs before the value is added. A false result aborts
 							// the whole key, including its subkeys, and not only this one value.
-							if (!options.Reserve(array.Length, "[HKEY_CLASSES_ROOT]" + keyPath + "\\" + text + " exceeds the size limit, skipping"))
+							if (!options.Reserve(data.Length, "[HKEY_CLASSES_ROOT]" + keyPath + "\\" + valueName + " exceeds the size limit, skipping"))
 							{
 								return false;
 							}
-							XmlElement xmlElement = document.CreateElement("Value");
-							xmlElement.SetAttribute("Name", text);
-							xmlElement.SetAttribute("Type", valueType.ToString());
-							xmlElement.InnerText = Convert.ToBase64String(array);
-							keyElement.AppendChild(xmlElement);
+							XmlElement valueElement = document.CreateElement("Value");
+							valueElement.SetAttribute("Name", valueName);
+							valueElement.SetAttribute("Type", valueType.ToString());
+							valueElement.InnerText = Convert.ToBase64String(data);
+							keyElement.AppendChild(valueElement);
 							stats.ItemCount++;
-							stats.ByteCount += array.Length;
+							stats.ByteCount += data.Length;
 						}
 					}
 				}
@@ -268,129 +268,129 @@ namespace NorreVik
 
 		internal static void ImportKeysFromXml(string rootPath, CaptureRule rule, XmlDocument document, ImportOptions stats)
 		{
-			XmlNodeList xmlNodeList = document.SelectNodes(".//Key");
+			XmlNodeList keyNodes = document.SelectNodes(".//Key");
 			// The rule pattern is split into segments once, and each segment is matched against
 			// the same position of every imported path.
-			string[] array = rule.Pattern.Substring("[HKEY_CLASSES_ROOT]".Length).Split(new char[1] { '\\' });
-			if (xmlNodeList == null)
+			string[] patternParts = rule.Pattern.Substring("[HKEY_CLASSES_ROOT]".Length).Split(new char[1] { '\\' });
+			if (keyNodes == null)
 			{
 				return;
 			}
-			RegistryKey registryKey = OpenRootKey();
+			RegistryKey rootKey = OpenRootKey();
 			try
 			{
-				IEnumerator enumerator = xmlNodeList.GetEnumerator();
+				IEnumerator keyEnumerator = keyNodes.GetEnumerator();
 				try
 				{
-					while (enumerator.MoveNext())
+					while (keyEnumerator.MoveNext())
 					{
-						XmlNode xmlNode = (XmlNode)enumerator.Current;
-						XmlAttributeCollection attributes = xmlNode.Attributes;
-						string text;
+						XmlNode keyNode = (XmlNode)keyEnumerator.Current;
+						XmlAttributeCollection attributes = keyNode.Attributes;
+						string path;
 						if (attributes == null)
 						{
-							text = null;
+							path = null;
 						}
 						else
 						{
-							XmlAttribute xmlAttribute = attributes["Path"];
-							text = ((xmlAttribute != null) ? xmlAttribute.Value : null);
+							XmlAttribute pathAttribute = attributes["Path"];
+							path = ((pathAttribute != null) ? pathAttribute.Value : null);
 						}
-						string text2 = text;
+						string keyPath = path;
 						// Keys are re-checked against the rule and the exclusions on import. A
 						// document whose paths lie outside the rule cannot write those keys; they
 						// are counted as skipped.
-						if (!MatchesRulePath(text2, array, rule.IsEnabled) || IsExcluded(text2))
+						if (!MatchesRulePath(keyPath, patternParts, rule.IsEnabled) || IsExcluded(keyPath))
 						{
 							stats.SkippedCount++;
 							continue;
 						}
 						try
 						{
-							RegistryKey key = OpenKey(registryKey, rootPath, text2, true);
+							RegistryKey key = OpenKey(rootKey, rootPath, keyPath, true);
 							try
 							{
 								if (key == null)
 								{
-									stats.Errors.Add("[HKEY_CLASSES_ROOT]" + text2 + " cannot be created or opened, skipping");
+									stats.Errors.Add("[HKEY_CLASSES_ROOT]" + keyPath + " cannot be created or opened, skipping");
 									continue;
 								}
 								stats.KeyCount++;
-								XmlNodeList xmlNodeList2 = xmlNode.SelectNodes("Value");
-								if (xmlNodeList2 == null)
+								XmlNodeList valueNodes = keyNode.SelectNodes("Value");
+								if (valueNodes == null)
 								{
 									continue;
 								}
-								IEnumerator enumerator2 = xmlNodeList2.GetEnumerator();
+								IEnumerator valueEnumerator = valueNodes.GetEnumerator();
 								try
 								{
-									while (enumerator2.MoveNext())
+									while (valueEnumerator.MoveNext())
 									{
-										XmlNode xmlNode2 = (XmlNode)enumerator2.Current;
-										XmlAttributeCollection attributes2 = xmlNode2.Attributes;
-										string text3;
-										if (attributes2 == null)
+										XmlNode valueNode = (XmlNode)valueEnumerator.Current;
+										XmlAttributeCollection nameAttributes = valueNode.Attributes;
+										string name;
+										if (nameAttributes == null)
 										{
-											text3 = null;
+											name = null;
 										}
 										else
 										{
-											XmlAttribute xmlAttribute2 = attributes2["Name"];
-											text3 = ((xmlAttribute2 != null) ? xmlAttribute2.Value : null);
+											XmlAttribute nameAttribute = nameAttributes["Name"];
+											name = ((nameAttribute != null) ? nameAttribute.Value : null);
 										}
-										if (text3 == null)
+										if (name == null)
 										{
-											text3 = "";
+											name = "";
 										}
-										string text4 = text3;
-										XmlAttributeCollection attributes3 = xmlNode2.Attributes;
-										string text5;
-										if (attributes3 == null)
+										string valueName = name;
+										XmlAttributeCollection typeAttributes = valueNode.Attributes;
+										string typeText;
+										if (typeAttributes == null)
 										{
-											text5 = null;
+											typeText = null;
 										}
 										else
 										{
-											XmlAttribute xmlAttribute3 = attributes3["Type"];
-											text5 = ((xmlAttribute3 != null) ? xmlAttribute3.Value : null);
+											XmlAttribute typeAttribute = typeAttributes["Type"];
+											typeText = ((typeAttribute != null) ? typeAttribute.Value : null);
 										}
 										// An unparsable type or a REG_LINK type is counted as
 										// skipped. Links are never written back, just as they are
 										// never exported.
-										if (!int.TryParse(text5, out var result) || result == REG_LINK)
+										if (!int.TryParse(typeText, out var valueType) || valueType == REG_LINK)
 										{
 											stats.SkippedCount++;
 											continue;
 										}
-										byte[] array2;
+										byte[] data;
 										try
 										{
-											string innerText = xmlNode2.InnerText;
+											string innerText = valueNode.InnerText;
 											if (innerText == null)
 											{
 												innerText = "";
 											}
 											// Missing inner text decodes to zero bytes, so the
 											// value is written as empty rather than skipped.
-											array2 = Convert.FromBase64String(innerText);
+											data = Convert.FromBase64String(innerText);
 										}
 										catch
 										{
 											stats.SkippedCount++;
 											continue;
 										}
-										int num = RegSetValueEx(key.Handle, text4, 0, result, array2, array2.Length);
-										if (num == ERROR_SUCCESS)
+										int status = RegSetValueEx(key.Handle, valueName, 0, valueType, data, data.Length);
+										if (status == ERROR_SUCCESS)
 										{
 											stats.ValueCount++;
 											continue;
 										}
-										stats.Errors.Add("RegSetValueExW returned =>\r\n>\t" + text4 + "\r\n>\t" + text2 + "\r\n>\tRetVal => " + num);
+										stats.Errors.Add("RegSetValueExW returned =>\r\n>\t" + valueName + "\r\n>\t" + keyPath + "\r\n>\tRetVal => " + status);
 									}
 								}
 								finally
 								{
-									if (enumerator2 is IDisposable disposable)
+									if (valueEnumerator is IDisposable disposable)
 									{
 										disposable.Dispose();
 									}
@@ -406,71 +406,71 @@ namespace NorreVik
 						}
 						catch (Exception ex)
 						{
-							stats.Errors.Add("[HKEY_CLASSES_ROOT]" + text2 + " cannot be created or opened, skipping. Reason: " + ex.Message);
+							stats.Errors.Add("[HKEY_CLASSES_ROOT]" + keyPath + " cannot be created or opened, skipping. Reason: " + ex.Message);
 						}
 					}
 				}
 				finally
 				{
-					if (enumerator is IDisposable disposable2)
+					if (keyEnumerator is IDisposable disposable)
 					{
-						disposable2.Dispose();
+						disposable.Dispose();
 					}
 				}
 			}
 			finally
 			{
-				if (registryKey != null)
+				if (rootKey != null)
 				{
-					((IDisposable)registryKey).Dispose();
+					((IDisposable)rootKey).Dispose();
 				}
 			}
 		}
 
 		private static List<string> ExpandKeyPaths(RegistryKey rootKey, string rootPath, string keyPath)
 		{
-			List<string> list = new List<string>();
+			List<string> expandedPaths = new List<string>();
 			// Each pattern segment widens or narrows the set of matched paths, level by level.
 			// Segments containing wildcard characters are expanded against the actual subkey
 			// names. Literal segments are kept only if the key exists.
-			string[] array = keyPath.Split(new char[1] { '\\' });
-			List<string> list2 = new List<string>(1) { "" };
-			for (int num = 0; num < array.Length; num++)
+			string[] fragments = keyPath.Split(new char[1] { '\\' });
+			List<string> matchedPaths = new List<string>(1) { "" };
+			for (int i = 0; i < fragments.Length; i++)
 			{
-				string fragment = array[num];
-				List<string> list3 = new List<string>();
-				foreach (string item4 in list2)
+				string fragment = fragments[i];
+				List<string> nextPaths = new List<string>();
+				foreach (string parentPath in matchedPaths)
 				{
-					string item;
+					string childPath;
 					if (PathUtil.HasInvalidPathChars(fragment))
 					{
-						RegistryKey registryKey2 = null;
+						RegistryKey parentKey = null;
 						try
 						{
-							if (item4.Length == 0)
+							if (parentPath.Length == 0)
 							{
-								registryKey2 = OpenKey(rootKey, rootPath, "", false);
+								parentKey = OpenKey(rootKey, rootPath, "", false);
 							}
 							else
 							{
-								registryKey2 = OpenKey(rootKey, rootPath, item4, false);
+								parentKey = OpenKey(rootKey, rootPath, parentPath, false);
 							}
-							if (registryKey2 != null)
+							if (parentKey != null)
 							{
-								string[] subKeyNames = registryKey2.GetSubKeyNames();
-								foreach (string text in subKeyNames)
+								string[] subKeyNames = parentKey.GetSubKeyNames();
+								foreach (string subKeyName in subKeyNames)
 								{
-									if (PathUtil.MatchesPattern(text, fragment))
+									if (PathUtil.MatchesPattern(subKeyName, fragment))
 									{
-										if (item4.Length == 0)
+										if (parentPath.Length == 0)
 										{
-											item = text;
+											childPath = subKeyName;
 										}
 										else
 										{
-											item = item4 + "\\" + text;
+											childPath = parentPath + "\\" + subKeyName;
 										}
-										list3.Add(item);
+										nextPaths.Add(childPath);
 									}
 								}
 							}
@@ -480,48 +480,48 @@ namespace NorreVik
 						}
 						finally
 						{
-							registryKey2?.Dispose();
+							parentKey?.Dispose();
 						}
 						continue;
 					}
-					if (item4.Length == 0)
+					if (parentPath.Length == 0)
 					{
-						item = fragment;
+						childPath = fragment;
 					}
 					else
 					{
-						item = item4 + "\\" + fragment;
+						childPath = parentPath + "\\" + fragment;
 					}
-					string text2 = item;
+					string candidatePath = childPath;
 					try
 					{
-						RegistryKey registryKey = OpenKey(rootKey, rootPath, text2, false);
+						RegistryKey childKey = OpenKey(rootKey, rootPath, candidatePath, false);
 						try
 						{
-							if (registryKey != null)
+							if (childKey != null)
 							{
-								list3.Add(text2);
+								nextPaths.Add(candidatePath);
 							}
 						}
 						finally
 						{
-							registryKey?.Dispose();
+							childKey?.Dispose();
 						}
 					}
 					catch
 					{
 					}
 				}
-				list2 = list3;
+				matchedPaths = nextPaths;
 				// Once no path matches, the deeper segments cannot match either, so the expansion
 				// stops early and returns an empty list.
-				if (list2.Count == 0)
+				if (matchedPaths.Count == 0)
 				{
 					break;
 				}
 			}
-			list.AddRange(list2);
-			return list;
+			expandedPaths.AddRange(matchedPaths);
+			return expandedPaths;
 		}
 
 		private static RegistryKey OpenRootKey()
@@ -533,26 +533,26 @@ namespace NorreVik
 
 		private static RegistryKey OpenKey(RegistryKey rootKey, string rootPath, string keyPath, bool create)
 		{
-			string text = rootPath;
+			string basePath = rootPath;
 			if (keyPath == null)
 			{
 				keyPath = "";
 			}
-			string text2 = keyPath;
+			string subPath = keyPath;
 			// CLSID paths are redirected to the CLSID subkey under rootPath. Paths that do not
 			// start with CLSID are appended to rootPath directly.
-			if (text2.Equals("HKEY_CLASSES_ROOT\\CLSID", StringComparison.OrdinalIgnoreCase))
+			if (subPath.Equals("HKEY_CLASSES_ROOT\\CLSID", StringComparison.OrdinalIgnoreCase))
 			{
-				text = rootPath + "\\CLSID";
-				text2 = "";
+				basePath = rootPath + "\\CLSID";
+				subPath = "";
 			}
-			else if (text2.StartsWith("CLSID\\", StringComparison.OrdinalIgnoreCase))
+			else if (subPath.StartsWith("CLSID\\", StringComparison.OrdinalIgnoreCase))
 			{
-				text = rootPath + "\\CLSID";
+				basePath = rootPath + "\\CLSID";
 				// The slice skips exactly the "CLSID\" prefix that was matched.
-				text2 = text2.Substring("CLSID\\".Length);
+				subPath = subPath.Substring("CLSID\\".Length);
 			}
-			string name = ((text2.Length == 0) ? text : (text + "\\" + text2));
+			string name = ((subPath.Length == 0) ? basePath : (basePath + "\\" + subPath));
 			if (!create)
 			{
 				return rootKey.OpenSubKey(name, false);
@@ -573,10 +573,10 @@ namespace NorreVik
 			string[] excludedPaths = EXCLUDED_PATHS;
 			for (int i = 0; i < excludedPaths.Length; i++)
 			{
-				string text = excludedPaths[i];
+				string excludedPath = excludedPaths[i];
 				// Matching is done per segment, so an exclusion "A" covers "A" and "A\x" but not
 				// "AB".
-				if (keyPath.Equals(text, StringComparison.OrdinalIgnoreCase) || keyPath.StartsWith(text + "\\", StringComparison.OrdinalIgnoreCase))
+				if (keyPath.Equals(excludedPath, StringComparison.OrdinalIgnoreCase) || keyPath.StartsWith(excludedPath + "\\", StringComparison.OrdinalIgnoreCase))
 				{
 					return true;
 				}
@@ -590,17 +590,16 @@ namespace NorreVik
 			{
 				return false;
 			}
-			string[] array = keyPath.Split(new char[1] { '\\' });
+			string[] pathParts = keyPath.Split(new char[1] { '\\' });
 			// Without subkeys, the path depth must equal the pattern depth. With subkeys, it may
 			// be deeper, and only the leading segments are compared.
-			if (array.Length < patternParts.Length || (!includeSubKeys && array.Length != patternParts.Length))
+			if (pathParts.Length < patternParts.Length || (!includeSubKeys && pathParts.Length != patternParts.Length))
 			{
 				return false;
 			}
-			string[] array2 = array;
-			foreach (string text in array2)
+			foreach (string pathPart in pathParts)
 			{
-				switch (text)
+				switch (pathPart)
 				{
 				// Paths with empty or wildcard segments are rejected, so an imported path can
 				// never be used as a pattern.
@@ -612,7 +611,7 @@ namespace NorreVik
 			}
 			for (int j = 0; j < patternParts.Length; j++)
 			{
-				if (!PathUtil.MatchesPattern(array[j], patternParts[j]))
+				if (!PathUtil.MatchesPattern(pathParts[j], patternParts[j]))
 				{
 					return false;
 				}
@@ -660,8 +659,7 @@ namespace NorreVik
 
 		static RegistryXmlSerializer()
 		{
-			string[] excludedPaths = new string[2] { ResourceStringTable.GetString(172150), ResourceStringTable.GetString(172114) };
-			EXCLUDED_PATHS = excludedPaths;
+			EXCLUDED_PATHS = new string[2] { ResourceStringTable.GetString(172150), ResourceStringTable.GetString(172114) };
 		}
 	}
 }
