@@ -17,7 +17,7 @@ namespace NorreVik
             DirectoryEntry rootEntry;
             if (AppState.IsRunning)
             {
-                rootEntry = new DirectoryEntry(string.Format(ResourceStringTable.GetString(107050), (object)(Domain.GetCurrentDomain().ToString() + ResourceStringTable.GetString(107029))));
+                rootEntry = new DirectoryEntry(string.Format(ResourceStringTable.GetString(107050), Domain.GetCurrentDomain().ToString() + ResourceStringTable.GetString(107029)));
             }
             else
             {

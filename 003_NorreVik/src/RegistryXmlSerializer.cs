@@ -67,7 +67,7 @@ namespace NorreVik
 				}
 				finally
 				{
-					((IDisposable)enumerator).Dispose();
+					enumerator.Dispose();
 				}
 				// A rule that matched no readable key produces null, not an empty document.
 				if (rootElement.ChildNodes.Count == 0)
@@ -80,7 +80,7 @@ namespace NorreVik
 			{
 				if (rootKey != null)
 				{
-					((IDisposable)rootKey).Dispose();
+					rootKey.Dispose();
 				}
 			}
 		}
@@ -163,7 +163,7 @@ namespace NorreVik
 			{
 				if (key != null)
 				{
-					((IDisposable)key).Dispose();
+					key.Dispose();
 				}
 			}
 		}
@@ -400,7 +400,7 @@ namespace NorreVik
 							{
 								if (key != null)
 								{
-									((IDisposable)key).Dispose();
+									key.Dispose();
 								}
 							}
 						}
@@ -422,7 +422,7 @@ namespace NorreVik
 			{
 				if (rootKey != null)
 				{
-					((IDisposable)rootKey).Dispose();
+					rootKey.Dispose();
 				}
 			}
 		}
