@@ -40,19 +40,16 @@ namespace NorreVik
 					XmlNamespaceManager xmlNamespaceManager = new XmlNamespaceManager(xmlDocument.NameTable);
 					xmlNamespaceManager.AddNamespace(ResourceStringTable.GetString(72079), ResourceStringTable.GetString(72068));
 					XmlNode xmlNode = xmlDocument.SelectSingleNode(ResourceStringTable.GetString(72011), xmlNamespaceManager);
-					bool flag = xmlNode == null;
-					if (flag)
+					if (xmlNode == null)
 					{
 						result = false;
 					}
 					else
 					{
 						XmlAttribute xmlAttribute = ((xmlNode.Attributes != null) ? xmlNode.Attributes[ResourceStringTable.GetString(71978)] : null);
-						bool flag2 = xmlAttribute != null;
-						if (flag2)
+						if (xmlAttribute != null)
 						{
-							bool flag3 = string.Equals(xmlAttribute.Value, ResourceStringTable.GetString(71966), StringComparison.OrdinalIgnoreCase);
-							if (flag3)
+							if (string.Equals(xmlAttribute.Value, ResourceStringTable.GetString(71966), StringComparison.OrdinalIgnoreCase))
 							{
 								return false;
 							}
@@ -78,8 +75,7 @@ namespace NorreVik
 				XmlNamespaceManager xmlNamespaceManager = new XmlNamespaceManager(xmlDocument.NameTable);
 				xmlNamespaceManager.AddNamespace(ResourceStringTable.GetString(71950), ResourceStringTable.GetString(71947));
 				XmlNode xmlNode = xmlDocument.SelectSingleNode(ResourceStringTable.GetString(71882), xmlNamespaceManager);
-				bool flag = xmlNode != null && xmlNode.Attributes != null && xmlNode.Attributes[ResourceStringTable.GetString(71849)] != null;
-				if (flag)
+				if (xmlNode != null && xmlNode.Attributes != null && xmlNode.Attributes[ResourceStringTable.GetString(71849)] != null)
 				{
 					return xmlNode.Attributes[ResourceStringTable.GetString(71849)].Value;
 				}
@@ -92,9 +88,8 @@ namespace NorreVik
 
 		internal static bool ContainsItem(string versionId)
 		{
-			bool flag = Settings2.IsMetricsOn && !string.IsNullOrEmpty(versionId);
 			bool result;
-			if (flag)
+			if (Settings2.IsMetricsOn && !string.IsNullOrEmpty(versionId))
 			{
 				lock (AppControlDeployer.AllItems)
 				{
@@ -125,12 +120,10 @@ namespace NorreVik
 				}), false);
 				powerShell.Invoke();
 				powerShell.Commands.Clear();
-				bool flag = powerShell.HadErrors;
-				if (flag)
+				if (powerShell.HadErrors)
 				{
-					foreach (object obj in powerShell.Streams.Error)
+					foreach (ErrorRecord errorRecord in powerShell.Streams.Error)
 					{
-						ErrorRecord errorRecord = (ErrorRecord)obj;
 						NorreVik.SessionLog.WriteEntryWithId(string.Concat(new string[]
 						{
 							ResourceStringTable.GetString(97479),
@@ -153,8 +146,7 @@ namespace NorreVik
 						ResourceStringTable.GetString(98268),
 						item.AppvItemVersion
 					}), EventLogEntryType.Information, ConstantTable.e(432));
-					bool appvPublishedGlobally = item.AppvPublishedGlobally;
-					if (appvPublishedGlobally)
+					if (item.AppvPublishedGlobally)
 					{
 						NorreVik.SessionLog.WriteEntryWithId(string.Concat(new string[]
 						{
@@ -175,12 +167,10 @@ namespace NorreVik
 						}), false);
 						powerShell.Invoke();
 						powerShell.Commands.Clear();
-						bool flag2 = powerShell.HadErrors;
-						if (flag2)
+						if (powerShell.HadErrors)
 						{
-							foreach (object obj2 in powerShell.Streams.Error)
+							foreach (ErrorRecord errorRecord in powerShell.Streams.Error)
 							{
-								ErrorRecord errorRecord2 = (ErrorRecord)obj2;
 								NorreVik.SessionLog.WriteEntryWithId(string.Concat(new string[]
 								{
 									ResourceStringTable.GetString(97955),
@@ -188,7 +178,7 @@ namespace NorreVik
 									ResourceStringTable.GetString(98268),
 									item.AppvItemVersion,
 									ResourceStringTable.GetString(97859),
-									errorRecord2.ToString(),
+									errorRecord.ToString(),
 									ResourceStringTable.GetString(97846)
 								}), EventLogEntryType.Warning, ConstantTable.e(433));
 							}
