@@ -27,35 +27,35 @@ namespace NorreVik
         /// Runs every step of every record for one session; one failing step is logged and does not
         /// stop the rest.
         /// </summary>
-        internal static void RunEntries(List<SessionRecord> aapl, int sessionid, string model)
+        internal static void RunEntries(List<SessionRecord> records, int sessionid, string model)
         {
             // Gives the new session a short time before any process is started in it.
             System.Threading.Thread.Sleep(800);
-            if (aapl.Count > 0)
+            if (records.Count > 0)
             {
-                foreach (SessionRecord aap in aapl)
+                foreach (SessionRecord record in records)
                 {
                     try
                     {
-                        if (aap.EventLogHelper != null && aap.EventLogHelper.Count > 0)
+                        if (record.EventLogHelper != null && record.EventLogHelper.Count > 0)
                         {
-                            foreach (DeploymentStep aa in aap.EventLogHelper)
+                            foreach (DeploymentStep step in record.EventLogHelper)
                             {
                                 try
                                 {
                                     // Spaces the launches of consecutive steps.
                                     System.Threading.Thread.Sleep(250);
-                                    ExecuteEntry(aa, aap, sessionid, model);
+                                    ExecuteEntry(step, record, sessionid, model);
                                 }
-                                catch (Exception e2)
+                                catch (Exception ex)
                                 {
-                                    NorreVik.MainLog.WriteEntryWithId("Error for : " + (aa != null ? aa.FilePath : null) + " : " + e2.Message, EventLogEntryType.Error, 135);
+                                    NorreVik.MainLog.WriteEntryWithId("Error for : " + (step != null ? step.FilePath : null) + " : " + ex.Message, EventLogEntryType.Error, 135);
                                 }
                             }
 
                         }
                     }
-                    catch (Exception e3) { NorreVik.MainLog.WriteEntryWithId("Error for : " + (aap != null ? aap.Source : null) + " : " + e3.Message, EventLogEntryType.Error, 136); }
+                    catch (Exception ex) { NorreVik.MainLog.WriteEntryWithId("Error for : " + (record != null ? record.Source : null) + " : " + ex.Message, EventLogEntryType.Error, 136); }
                 }
                 // Written once after all records, only when the list is not empty.
                 NorreVik.MainLog.WriteEntryWithId("Model : " + model + " Session ID :" + sessionid.ToString(), EventLogEntryType.Information, 137);
@@ -67,65 +67,65 @@ namespace NorreVik
         /// Handles two kinds of record, chosen by Title: direct installer or program launches, and
         /// store packages looked up by the name in Notes.
         /// </summary>
-        internal static void ExecuteEntry(DeploymentStep aap, SessionRecord aapl, int sessionid, string model)
+        internal static void ExecuteEntry(DeploymentStep step, SessionRecord record, int sessionid, string model)
         {
             string processimg = null;
             string Arguments = null;
-            if (aapl.Title == "msiexec.exe")
+            if (record.Title == "msiexec.exe")
             {
-                string File = Settings2.ServerAddress;
+                string serverAddress = Settings2.ServerAddress;
 
                 // Any server address pointing at the all-users profile is replaced by the
                 // ProgramData variable, which is kept unexpanded here.
-                if (File.ToLower().Contains("allusersprofile%"))
+                if (serverAddress.ToLower().Contains("allusersprofile%"))
                 {
-                    File =  @"%ProgramData%";
+                    serverAddress =  @"%ProgramData%";
                 }
-                if (aap.FilePath.ToLower().Contains("%userprofile%"))
+                if (step.FilePath.ToLower().Contains("%userprofile%"))
                 {
                     string resolved = "";
 
-                    var myClass = new UserFolders();
+                    var userFolders = new UserFolders();
                     // The folders must be read while impersonating the session's user; run as the
                     // service account, GetFolderPath would return the service's own Documents and
                     // Desktop.
                     SafeAccessTokenHandle safeAccessTokenHandle = Uimp.TokenAccessor.GetUserToken(sessionid);
-                    WindowsIdentity.RunImpersonated(safeAccessTokenHandle, myClass.LoadFolders);
+                    WindowsIdentity.RunImpersonated(safeAccessTokenHandle, userFolders.LoadFolders);
                     // The token is released right after the impersonated call, so it is held no
                     // longer than LoadFolders runs.
                     safeAccessTokenHandle.Close();
                     safeAccessTokenHandle.Dispose();
-                    string path1 = myClass.PrimaryFolder;
-                    string path2 = myClass.SecondaryFolder;
+                    string primaryFolder = userFolders.PrimaryFolder;
+                    string secondaryFolder = userFolders.SecondaryFolder;
 
 
                     
-                    if (aap.FilePath.Contains(@"%USERPROFILE%"))
+                    if (step.FilePath.Contains(@"%USERPROFILE%"))
                     {
-                        resolved = aap.FilePath.Replace(@"%USERPROFILE%", path1 + @"\");
+                        resolved = step.FilePath.Replace(@"%USERPROFILE%", primaryFolder + @"\");
 
                     }
                     // Each Replace starts again from the unchanged FilePath, so when several
                     // placeholders appear, only the result of the last matching check survives in
                     // resolved.
-                    if (aap.FilePath.Contains(@"%userprofile%"))
+                    if (step.FilePath.Contains(@"%userprofile%"))
                     {
-                        resolved = aap.FilePath.Replace(@"%userprofile%", path1 + @"\");
+                        resolved = step.FilePath.Replace(@"%userprofile%", primaryFolder + @"\");
                     }
                     // Only this exact spaced spelling is matched; any other form of these
                     // variables is left in the path as written.
-                    if (aap.FilePath.Contains(@"%HOMEDRIVE% % HOMEPATH %"))
+                    if (step.FilePath.Contains(@"%HOMEDRIVE% % HOMEPATH %"))
                     {
-                        resolved = aap.FilePath.Replace(@"%HOMEDRIVE% % HOMEPATH %", path1 + @"\");
+                        resolved = step.FilePath.Replace(@"%HOMEDRIVE% % HOMEPATH %", primaryFolder + @"\");
                     }
-                    if (aap.FilePath.Contains(@"%Public%"))
+                    if (step.FilePath.Contains(@"%Public%"))
                     {
-                        resolved = aap.FilePath.Replace(@"%Public%", path2 + @"\");
+                        resolved = step.FilePath.Replace(@"%Public%", secondaryFolder + @"\");
                     }
 
-                    if (aap.FilePath.Contains(@"%PUBLIC%"))
+                    if (step.FilePath.Contains(@"%PUBLIC%"))
                     {
-                        resolved = aap.FilePath.Replace(@"%PUBLIC%", path2 + @"\");
+                        resolved = step.FilePath.Replace(@"%PUBLIC%", secondaryFolder + @"\");
                     }
                     // If the path held "%userprofile%" in some other casing than the two spellings
                     // checked here, resolved stays empty and File.Exists below fails, so the step
@@ -135,84 +135,84 @@ namespace NorreVik
                 else
                 {
                     bool unchanged = true;
-                    if (aap.FilePath.Contains(ResourceStringTable.GetString(62455)))
+                    if (step.FilePath.Contains(ResourceStringTable.GetString(62455)))
                     {
                         unchanged = false;
                         // Unlike the per-user branch, these replacements write back into
-                        // aap.FilePath, so the step object is changed for any later use of the
+                        // step.FilePath, so the step object is changed for any later use of the
                         // same DeploymentStep.
-                        aap.FilePath = aap.FilePath.Replace(ResourceStringTable.GetString(62455), File + @"\" + aapl.Mode + @"\" + aapl.Path + ResourceStringTable.GetString(62377));
+                        step.FilePath = step.FilePath.Replace(ResourceStringTable.GetString(62455), serverAddress + @"\" + record.Mode + @"\" + record.Path + ResourceStringTable.GetString(62377));
                     }
-                    if (aap.FilePath.Contains(ResourceStringTable.GetString(62296)))
+                    if (step.FilePath.Contains(ResourceStringTable.GetString(62296)))
                     {
                         unchanged = false;
-                        aap.FilePath = aap.FilePath.Replace(ResourceStringTable.GetString(62296), File + @"\" + aapl.Mode + @"\" + aapl.Path + ResourceStringTable.GetString(62276));
+                        step.FilePath = step.FilePath.Replace(ResourceStringTable.GetString(62296), serverAddress + @"\" + record.Mode + @"\" + record.Path + ResourceStringTable.GetString(62276));
                     }
-                    if (aap.FilePath.Contains(ResourceStringTable.GetString(62240)))
+                    if (step.FilePath.Contains(ResourceStringTable.GetString(62240)))
                     {
                         unchanged = false;
-                        aap.FilePath = aap.FilePath.Replace(ResourceStringTable.GetString(62240), File + @"\" + aapl.Mode + @"\" + aapl.Path + ResourceStringTable.GetString(62196));
+                        step.FilePath = step.FilePath.Replace(ResourceStringTable.GetString(62240), serverAddress + @"\" + record.Mode + @"\" + record.Path + ResourceStringTable.GetString(62196));
                     }
-                    if (aap.FilePath.Contains(ResourceStringTable.GetString(62164)))
+                    if (step.FilePath.Contains(ResourceStringTable.GetString(62164)))
                     {
                         unchanged = false;
-                        aap.FilePath = aap.FilePath.Replace(ResourceStringTable.GetString(62164), File + @"\" + aapl.Mode + @"\" + aapl.Path + ResourceStringTable.GetString(62123));
+                        step.FilePath = step.FilePath.Replace(ResourceStringTable.GetString(62164), serverAddress + @"\" + record.Mode + @"\" + record.Path + ResourceStringTable.GetString(62123));
                     }
-                    if (aap.FilePath.Contains(ResourceStringTable.GetString(62022)))
+                    if (step.FilePath.Contains(ResourceStringTable.GetString(62022)))
                     {
                         unchanged = false;
-                        aap.FilePath = aap.FilePath.Replace(ResourceStringTable.GetString(62022), File + @"\" + aapl.Mode + @"\" + aapl.Path + ResourceStringTable.GetString(62879));
+                        step.FilePath = step.FilePath.Replace(ResourceStringTable.GetString(62022), serverAddress + @"\" + record.Mode + @"\" + record.Path + ResourceStringTable.GetString(62879));
                     }
                     // These checks set unchanged back to true even after a placeholder above
                     // matched, so a path that also contains one of these markers still gets the
                     // Mode and Path arguments added below.
-                    if (aap.FilePath.Contains(@"install.exe"))
+                    if (step.FilePath.Contains(@"install.exe"))
                     {
                         unchanged = true;
-                        aap.IsFolderTarget = true;
+                        step.IsFolderTarget = true;
                         // Every occurrence of "install.exe" is rewritten, including one inside a
                         // longer file name.
-                        aap.FilePath = aap.FilePath.Replace(@"install.exe", @"with-admin\install.exe");
+                        step.FilePath = step.FilePath.Replace(@"install.exe", @"with-admin\install.exe");
                     }
                     // This marker must be tested before the single-quoted one because its text
                     // also contains the shorter marker; both checks run, so the later assignment
                     // wins when both match.
-                    if (aap.FilePath.Contains(@"""""C_"""""))
+                    if (step.FilePath.Contains(@"""""C_"""""))
                     {
                         unchanged = true;
-                        aap.IsFolderTarget = true;
-                        aap.FilePath = ResourceStringTable.GetString(62578);
+                        step.IsFolderTarget = true;
+                        step.FilePath = ResourceStringTable.GetString(62578);
                     }
-                    if (aap.FilePath.Contains(@"""C_"""))
+                    if (step.FilePath.Contains(@"""C_"""))
                     {
                         unchanged = true;
-                        aap.IsFolderTarget = true;
-                        aap.FilePath = ResourceStringTable.GetString(62466);
+                        step.IsFolderTarget = true;
+                        step.FilePath = ResourceStringTable.GetString(62466);
                     }
-                    if (aap.FilePath.Contains(@"%CDRIVE%"))
+                    if (step.FilePath.Contains(@"%CDRIVE%"))
                     {
                         unchanged = true;
-                        aap.IsFolderTarget = true;
-                        aap.FilePath = ResourceStringTable.GetString(63389);
+                        step.IsFolderTarget = true;
+                        step.FilePath = ResourceStringTable.GetString(63389);
                     }
-                    processimg = aap.FilePath;
-                    if (aap.Arguments != null && aap.Arguments != "")
+                    processimg = step.FilePath;
+                    if (step.Arguments != null && step.Arguments != "")
                     {
-                        Arguments = aap.Arguments;
+                        Arguments = step.Arguments;
                     }
                     // IsFolderTarget may already be true from earlier configuration, not only from
                     // the marker checks above.
-                    if (unchanged && aap.IsFolderTarget)
+                    if (unchanged && step.IsFolderTarget)
                     {
-                        if (aap.Arguments != null && aap.Arguments != "")
+                        if (step.Arguments != null && step.Arguments != "")
                         {
                             // Mode and Path are appended after any configured arguments, so the
                             // configured ones always come first on the command line.
-                            Arguments = aap.Arguments + ResourceStringTable.GetString(63339) + aapl.Mode + ResourceStringTable.GetString(63325) + aapl.Path;
+                            Arguments = step.Arguments + ResourceStringTable.GetString(63339) + record.Mode + ResourceStringTable.GetString(63325) + record.Path;
                         }
                         else
                         {
-                            Arguments = ResourceStringTable.GetString(63327) + aapl.Mode + ResourceStringTable.GetString(63325) + aapl.Path;
+                            Arguments = ResourceStringTable.GetString(63327) + record.Mode + ResourceStringTable.GetString(63325) + record.Path;
                         }
                     }
                 }
@@ -237,19 +237,19 @@ namespace NorreVik
                                 Uimp.ProcessLauncher.CreateProcessAsUser(sessionid, ResourceStringTable.GetString(63251), ResourceStringTable.GetString(63243) + quoted + ResourceStringTable.GetString(63233), null, false);
                             }
                         }
-                        catch (Exception e3)
+                        catch (Exception ex)
                         {
-                            NorreVik.MainLog.WriteEntryWithId("Could not start process :" + processimg + ResourceStringTable.GetString(63801) + e3.Message, EventLogEntryType.Error, 139);
+                            NorreVik.MainLog.WriteEntryWithId("Could not start process :" + processimg + ResourceStringTable.GetString(63801) + ex.Message, EventLogEntryType.Error, 139);
                         }
                     }
                     else
                     {
-                        string Filepath = "";
+                        string workingDirectory = "";
                         try
                         {
-                            // GetDirectoryName throws on malformed paths; on failure Filepath
+                            // GetDirectoryName throws on malformed paths; on failure workingDirectory
                             // stays empty and the process starts without a working directory.
-                            Filepath = Path.GetDirectoryName(processimg);
+                            workingDirectory = Path.GetDirectoryName(processimg);
 
                         }
                         catch
@@ -260,27 +260,27 @@ namespace NorreVik
 
                             if (Arguments != null && Arguments != "")
                             {
-                                if (Filepath != "")
+                                if (workingDirectory != "")
                                 {
-                                    Uimp.ProcessLauncher.CreateProcessAsUser(sessionid, processimg, Arguments, Filepath, true);
+                                    Uimp.ProcessLauncher.CreateProcessAsUser(sessionid, processimg, Arguments, workingDirectory, true);
                                 }
                                 else
                                 {
                                     Uimp.ProcessLauncher.CreateProcessAsUser(sessionid, processimg, Arguments, null, true);
                                 }
                             }
-                            else if (Filepath != "")
+                            else if (workingDirectory != "")
                             {
-                                Uimp.ProcessLauncher.CreateProcessAsUser(sessionid, processimg, null, Filepath, true);
+                                Uimp.ProcessLauncher.CreateProcessAsUser(sessionid, processimg, null, workingDirectory, true);
                             }
                             else
                             {
                                 Uimp.ProcessLauncher.CreateProcessAsUser(sessionid, processimg, null, null, true);
                             }
                         }
-                        catch (Exception e3)
+                        catch (Exception ex)
                         {
-                            NorreVik.MainLog.WriteEntryWithId("Could not start process :" + processimg + ResourceStringTable.GetString(63801) + e3.Message, EventLogEntryType.Error, 140);
+                            NorreVik.MainLog.WriteEntryWithId("Could not start process :" + processimg + ResourceStringTable.GetString(63801) + ex.Message, EventLogEntryType.Error, 140);
 
                         }
                     }
@@ -290,121 +290,121 @@ namespace NorreVik
                     NorreVik.MainLog.WriteEntryWithId(ResourceStringTable.GetString(52072) + processimg + ResourceStringTable.GetString(51984), EventLogEntryType.Warning, 141);
                 }
             }
-            if (aapl.Title == ResourceStringTable.GetString(51890))
+            if (record.Title == ResourceStringTable.GetString(51890))
             {
                 bool app_present = true;
-                string str2 = null;
-                if (aap.FilePath.Contains(@"HKEY_LOCAL_MACHINE\"))
+                string rootKey = null;
+                if (step.FilePath.Contains(@"HKEY_LOCAL_MACHINE\"))
                 {
                     // Only the first backslash-separated segment is kept, so for a registry-style
-                    // path str2 is the root key name.
-                    str2 = aap.FilePath.Split('\\')[0];
+                    // path rootKey is the root key name.
+                    rootKey = step.FilePath.Split('\\')[0];
                     app_present = false;
                 }
-                string kj = "";
+                string familyName = "";
                 // FindPackage with a full name returns null when the package is not installed for
                 // any user, and then the step is only logged as a warning.
-                Windows.ApplicationModel.Package package = new Windows.Management.Deployment.PackageManager().FindPackage(aapl.Notes);
+                Windows.ApplicationModel.Package package = new Windows.Management.Deployment.PackageManager().FindPackage(record.Notes);
                 if (package != null)
                 {
-                    kj = package.Id.FamilyName;
+                    familyName = package.Id.FamilyName;
                 }
-                if (kj != "")
+                if (familyName != "")
                 {
                     // app_present is false only for registry-style paths, which trigger a winget
                     // search rather than an install.
                     if (!app_present)
                     {
                         processimg = "winget.exe";
-                        Arguments = "search --exact --accept-source-agreements --name \"" + kj + "\" --id " + str2 ;
+                        Arguments = "search --exact --accept-source-agreements --name \"" + familyName + "\" --id " + rootKey ;
                         try
                         {
                             NorreVik.MainLog.WriteEntryWithId("Trying Winget for " + processimg + ResourceStringTable.GetString(63239) + Arguments + " Session " + model, EventLogEntryType.Information, 138);
                             Uimp.ProcessLauncher.CreateProcessAsUser(sessionid, processimg, Arguments, null, true);
                         }
 
-                        catch (Exception e12)
+                        catch (Exception ex)
                         {
-                            NorreVik.MainLog.WriteEntryWithId("Could not start process :" + processimg + ResourceStringTable.GetString(63801) + e12.Message, EventLogEntryType.Error, 143);
+                            NorreVik.MainLog.WriteEntryWithId("Could not start process :" + processimg + ResourceStringTable.GetString(63801) + ex.Message, EventLogEntryType.Error, 143);
                         }
                     }
-                    else if (!aap.IsFolderTarget)
+                    else if (!step.IsFolderTarget)
                     {
-                        processimg = aap.FilePath;
-                        string path = "";
+                        processimg = step.FilePath;
+                        string workingDirectory = "";
                         try
                         {
-                            path = Path.GetDirectoryName(aap.FilePath);
+                            workingDirectory = Path.GetDirectoryName(step.FilePath);
                         }
                         catch
                         { }
                         try
                         {
                             NorreVik.MainLog.WriteEntryWithId(ResourceStringTable.GetString(52072) + processimg + " Session " + model, EventLogEntryType.Information, 138);
-                            if (aap.Arguments != null && aap.Arguments != "")
+                            if (step.Arguments != null && step.Arguments != "")
                             {
-                                Arguments = aap.Arguments;
+                                Arguments = step.Arguments;
                             }
-                            if (path != "")
+                            if (workingDirectory != "")
                             {
-                                Uimp.ProcessLauncher.CreateProcessAsUser(sessionid, processimg, Arguments, path, true);
+                                Uimp.ProcessLauncher.CreateProcessAsUser(sessionid, processimg, Arguments, workingDirectory, true);
                             }
                             else
                             {
                                 Uimp.ProcessLauncher.CreateProcessAsUser(sessionid, processimg, Arguments, null, true);
                             }
                         }
-                        catch (Exception e21)
+                        catch (Exception ex)
                         {
-                            NorreVik.MainLog.WriteEntryWithId("Could not start process :" + processimg + ResourceStringTable.GetString(63801) + e21.Message, EventLogEntryType.Error, 144);
+                            NorreVik.MainLog.WriteEntryWithId("Could not start process :" + processimg + ResourceStringTable.GetString(63801) + ex.Message, EventLogEntryType.Error, 144);
                         }
                     }
                     else
                     {
                         NorreVik.MainLog.WriteEntryWithId(ResourceStringTable.GetString(52072) + processimg + "Session ID : " + model, EventLogEntryType.Information, 138);
-                        PowerShell posh1 = PowerShell.Create();
+                        PowerShell powerShell = PowerShell.Create();
                         try
                         {
-                            string family = null;
+                            string version = null;
                             // The package name is escaped because it is embedded inside a
                             // double-quoted PowerShell string; without it a quote, dollar sign or
                             // backtick in the name would change the script.
-                            posh1.AddScript(@"Get-AppPackage -PackageTypeFilter Main -Name """ + EscapeForPowerShell(aapl.Source) + @""" | select ExtraProperty");
-                            Collection<PSObject> psOutput = posh1.Invoke();
+                            powerShell.AddScript(@"Get-AppPackage -PackageTypeFilter Main -Name """ + EscapeForPowerShell(record.Source) + @""" | select ExtraProperty");
+                            Collection<PSObject> psOutput = powerShell.Invoke();
                             // Clearing commands lets the same PowerShell instance run the install
                             // script next without re-running the query.
-                            posh1.Commands.Clear();
+                            powerShell.Commands.Clear();
                             if (psOutput.Count > 0)
                             {
                                 // The first result's ExtraProperty value is used as the --version
                                 // argument of the install.
-                                family = ((psOutput.First().Members["ExtraProperty"].Value).ToString());
+                                version = ((psOutput.First().Members["ExtraProperty"].Value).ToString());
                             }
-                            if (family != null)
+                            if (version != null)
                             {
                                 if (Arguments != null)
                                 {
-                                    // family is appended after --version without quoting or
+                                    // version is appended after --version without quoting or
                                     // escaping.
-                                    posh1.AddScript(@"winget install --silent --accept-package-agreements --accept-source-agreements --id """ + EscapeForPowerShell(kj) + @""" --location """ + EscapeForPowerShell(aap.FilePath) + @""" -o """ + EscapeForPowerShell(Arguments) + @""" --version " + family );
+                                    powerShell.AddScript(@"winget install --silent --accept-package-agreements --accept-source-agreements --id """ + EscapeForPowerShell(familyName) + @""" --location """ + EscapeForPowerShell(step.FilePath) + @""" -o """ + EscapeForPowerShell(Arguments) + @""" --version " + version );
                                 }
                                 else
                                 {
-                                    posh1.AddScript(@"winget install --silent --accept-package-agreements --accept-source-agreements --id """ + EscapeForPowerShell(kj) + @""" --location """ + EscapeForPowerShell(aap.FilePath) + ResourceStringTable.GetString(81039) + family);
+                                    powerShell.AddScript(@"winget install --silent --accept-package-agreements --accept-source-agreements --id """ + EscapeForPowerShell(familyName) + @""" --location """ + EscapeForPowerShell(step.FilePath) + ResourceStringTable.GetString(81039) + version);
                                 }
-                                posh1.Invoke();
+                                powerShell.Invoke();
                             }
                             else
                             {
-                                NorreVik.MainLog.WriteEntryWithId("PowerShell get-AppPackage for " + aapl.Source + "Dependancy not found Returning", EventLogEntryType.Warning, 145);
+                                NorreVik.MainLog.WriteEntryWithId("PowerShell get-AppPackage for " + record.Source + "Dependancy not found Returning", EventLogEntryType.Warning, 145);
                             }
                             // HadErrors covers both the query and the install, so errors from
                             // either are written to the log.
-                            if (posh1.HadErrors)
+                            if (powerShell.HadErrors)
                             {
-                                foreach (var error in posh1.Streams.Error)
+                                foreach (var error in powerShell.Streams.Error)
                                 {
-                                    NorreVik.MainLog.WriteEntryWithId(aap.FilePath + @" : " + error.ToString(), EventLogEntryType.Warning, 77);
+                                    NorreVik.MainLog.WriteEntryWithId(step.FilePath + @" : " + error.ToString(), EventLogEntryType.Warning, 77);
                                 }
 
                             }
@@ -413,16 +413,16 @@ namespace NorreVik
                         finally
                         {
                             // Disposing in finally releases the runspace even when Invoke throws.
-                            if (posh1 != null)
+                            if (powerShell != null)
                             {
-                                posh1.Dispose();
+                                powerShell.Dispose();
                             }
                         }
                     }
                 }
                 else
                 {
-                    NorreVik.MainLog.WriteEntryWithId(ResourceStringTable.GetString(76124) + aapl.Source + ResourceStringTable.GetString(75885), EventLogEntryType.Warning, 146);
+                    NorreVik.MainLog.WriteEntryWithId(ResourceStringTable.GetString(76124) + record.Source + ResourceStringTable.GetString(75885), EventLogEntryType.Warning, 146);
                 }
             }
         }

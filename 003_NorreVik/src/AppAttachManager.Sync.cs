@@ -18,8 +18,8 @@ namespace NorreVik
 		/// </summary>
 		internal static void Synchronize()
 		{
-			XmlNodeList xmlNodeList = null;
-			XmlNodeList xmlNodeList2 = null;
+			XmlNodeList firstConfigEntries = null;
+			XmlNodeList secondConfigEntries = null;
 			try
 			{
 				NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(259851), EventLogEntryType.Information, ConstantTable.e(1162));
@@ -40,17 +40,17 @@ namespace NorreVik
 				{
 					XmlDocument xmlDocument = new XmlDocument();
 					xmlDocument.Load(ServiceFileManager.SharedFilePath);
-					XmlNode xmlNode = xmlDocument.SelectSingleNode(ResourceStringTable.GetString(260535));
-					if (xmlNode != null)
+					XmlNode rootNode = xmlDocument.SelectSingleNode(ResourceStringTable.GetString(260535));
+					if (rootNode != null)
 					{
-						XmlNode xmlNode2 = xmlNode.SelectSingleNode(ResourceStringTable.GetString(260509));
-						XmlNode xmlNode3 = xmlNode.SelectSingleNode(ResourceStringTable.GetString(260502));
+						XmlNode firstListNode = rootNode.SelectSingleNode(ResourceStringTable.GetString(260509));
+						XmlNode secondListNode = rootNode.SelectSingleNode(ResourceStringTable.GetString(260502));
 						// Both lists stay null when the shared file is missing or its root node is
 						// absent, and every later loop checks for null before using them. If the
 						// root exists but either child node does not, this line throws and the
 						// catch below ends the pass.
-						xmlNodeList = xmlNode2.SelectNodes(ResourceStringTable.GetString(260487));
-						xmlNodeList2 = xmlNode3.SelectNodes(ResourceStringTable.GetString(260487));
+						firstConfigEntries = firstListNode.SelectNodes(ResourceStringTable.GetString(260487));
+						secondConfigEntries = secondListNode.SelectNodes(ResourceStringTable.GetString(260487));
 					}
 				}
 				global::System.Management.Automation.PowerShell powerShell;
@@ -60,105 +60,105 @@ namespace NorreVik
 					// the state at the start of the pass and are not refreshed after a
 					// registration.
 					powerShell.AddScript(ResourceStringTable.GetString(260476));
-					Collection<PSObject> collection = powerShell.Invoke();
+					Collection<PSObject> firstPackages = powerShell.Invoke();
 					// Commands are cleared after every Invoke because AddScript appends to the
 					// same pipeline, and a leftover script would run again with the next call.
 					powerShell.Commands.Clear();
 					powerShell.AddScript(ResourceStringTable.GetString(260455));
-					Collection<PSObject> collection9 = powerShell.Invoke();
+					Collection<PSObject> secondPackages = powerShell.Invoke();
 					powerShell.Commands.Clear();
-					if (collection.Count > 0)
+					if (firstPackages.Count > 0)
 					{
-						foreach (PSObject item in collection)
+						foreach (PSObject package in firstPackages)
 						{
-							if (item.Members[ResourceStringTable.GetString(260418)].Value.ToString() == ResourceStringTable.GetString(260398))
+							if (package.Members[ResourceStringTable.GetString(260418)].Value.ToString() == ResourceStringTable.GetString(260398))
 							{
 								if (NorreVik.SuppressLogs)
 								{
-									NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(260388) + item.Members[ResourceStringTable.GetString(260269)].Value.ToString() + ResourceStringTable.GetString(260266) + item.Members[ResourceStringTable.GetString(260252)].Value.ToString(), EventLogEntryType.Warning, ConstantTable.e(1165));
+									NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(260388) + package.Members[ResourceStringTable.GetString(260269)].Value.ToString() + ResourceStringTable.GetString(260266) + package.Members[ResourceStringTable.GetString(260252)].Value.ToString(), EventLogEntryType.Warning, ConstantTable.e(1165));
 								}
-								powerShell.AddScript(ResourceStringTable.GetString(260244) + item.Members[ResourceStringTable.GetString(260214)].Value?.ToString());
-								Collection<PSObject> collection2 = powerShell.Invoke();
+								powerShell.AddScript(ResourceStringTable.GetString(260244) + package.Members[ResourceStringTable.GetString(260214)].Value?.ToString());
+								Collection<PSObject> lookupResults = powerShell.Invoke();
 								powerShell.Commands.Clear();
-								bool flag = false;
-								if (collection2.Count > 0)
+								bool newerVersionFound = false;
+								if (lookupResults.Count > 0)
 								{
-									foreach (PSObject item2 in collection2)
+									foreach (PSObject candidate in lookupResults)
 									{
-										double num = 0.0;
-										double num2 = 0.0;
-										num = Convert.ToDouble(item.Members[ResourceStringTable.GetString(260252)].Value.ToString(), cultureInfo);
-										num2 = Convert.ToDouble(item2.Members[ResourceStringTable.GetString(260252)].Value.ToString(), cultureInfo);
+										double packageVersion = 0.0;
+										double candidateVersion = 0.0;
+										packageVersion = Convert.ToDouble(package.Members[ResourceStringTable.GetString(260252)].Value.ToString(), cultureInfo);
+										candidateVersion = Convert.ToDouble(candidate.Members[ResourceStringTable.GetString(260252)].Value.ToString(), cultureInfo);
 										if (NorreVik.SuppressLogs)
 										{
-											NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(260200) + item.Members[ResourceStringTable.GetString(260269)].Value.ToString() + ResourceStringTable.GetString(260161) + num, EventLogEntryType.Warning, ConstantTable.e(1166));
-											NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(260149) + item2.Members[ResourceStringTable.GetString(260269)].Value.ToString() + ResourceStringTable.GetString(260161) + num2, EventLogEntryType.Warning, ConstantTable.e(1167));
+											NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(260200) + package.Members[ResourceStringTable.GetString(260269)].Value.ToString() + ResourceStringTable.GetString(260161) + packageVersion, EventLogEntryType.Warning, ConstantTable.e(1166));
+											NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(260149) + candidate.Members[ResourceStringTable.GetString(260269)].Value.ToString() + ResourceStringTable.GetString(260161) + candidateVersion, EventLogEntryType.Warning, ConstantTable.e(1167));
 										}
 										// Only a strictly higher version found by the lookup
-										// counts. Equal or lower versions leave flag false, and
+										// counts. Equal or lower versions leave newerVersionFound false, and
 										// the package is then considered for registration below.
-										if (!(num2 > num))
+										if (!(candidateVersion > packageVersion))
 										{
 											continue;
 										}
-										flag = true;
+										newerVersionFound = true;
 										if (NorreVik.SuppressLogs)
 										{
-											NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(260113) + item2.Members[ResourceStringTable.GetString(260269)].Value.ToString() + ResourceStringTable.GetString(260266) + item2.Members[ResourceStringTable.GetString(260252)].Value.ToString() + ResourceStringTable.GetString(260097) + item.Members[ResourceStringTable.GetString(260269)].Value.ToString() + ResourceStringTable.GetString(260266) + item.Members[ResourceStringTable.GetString(260252)].Value.ToString(), EventLogEntryType.Warning, ConstantTable.e(1168));
+											NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(260113) + candidate.Members[ResourceStringTable.GetString(260269)].Value.ToString() + ResourceStringTable.GetString(260266) + candidate.Members[ResourceStringTable.GetString(260252)].Value.ToString() + ResourceStringTable.GetString(260097) + package.Members[ResourceStringTable.GetString(260269)].Value.ToString() + ResourceStringTable.GetString(260266) + package.Members[ResourceStringTable.GetString(260252)].Value.ToString(), EventLogEntryType.Warning, ConstantTable.e(1168));
 										}
 									}
 								}
 								// The configuration check below happens only when no newer version
 								// was found.
-								if (!flag)
+								if (!newerVersionFound)
 								{
-									bool flag2 = false;
-									if (xmlNodeList != null && xmlNodeList.Count > 0)
+									bool namedInConfig = false;
+									if (firstConfigEntries != null && firstConfigEntries.Count > 0)
 									{
-										foreach (XmlNode item3 in xmlNodeList)
+										foreach (XmlNode configEntry in firstConfigEntries)
 										{
-											bool flag3 = false;
+											bool entryEnabled = false;
 											// An entry with no such node, or with this exact text
 											// in it, counts as enabled for matching. Any other
 											// text makes the entry ignored.
-											if (item3.SelectSingleNode(ResourceStringTable.GetString(261106)) == null || item3.SelectSingleNode(ResourceStringTable.GetString(261106)).InnerText == ResourceStringTable.GetString(261103))
+											if (configEntry.SelectSingleNode(ResourceStringTable.GetString(261106)) == null || configEntry.SelectSingleNode(ResourceStringTable.GetString(261106)).InnerText == ResourceStringTable.GetString(261103))
 											{
-												flag3 = true;
+												entryEnabled = true;
 											}
 											// Identifiers are matched ignoring case. Several
 											// matching entries each log a line, but they still
 											// lead to at most one registration.
-											if (!flag3 || !item3.SelectSingleNode(ResourceStringTable.GetString(260214)).InnerText.ToString().Equals(item.Members[ResourceStringTable.GetString(260214)].Value.ToString(), StringComparison.OrdinalIgnoreCase))
+											if (!entryEnabled || !configEntry.SelectSingleNode(ResourceStringTable.GetString(260214)).InnerText.ToString().Equals(package.Members[ResourceStringTable.GetString(260214)].Value.ToString(), StringComparison.OrdinalIgnoreCase))
 											{
 												continue;
 											}
-											flag2 = true;
-											NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(261092) + item.Members[ResourceStringTable.GetString(260269)].Value.ToString() + ResourceStringTable.GetString(260161) + item.Members[ResourceStringTable.GetString(260252)].Value.ToString() + ResourceStringTable.GetString(261053), EventLogEntryType.Information, ConstantTable.e(478));
+											namedInConfig = true;
+											NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(261092) + package.Members[ResourceStringTable.GetString(260269)].Value.ToString() + ResourceStringTable.GetString(260161) + package.Members[ResourceStringTable.GetString(260252)].Value.ToString() + ResourceStringTable.GetString(261053), EventLogEntryType.Information, ConstantTable.e(478));
 										}
 									}
 									else if (NorreVik.SuppressLogs)
 									{
-										NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(261017) + item.Members[ResourceStringTable.GetString(260269)].Value.ToString() + ResourceStringTable.GetString(260954), EventLogEntryType.Warning, ConstantTable.e(1169));
+										NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(261017) + package.Members[ResourceStringTable.GetString(260269)].Value.ToString() + ResourceStringTable.GetString(260954), EventLogEntryType.Warning, ConstantTable.e(1169));
 									}
 									// The script runs only when no enabled configuration entry
 									// names this package. A missing or empty configuration list
 									// therefore registers every package in this state.
-									if (!flag2)
+									if (!namedInConfig)
 									{
 										powerShell.Commands.Clear();
-										powerShell.AddScript(ResourceStringTable.GetString(260922) + item.Members[ResourceStringTable.GetString(260214)].Value?.ToString() + ResourceStringTable.GetString(260880) + item.Members[ResourceStringTable.GetString(260869)].Value?.ToString() + ResourceStringTable.GetString(260863));
+										powerShell.AddScript(ResourceStringTable.GetString(260922) + package.Members[ResourceStringTable.GetString(260214)].Value?.ToString() + ResourceStringTable.GetString(260880) + package.Members[ResourceStringTable.GetString(260869)].Value?.ToString() + ResourceStringTable.GetString(260863));
 										Stopwatch stopwatch = new Stopwatch();
 										stopwatch.Start();
 										// The stopwatch measures only the Invoke call, so the
 										// logged seconds cover the script run and not the logging
 										// around it.
-										Collection<PSObject> collection3 = powerShell.Invoke();
+										Collection<PSObject> scriptOutput = powerShell.Invoke();
 										stopwatch.Stop();
-										if (collection3.Count > 0)
+										if (scriptOutput.Count > 0)
 										{
-											foreach (PSObject item4 in collection3)
+											foreach (PSObject result in scriptOutput)
 											{
-												NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(260848) + item4.Members[ResourceStringTable.GetString(260269)].Value?.ToString() + ResourceStringTable.GetString(260161) + item4.Members[ResourceStringTable.GetString(260252)].Value?.ToString() + ResourceStringTable.GetString(260829) + stopwatch.Elapsed.TotalSeconds + ResourceStringTable.GetString(260826), EventLogEntryType.Information, ConstantTable.e(480));
+												NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(260848) + result.Members[ResourceStringTable.GetString(260269)].Value?.ToString() + ResourceStringTable.GetString(260161) + result.Members[ResourceStringTable.GetString(260252)].Value?.ToString() + ResourceStringTable.GetString(260829) + stopwatch.Elapsed.TotalSeconds + ResourceStringTable.GetString(260826), EventLogEntryType.Information, ConstantTable.e(480));
 											}
 										}
 										// HadErrors reports non-terminating errors written to the
@@ -166,9 +166,9 @@ namespace NorreVik
 										// outer catch.
 										if (powerShell.HadErrors)
 										{
-											foreach (ErrorRecord item5 in powerShell.Streams.Error)
+											foreach (ErrorRecord error in powerShell.Streams.Error)
 											{
-												NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(260804) + item5, EventLogEntryType.Error, ConstantTable.e(1170));
+												NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(260804) + error, EventLogEntryType.Error, ConstantTable.e(1170));
 											}
 										}
 										powerShell.Commands.Clear();
@@ -182,46 +182,46 @@ namespace NorreVik
 							}
 							// This runs even after the branch above has acted on the same item.
 							// Its own state comparison decides whether it applies.
-							if (item.Members[ResourceStringTable.GetString(260418)].Value.ToString() == ResourceStringTable.GetString(260774) && xmlNodeList != null && xmlNodeList.Count > 0)
+							if (package.Members[ResourceStringTable.GetString(260418)].Value.ToString() == ResourceStringTable.GetString(260774) && firstConfigEntries != null && firstConfigEntries.Count > 0)
 							{
-								foreach (XmlNode item6 in xmlNodeList)
+								foreach (XmlNode configEntry in firstConfigEntries)
 								{
-									bool flag4 = false;
-									if (item6.SelectSingleNode(ResourceStringTable.GetString(261106)) == null || item6.SelectSingleNode(ResourceStringTable.GetString(261106)).InnerText == ResourceStringTable.GetString(261103))
+									bool entryEnabled = false;
+									if (configEntry.SelectSingleNode(ResourceStringTable.GetString(261106)) == null || configEntry.SelectSingleNode(ResourceStringTable.GetString(261106)).InnerText == ResourceStringTable.GetString(261103))
 									{
-										flag4 = true;
+										entryEnabled = true;
 									}
-									if (!flag4 || !item6.SelectSingleNode(ResourceStringTable.GetString(260214)).InnerText.ToString().Equals(item.Members[ResourceStringTable.GetString(260214)].Value.ToString(), StringComparison.OrdinalIgnoreCase))
+									if (!entryEnabled || !configEntry.SelectSingleNode(ResourceStringTable.GetString(260214)).InnerText.ToString().Equals(package.Members[ResourceStringTable.GetString(260214)].Value.ToString(), StringComparison.OrdinalIgnoreCase))
 									{
 										continue;
 									}
-									bool flag5 = false;
+									bool entryHasState = false;
 									// The script here runs only when the entry does not carry this
 									// value in its second field. Each matching enabled entry
 									// without that value triggers its own run, so duplicate
 									// entries run it more than once.
-									if (item6.SelectSingleNode(ResourceStringTable.GetString(260771)) != null && item6.SelectSingleNode(ResourceStringTable.GetString(260771)).InnerText == ResourceStringTable.GetString(260774))
+									if (configEntry.SelectSingleNode(ResourceStringTable.GetString(260771)) != null && configEntry.SelectSingleNode(ResourceStringTable.GetString(260771)).InnerText == ResourceStringTable.GetString(260774))
 									{
-										flag5 = true;
+										entryHasState = true;
 									}
-									if (!flag5)
+									if (!entryHasState)
 									{
-										NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(261092) + item.Members[ResourceStringTable.GetString(260269)].Value.ToString() + ResourceStringTable.GetString(260161) + item.Members[ResourceStringTable.GetString(260252)].Value.ToString() + ResourceStringTable.GetString(260744), EventLogEntryType.Information, ConstantTable.e(478));
+										NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(261092) + package.Members[ResourceStringTable.GetString(260269)].Value.ToString() + ResourceStringTable.GetString(260161) + package.Members[ResourceStringTable.GetString(260252)].Value.ToString() + ResourceStringTable.GetString(260744), EventLogEntryType.Information, ConstantTable.e(478));
 										powerShell.Commands.Clear();
-										powerShell.AddScript(ResourceStringTable.GetString(260701) + item.Members[ResourceStringTable.GetString(260214)].Value?.ToString() + ResourceStringTable.GetString(260880) + item.Members[ResourceStringTable.GetString(260869)].Value?.ToString() + ResourceStringTable.GetString(260863));
-										Collection<PSObject> collection4 = powerShell.Invoke();
-										if (collection4.Count > 0)
+										powerShell.AddScript(ResourceStringTable.GetString(260701) + package.Members[ResourceStringTable.GetString(260214)].Value?.ToString() + ResourceStringTable.GetString(260880) + package.Members[ResourceStringTable.GetString(260869)].Value?.ToString() + ResourceStringTable.GetString(260863));
+										Collection<PSObject> scriptOutput = powerShell.Invoke();
+										if (scriptOutput.Count > 0)
 										{
-											foreach (PSObject item7 in collection4)
+											foreach (PSObject result in scriptOutput)
 											{
-												NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(260661) + item7.Members[ResourceStringTable.GetString(260269)].Value?.ToString() + ResourceStringTable.GetString(260161) + item7.Members[ResourceStringTable.GetString(260252)].Value?.ToString() + ResourceStringTable.GetString(260636), EventLogEntryType.Information, ConstantTable.e(480));
+												NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(260661) + result.Members[ResourceStringTable.GetString(260269)].Value?.ToString() + ResourceStringTable.GetString(260161) + result.Members[ResourceStringTable.GetString(260252)].Value?.ToString() + ResourceStringTable.GetString(260636), EventLogEntryType.Information, ConstantTable.e(480));
 											}
 										}
 										if (powerShell.HadErrors)
 										{
-											foreach (ErrorRecord item8 in powerShell.Streams.Error)
+											foreach (ErrorRecord error in powerShell.Streams.Error)
 											{
-												NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(260631) + item8, EventLogEntryType.Error, ConstantTable.e(1171));
+												NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(260631) + error, EventLogEntryType.Error, ConstantTable.e(1171));
 											}
 										}
 										powerShell.Commands.Clear();
@@ -229,7 +229,7 @@ namespace NorreVik
 									}
 									else if (NorreVik.SuppressLogs)
 									{
-										NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(261619) + item.Members[ResourceStringTable.GetString(260269)].Value.ToString() + ResourceStringTable.GetString(261563), EventLogEntryType.Warning, ConstantTable.e(1172));
+										NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(261619) + package.Members[ResourceStringTable.GetString(260269)].Value.ToString() + ResourceStringTable.GetString(261563), EventLogEntryType.Warning, ConstantTable.e(1172));
 									}
 								}
 							}
@@ -238,51 +238,51 @@ namespace NorreVik
 					// The second collection follows the same rules as the first, matched on its
 					// own identifier field against the second configuration list, but it has no
 					// newer-version check.
-					if (collection9.Count > 0)
+					if (secondPackages.Count > 0)
 					{
-						foreach (PSObject item9 in collection9)
+						foreach (PSObject package in secondPackages)
 						{
-							if (item9.Members[ResourceStringTable.GetString(261465)].Value.ToString() == ResourceStringTable.GetString(260398))
+							if (package.Members[ResourceStringTable.GetString(261465)].Value.ToString() == ResourceStringTable.GetString(260398))
 							{
-								bool flag6 = false;
-								if (xmlNodeList2 != null && xmlNodeList2.Count > 0)
+								bool namedInConfig = false;
+								if (secondConfigEntries != null && secondConfigEntries.Count > 0)
 								{
-									foreach (XmlNode item10 in xmlNodeList2)
+									foreach (XmlNode configEntry in secondConfigEntries)
 									{
-										bool flag7 = false;
-										if (item10.SelectSingleNode(ResourceStringTable.GetString(261106)) == null || item10.SelectSingleNode(ResourceStringTable.GetString(261106)).InnerText == ResourceStringTable.GetString(261103))
+										bool entryEnabled = false;
+										if (configEntry.SelectSingleNode(ResourceStringTable.GetString(261106)) == null || configEntry.SelectSingleNode(ResourceStringTable.GetString(261106)).InnerText == ResourceStringTable.GetString(261103))
 										{
-											flag7 = true;
+											entryEnabled = true;
 										}
-										if (flag7 && item10.SelectSingleNode(ResourceStringTable.GetString(261451)).InnerText.ToString().Equals(item9.Members[ResourceStringTable.GetString(261451)].Value.ToString(), StringComparison.OrdinalIgnoreCase))
+										if (entryEnabled && configEntry.SelectSingleNode(ResourceStringTable.GetString(261451)).InnerText.ToString().Equals(package.Members[ResourceStringTable.GetString(261451)].Value.ToString(), StringComparison.OrdinalIgnoreCase))
 										{
-											flag6 = true;
-											NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(261443) + item9.Members[ResourceStringTable.GetString(260269)].Value.ToString() + ResourceStringTable.GetString(261388), EventLogEntryType.Information, ConstantTable.e(478));
+											namedInConfig = true;
+											NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(261443) + package.Members[ResourceStringTable.GetString(260269)].Value.ToString() + ResourceStringTable.GetString(261388), EventLogEntryType.Information, ConstantTable.e(478));
 										}
 									}
 								}
 								// Without a matching enabled entry in the second list, the script
 								// runs. That includes the case where the list is null or empty.
-								if (!flag6)
+								if (!namedInConfig)
 								{
 									powerShell.Commands.Clear();
-									powerShell.AddScript(ResourceStringTable.GetString(261358) + item9.Members[ResourceStringTable.GetString(261451)].Value?.ToString() + ResourceStringTable.GetString(260880) + item9.Members[ResourceStringTable.GetString(260869)].Value?.ToString() + ResourceStringTable.GetString(260863));
-									Stopwatch stopwatch2 = new Stopwatch();
-									stopwatch2.Start();
-									Collection<PSObject> collection5 = powerShell.Invoke();
-									stopwatch2.Stop();
-									if (collection5.Count > 0)
+									powerShell.AddScript(ResourceStringTable.GetString(261358) + package.Members[ResourceStringTable.GetString(261451)].Value?.ToString() + ResourceStringTable.GetString(260880) + package.Members[ResourceStringTable.GetString(260869)].Value?.ToString() + ResourceStringTable.GetString(260863));
+									Stopwatch stopwatch = new Stopwatch();
+									stopwatch.Start();
+									Collection<PSObject> scriptOutput = powerShell.Invoke();
+									stopwatch.Stop();
+									if (scriptOutput.Count > 0)
 									{
-										foreach (PSObject item11 in collection5)
+										foreach (PSObject result in scriptOutput)
 										{
-											NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(261313) + item11.Members[ResourceStringTable.GetString(260269)].Value?.ToString() + ResourceStringTable.GetString(260829) + stopwatch2.Elapsed.TotalSeconds + ResourceStringTable.GetString(260826), EventLogEntryType.Information, ConstantTable.e(480));
+											NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(261313) + result.Members[ResourceStringTable.GetString(260269)].Value?.ToString() + ResourceStringTable.GetString(260829) + stopwatch.Elapsed.TotalSeconds + ResourceStringTable.GetString(260826), EventLogEntryType.Information, ConstantTable.e(480));
 										}
 									}
 									if (powerShell.HadErrors)
 									{
-										foreach (ErrorRecord item12 in powerShell.Streams.Error)
+										foreach (ErrorRecord error in powerShell.Streams.Error)
 										{
-											NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(261284) + item12, EventLogEntryType.Error, ConstantTable.e(1173));
+											NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(261284) + error, EventLogEntryType.Error, ConstantTable.e(1173));
 										}
 									}
 									powerShell.Commands.Clear();
@@ -291,42 +291,42 @@ namespace NorreVik
 							}
 							// The later branch needs the second state value and a non-empty
 							// configuration list. Otherwise the item is finished.
-							if (item9.Members[ResourceStringTable.GetString(261465)].Value.ToString() != ResourceStringTable.GetString(260774) || xmlNodeList2 == null || xmlNodeList2.Count <= 0)
+							if (package.Members[ResourceStringTable.GetString(261465)].Value.ToString() != ResourceStringTable.GetString(260774) || secondConfigEntries == null || secondConfigEntries.Count <= 0)
 							{
 								continue;
 							}
-							foreach (XmlNode item13 in xmlNodeList2)
+							foreach (XmlNode configEntry in secondConfigEntries)
 							{
-								bool flag9 = false;
-								if (item13.SelectSingleNode(ResourceStringTable.GetString(261106)) == null || item13.SelectSingleNode(ResourceStringTable.GetString(261106)).InnerText == ResourceStringTable.GetString(261103))
+								bool entryEnabled = false;
+								if (configEntry.SelectSingleNode(ResourceStringTable.GetString(261106)) == null || configEntry.SelectSingleNode(ResourceStringTable.GetString(261106)).InnerText == ResourceStringTable.GetString(261103))
 								{
-									flag9 = true;
+									entryEnabled = true;
 								}
-								if (flag9 && item13.SelectSingleNode(ResourceStringTable.GetString(261451)).InnerText.ToString().Equals(item9.Members[ResourceStringTable.GetString(261451)].Value.ToString(), StringComparison.OrdinalIgnoreCase))
+								if (entryEnabled && configEntry.SelectSingleNode(ResourceStringTable.GetString(261451)).InnerText.ToString().Equals(package.Members[ResourceStringTable.GetString(261451)].Value.ToString(), StringComparison.OrdinalIgnoreCase))
 								{
-									bool flag10 = false;
-									if (item13.SelectSingleNode(ResourceStringTable.GetString(260771)) != null && item13.SelectSingleNode(ResourceStringTable.GetString(260771)).InnerText == ResourceStringTable.GetString(260774))
+									bool entryHasState = false;
+									if (configEntry.SelectSingleNode(ResourceStringTable.GetString(260771)) != null && configEntry.SelectSingleNode(ResourceStringTable.GetString(260771)).InnerText == ResourceStringTable.GetString(260774))
 									{
-										flag10 = true;
+										entryHasState = true;
 									}
-									if (!flag10)
+									if (!entryHasState)
 									{
-										NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(261443) + item9.Members[ResourceStringTable.GetString(260269)].Value.ToString() + ResourceStringTable.GetString(261244), EventLogEntryType.Information, ConstantTable.e(478));
+										NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(261443) + package.Members[ResourceStringTable.GetString(260269)].Value.ToString() + ResourceStringTable.GetString(261244), EventLogEntryType.Information, ConstantTable.e(478));
 										powerShell.Commands.Clear();
-										powerShell.AddScript(ResourceStringTable.GetString(261212) + item9.Members[ResourceStringTable.GetString(261451)].Value?.ToString() + ResourceStringTable.GetString(260880) + item9.Members[ResourceStringTable.GetString(260869)].Value?.ToString() + ResourceStringTable.GetString(260863));
-										Collection<PSObject> collection6 = powerShell.Invoke();
-										if (collection6.Count > 0)
+										powerShell.AddScript(ResourceStringTable.GetString(261212) + package.Members[ResourceStringTable.GetString(261451)].Value?.ToString() + ResourceStringTable.GetString(260880) + package.Members[ResourceStringTable.GetString(260869)].Value?.ToString() + ResourceStringTable.GetString(260863));
+										Collection<PSObject> scriptOutput = powerShell.Invoke();
+										if (scriptOutput.Count > 0)
 										{
-											foreach (PSObject item14 in collection6)
+											foreach (PSObject result in scriptOutput)
 											{
-												NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(261168) + item14.Members[ResourceStringTable.GetString(260269)].Value?.ToString() + ResourceStringTable.GetString(260636), EventLogEntryType.Information, ConstantTable.e(480));
+												NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(261168) + result.Members[ResourceStringTable.GetString(260269)].Value?.ToString() + ResourceStringTable.GetString(260636), EventLogEntryType.Information, ConstantTable.e(480));
 											}
 										}
 										if (powerShell.HadErrors)
 										{
-											foreach (ErrorRecord item15 in powerShell.Streams.Error)
+											foreach (ErrorRecord error in powerShell.Streams.Error)
 											{
-												NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(261140) + item15, EventLogEntryType.Error, ConstantTable.e(1174));
+												NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(261140) + error, EventLogEntryType.Error, ConstantTable.e(1174));
 											}
 										}
 										powerShell.Commands.Clear();
@@ -334,7 +334,7 @@ namespace NorreVik
 									}
 									else if (NorreVik.SuppressLogs)
 									{
-										NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(262125) + item9.Members[ResourceStringTable.GetString(260269)].Value.ToString() + ResourceStringTable.GetString(261563), EventLogEntryType.Warning, ConstantTable.e(1175));
+										NorreVik.SessionLog.WriteEntryWithId(ResourceStringTable.GetString(262125) + package.Members[ResourceStringTable.GetString(260269)].Value.ToString() + ResourceStringTable.GetString(261563), EventLogEntryType.Warning, ConstantTable.e(1175));
 									}
 								}
 							}

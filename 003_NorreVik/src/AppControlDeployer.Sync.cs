@@ -238,18 +238,18 @@ namespace NorreVik
                     // Names shared by more than one item are collected only for the log. The
                     // collapse below groups by its own key and keeps one item per group, for
                     // example three versions of one package become one.
-                    List<string> list4 = list
+                    List<string> duplicateNames = list
                         .GroupBy(new Func<Item, string>(DelegateCache.Instance.GetMsixName))
                         .Where(new Func<IGrouping<string, Item>, bool>(DelegateCache.Instance.HasMultipleMsixItems))
                         .Select(new Func<IGrouping<string, Item>, string>(DelegateCache.Instance.GetMsixGroupKey))
                         .ToList();
-                    if (list4.Count > 0)
+                    if (duplicateNames.Count > 0)
                     {
                         StringBuilder stringBuilder = new StringBuilder();
                         stringBuilder.Append(ResourceStringTable.GetString(93182)).AppendLine();
-                        foreach (string text in list4)
+                        foreach (string name in duplicateNames)
                         {
-                            stringBuilder.Append(text).AppendLine();
+                            stringBuilder.Append(name).AppendLine();
                         }
                         NorreVik.ClientLog.WriteEntryWithId(stringBuilder.ToString(), EventLogEntryType.Information, ConstantTable.e(3));
                         list = list
@@ -429,9 +429,9 @@ namespace NorreVik
                     {
                         StringBuilder stringBuilder = new StringBuilder();
                         stringBuilder.Append(ResourceStringTable.GetString(113698)).AppendLine();
-                        foreach (string text in duplicateNames)
+                        foreach (string name in duplicateNames)
                         {
-                            stringBuilder.Append(text).AppendLine();
+                            stringBuilder.Append(name).AppendLine();
                         }
                         NorreVik.ClientLog.WriteEntryWithId(stringBuilder.ToString(), EventLogEntryType.Information, ConstantTable.e(3));
                         attachItems = attachItems

@@ -43,19 +43,19 @@ namespace NorreVik
               {
                      try
                      {
-                            string text = Truncate(message);
-                            if (!TryWrite(text, type, eventId, out var ex, out var recovered, out var failedSince))
+                            string truncated = Truncate(message);
+                            if (!TryWrite(truncated, type, eventId, out var ex, out var recovered, out var failedSince))
                             {
                                    // On failure the entry always goes to the file, even when file
                                    // logging is disabled, so no message is lost.
-                                   AgentLogger.WriteLogEntry(sourceName, type, eventId, text);
+                                   AgentLogger.WriteLogEntry(sourceName, type, eventId, truncated);
                                    ReportFailure(ex);
                                    return;
                             }
 
                             // On success the file gets a copy only if file logging is enabled.
                             if (AgentLogger.IsFileLoggingEnabled)
-                                   AgentLogger.WriteLogEntry(sourceName, type, eventId, text);
+                                   AgentLogger.WriteLogEntry(sourceName, type, eventId, truncated);
                             if (recovered)
                                    ReportRecovery(failedSince);
                      }
@@ -73,11 +73,11 @@ namespace NorreVik
                      lock (syncRoot)
                      {
                             DateTime utcNow = DateTime.UtcNow;
-                            bool flag = lastFailureUtc != DateTime.MinValue;
+                            bool wasFailing = lastFailureUtc != DateTime.MinValue;
                             // Within the pause after the last failure, the write is not attempted
                             // at all. The caller gets a synthetic error carrying the last message,
                             // and lastFailureUtc is not pushed forward.
-                            if (flag && (utcNow - lastFailureUtc).TotalMilliseconds < ConstantTable.h(4))
+                            if (wasFailing && (utcNow - lastFailureUtc).TotalMilliseconds < ConstantTable.h(4))
                             {
                                    error = new InvalidOperationException(lastError ?? ResourceStringTable.GetString(83984));
                                    return false;
@@ -90,10 +90,10 @@ namespace NorreVik
                                    // changed source mapping.
                                    if (eventLog == null)
                                    {
-                                          string text = EventLogHelper.GetLogName(sourceName);
+                                          string source = EventLogHelper.GetLogName(sourceName);
                                           eventLog = new EventLog(logName)
                                           {
-                                                 Source = text
+                                                 Source = source
                                           };
                                    }
 
@@ -101,7 +101,7 @@ namespace NorreVik
                                    // The first success after any failure counts as recovery. It
                                    // reports the time the outage began and re-arms the
                                    // process-wide failure report.
-                                   if (flag)
+                                   if (wasFailing)
                                    {
                                           recovered = true;
                                           failedSince = firstFailureUtc;
@@ -114,13 +114,13 @@ namespace NorreVik
                                    return true;
                             }
 
-                            catch (Exception e2)
+                            catch (Exception ex)
                             {
-                                   error = e2;
-                                   lastError = e2.Message;
+                                   error = ex;
+                                   lastError = ex.Message;
                                    // firstFailureUtc keeps the start of the outage across repeated
                                    // failures, and only lastFailureUtc moves.
-                                   if (!flag)
+                                   if (!wasFailing)
                                           firstFailureUtc = utcNow;
                                    lastFailureUtc = utcNow;
                                    try
@@ -144,22 +144,22 @@ namespace NorreVik
                      // recovery resets this flag.
                      if (Interlocked.CompareExchange(ref failureReported, 1, 0) != 0)
                             return;
-                     string text = error == null ? ResourceStringTable.GetString(85604) : error.GetType().Name + ResourceStringTable.GetString(85872) + error.Message;
-                     string text2 = ResourceStringTable.GetString(85593) + logName + ResourceStringTable.GetString(85547) + sourceName + ResourceStringTable.GetString(85521) + AgentLogger.LogFilePath + ResourceStringTable.GetString(111085) + ConstantTable.e(35).ToString() + ResourceStringTable.GetString(111029) + text;
-                     AgentLogger.WriteLogEntry(sourceName, EventLogEntryType.Error, ConstantTable.e(763), text2);
-                     EventLogHelper.WriteToEventLog(text2, EventLogEntryType.Error, ConstantTable.e(763));
+                     string reason = error == null ? ResourceStringTable.GetString(85604) : error.GetType().Name + ResourceStringTable.GetString(85872) + error.Message;
+                     string report = ResourceStringTable.GetString(85593) + logName + ResourceStringTable.GetString(85547) + sourceName + ResourceStringTable.GetString(85521) + AgentLogger.LogFilePath + ResourceStringTable.GetString(111085) + ConstantTable.e(35).ToString() + ResourceStringTable.GetString(111029) + reason;
+                     AgentLogger.WriteLogEntry(sourceName, EventLogEntryType.Error, ConstantTable.e(763), report);
+                     EventLogHelper.WriteToEventLog(report, EventLogEntryType.Error, ConstantTable.e(763));
               }
               private void ReportRecovery(DateTime failedSince)
               {
-                     string text = ResourceStringTable.GetString(111407) + logName + ResourceStringTable.GetString(111399) + sourceName + ResourceStringTable.GetString(111355) + failedSince.ToLocalTime().ToString() + ResourceStringTable.GetString(111334) + DateTime.Now.ToString() + ResourceStringTable.GetString(111324) + AgentLogger.LogFilePath + ResourceStringTable.GetString(111247);
-                     AgentLogger.WriteLogEntry(sourceName, EventLogEntryType.Information, ConstantTable.e(764), text);
+                     string report = ResourceStringTable.GetString(111407) + logName + ResourceStringTable.GetString(111399) + sourceName + ResourceStringTable.GetString(111355) + failedSince.ToLocalTime().ToString() + ResourceStringTable.GetString(111334) + DateTime.Now.ToString() + ResourceStringTable.GetString(111324) + AgentLogger.LogFilePath + ResourceStringTable.GetString(111247);
+                     AgentLogger.WriteLogEntry(sourceName, EventLogEntryType.Information, ConstantTable.e(764), report);
                      // Taken under the lock because eventLog may be replaced or disposed by a
                      // concurrent TryWrite. It is skipped if the log was dropped meanwhile.
                      lock (syncRoot)
                      {
                             try
                             {
-                                   eventLog?.WriteEntry(text, EventLogEntryType.Information, ConstantTable.e(764));
+                                   eventLog?.WriteEntry(report, EventLogEntryType.Information, ConstantTable.e(764));
                             }
 
                             catch
