@@ -57,7 +57,7 @@ namespace EvdeZa
             // refresh runs at all. When it is false, or no Appearance node is present, the window
             // only shows a message and closes itself.
             isConfigurationLoaded = LoadWorkspaceSettings();
-            g.bb(this, new Action<BrandingSettings>(ApplyUnifiedOriginalSkin), 2000);
+            WindowBranding.bb(this, new Action<BrandingSettings>(ApplyUnifiedOriginalSkin), 2000);
 
             if (isConfigurationLoaded)
             {
@@ -84,15 +84,15 @@ namespace EvdeZa
         {
             var colors = settings.GetBackgroundGradient();
 
-            LinearGradientBrush bg = g.e(settings);
-            SolidColorBrush text = g.c(settings.TextColor);
-            SolidColorBrush secondary = g.c(settings.GetSecondaryTextColor());
-            SolidColorBrush accent = g.c(settings.AccentColor);
-            SolidColorBrush hover = g.c(settings.GetAccentHoverColor());
-            SolidColorBrush pressed = g.c(settings.GetAccentPressedColor());
-            SolidColorBrush start = g.c(colors[1]);
-            SolidColorBrush mid = g.c(colors[2]);
-            SolidColorBrush end = g.c(colors[3]);
+            LinearGradientBrush bg = WindowBranding.e(settings);
+            SolidColorBrush text = WindowBranding.c(settings.TextColor);
+            SolidColorBrush secondary = WindowBranding.c(settings.GetSecondaryTextColor());
+            SolidColorBrush accent = WindowBranding.c(settings.AccentColor);
+            SolidColorBrush hover = WindowBranding.c(settings.GetAccentHoverColor());
+            SolidColorBrush pressed = WindowBranding.c(settings.GetAccentPressedColor());
+            SolidColorBrush start = WindowBranding.c(colors[1]);
+            SolidColorBrush mid = WindowBranding.c(colors[2]);
+            SolidColorBrush end = WindowBranding.c(colors[3]);
 
             // If any branding colour cannot be built, nothing is changed, so the XAML default
             // colours stay in place as a complete set.
@@ -111,7 +111,7 @@ namespace EvdeZa
             Resources["BackgroundGradient2"] = accent;
             Resources["BackgroundGradient4"] = secondary;
 
-            BitmapImage image = g.h(settings);
+            BitmapImage image = WindowBranding.h(settings);
             if (image != null)
                 refreshImage.Source = image;
 
@@ -145,7 +145,7 @@ namespace EvdeZa
         private void UpdateRefreshButtonTextAndIcon(bool wasSuccessful)
         {
             refreshText.FontWeight = FontWeights.SemiBold;
-            statusIconCircle.Fill = g.f(wasSuccessful);
+            statusIconCircle.Fill = WindowBranding.f(wasSuccessful);
             statusIconCheck.Visibility = wasSuccessful ? Visibility.Visible : Visibility.Collapsed;
             statusIconExclamation.Visibility = wasSuccessful ? Visibility.Collapsed : Visibility.Visible;
             statusIcon.Visibility = Visibility.Visible;
@@ -224,7 +224,7 @@ namespace EvdeZa
 			{
 				string xml = App.ReadPipeResponse(ResourceStringTable.LookupString(1222), 3000);
 
-                g.az(xml);
+                WindowBranding.az(xml);
 				if (!string.IsNullOrEmpty(xml))
 				{
 					var doc = new XmlDocument();

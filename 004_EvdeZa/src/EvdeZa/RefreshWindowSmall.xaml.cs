@@ -25,15 +25,15 @@ namespace EvdeZa
         private readonly PrelaunchRequest request;
 
         /// <summary>
-        /// brandingRead is true when App has already passed the branding pipe's reply to g.az (a
+        /// brandingRead is true when App has already passed the branding pipe's reply to WindowBranding.az (a
         /// start without arguments); "-small" has not, so the window reads that pipe itself.
         /// </summary>
         public RefreshWindowSmall(bool brandingRead)
         {
             InitializeComponent();
             if (!brandingRead)
-                g.az(App.ReadPipeResponse("branddatescr", 100));
-            g.bb(this, new Action<BrandingSettings>(ApplySkin), 2000);
+                WindowBranding.az(App.ReadPipeResponse("branddatescr", 100));
+            WindowBranding.bb(this, new Action<BrandingSettings>(ApplySkin), 2000);
             Show();
             RefreshAndClose();
         }
@@ -42,8 +42,8 @@ namespace EvdeZa
         {
             this.request = request;
             InitializeComponent();
-            g.az(App.ReadPipeResponse("branddatescr", 100));
-            g.bb(this, new Action<BrandingSettings>(ApplySkin), 2000);
+            WindowBranding.az(App.ReadPipeResponse("branddatescr", 100));
+            WindowBranding.bb(this, new Action<BrandingSettings>(ApplySkin), 2000);
             Show();
             // Runs after App has taken the window as its MainWindow, since the launch may close it
             // at once.
@@ -157,7 +157,7 @@ namespace EvdeZa
         private bool ShowStatus(bool wasSuccessful)
         {
             progressBar.Visibility = Visibility.Hidden;
-            statusIconCircle.Fill = g.f(wasSuccessful);
+            statusIconCircle.Fill = WindowBranding.f(wasSuccessful);
             statusIconCheck.Visibility = wasSuccessful ? Visibility.Visible : Visibility.Collapsed;
             statusIconExclamation.Visibility = wasSuccessful ? Visibility.Collapsed : Visibility.Visible;
             statusIcon.Visibility = Visibility.Visible;
@@ -177,10 +177,10 @@ namespace EvdeZa
 
         private void ApplySkin(BrandingSettings settings)
         {
-            LinearGradientBrush bg = g.e(settings);
-            SolidColorBrush text = g.c(settings.TextColor);
-            SolidColorBrush accent = g.c(settings.AccentColor);
-            SolidColorBrush end = g.c(settings.GetBackgroundGradient()[3]);
+            LinearGradientBrush bg = WindowBranding.e(settings);
+            SolidColorBrush text = WindowBranding.c(settings.TextColor);
+            SolidColorBrush accent = WindowBranding.c(settings.AccentColor);
+            SolidColorBrush end = WindowBranding.c(settings.GetBackgroundGradient()[3]);
 
             // As in MainWindow, nothing changes unless every brush could be built.
             if (bg == null || text == null || accent == null || end == null)
@@ -192,7 +192,7 @@ namespace EvdeZa
             progressBar.Background = end;
             logoDropShadow.Color = accent.Color;
 
-            BitmapImage image = g.h(settings);
+            BitmapImage image = WindowBranding.h(settings);
             if (image != null)
                 refreshImage.Source = image;
 

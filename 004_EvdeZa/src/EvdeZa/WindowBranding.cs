@@ -14,7 +14,7 @@ namespace EvdeZa
     /// Branding for the refresh windows: the Branding node found in the agent's pipe replies, and
     /// the brushes and logo made from it.
     /// </summary>
-    internal static class g
+    internal static class WindowBranding
     {
         private static readonly ManualResetEventSlim brandingFound = new ManualResetEventSlim(false);
         private static BrandingSettings branding;
