@@ -105,7 +105,7 @@ namespace EvdeZa
                 // A 100 ms connect timeout keeps startup quick when nothing serves the pipe; a
                 // null or empty reply counts as not running.
                 var xml = ReadPipeResponse("branddatescr", 100);
-                WindowBranding.az(xml);
+                WindowBranding.ReadBrandingFromReply(xml);
                 if (string.IsNullOrEmpty(xml))
                     return false;
                 var doc = new System.Xml.XmlDocument();

@@ -57,7 +57,7 @@ namespace EvdeZa
             // refresh runs at all. When it is false, or no Appearance node is present, the window
             // only shows a message and closes itself.
             isConfigurationLoaded = LoadWorkspaceSettings();
-            WindowBranding.bb(this, new Action<BrandingSettings>(ApplyUnifiedOriginalSkin), 2000);
+            WindowBranding.ApplyWhenFound(this, new Action<BrandingSettings>(ApplyUnifiedOriginalSkin), 2000);
 
             if (isConfigurationLoaded)
             {
@@ -84,15 +84,15 @@ namespace EvdeZa
         {
             var colors = settings.GetBackgroundGradient();
 
-            LinearGradientBrush bg = WindowBranding.e(settings);
-            SolidColorBrush text = WindowBranding.c(settings.TextColor);
-            SolidColorBrush secondary = WindowBranding.c(settings.GetSecondaryTextColor());
-            SolidColorBrush accent = WindowBranding.c(settings.AccentColor);
-            SolidColorBrush hover = WindowBranding.c(settings.GetAccentHoverColor());
-            SolidColorBrush pressed = WindowBranding.c(settings.GetAccentPressedColor());
-            SolidColorBrush start = WindowBranding.c(colors[1]);
-            SolidColorBrush mid = WindowBranding.c(colors[2]);
-            SolidColorBrush end = WindowBranding.c(colors[3]);
+            LinearGradientBrush bg = WindowBranding.CreateBackgroundBrush(settings);
+            SolidColorBrush text = WindowBranding.CreateBrush(settings.TextColor);
+            SolidColorBrush secondary = WindowBranding.CreateBrush(settings.GetSecondaryTextColor());
+            SolidColorBrush accent = WindowBranding.CreateBrush(settings.AccentColor);
+            SolidColorBrush hover = WindowBranding.CreateBrush(settings.GetAccentHoverColor());
+            SolidColorBrush pressed = WindowBranding.CreateBrush(settings.GetAccentPressedColor());
+            SolidColorBrush start = WindowBranding.CreateBrush(colors[1]);
+            SolidColorBrush mid = WindowBranding.CreateBrush(colors[2]);
+            SolidColorBrush end = WindowBranding.CreateBrush(colors[3]);
 
             // If any branding colour cannot be built, nothing is changed, so the XAML default
             // colours stay in place as a complete set.
@@ -111,7 +111,7 @@ namespace EvdeZa
             Resources["BackgroundGradient2"] = accent;
             Resources["BackgroundGradient4"] = secondary;
 
-            BitmapImage image = WindowBranding.h(settings);
+            BitmapImage image = WindowBranding.LoadLogoImage(settings);
             if (image != null)
                 refreshImage.Source = image;
 
@@ -145,7 +145,7 @@ namespace EvdeZa
         private void UpdateRefreshButtonTextAndIcon(bool wasSuccessful)
         {
             refreshText.FontWeight = FontWeights.SemiBold;
-            statusIconCircle.Fill = WindowBranding.f(wasSuccessful);
+            statusIconCircle.Fill = WindowBranding.GetStatusBrush(wasSuccessful);
             statusIconCheck.Visibility = wasSuccessful ? Visibility.Visible : Visibility.Collapsed;
             statusIconExclamation.Visibility = wasSuccessful ? Visibility.Collapsed : Visibility.Visible;
             statusIcon.Visibility = Visibility.Visible;
@@ -224,7 +224,7 @@ namespace EvdeZa
 			{
 				string xml = App.ReadPipeResponse(ResourceStringTable.LookupString(1222), 3000);
 
-                WindowBranding.az(xml);
+                WindowBranding.ReadBrandingFromReply(xml);
 				if (!string.IsNullOrEmpty(xml))
 				{
 					var doc = new XmlDocument();

@@ -25,15 +25,16 @@ namespace EvdeZa
         private readonly PrelaunchRequest request;
 
         /// <summary>
-        /// brandingRead is true when App has already passed the branding pipe's reply to WindowBranding.az (a
-        /// start without arguments); "-small" has not, so the window reads that pipe itself.
+        /// brandingRead is true when App has already passed the branding pipe's reply to
+        /// WindowBranding.ReadBrandingFromReply (a start without arguments); "-small" has not, so
+        /// the window reads that pipe itself.
         /// </summary>
         public RefreshWindowSmall(bool brandingRead)
         {
             InitializeComponent();
             if (!brandingRead)
-                WindowBranding.az(App.ReadPipeResponse("branddatescr", 100));
-            WindowBranding.bb(this, new Action<BrandingSettings>(ApplySkin), 2000);
+                WindowBranding.ReadBrandingFromReply(App.ReadPipeResponse("branddatescr", 100));
+            WindowBranding.ApplyWhenFound(this, new Action<BrandingSettings>(ApplySkin), 2000);
             Show();
             RefreshAndClose();
         }
@@ -42,8 +43,8 @@ namespace EvdeZa
         {
             this.request = request;
             InitializeComponent();
-            WindowBranding.az(App.ReadPipeResponse("branddatescr", 100));
-            WindowBranding.bb(this, new Action<BrandingSettings>(ApplySkin), 2000);
+            WindowBranding.ReadBrandingFromReply(App.ReadPipeResponse("branddatescr", 100));
+            WindowBranding.ApplyWhenFound(this, new Action<BrandingSettings>(ApplySkin), 2000);
             Show();
             // Runs after App has taken the window as its MainWindow, since the launch may close it
             // at once.
@@ -157,7 +158,7 @@ namespace EvdeZa
         private bool ShowStatus(bool wasSuccessful)
         {
             progressBar.Visibility = Visibility.Hidden;
-            statusIconCircle.Fill = WindowBranding.f(wasSuccessful);
+            statusIconCircle.Fill = WindowBranding.GetStatusBrush(wasSuccessful);
             statusIconCheck.Visibility = wasSuccessful ? Visibility.Visible : Visibility.Collapsed;
             statusIconExclamation.Visibility = wasSuccessful ? Visibility.Collapsed : Visibility.Visible;
             statusIcon.Visibility = Visibility.Visible;
@@ -177,10 +178,10 @@ namespace EvdeZa
 
         private void ApplySkin(BrandingSettings settings)
         {
-            LinearGradientBrush bg = WindowBranding.e(settings);
-            SolidColorBrush text = WindowBranding.c(settings.TextColor);
-            SolidColorBrush accent = WindowBranding.c(settings.AccentColor);
-            SolidColorBrush end = WindowBranding.c(settings.GetBackgroundGradient()[3]);
+            LinearGradientBrush bg = WindowBranding.CreateBackgroundBrush(settings);
+            SolidColorBrush text = WindowBranding.CreateBrush(settings.TextColor);
+            SolidColorBrush accent = WindowBranding.CreateBrush(settings.AccentColor);
+            SolidColorBrush end = WindowBranding.CreateBrush(settings.GetBackgroundGradient()[3]);
 
             // As in MainWindow, nothing changes unless every brush could be built.
             if (bg == null || text == null || accent == null || end == null)
@@ -192,7 +193,7 @@ namespace EvdeZa
             progressBar.Background = end;
             logoDropShadow.Color = accent.Color;
 
-            BitmapImage image = WindowBranding.h(settings);
+            BitmapImage image = WindowBranding.LoadLogoImage(settings);
             if (image != null)
                 refreshImage.Source = image;
 

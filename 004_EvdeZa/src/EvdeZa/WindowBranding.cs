@@ -23,7 +23,7 @@ namespace EvdeZa
         /// Takes a pipe reply as it was read (null or not XML counts as nothing) and keeps the
         /// first Branding node in it; a later reply with branding replaces the earlier one.
         /// </summary>
-        internal static void az(string xml)
+        internal static void ReadBrandingFromReply(string xml)
         {
             if (string.IsNullOrEmpty(xml))
                 return;
@@ -49,7 +49,7 @@ namespace EvdeZa
         /// Hands the branding to apply on the window's UI thread as soon as a reply has carried
         /// it; when none has within the timeout, apply is never called and the XAML colours stay.
         /// </summary>
-        internal static void bb(Window window, Action<BrandingSettings> apply, int timeoutMilliseconds)
+        internal static void ApplyWhenFound(Window window, Action<BrandingSettings> apply, int timeoutMilliseconds)
         {
             Task.Run(() =>
             {
@@ -74,7 +74,7 @@ namespace EvdeZa
         /// The background gradient's colours run diagonally at even offsets; null when a colour
         /// cannot be parsed.
         /// </summary>
-        internal static LinearGradientBrush e(BrandingSettings settings)
+        internal static LinearGradientBrush CreateBackgroundBrush(BrandingSettings settings)
         {
             string[] colors = settings.GetBackgroundGradient();
             LinearGradientBrush brush = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(1, 1) };
@@ -90,17 +90,17 @@ namespace EvdeZa
             return brush;
         }
 
-        internal static SolidColorBrush c(string color)
+        internal static SolidColorBrush CreateBrush(string color)
         {
             return BrandingBrushes.CreateBrush(color);
         }
 
-        internal static BitmapImage h(BrandingSettings settings)
+        internal static BitmapImage LoadLogoImage(BrandingSettings settings)
         {
             return BrandingBrushes.LoadLogoImage(settings);
         }
 
-        internal static Brush f(bool wasSuccessful)
+        internal static Brush GetStatusBrush(bool wasSuccessful)
         {
             return BrandingBrushes.GetBrushForState(wasSuccessful);
         }
