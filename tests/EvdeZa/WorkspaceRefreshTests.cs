@@ -41,7 +41,7 @@ namespace ValnoTix.Tests.EvdeZa
             string name = "EVDEZA_TEST_" + Guid.NewGuid().ToString("N");
             try
             {
-                l.fl(Payload(
+                ServiceMode.Run(Payload(
                     new UserSettingExecutionData { Id = "2", Type = "EnvironmentVariable", ExecutionOrder = 2, Data = new Dictionary<string, string> { { "Name", name }, { "Value", @"C:\B\;C:\C" }, { "Append", "true" } } },
                     new UserSettingExecutionData { Id = "1", Type = "EnvironmentVariable", ExecutionOrder = 1, Data = new Dictionary<string, string> { { "Name", name }, { "Value", @"C:\A;C:\B" }, { "Append", "false" } } }));
 
@@ -73,7 +73,7 @@ namespace ValnoTix.Tests.EvdeZa
             File.WriteAllText(kept, "");
             try
             {
-                l.fl(Payload(new UserSettingExecutionData { Id = id, FriendlyName = "App", Type = "Execution", Data = new Dictionary<string, string> { { "Report", "DESKTOP:" + id + ".lnk||DESKTOP:missing-" + id + ".lnk" } } }));
+                ServiceMode.Run(Payload(new UserSettingExecutionData { Id = id, FriendlyName = "App", Type = "Execution", Data = new Dictionary<string, string> { { "Report", "DESKTOP:" + id + ".lnk||DESKTOP:missing-" + id + ".lnk" } } }));
 
                 foreach (string file in deleted)
                     Assert.False(File.Exists(file), file);

@@ -27,7 +27,7 @@ namespace EvdeZa
                 if (arg.StartsWith("--service:", StringComparison.Ordinal))
                 {
                     // Running as service
-                    l.fl(arg.Substring("--service:".Length));
+                    ServiceMode.Run(arg.Substring("--service:".Length));
                     this.Shutdown();
                     return;
                 }

@@ -10,7 +10,7 @@ namespace EvdeZa
     /// <summary>
     /// The service mode ("--service:&lt;payload&gt;"): the per-user work, without a window.
     /// </summary>
-    internal static class l
+    internal static class ServiceMode
     {
         /// <summary>
         /// The payload is the Base64 form of a UTF-8 JSON list of UserSettingExecutionData, so it
@@ -20,7 +20,7 @@ namespace EvdeZa
         /// the next one runs. Afterwards the changed environment is taken into this process and
         /// the shell and policy are refreshed.
         /// </summary>
-        internal static void fl(string payload)
+        internal static void Run(string payload)
         {
             List<UserSettingExecutionData> items;
             try
