@@ -58,15 +58,13 @@ namespace EvdeZa
                         request.ExtraArguments = extraArguments.ToString();
                     }
 
-                    var smallRefresh = new RefreshWindowSmall(request);
-                    MainWindow = smallRefresh;
+                    MainWindow = new RefreshWindowSmall(request);
                     return;
                 }
                 if (arg.Equals("-small", StringComparison.Ordinal))
                 {
                     // Running from start
-                    var w = new RefreshWindowSmall(false);
-                    MainWindow = w;
+                    MainWindow = new RefreshWindowSmall(false);
                     return;
                 }
                 // Any first argument other than the recognised ones opens the full window; only
@@ -83,12 +81,10 @@ namespace EvdeZa
 
             // Without arguments or with "-big", central configuration chooses the full window,
             // otherwise the small one.
-            var isService = IsServiceRunnning();
-            if (!isService)
+            if (!IsServiceRunnning())
             {
                 // Running from start
-                var w = new RefreshWindowSmall(true);
-                MainWindow = w;
+                MainWindow = new RefreshWindowSmall(true);
             }
             else
             {

@@ -441,8 +441,7 @@ namespace EvdeZa
                             break;
                         }
 
-                        TimeSpan elapsed = stopwatch.Elapsed;
-                        if (elapsed.TotalSeconds > 60)
+                        if (stopwatch.Elapsed.TotalSeconds > 60)
                         {
                             stopwatch.Stop();
                             isStarted = false;

@@ -126,8 +126,7 @@ namespace EvdeZa
                 }
                 try
                 {
-                    string target = this.TargetPath ?? "";
-                    return Path.GetFileNameWithoutExtension(target);
+                    return Path.GetFileNameWithoutExtension(this.TargetPath ?? "");
                 }
                 catch
                 {
