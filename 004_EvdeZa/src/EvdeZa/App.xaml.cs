@@ -72,9 +72,9 @@ namespace EvdeZa
                 if (!arg.Equals("-big", StringComparison.Ordinal))
                 {
                     // Running standalone
-                    var w = new MainWindow();
-                    w.Show();
-                    MainWindow = w;
+                    var window = new MainWindow();
+                    window.Show();
+                    MainWindow = window;
                     return;
                 }
             }
@@ -88,9 +88,9 @@ namespace EvdeZa
             }
             else
             {
-                var w = new MainWindow();
-                MainWindow = w;
-                w.Show();
+                var window = new MainWindow();
+                MainWindow = window;
+                window.Show();
             }
         }
 

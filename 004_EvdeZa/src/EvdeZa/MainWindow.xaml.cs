@@ -84,7 +84,7 @@ namespace EvdeZa
         {
             var colors = settings.GetBackgroundGradient();
 
-            LinearGradientBrush bg = WindowBranding.CreateBackgroundBrush(settings);
+            LinearGradientBrush background = WindowBranding.CreateBackgroundBrush(settings);
             SolidColorBrush text = WindowBranding.CreateBrush(settings.TextColor);
             SolidColorBrush secondary = WindowBranding.CreateBrush(settings.GetSecondaryTextColor());
             SolidColorBrush accent = WindowBranding.CreateBrush(settings.AccentColor);
@@ -96,7 +96,7 @@ namespace EvdeZa
 
             // If any branding colour cannot be built, nothing is changed, so the XAML default
             // colours stay in place as a complete set.
-            if (bg == null || text == null || secondary == null || accent == null || hover == null || pressed == null || start == null || mid == null || end == null)
+            if (background == null || text == null || secondary == null || accent == null || hover == null || pressed == null || start == null || mid == null || end == null)
             {
                 return;
             }
@@ -107,7 +107,7 @@ namespace EvdeZa
             Resources["BackgroundGradient1"] = start;
             Resources["BackgroundGradient3"] = end;
             refreshText.Foreground = text;
-            backgroundBorder.Background = bg;
+            backgroundBorder.Background = background;
             Resources["BackgroundGradient2"] = accent;
             Resources["BackgroundGradient4"] = secondary;
 
@@ -131,7 +131,7 @@ namespace EvdeZa
             }
 
             copyrightText.Foreground = secondary;
-            shadowBorder.Background = bg;
+            shadowBorder.Background = background;
             Resources["BackgroundGradientAccent0"] = hover;
             Resources["BackgroundGradientAccent1"] = pressed;
             Resources["BackgroundGradientAccent2"] = mid;

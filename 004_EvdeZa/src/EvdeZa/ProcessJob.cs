@@ -70,11 +70,11 @@ namespace EvdeZa
 
                 if (this.portHandle == IntPtr.Zero)
                 {
-                    int num = Marshal.GetLastWin32Error();
+                    int errorCode = Marshal.GetLastWin32Error();
                     // Dispose closes the job handle already created, so a failed constructor
                     // leaves no open handle behind.
                     this.Dispose();
-                    throw new Win32Exception(num, ResourceStringTable.LookupString(11628));
+                    throw new Win32Exception(errorCode, ResourceStringTable.LookupString(11628));
                 }
                 else
                 {
@@ -86,9 +86,9 @@ namespace EvdeZa
                     // are not queued.
                     if (!SetInformationJobObject(this.jobHandle, IntLookup.pu(47), ref info, (uint)Marshal.SizeOf(typeof(ProcessJob.JobHandleSet))))
                     {
-                        int num2 = Marshal.GetLastWin32Error();
+                        int errorCode = Marshal.GetLastWin32Error();
                         this.Dispose();
-                        throw new Win32Exception(num2, ResourceStringTable.LookupString(10894));
+                        throw new Win32Exception(errorCode, ResourceStringTable.LookupString(10894));
                     }
                 }
             }

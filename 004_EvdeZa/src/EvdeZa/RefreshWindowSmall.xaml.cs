@@ -178,16 +178,16 @@ namespace EvdeZa
 
         private void ApplySkin(BrandingSettings settings)
         {
-            LinearGradientBrush bg = WindowBranding.CreateBackgroundBrush(settings);
+            LinearGradientBrush background = WindowBranding.CreateBackgroundBrush(settings);
             SolidColorBrush text = WindowBranding.CreateBrush(settings.TextColor);
             SolidColorBrush accent = WindowBranding.CreateBrush(settings.AccentColor);
             SolidColorBrush end = WindowBranding.CreateBrush(settings.GetBackgroundGradient()[3]);
 
             // As in MainWindow, nothing changes unless every brush could be built.
-            if (bg == null || text == null || accent == null || end == null)
+            if (background == null || text == null || accent == null || end == null)
                 return;
 
-            backgroundBorder.Background = bg;
+            backgroundBorder.Background = background;
             refreshText.Foreground = text;
             progressBar.Foreground = accent;
             progressBar.Background = end;

@@ -16,11 +16,11 @@ namespace ValnoTix.Branding
             Color color;
             // Unparseable or empty text yields null, not a default colour.
             if (!TryParseBrandingColor(text, out color)) return null;
-            SolidColorBrush b = new SolidColorBrush(color);
+            SolidColorBrush brush = new SolidColorBrush(color);
             // Frozen brushes are read-only and can be shared across threads and screens without
             // copying.
-            b.Freeze();
-            return b;
+            brush.Freeze();
+            return brush;
         }
 
         internal static bool TryParseBrandingColor(string text, out Color color)
@@ -53,21 +53,21 @@ namespace ValnoTix.Branding
                 // array.
                 byte[] data = settings.GetLogoPng();
                 if (data == null) return null;
-                BitmapImage bi = new BitmapImage();
+                BitmapImage image = new BitmapImage();
                 using (MemoryStream ms = new MemoryStream(data))
                 {
-                    bi.BeginInit();
+                    image.BeginInit();
                     // Decodes at 128 pixels wide, matching LogoCanvasSize, to keep memory small
                     // for large logos.
-                    bi.DecodePixelWidth = 128;
+                    image.DecodePixelWidth = 128;
                     // OnLoad decodes everything during EndInit, so disposing the stream when the
                     // using block ends does not break the image.
-                    bi.CacheOption = BitmapCacheOption.OnLoad;
-                    bi.StreamSource = ms;
-                    bi.EndInit();
+                    image.CacheOption = BitmapCacheOption.OnLoad;
+                    image.StreamSource = ms;
+                    image.EndInit();
                 }
-                bi.Freeze();
-                return bi;
+                image.Freeze();
+                return image;
             }
             catch { return null; }
         }
