@@ -32,9 +32,9 @@ namespace ValnoTix.Branding
             return true;
         }
 
-        internal static Brush GetBrushForState(bool isDarkTheme)
+        internal static Brush GetBrushForState(bool wasSuccessful)
         {
-            return isDarkTheme ? DarkThemeBrush : LightThemeBrush;
+            return wasSuccessful ? SuccessBrush : FailureBrush;
         }
 
         private static Brush MakeGradientlessBrush(byte a, byte r, byte g, byte b)
@@ -76,7 +76,7 @@ namespace ValnoTix.Branding
         /// These statics come after the methods but are still set before any member of the class is
         /// used.
         /// </summary>
-        private static readonly Brush DarkThemeBrush = MakeGradientlessBrush(255, 31, 35, 40);
-        private static readonly Brush LightThemeBrush = MakeGradientlessBrush(255, 130, 84, 180);
+        private static readonly Brush SuccessBrush = MakeGradientlessBrush(255, 31, 35, 40);
+        private static readonly Brush FailureBrush = MakeGradientlessBrush(255, 130, 84, 180);
     }
 }
