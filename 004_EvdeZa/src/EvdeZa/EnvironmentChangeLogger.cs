@@ -14,7 +14,7 @@ namespace EvdeZa
             try
             {
                 var state = EnvironmentVariableStore.SetVariable(EnvironmentScope.User, name, value, append);
-                if (!state.IsActive)
+                if (!state.IsWritten)
                 {
                     // An unchanged or blank-named variable is logged as informational and reported
                     // as false.
@@ -26,9 +26,9 @@ namespace EvdeZa
 
                 // The suffix is only added when entries were skipped, with the plural chosen by
                 // count: 1 gives "duplicate", 3 gives "duplicates".
-                var duplicates = state.RetryCount > 0 ? string.Format(" ({0} duplicate{1} collapsed)", state.RetryCount, state.RetryCount == 1 ? "" : "s") : "";
+                var duplicates = state.CollapsedCount > 0 ? string.Format(" ({0} duplicate{1} collapsed)", state.CollapsedCount, state.CollapsedCount == 1 ? "" : "s") : "";
                 EventlogWriter.WriteEventLog(
-                    $@"Applied {name} (machine={state.Label}, user={append}){duplicates}",
+                    $@"Applied {name} (machine={state.Value}, user={append}){duplicates}",
                     System.Diagnostics.EventLogEntryType.Information);
                 return true;
             }

@@ -43,7 +43,7 @@ namespace NorreVik
         private static ServiceState SetVariableCore(EnvironmentScope scope, string name, string value, bool append)
         {
             ServiceState result = new ServiceState();
-            // A blank name returns a state with IsActive false and nothing written.
+            // A blank name returns a state with IsWritten false and nothing written.
             if (string.IsNullOrWhiteSpace(name))
                 return result;
 
@@ -96,10 +96,10 @@ namespace NorreVik
                             continue;
 
                         // Every skipped entry, whether inherited or duplicate, increments
-                        // RetryCount, which callers report as collapsed duplicates.
+                        // CollapsedCount, which callers report as collapsed duplicates.
                         if (inherited.Contains(normalized))
                         {
-                            result.RetryCount++;
+                            result.CollapsedCount++;
                             continue;
                         }
 
@@ -110,7 +110,7 @@ namespace NorreVik
                             // keeps "%TOOLS%" in the first slot.
                             if (!isSelf && candidate.IndexOf('%') >= 0 && kept[position].IndexOf('%') < 0)
                                 kept[position] = candidate;
-                            result.RetryCount++;
+                            result.CollapsedCount++;
                             continue;
                         }
 
@@ -124,7 +124,7 @@ namespace NorreVik
                 joined = string.Join(";", kept);
             }
 
-            result.Label = joined;
+            result.Value = joined;
             // Non-PATH user variables are also applied to this process so later steps see them at
             // once; an empty result removes the variable.
             if (!machine && !isPath)
@@ -132,7 +132,7 @@ namespace NorreVik
                     string.IsNullOrEmpty(joined) ? null : Environment.ExpandEnvironmentVariables(joined),
                     EnvironmentVariableTarget.Process);
 
-            // An unchanged value returns with IsActive false, which callers treat as "no change".
+            // An unchanged value returns with IsWritten false, which callers treat as "no change".
             if (string.Equals(joined, existing ?? "", StringComparison.Ordinal))
                 return result;
 
@@ -152,7 +152,7 @@ namespace NorreVik
                 }
             }
 
-            result.IsActive = true;
+            result.IsWritten = true;
             return result;
         }
 

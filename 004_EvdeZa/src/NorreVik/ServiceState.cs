@@ -2,11 +2,11 @@ namespace NorreVik
 {
     internal sealed class ServiceState
     {
-        internal bool IsActive;
-        internal int RetryCount;
+        internal bool IsWritten;
+        internal int CollapsedCount;
         /// <summary>
         /// Starts as an empty string rather than null.
         /// </summary>
-        internal string Label = "";
+        internal string Value = "";
     }
 }
