@@ -38,12 +38,12 @@ namespace EvdeZa
                 // letter in a removal request still goes to RemoveNetworkDrive.
                 if (Convert.ToBoolean(ItemConfig.Data[ResourceStringTable.LookupString(8895)]))
                 {
-                    string? userName = null;
-                    // A missing or empty value leaves userName null, which makes
+                    string? expectedNetworkPath = null;
+                    // A missing or empty value leaves expectedNetworkPath null, which makes
                     // RemoveNetworkDrive skip its path comparison.
-                    if (ItemConfig.Data.TryGetValue(ResourceStringTable.LookupString(9146), out var uRaw) && string.IsNullOrEmpty(uRaw) == false)
-                        userName = Environment.ExpandEnvironmentVariables(uRaw);
-                    RemoveNetworkDrive(driveLetter, userName);
+                    if (ItemConfig.Data.TryGetValue(ResourceStringTable.LookupString(9146), out var rawNetworkPath) && string.IsNullOrEmpty(rawNetworkPath) == false)
+                        expectedNetworkPath = Environment.ExpandEnvironmentVariables(rawNetworkPath);
+                    RemoveNetworkDrive(driveLetter, expectedNetworkPath);
                     return;
                 }
 

@@ -250,11 +250,10 @@ namespace EvdeZa
         }
 
         /// <summary>
-        /// Waits for the process and its whole job tree to end, then for any matching instance left
-        /// in the current session; the process name is used as the executable path in the session
-        /// wait.
+        /// Waits for the process and its whole job tree to end, then for any instance of exePath
+        /// left in the current session.
         /// </summary>
-        public static async Task MonitorProcessExitAsync(Process process, string processName, string eventMessage, CancellationToken cancellationToken)
+        public static async Task MonitorProcessExitAsync(Process process, string exePath, string eventMessage, CancellationToken cancellationToken)
         {
             int sessionId;
 
@@ -327,7 +326,7 @@ namespace EvdeZa
             {
                 try
                 {
-                    await WaitForSessionProcessAsync(processName, sessionId, cancellationToken);
+                    await WaitForSessionProcessAsync(exePath, sessionId, cancellationToken);
                 }
                 catch { }
             }

@@ -196,7 +196,7 @@ namespace EvdeZa
                     // keys present in the backup but gone now are never reported. The
                     // two-character scope prefix is then stripped so a name changed in both scopes
                     // is handled once.
-                    if (!backup.TryGetValue(entry.Key, out var currvalue) || !string.Equals(currvalue, entry.Value, StringComparison.Ordinal))
+                    if (!backup.TryGetValue(entry.Key, out var backupValue) || !string.Equals(backupValue, entry.Value, StringComparison.Ordinal))
                         changed.Add(entry.Key.Substring(2));
                 }
                 var changedvarnames = new List<string>();

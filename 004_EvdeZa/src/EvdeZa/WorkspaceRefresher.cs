@@ -146,7 +146,7 @@ namespace EvdeZa
 
                 // Control files named "{Id}.*" are removed whether or not any shortcut was
                 // deleted.
-                DeleteValnoTixShortcutFiles(executionItem.Id);
+                DeleteControlFiles(executionItem.Id);
                 EventlogWriter.WriteEventLog($"The execution order. [Count:{actionCount}] {executionItem.FriendlyName} {executionItem.Id}",
                     System.Diagnostics.EventLogEntryType.Information);
             }
@@ -455,9 +455,9 @@ namespace EvdeZa
         }
 
         /// <summary>
-        /// ProcessManageControl ディレクトリから {type}.* ファイルを削除
+        /// ProcessManageControl ディレクトリから {id}.* ファイルを削除
         /// </summary>
-        private static void DeleteValnoTixShortcutFiles(string type)
+        private static void DeleteControlFiles(string id)
         {
             try
             {
@@ -466,8 +466,8 @@ namespace EvdeZa
                 if (string.IsNullOrEmpty(controlDir) || !Directory.Exists(controlDir))
                     return;
 
-                // {type}.* ファイルを検索して削除
-                string[] lockFiles = Directory.GetFiles(controlDir, $"{type}.*");
+                // {id}.* ファイルを検索して削除
+                string[] lockFiles = Directory.GetFiles(controlDir, $"{id}.*");
                 foreach (string lockFile in lockFiles)
                 {
                     try
@@ -484,7 +484,7 @@ namespace EvdeZa
             }
             catch (Exception ex)
             {
-                EventlogWriter.WriteEventLog($"Failed to process lock files in control directory: {type}. Error: {ex.Message}",
+                EventlogWriter.WriteEventLog($"Failed to process lock files in control directory: {id}. Error: {ex.Message}",
                     System.Diagnostics.EventLogEntryType.Warning);
             }
         }
