@@ -112,15 +112,15 @@ namespace EvdeZa
                 var retVal = false;
                 // Each Config node may overwrite the result, so the last ToUse value found
                 // decides; a non-boolean text throws and yields false.
-                foreach (var job in config)
+                foreach (var configNode in config)
                 {
-                    var job1 = ((System.Xml.XmlNode)job).SelectSingleNode("POBreeding");
-                    if (job1 != null)
+                    var poBreedingNode = ((System.Xml.XmlNode)configNode).SelectSingleNode("POBreeding");
+                    if (poBreedingNode != null)
                     {
-                        var product = job1.SelectSingleNode("ToUse");
-                        if (product != null)
+                        var toUseNode = poBreedingNode.SelectSingleNode("ToUse");
+                        if (toUseNode != null)
                         {
-                            retVal = Convert.ToBoolean(product.InnerText);
+                            retVal = Convert.ToBoolean(toUseNode.InnerText);
                         }
                     }
                 }
