@@ -205,8 +205,8 @@ namespace NorreVik
             // A machine variable whose value is just a reference to itself is left as the literal
             // %NAME% to avoid expanding it in circles; anything still unresolved then falls back
             // to the process environment.
-            return Environment.ExpandEnvironmentVariables(VariableReferencePattern.Replace(value, m =>
-                machineValues.TryGetValue(m.Groups[1].Value, out var v) && !IsSelfReference(v, m.Groups[1].Value) ? Environment.ExpandEnvironmentVariables(v) : m.Value));
+            return Environment.ExpandEnvironmentVariables(VariableReferencePattern.Replace(value, match =>
+                machineValues.TryGetValue(match.Groups[1].Value, out var machineValue) && !IsSelfReference(machineValue, match.Groups[1].Value) ? Environment.ExpandEnvironmentVariables(machineValue) : match.Value));
         }
 
         private static void ReadRawValue(RegistryKey root, string path, string name, out string value, out RegistryValueKind kind)
