@@ -52,7 +52,7 @@ namespace DorriTra
 
         internal static WrapperConfig FromId(int id)
         {
-            return FromXml(HostServices.cb(StringLookup.ju(21516), id));
+            return FromXml(HostServices.QueryAgent(StringLookup.ju(21516), id));
         }
 
         /// <summary>

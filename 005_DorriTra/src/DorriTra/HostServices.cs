@@ -39,11 +39,6 @@ namespace DorriTra
             }
         }
 
-        internal static string cb(string pipeName, int timeout)
-        {
-            return QueryAgent(pipeName, timeout);
-        }
-
         /// <summary>
         /// The wrapper's window holds the foreground; the started application may take it over.
         /// Where the call is not available the launch goes on without it.
