@@ -68,7 +68,7 @@ namespace ValnoTix.Tests.DorriTra
             {
                 // The config is read with a short connect timeout, so the pipe has to be up first.
                 Assert.NotNull(HostServices.QueryAgent(StringLookup.ju(21516), 5000));
-                WrapperConfig config = WrapperConfig.FromId(IntegerLookup.Get(34));
+                WrapperConfig config = WrapperConfig.FromAgent(IntegerLookup.Get(34));
 
                 Assert.Equal(IntegerLookup.ju(19), config.RefreshInterval);
                 Assert.False(config.IsEnabled);

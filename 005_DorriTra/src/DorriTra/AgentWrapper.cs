@@ -1449,7 +1449,7 @@ namespace DorriTra
             WrapperConfig config = WrapperConfig.Default;
             try
             {
-                config = WrapperConfig.FromId(IntegerLookup.Get(34));
+                config = WrapperConfig.FromAgent(IntegerLookup.Get(34));
             }
             catch
             {

@@ -50,9 +50,9 @@ namespace DorriTra
             get { return new WrapperConfig(); }
         }
 
-        internal static WrapperConfig FromId(int id)
+        internal static WrapperConfig FromAgent(int timeout)
         {
-            return FromXml(HostServices.QueryAgent(StringLookup.ju(21516), id));
+            return FromXml(HostServices.QueryAgent(StringLookup.ju(21516), timeout));
         }
 
         /// <summary>
