@@ -31,7 +31,7 @@ namespace DorriTra
                 return;
             }
 
-            windowHost.ClearBusy();
+            windowHost.MarkStarting();
 
             // The command is taken relative to the package's folder; a rooted command stays as it is.
             selectedPackage.HelpText = Path.Combine(package.InstalledLocation.Path, selectedPackage.SecondaryColor);

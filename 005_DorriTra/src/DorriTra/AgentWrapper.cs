@@ -893,7 +893,7 @@ namespace DorriTra
                 Thread.Sleep(IntegerLookup.Get(11));
             }
 
-            windowHost.ClearBusy();
+            windowHost.MarkStarting();
 
             if (launchContext.CandidatePath != null)
             {

@@ -426,7 +426,7 @@ namespace DorriTra
             }
         }
 
-        internal void ClearBusy()
+        internal void MarkStarting()
         {
             lock (_syncRoot)
             {
