@@ -12,7 +12,7 @@ namespace DorriTra
         /// Shared with the caller: isActive, isAcknowledged and completedEvent on this object carry
         /// the window's state back to the code that waits on it.
         /// </summary>
-        private readonly WindowHost program;
+        private readonly WindowHost windowHost;
         private readonly bool isTransparencyDisabled;
         private System.Windows.Threading.DispatcherTimer lifetimeTimer;
         private System.Windows.Threading.DispatcherTimer restartTimer;
@@ -29,9 +29,9 @@ namespace DorriTra
         /// not allow AllowsTransparency to change after that, so it is done here in the
         /// constructor.
         /// </summary>
-        internal WrapperWindow(WindowHost wrapperProgram, bool disableTransparency)
+        internal WrapperWindow(WindowHost windowHost, bool disableTransparency)
         {
-            program = wrapperProgram;
+            this.windowHost = windowHost;
             InitializeComponent();
             isTransparencyDisabled = disableTransparency;
 
@@ -55,14 +55,14 @@ namespace DorriTra
         /// </summary>
         internal bool TryShow()
         {
-            if ((program.isActive))
+            if ((windowHost.isActive))
             {
                 return false;
             }
 
             Show();
             Activate();
-            program.isAcknowledged = true;
+            windowHost.isAcknowledged = true;
             return true;
         }
 
@@ -96,7 +96,7 @@ namespace DorriTra
         /// </summary>
         internal void ApplyStatus()
         {
-            WindowHost.WindowState state = program.Snapshot();
+            WindowHost.WindowState state = windowHost.Snapshot();
 
             if (((state.Icon == null) == false))
             {
@@ -231,8 +231,8 @@ namespace DorriTra
         /// </summary>
         private void OnWindowClosed(object sender, EventArgs e)
         {
-            program.isAcknowledged = false;
-            program.completedEvent.Set();
+            windowHost.isAcknowledged = false;
+            windowHost.completedEvent.Set();
         }
 
         /// <summary>
@@ -370,7 +370,7 @@ namespace DorriTra
 
             try
             {
-                program.isAcknowledged = false;
+                windowHost.isAcknowledged = false;
                 Hide();
             }
             catch { }
@@ -388,8 +388,8 @@ namespace DorriTra
             }
             catch
             {
-                program.isAcknowledged = false;
-                program.completedEvent.Set();
+                windowHost.isAcknowledged = false;
+                windowHost.completedEvent.Set();
             }
         }
 
