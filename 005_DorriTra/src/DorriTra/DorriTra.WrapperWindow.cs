@@ -15,7 +15,7 @@ namespace DorriTra
         private readonly WindowHost windowHost;
         private readonly bool isTransparencyDisabled;
         private System.Windows.Threading.DispatcherTimer lifetimeTimer;
-        private System.Windows.Threading.DispatcherTimer restartTimer;
+        private System.Windows.Threading.DispatcherTimer messageCloseTimer;
         private static readonly TimeSpan lifetimeTimeout = TimeSpan.FromMinutes(5);
         private static readonly TimeSpan closeDelay = TimeSpan.FromSeconds(2);
         private static readonly double ShadowPadding = IntegerLookup.jx(5);
@@ -207,14 +207,14 @@ namespace DorriTra
 
             // The window closes by itself after closeDelay (2 seconds), so the message is only on
             // screen briefly.
-            restartTimer = new System.Windows.Threading.DispatcherTimer
+            messageCloseTimer = new System.Windows.Threading.DispatcherTimer
             {
                 Interval = closeDelay
             };
 
-            restartTimer.Tick += OnMessageCloseTimerTick;
+            messageCloseTimer.Tick += OnMessageCloseTimerTick;
 
-            restartTimer.Start();
+            messageCloseTimer.Start();
 
             try
             {
@@ -324,7 +324,7 @@ namespace DorriTra
 
         private void OnMessageCloseTimerTick(object sender, EventArgs e)
         {
-            restartTimer.Stop();
+            messageCloseTimer.Stop();
             CloseWrapperWindow();
         }
 
@@ -411,7 +411,7 @@ namespace DorriTra
 
             try
             {
-                System.Windows.Threading.DispatcherTimer localTimer = this.restartTimer;
+                System.Windows.Threading.DispatcherTimer localTimer = this.messageCloseTimer;
                 if ((((localTimer == null) == false)))
                 {
                     localTimer.Stop();
