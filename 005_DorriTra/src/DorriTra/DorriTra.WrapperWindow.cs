@@ -9,8 +9,8 @@ namespace DorriTra
     public partial class WrapperWindow : System.Windows.Window
     {
         /// <summary>
-        /// Shared with the caller: isActive, isAcknowledged and completedEvent on this object carry
-        /// the window's state back to the code that waits on it.
+        /// Shared with the caller: isStopRequested, isAcknowledged and completedEvent on this object
+        /// carry the window's state back to the code that waits on it.
         /// </summary>
         private readonly WindowHost windowHost;
         private readonly bool isTransparencyDisabled;
@@ -50,12 +50,12 @@ namespace DorriTra
         }
 
         /// <summary>
-        /// Returns false without showing anything while the host reports itself active. Otherwise
+        /// Returns false without showing anything once the host has been asked to stop. Otherwise
         /// it shows and activates the window and marks it acknowledged.
         /// </summary>
         internal bool TryShow()
         {
-            if ((windowHost.isActive))
+            if ((windowHost.isStopRequested))
             {
                 return false;
             }

@@ -289,7 +289,7 @@ namespace DorriTra
         internal readonly ManualResetEventSlim completedEvent;
         internal readonly ManualResetEventSlim stoppedEvent;
         internal volatile bool isAcknowledged;
-        internal volatile bool isActive;
+        internal volatile bool isStopRequested;
         private Priority _titlePriority;
         private const int DelayMilliseconds = 150;
         private int _captionPending;
@@ -475,7 +475,7 @@ namespace DorriTra
 
         internal void RequestStop()
         {
-            isActive = true;
+            isStopRequested = true;
             TryDispatch(window => window.ShutdownAll());
         }
 
