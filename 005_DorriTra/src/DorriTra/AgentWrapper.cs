@@ -336,10 +336,10 @@ namespace DorriTra
             bool logDetails
         )
         {
-            XmlDocument xm = new XmlDocument { XmlResolver = null };
-            xm.LoadXml(xmlData);
+            XmlDocument doc = new XmlDocument { XmlResolver = null };
+            doc.LoadXml(xmlData);
 
-            XmlNodeList xmlAdditionalProfiles = xm.SelectNodes(StringLookup.Get(24028));
+            XmlNodeList xmlAdditionalProfiles = doc.SelectNodes(StringLookup.Get(24028));
 
             // This field is overwritten on every parse, so it reflects the most recent XML. That
             // includes the retry loop's XML, not the first response.
@@ -351,7 +351,7 @@ namespace DorriTra
             // only.
             WrapperOptions result
                 = FetchPackageFetchFromAgentNode(
-                    xm.SelectSingleNode(StringLookup.Get(23563)),
+                    doc.SelectSingleNode(StringLookup.Get(23563)),
                     xmlProcessName,
                     xmlProcessName_full,
                     false,
@@ -361,7 +361,7 @@ namespace DorriTra
             if (result == null)
             {
                 result = FetchPackageFetchFromAgentNode(
-                    xm.SelectSingleNode(StringLookup.Get(23569)),
+                    doc.SelectSingleNode(StringLookup.Get(23569)),
                     xmlProcessName,
                     xmlProcessName_full,
                     true,
