@@ -151,7 +151,7 @@ namespace ValnoTix.Tests.DorriTra
 
         private static WrapperOptions Pick(string xml, string name, string fullName)
         {
-            return (WrapperOptions)Call(Wrapper(), "FetchPackageFetch", xml, name, fullName, false);
+            return (WrapperOptions)Call(Wrapper(), "SelectPackage", xml, name, fullName, false);
         }
 
         private static object Call(object target, string method, params object[] arguments)

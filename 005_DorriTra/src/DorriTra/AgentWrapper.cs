@@ -223,7 +223,7 @@ namespace DorriTra
                 packageFullName = parts[1];
             }
 
-            WrapperOptions selectedPackage = FetchPackageFetch(
+            WrapperOptions selectedPackage = SelectPackage(
                 xmlData,
                 packageName,
                 packageFullName,
@@ -263,7 +263,7 @@ namespace DorriTra
                         // warnings are logged only for the final parse and not on every retry.
                         bool lastAttempt =
                             retryStopwatch.Elapsed.TotalSeconds >= IntegerLookup.GetDouble(1);
-                        selectedPackage = FetchPackageFetch(
+                        selectedPackage = SelectPackage(
                             retryXmlData,
                             packageName,
                             packageFullName,
@@ -329,7 +329,7 @@ namespace DorriTra
         }
 
         // Selects a package definition from the agent XML by process name.
-        private WrapperOptions FetchPackageFetch(
+        private WrapperOptions SelectPackage(
             string xmlData,
             string xmlProcessName,
             string xmlProcessName_full,
@@ -350,7 +350,7 @@ namespace DorriTra
             // accepted. The standard node is used only when nothing matched and accepts one kind
             // only.
             WrapperOptions result
-                = FetchPackageFetchFromAgentNode(
+                = SelectPackageFromAgentNode(
                     doc.SelectSingleNode(StringLookup.Get(23563)),
                     xmlProcessName,
                     xmlProcessName_full,
@@ -360,7 +360,7 @@ namespace DorriTra
 
             if (result == null)
             {
-                result = FetchPackageFetchFromAgentNode(
+                result = SelectPackageFromAgentNode(
                     doc.SelectSingleNode(StringLookup.Get(23569)),
                     xmlProcessName,
                     xmlProcessName_full,
@@ -373,7 +373,7 @@ namespace DorriTra
         }
 
         // Reads the package entries below a node; the last enabled and valid match wins.
-        private WrapperOptions FetchPackageFetchFromAgentNode(
+        private WrapperOptions SelectPackageFromAgentNode(
             XmlNode agentNode,
             string xmlProcessName,
             string xmlProcessName_full,
@@ -401,7 +401,7 @@ namespace DorriTra
                 return null;
             }
 
-            WrapperOptions packageFetch = null;
+            WrapperOptions selectedPackage = null;
 
             // The loop does not stop at a match. A later valid entry with the same name replaces
             // an earlier one, so the last valid match is returned.
@@ -484,7 +484,7 @@ namespace DorriTra
                     // earlier match.
                     if (ApplyPackageDetails(node, xmlProcessName_full, packageReq))
                     {
-                        packageFetch = packageReq;
+                        selectedPackage = packageReq;
                     }
                 }
                 catch (Exception ex)
@@ -506,7 +506,7 @@ namespace DorriTra
                 }
             }
 
-            return packageFetch;
+            return selectedPackage;
         }
 
         // Reads the launch details of a package entry; false when none are available.
