@@ -167,7 +167,7 @@ namespace DorriTra
                 {
                     collectorService.ExecuteCommand(IntegerLookup.Get(24));
                 }
-                finally { if (collectorService != null) ((IDisposable)collectorService).Dispose(); }
+                finally { if (collectorService != null) collectorService.Dispose(); }
             }
             catch (Exception ex)
             {
@@ -631,7 +631,7 @@ namespace DorriTra
                 }
                 finally
                 {
-                    if (architectureKey != null) ((IDisposable)architectureKey).Dispose();
+                    if (architectureKey != null) architectureKey.Dispose();
                 }
             }
             catch
@@ -869,7 +869,7 @@ namespace DorriTra
             }
             finally
             {
-                if (powerShell != null) ((IDisposable)powerShell).Dispose();
+                if (powerShell != null) powerShell.Dispose();
             }
 
             // This wait runs only when the last parsed agent XML listed additional profiles. When
@@ -1234,7 +1234,7 @@ namespace DorriTra
             }
             finally
             {
-                if (process != null) ((IDisposable)process).Dispose();
+                if (process != null) process.Dispose();
             }
         }
 
@@ -1321,7 +1321,7 @@ namespace DorriTra
                 {
                     agentService.ExecuteCommand(IntegerLookup.Get(35));
                 }
-                finally { if (agentService != null) ((IDisposable)agentService).Dispose(); }
+                finally { if (agentService != null) agentService.Dispose(); }
             }
             catch (Exception ex)
             {
@@ -1356,7 +1356,7 @@ namespace DorriTra
                     {
                         agentService.ExecuteCommand(IntegerLookup.Get(36));
                     }
-                    finally { if (agentService != null) ((IDisposable)agentService).Dispose(); }
+                    finally { if (agentService != null) agentService.Dispose(); }
                 }
                 catch (Exception ex)
                 {

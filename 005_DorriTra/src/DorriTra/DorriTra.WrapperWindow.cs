@@ -102,13 +102,13 @@ namespace DorriTra
             {
                 // An application icon takes precedence over the branding logo; hasApplicationIcon
                 // stops ApplyBranding from replacing it later.
-                logoImage.Source = (SWM.ImageSource)state.Icon;
+                logoImage.Source = state.Icon;
 
                 hasApplicationIcon = true;
 
                 try
                 {
-                    Icon = (SWM.ImageSource)state.Icon;
+                    Icon = state.Icon;
                 }
                 catch { }
             }
