@@ -274,10 +274,9 @@ namespace DorriTra
 
                 if (selectedPackage != null)
                 {
-                    long elapsedMilliseconds = retryStopwatch.ElapsedMilliseconds;
                     Log.LogInternal(
                         StringLookup.Get(24332)
-                            + elapsedMilliseconds.ToString()
+                            + retryStopwatch.ElapsedMilliseconds.ToString()
                             + StringLookup.Get(24412),
                         EventLogEntryType.Information,
                         10
