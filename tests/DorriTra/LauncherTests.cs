@@ -31,8 +31,8 @@ namespace ValnoTix.Tests.DorriTra
                 string xml = (string)Call(null, "GetAgentXmlData");
 
                 WrapperOptions options = Pick(xml, "word", "");
-                Assert.Equal("Contoso.Word", options.Message);
-                Assert.Equal("word.exe", options.SecondaryColor);
+                Assert.Equal("Contoso.Word", options.PackageName);
+                Assert.Equal("word.exe", options.Command);
             }
             finally
             {
@@ -49,8 +49,8 @@ namespace ValnoTix.Tests.DorriTra
                 Entry("Word", "true", "Contoso.Word", Detail("a", "a.exe"), Detail("b", "b.exe")),
                 Entry("Word", "true", "", Detail("", "broken.exe"))).ToString();
 
-            Assert.Equal("b.exe", Pick(xml, "Word", "b").SecondaryColor);
-            Assert.Equal("a.exe", Pick(xml, "Word", "").SecondaryColor);
+            Assert.Equal("b.exe", Pick(xml, "Word", "b").Command);
+            Assert.Equal("a.exe", Pick(xml, "Word", "").Command);
             Assert.Null(Pick(xml, "Word", "c"));
             Assert.Null(Pick(xml, "Excel", ""));
         }
@@ -91,7 +91,7 @@ namespace ValnoTix.Tests.DorriTra
             {
                 Package staged = Deploy(new PackageManager().StagePackageAsync(new Uri(folder), null, DeploymentOptions.None), folder);
                 string version = string.Join(StringLookup.Get(19904), "1", "2", "3", "4");
-                WrapperOptions options = new WrapperOptions { ProductName = "Wait", Message = "Contoso.Wait", StatusText = version };
+                WrapperOptions options = new WrapperOptions { ProcessName = "Wait", PackageName = "Contoso.Wait", PackageVersion = version };
 
                 // The agent answers the request file by registering the package for the user.
                 Task agent = Task.Run(() =>
@@ -126,10 +126,10 @@ namespace ValnoTix.Tests.DorriTra
                 Process.Start(new ProcessStartInfo("chmod", "+x " + script) { UseShellExecute = false }).WaitForExit();
                 AgentWrapper wrapper = Wrapper();
 
-                WrapperOptions missing = new WrapperOptions { HelpText = Path.Combine(folder, "missing.sh") };
+                WrapperOptions missing = new WrapperOptions { CommandPath = Path.Combine(folder, "missing.sh") };
                 Assert.False((bool)Call(wrapper, "StartModernApplication", package, missing));
 
-                WrapperOptions options = new WrapperOptions { HelpText = script, FontName = "--open report" };
+                WrapperOptions options = new WrapperOptions { CommandPath = script, Arguments = "--open report" };
                 Assert.True((bool)Call(wrapper, "StartModernApplication", package, options));
 
                 string started = Path.Combine(folder, "started.txt");

@@ -20,7 +20,7 @@ namespace DorriTra
             if (package == null)
             {
                 Log.LogInternal(
-                    "The package " + (selectedPackage.ExitText ?? selectedPackage.Message)
+                    "The package " + (selectedPackage.PackageFullName ?? selectedPackage.PackageName)
                         + " was not registered for " + Environment.UserName
                         + " within " + GetWrapperLaunchWaitSeconds.ToString() + " seconds.",
                     EventLogEntryType.Warning,
@@ -34,11 +34,11 @@ namespace DorriTra
             windowHost.MarkStarting();
 
             // The command is taken relative to the package's folder; a rooted command stays as it is.
-            selectedPackage.HelpText = Path.Combine(package.InstalledLocation.Path, selectedPackage.SecondaryColor);
+            selectedPackage.CommandPath = Path.Combine(package.InstalledLocation.Path, selectedPackage.Command);
             IconHelper.RunOnStaThread(
                 windowHost,
-                new Func<IEnumerable<string>>(() => new string[] { selectedPackage.HelpText }),
-                new Func<string>(() => selectedPackage.HelpText)
+                new Func<IEnumerable<string>>(() => new string[] { selectedPackage.CommandPath }),
+                new Func<string>(() => selectedPackage.CommandPath)
             );
 
             if (StartModernApplication(package, selectedPackage) == false)
@@ -75,10 +75,10 @@ namespace DorriTra
         // the command is not there.
         private bool StartModernApplication(Package package, WrapperOptions selectedPackage)
         {
-            if (File.Exists(selectedPackage.HelpText) == false)
+            if (File.Exists(selectedPackage.CommandPath) == false)
             {
                 Log.LogInternal(
-                    "The application " + selectedPackage.HelpText + " of the package "
+                    "The application " + selectedPackage.CommandPath + " of the package "
                         + package.Id.FullName + " was not found for " + Environment.UserName + ".",
                     EventLogEntryType.Warning,
                     IntegerLookup.Get(StartFailedEventKey)
@@ -88,14 +88,14 @@ namespace DorriTra
             }
 
             Log.LogInternal(
-                "Starting " + selectedPackage.HelpText + " of the package " + package.Id.FullName
+                "Starting " + selectedPackage.CommandPath + " of the package " + package.Id.FullName
                     + " for " + Environment.UserName + " after "
                     + WrapperLaunchElapsedMilliseconds.ToString() + " ms.",
                 EventLogEntryType.Information,
                 11
             );
 
-            LaunchVisibleApplication(selectedPackage.HelpText, selectedPackage.FontName, package.InstalledLocation.Path);
+            LaunchVisibleApplication(selectedPackage.CommandPath, selectedPackage.Arguments, package.InstalledLocation.Path);
 
             return true;
         }

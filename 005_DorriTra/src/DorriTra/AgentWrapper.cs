@@ -298,18 +298,18 @@ namespace DorriTra
             }
 
             // Normal and Critical priorities let both titles be set. The Critical one is set last.
-            windowHost.SetTitle(selectedPackage.StartupScript, WindowHost.Priority.Normal);
-            windowHost.SetTitle(selectedPackage.ShutdownScript, WindowHost.Priority.Critical);
+            windowHost.SetTitle(selectedPackage.DisplayName, WindowHost.Priority.Normal);
+            windowHost.SetTitle(selectedPackage.PackageTitle, WindowHost.Priority.Critical);
 
             Log.LogInternal(
                 StringLookup.Get(24157)
                     + Environment.UserName
                     + StringLookup.Get(24204)
-                    + selectedPackage.CompanyName
+                    + selectedPackage.Kind
                     + StringLookup.Get(24199)
-                    + selectedPackage.SecondaryColor
+                    + selectedPackage.Command
                     + StringLookup.Get(24289)
-                    + (selectedPackage.CompanyName == StringLookup.Get(24274)
+                    + (selectedPackage.Kind == StringLookup.Get(24274)
                         ? (hasAdditionalProfiles ? StringLookup.Get(23925) : StringLookup.Get(23849))
                         : ""),
                 EventLogEntryType.Information,
@@ -318,7 +318,7 @@ namespace DorriTra
 
             // Entries of this kind take the virtual path. Every other selected entry is launched
             // as a modern package.
-            if (selectedPackage.CompanyName == StringLookup.Get(24274))
+            if (selectedPackage.Kind == StringLookup.Get(24274))
             {
                 LaunchVirtualPackage(selectedPackage);
                 return;
@@ -419,7 +419,7 @@ namespace DorriTra
 
                 WrapperOptions packageReq = new WrapperOptions
                 {
-                    ProductName = xmlProcessName
+                    ProcessName = xmlProcessName
                 };
 
                 bool isEnabled;
@@ -428,46 +428,46 @@ namespace DorriTra
                         out isEnabled
                     ))
                 {
-                    packageReq.ShowCloseButton = isEnabled;
+                    packageReq.IsEnabled = isEnabled;
                 }
 
-                // A missing kind node defaults to the first kind, so such entries need SupportUrl
-                // and LogoPath.
-                packageReq.CompanyName = FetchXmlValue(node, StringLookup.Get(23347))
+                // A missing kind node defaults to the first kind, so such entries need AppvPackageId
+                // and AppvVersionId.
+                packageReq.Kind = FetchXmlValue(node, StringLookup.Get(23347))
                     ?? StringLookup.Get(23310);
 
                 // Entries whose flag parses as false are skipped before any validation. An
                 // unparsable flag leaves the default value from WrapperOptions.
-                if (packageReq.ShowCloseButton == false)
+                if (packageReq.IsEnabled == false)
                 {
                     continue;
                 }
 
                 try
                 {
-                    if (packageReq.CompanyName == StringLookup.Get(23310))
+                    if (packageReq.Kind == StringLookup.Get(23310))
                     {
-                        packageReq.SupportUrl = FetchXmlValue(node, StringLookup.Get(23324));
-                        packageReq.LogoPath = FetchXmlValue(node, StringLookup.Get(23318));
-                        packageReq.ShutdownScript = FetchXmlValue(node, StringLookup.Get(23400));
+                        packageReq.AppvPackageId = FetchXmlValue(node, StringLookup.Get(23324));
+                        packageReq.AppvVersionId = FetchXmlValue(node, StringLookup.Get(23318));
+                        packageReq.PackageTitle = FetchXmlValue(node, StringLookup.Get(23400));
 
-                        if (string.IsNullOrEmpty(packageReq.SupportUrl)
-                            || string.IsNullOrEmpty(packageReq.LogoPath))
+                        if (string.IsNullOrEmpty(packageReq.AppvPackageId)
+                            || string.IsNullOrEmpty(packageReq.AppvVersionId))
                         {
                             // An invalid entry throws into the catch below, which logs it and
                             // moves on. Any previously selected entry is kept.
                             throw new InvalidDataException(StringLookup.Get(23399));
                         }
                     }
-                    else if (packageReq.CompanyName == StringLookup.Get(23385)
+                    else if (packageReq.Kind == StringLookup.Get(23385)
                              && isStandardAgentNode == false)
                     {
-                        packageReq.Message = FetchXmlValue(node, StringLookup.Get(23400));
-                        packageReq.StatusText = FetchXmlValue(node, StringLookup.Get(23457));
-                        packageReq.ExitText = FetchXmlValue(node, StringLookup.Get(23377));
-                        packageReq.ShutdownScript = packageReq.Message;
+                        packageReq.PackageName = FetchXmlValue(node, StringLookup.Get(23400));
+                        packageReq.PackageVersion = FetchXmlValue(node, StringLookup.Get(23457));
+                        packageReq.PackageFullName = FetchXmlValue(node, StringLookup.Get(23377));
+                        packageReq.PackageTitle = packageReq.PackageName;
 
-                        if (string.IsNullOrEmpty(packageReq.Message))
+                        if (string.IsNullOrEmpty(packageReq.PackageName))
                         {
                             throw new InvalidDataException(StringLookup.Get(23481));
                         }
@@ -492,7 +492,7 @@ namespace DorriTra
                         StringLookup.Get(23455)
                             + Environment.UserName
                             + StringLookup.Get(23522)
-                            + (packageReq.CompanyName == StringLookup.Get(23385)
+                            + (packageReq.Kind == StringLookup.Get(23385)
                                 ? StringLookup.Get(23385)
                                 : StringLookup.Get(23513))
                             + StringLookup.Get(23508)
@@ -548,41 +548,41 @@ namespace DorriTra
             }
 
             // For this kind the command may carry two values joined by the separator. Text after a
-            // second separator is dropped. Without the separator PrimaryColor is cleared and the
+            // second separator is dropped. Without the separator CommandPrefix is cleared and the
             // whole command is used.
-            if (options.CompanyName == StringLookup.Get(23275))
+            if (options.Kind == StringLookup.Get(23275))
             {
                 if (command.Contains(StringLookup.Get(23270)))
                 {
                     string[] separator = new string[] { StringLookup.Get(23270) };
-                    options.PrimaryColor = command.Split(separator, StringSplitOptions.None)[0];
-                    options.SecondaryColor = command.Split(separator, StringSplitOptions.None)[1];
+                    options.CommandPrefix = command.Split(separator, StringSplitOptions.None)[0];
+                    options.Command = command.Split(separator, StringSplitOptions.None)[1];
                 }
                 else
                 {
-                    options.PrimaryColor = null;
-                    options.SecondaryColor = command;
+                    options.CommandPrefix = null;
+                    options.Command = command;
                 }
             }
             else
             {
-                options.SecondaryColor = command;
+                options.Command = command;
             }
 
             string arguments = FetchXmlValue(selectedNode, StringLookup.Get(23264));
             // An empty argument string becomes null, so launching can tell whether there are no
             // arguments.
-            options.FontName = string.IsNullOrEmpty(arguments) ? null : arguments;
+            options.Arguments = string.IsNullOrEmpty(arguments) ? null : arguments;
 
-            bool isTopmost;
-            if (bool.TryParse(FetchXmlValue(selectedNode, StringLookup.Get(23236)), out isTopmost))
+            bool addArguments;
+            if (bool.TryParse(FetchXmlValue(selectedNode, StringLookup.Get(23236)), out addArguments))
             {
-                options.IsTopmost = isTopmost;
+                options.AddPackageArguments = addArguments;
             }
 
             string displayName = FetchXmlValue(selectedNode, StringLookup.Get(22826));
             // Whitespace-only names become null and others are trimmed.
-            options.StartupScript = string.IsNullOrWhiteSpace(displayName) ? null : displayName.Trim();
+            options.DisplayName = string.IsNullOrWhiteSpace(displayName) ? null : displayName.Trim();
 
             return true;
         }
@@ -647,122 +647,122 @@ namespace DorriTra
 
             // Commands containing this marker are resolved through the special folder table. All
             // others go through the placeholder rewrites below.
-            if (selectedPackage.SecondaryColor.ToLower().Contains(StringLookup.Get(22962)))
+            if (selectedPackage.Command.ToLower().Contains(StringLookup.Get(22962)))
             {
-                selectedPackage.HelpText = ResolvePath(selectedPackage.SecondaryColor);
+                selectedPackage.CommandPath = ResolvePath(selectedPackage.Command);
             }
             else
             {
                 bool addPackageArguments = true;
-                // The package root is architecture, SupportUrl and LogoPath joined by the same
+                // The package root is architecture, AppvPackageId and AppvVersionId joined by the same
                 // separator. It replaces each placeholder below, followed by a
                 // placeholder-specific suffix.
                 string packageRoot = osArchitecture
-                    + StringLookup.Get(22933) + selectedPackage.SupportUrl
-                    + StringLookup.Get(22933) + selectedPackage.LogoPath;
+                    + StringLookup.Get(22933) + selectedPackage.AppvPackageId
+                    + StringLookup.Get(22933) + selectedPackage.AppvVersionId;
 
                 // The rewrites run in a fixed order and each one sees the output of the previous
                 // one. A replaced placeholder switches off the extra package arguments.
-                if (selectedPackage.SecondaryColor.Contains(StringLookup.Get(22921)))
+                if (selectedPackage.Command.Contains(StringLookup.Get(22921)))
                 {
                     addPackageArguments = false;
-                    selectedPackage.SecondaryColor = selectedPackage.SecondaryColor.Replace(
+                    selectedPackage.Command = selectedPackage.Command.Replace(
                         StringLookup.Get(22921),
                         packageRoot + StringLookup.Get(22935)
                     );
                 }
 
-                if (selectedPackage.SecondaryColor.Contains(StringLookup.Get(23021)))
+                if (selectedPackage.Command.Contains(StringLookup.Get(23021)))
                 {
                     addPackageArguments = false;
-                    selectedPackage.SecondaryColor = selectedPackage.SecondaryColor.Replace(
+                    selectedPackage.Command = selectedPackage.Command.Replace(
                         StringLookup.Get(23021),
                         packageRoot + StringLookup.Get(23033)
                     );
                 }
 
-                if (selectedPackage.SecondaryColor.Contains(StringLookup.Get(22979)))
+                if (selectedPackage.Command.Contains(StringLookup.Get(22979)))
                 {
                     addPackageArguments = false;
-                    selectedPackage.SecondaryColor = selectedPackage.SecondaryColor.Replace(
+                    selectedPackage.Command = selectedPackage.Command.Replace(
                         StringLookup.Get(22979),
                         packageRoot + StringLookup.Get(22565)
                     );
                 }
 
-                if (selectedPackage.SecondaryColor.Contains(StringLookup.Get(22533)))
+                if (selectedPackage.Command.Contains(StringLookup.Get(22533)))
                 {
                     addPackageArguments = false;
-                    selectedPackage.SecondaryColor = selectedPackage.SecondaryColor.Replace(
+                    selectedPackage.Command = selectedPackage.Command.Replace(
                         StringLookup.Get(22533),
                         packageRoot + StringLookup.Get(22545)
                     );
                 }
 
-                if (selectedPackage.SecondaryColor.Contains(StringLookup.Get(22651)))
+                if (selectedPackage.Command.Contains(StringLookup.Get(22651)))
                 {
                     addPackageArguments = false;
-                    selectedPackage.SecondaryColor = selectedPackage.SecondaryColor.Replace(
+                    selectedPackage.Command = selectedPackage.Command.Replace(
                         StringLookup.Get(22651),
                         packageRoot + StringLookup.Get(22621)
                     );
                 }
 
-                // These later matches switch the extra arguments back on and force IsTopmost,
+                // These later matches switch the extra arguments back on and force AddPackageArguments,
                 // whatever earlier rewrites decided. The last three replace the whole command, so
                 // only the last match among them takes effect.
-                if (selectedPackage.SecondaryColor.Contains(StringLookup.Get(22717)))
+                if (selectedPackage.Command.Contains(StringLookup.Get(22717)))
                 {
                     addPackageArguments = true;
-                    selectedPackage.IsTopmost = true;
-                    selectedPackage.SecondaryColor = selectedPackage.SecondaryColor.Replace(
+                    selectedPackage.AddPackageArguments = true;
+                    selectedPackage.Command = selectedPackage.Command.Replace(
                         StringLookup.Get(22717),
                         StringLookup.Get(22710)
                     );
                 }
 
-                if (selectedPackage.SecondaryColor.Contains(StringLookup.Get(22685)))
+                if (selectedPackage.Command.Contains(StringLookup.Get(22685)))
                 {
                     addPackageArguments = true;
-                    selectedPackage.IsTopmost = true;
-                    selectedPackage.SecondaryColor = StringLookup.Get(22727);
+                    selectedPackage.AddPackageArguments = true;
+                    selectedPackage.Command = StringLookup.Get(22727);
                 }
 
-                if (selectedPackage.SecondaryColor.Contains(StringLookup.Get(18186)))
+                if (selectedPackage.Command.Contains(StringLookup.Get(18186)))
                 {
                     addPackageArguments = true;
-                    selectedPackage.IsTopmost = true;
-                    selectedPackage.SecondaryColor = StringLookup.Get(18295);
+                    selectedPackage.AddPackageArguments = true;
+                    selectedPackage.Command = StringLookup.Get(18295);
                 }
 
-                if (selectedPackage.SecondaryColor.Contains(StringLookup.Get(18343)))
+                if (selectedPackage.Command.Contains(StringLookup.Get(18343)))
                 {
                     addPackageArguments = true;
-                    selectedPackage.IsTopmost = true;
-                    selectedPackage.SecondaryColor = StringLookup.Get(18320);
+                    selectedPackage.AddPackageArguments = true;
+                    selectedPackage.Command = StringLookup.Get(18320);
                 }
 
-                selectedPackage.HelpText = selectedPackage.SecondaryColor;
+                selectedPackage.CommandPath = selectedPackage.Command;
 
-                if (selectedPackage.FontName != null)
+                if (selectedPackage.Arguments != null)
                 {
-                    startArguments = selectedPackage.FontName;
+                    startArguments = selectedPackage.Arguments;
                 }
 
                 // Package arguments are added only when no placeholder rewrite cleared them and
-                // the entry is topmost. They are appended after any configured arguments.
-                if (addPackageArguments && selectedPackage.IsTopmost)
+                // the entry asks for them. They are appended after any configured arguments.
+                if (addPackageArguments && selectedPackage.AddPackageArguments)
                 {
                     if (startArguments != null)
                     {
                         startArguments = startArguments
-                            + StringLookup.Get(18398) + selectedPackage.SupportUrl
-                            + StringLookup.Get(18384) + selectedPackage.LogoPath;
+                            + StringLookup.Get(18398) + selectedPackage.AppvPackageId
+                            + StringLookup.Get(18384) + selectedPackage.AppvVersionId;
                     }
                     else
                     {
-                        startArguments = StringLookup.Get(18386) + selectedPackage.SupportUrl
-                            + StringLookup.Get(18384) + selectedPackage.LogoPath;
+                        startArguments = StringLookup.Get(18386) + selectedPackage.AppvPackageId
+                            + StringLookup.Get(18384) + selectedPackage.AppvVersionId;
                     }
                 }
             }
@@ -771,10 +771,10 @@ namespace DorriTra
             // Those commands are resolved again after the publish wait, because the file may not
             // exist until the package is published.
             launchContext.CandidatePath =
-                selectedPackage.SecondaryColor.ToLower().Contains(StringLookup.Get(22962))
-                    ? selectedPackage.SecondaryColor
+                selectedPackage.Command.ToLower().Contains(StringLookup.Get(22962))
+                    ? selectedPackage.Command
                     : null;
-            launchContext.FallbackPath = selectedPackage.HelpText;
+            launchContext.FallbackPath = selectedPackage.CommandPath;
             launchContext.PathResolver = new Func<string>(launchContext.GetPath);
 
             // The resolver runs on an STA thread owned by the window host. GetCandidates always
@@ -789,8 +789,8 @@ namespace DorriTra
             try
             {
                 powerShell.AddScript(
-                    StringLookup.Get(17957) + selectedPackage.SupportUrl
-                        + StringLookup.Get(17927) + selectedPackage.LogoPath
+                    StringLookup.Get(17957) + selectedPackage.AppvPackageId
+                        + StringLookup.Get(17927) + selectedPackage.AppvVersionId
                         + StringLookup.Get(17946)
                 );
 
@@ -818,13 +818,13 @@ namespace DorriTra
                         StringLookup.Get(17936)
                             + Environment.UserName
                             + StringLookup.Get(18039)
-                            + selectedPackage.SupportUrl
+                            + selectedPackage.AppvPackageId
                             + StringLookup.Get(18085)
-                            + selectedPackage.LogoPath
+                            + selectedPackage.AppvVersionId
                             + StringLookup.Get(18100)
                             + GetWrapperLaunchWaitSeconds.ToString()
                             + StringLookup.Get(17679)
-                            + selectedPackage.HelpText,
+                            + selectedPackage.CommandPath,
                         EventLogEntryType.Warning,
                         6
                     );
@@ -851,13 +851,13 @@ namespace DorriTra
                         StringLookup.Get(17936)
                             + Environment.UserName
                             + StringLookup.Get(18039)
-                            + selectedPackage.SupportUrl
+                            + selectedPackage.AppvPackageId
                             + StringLookup.Get(18085)
-                            + selectedPackage.LogoPath
+                            + selectedPackage.AppvVersionId
                             + StringLookup.Get(17742)
                             + GetWrapperLaunchWaitSeconds.ToString()
                             + StringLookup.Get(17796)
-                            + selectedPackage.HelpText,
+                            + selectedPackage.CommandPath,
                         EventLogEntryType.Warning,
                         7
                     );
@@ -896,22 +896,22 @@ namespace DorriTra
 
             if (launchContext.CandidatePath != null)
             {
-                selectedPackage.HelpText = ResolvePath(launchContext.CandidatePath);
+                selectedPackage.CommandPath = ResolvePath(launchContext.CandidatePath);
                 Stopwatch resolveStopwatch = Stopwatch.StartNew();
                 // The file is polled until it exists or the time bound expires. Each pass resolves
                 // the path again, so a folder that appears late can still be found.
-                while (File.Exists(selectedPackage.HelpText) == false
+                while (File.Exists(selectedPackage.CommandPath) == false
                        && resolveStopwatch.ElapsedMilliseconds < IntegerLookup.Get(25))
                 {
                     Thread.Sleep(IntegerLookup.Get(21));
-                    selectedPackage.HelpText = ResolvePath(launchContext.CandidatePath);
+                    selectedPackage.CommandPath = ResolvePath(launchContext.CandidatePath);
                 }
 
                 // An empty result means the path could not be resolved at all. A non-empty one
                 // that fails the check means the file was never found. Each case writes a
                 // different log text.
-                if (string.IsNullOrEmpty(selectedPackage.HelpText)
-                    || File.Exists(selectedPackage.HelpText) == false)
+                if (string.IsNullOrEmpty(selectedPackage.CommandPath)
+                    || File.Exists(selectedPackage.CommandPath) == false)
                 {
                     Log.LogInternal(
                         StringLookup.Get(17936)
@@ -919,9 +919,9 @@ namespace DorriTra
                             + StringLookup.Get(17588)
                             + launchContext.CandidatePath
                             + StringLookup.Get(17652)
-                            + (string.IsNullOrEmpty(selectedPackage.HelpText)
+                            + (string.IsNullOrEmpty(selectedPackage.CommandPath)
                                 ? StringLookup.Get(17631)
-                                : StringLookup.Get(17649) + selectedPackage.HelpText + StringLookup.Get(17629)),
+                                : StringLookup.Get(17649) + selectedPackage.CommandPath + StringLookup.Get(17629)),
                         EventLogEntryType.Warning,
                         IntegerLookup.Get(StartFailedEventKey)
                     );
@@ -934,7 +934,7 @@ namespace DorriTra
                     StringLookup.Get(17176)
                         + Environment.UserName
                         + StringLookup.Get(17266)
-                        + selectedPackage.HelpText
+                        + selectedPackage.CommandPath
                         + StringLookup.Get(17342)
                         + WrapperLaunchElapsedMilliseconds.ToString()
                         + StringLookup.Get(17303),
@@ -944,7 +944,7 @@ namespace DorriTra
 
                 // The resolved file is started with no arguments and no working directory.
                 // startArguments is only built in the other branch.
-                LaunchVisibleApplication(selectedPackage.HelpText, null, null);
+                LaunchVisibleApplication(selectedPackage.CommandPath, null, null);
                 MarkLaunched();
 
                 return;
@@ -955,13 +955,13 @@ namespace DorriTra
             workingDirectory = "";
             try
             {
-                workingDirectory = Path.GetDirectoryName(selectedPackage.HelpText) ?? "";
+                workingDirectory = Path.GetDirectoryName(selectedPackage.CommandPath) ?? "";
             }
             catch (Exception ex)
             {
                 Log.LogInternal(
                     StringLookup.Get(17298)
-                        + selectedPackage.HelpText
+                        + selectedPackage.CommandPath
                         + StringLookup.Get(17351)
                         + Environment.UserName
                         + StringLookup.Get(17366)
@@ -977,7 +977,7 @@ namespace DorriTra
                     StringLookup.Get(17176)
                         + Environment.UserName
                         + StringLookup.Get(16901)
-                        + selectedPackage.HelpText
+                        + selectedPackage.CommandPath
                         + StringLookup.Get(16965)
                         + startArguments
                         + StringLookup.Get(16983)
@@ -995,7 +995,7 @@ namespace DorriTra
                     StringLookup.Get(17176)
                         + Environment.UserName
                         + StringLookup.Get(16901)
-                        + selectedPackage.HelpText
+                        + selectedPackage.CommandPath
                         + StringLookup.Get(16983)
                         + workingDirectory
                         + StringLookup.Get(17342)
@@ -1006,7 +1006,7 @@ namespace DorriTra
                 );
             }
 
-            LaunchVisibleApplication(selectedPackage.HelpText, startArguments, workingDirectory);
+            LaunchVisibleApplication(selectedPackage.CommandPath, startArguments, workingDirectory);
             MarkLaunched();
         }
 
@@ -1128,34 +1128,34 @@ namespace DorriTra
         private static Package FindInstalledPackage(PackageManager packageManager, WrapperOptions options)
         {
             // A full name takes precedence. Without one, packages are matched by name ignoring
-            // case, and a version is compared only when StatusText is set.
-            if (string.IsNullOrEmpty(options.ExitText) == false)
+            // case, and a version is compared only when PackageVersion is set.
+            if (string.IsNullOrEmpty(options.PackageFullName) == false)
             {
-                return packageManager.FindPackageForUser(string.Empty, options.ExitText);
+                return packageManager.FindPackageForUser(string.Empty, options.PackageFullName);
             }
 
             foreach (Package package in packageManager.FindPackagesForUser(string.Empty))
             {
-                if (string.Equals(package.Id.Name, options.Message, StringComparison.OrdinalIgnoreCase) == false)
+                if (string.Equals(package.Id.Name, options.PackageName, StringComparison.OrdinalIgnoreCase) == false)
                 {
                     continue;
                 }
 
-                if (string.IsNullOrEmpty(options.StatusText))
+                if (string.IsNullOrEmpty(options.PackageVersion))
                 {
                     return package;
                 }
 
                 PackageVersion version = package.Id.Version;
                 // The version is rebuilt as Major, Minor, Build and Revision joined by the
-                // separator, then compared with the trimmed StatusText. The first package that
+                // separator, then compared with the trimmed PackageVersion. The first package that
                 // matches is returned.
                 string versionText = version.Major.ToString()
                     + StringLookup.Get(19904) + version.Minor.ToString()
                     + StringLookup.Get(19904) + version.Build.ToString()
                     + StringLookup.Get(19904) + version.Revision.ToString();
 
-                if (string.Equals(versionText, options.StatusText.Trim(), StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(versionText, options.PackageVersion.Trim(), StringComparison.OrdinalIgnoreCase))
                 {
                     return package;
                 }
@@ -1344,7 +1344,7 @@ namespace DorriTra
                     File.AppendAllText(
                         requestPath,
                         currentUser + StringLookup.Get(19205) + sessionId.ToString()
-                            + StringLookup.Get(19205) + options.ProductName
+                            + StringLookup.Get(19205) + options.ProcessName
                     );
                 }
 
@@ -1476,7 +1476,7 @@ namespace DorriTra
             {
                 if (CandidatePath == null)
                 {
-                    // Used in the non-special-folder branch, where HelpText is already final.
+                    // Used in the non-special-folder branch, where CommandPath is already final.
                     return FallbackPath;
                 }
 

@@ -142,55 +142,55 @@ namespace DorriTra
 
     internal class WrapperOptions
     {
-        private string _productName;
-        private string _companyName;
-        private string _supportUrl;
-        private string _logoPath;
+        private string _processName;
+        private string _kind;
+        private string _appvPackageId;
+        private string _appvVersionId;
         private string _backgroundPath;
         private string _windowTitle;
-        private string _message;
-        private string _statusText;
-        private string _exitText;
-        private bool _showCloseButton;
-        private string _primaryColor;
-        private string _secondaryColor;
-        private string _fontName;
-        private bool _isTopmost;
-        private string _startupScript;
-        private string _shutdownScript;
-        private string _helpText;
+        private string _packageName;
+        private string _packageVersion;
+        private string _packageFullName;
+        private bool _isEnabled;
+        private string _commandPrefix;
+        private string _command;
+        private string _arguments;
+        private bool _addPackageArguments;
+        private string _displayName;
+        private string _packageTitle;
+        private string _commandPath;
 
         /// <summary>
-        /// Only IsTopmost defaults to true; every string starts null and ShowCloseButton starts
+        /// Only AddPackageArguments defaults to true; every string starts null and IsEnabled starts
         /// false.
         /// </summary>
         public WrapperOptions()
         {
-            _isTopmost = true;
+            _addPackageArguments = true;
         }
 
-        public string ProductName
+        public string ProcessName
         {
-            get { return _productName; }
-            set { _productName = value; }
+            get { return _processName; }
+            set { _processName = value; }
         }
 
-        public string CompanyName
+        public string Kind
         {
-            get { return _companyName; }
-            set { _companyName = value; }
+            get { return _kind; }
+            set { _kind = value; }
         }
 
-        public string SupportUrl
+        public string AppvPackageId
         {
-            get { return _supportUrl; }
-            set { _supportUrl = value; }
+            get { return _appvPackageId; }
+            set { _appvPackageId = value; }
         }
 
-        public string LogoPath
+        public string AppvVersionId
         {
-            get { return _logoPath; }
-            set { _logoPath = value; }
+            get { return _appvVersionId; }
+            set { _appvVersionId = value; }
         }
 
         public string BackgroundPath
@@ -205,70 +205,70 @@ namespace DorriTra
             set { _windowTitle = value; }
         }
 
-        public string Message
+        public string PackageName
         {
-            get { return _message; }
-            set { _message = value; }
+            get { return _packageName; }
+            set { _packageName = value; }
         }
 
-        public string StatusText
+        public string PackageVersion
         {
-            get { return _statusText; }
-            set { _statusText = value; }
+            get { return _packageVersion; }
+            set { _packageVersion = value; }
         }
 
-        public string ExitText
+        public string PackageFullName
         {
-            get { return _exitText; }
-            set { _exitText = value; }
+            get { return _packageFullName; }
+            set { _packageFullName = value; }
         }
 
-        public bool ShowCloseButton
+        public bool IsEnabled
         {
-            get { return _showCloseButton; }
-            set { _showCloseButton = value; }
+            get { return _isEnabled; }
+            set { _isEnabled = value; }
         }
 
-        public string PrimaryColor
+        public string CommandPrefix
         {
-            get { return _primaryColor; }
-            set { _primaryColor = value; }
+            get { return _commandPrefix; }
+            set { _commandPrefix = value; }
         }
 
-        public string SecondaryColor
+        public string Command
         {
-            get { return _secondaryColor; }
-            set { _secondaryColor = value; }
+            get { return _command; }
+            set { _command = value; }
         }
 
-        public string FontName
+        public string Arguments
         {
-            get { return _fontName; }
-            set { _fontName = value; }
+            get { return _arguments; }
+            set { _arguments = value; }
         }
 
-        public bool IsTopmost
+        public bool AddPackageArguments
         {
-            get { return _isTopmost; }
-            set { _isTopmost = value; }
+            get { return _addPackageArguments; }
+            set { _addPackageArguments = value; }
         }
 
-        public string StartupScript
+        public string DisplayName
         {
-            get { return _startupScript; }
-            set { _startupScript = value; }
+            get { return _displayName; }
+            set { _displayName = value; }
         }
 
-        public string ShutdownScript
+        public string PackageTitle
         {
-            get { return _shutdownScript; }
-            set { _shutdownScript = value; }
+            get { return _packageTitle; }
+            set { _packageTitle = value; }
         }
 
-        public string HelpText
+        public string CommandPath
         {
-            get { return _helpText; }
-            set { _helpText = value; }
+            get { return _commandPath; }
+            set { _commandPath = value; }
         }
     }
 
