@@ -95,17 +95,7 @@ namespace NorreVik
                     }
                 }
 
-                // Removal and re-add happen under one lock, so other threads that lock AllItems
-                // never see the share with its old entries gone and the new ones not yet added.
-                // The share match ignores case, so a path that differs only in letter case still
-                // replaces the earlier entries.
-                lock (AllItems)
-                {
-                    // Removing first keeps a repeated import of the same share from duplicating
-                    // entries.
-                    AllItems.RemoveAll((Item x) => string.Equals(x.Contentshareunc, installedPath, StringComparison.OrdinalIgnoreCase));
-                    AllItems.AddRange(importedItems);
-                }
+                ReplaceShareItems(installedPath, importedItems);
 
                 // AppV counts go to the client log only in verbose mode; MSIX counts below go to
                 // the session log only in debug mode.
@@ -165,6 +155,22 @@ namespace NorreVik
                                 EventLogEntryType.Warning,
                                 617);
                 return false;
+            }
+        }
+
+        /// <summary>
+        /// Removal and re-add happen under one lock, so other threads that lock AllItems never see
+        /// the share with its old entries gone and the new ones not yet added. The share match
+        /// ignores case, so a path that differs only in letter case still replaces the earlier
+        /// entries. Removing first keeps a repeated import of the same share from duplicating
+        /// entries.
+        /// </summary>
+        private static void ReplaceShareItems(string share, List<Item> items)
+        {
+            lock (AllItems)
+            {
+                AllItems.RemoveAll((Item x) => string.Equals(x.Contentshareunc, share, StringComparison.OrdinalIgnoreCase));
+                AllItems.AddRange(items);
             }
         }
 
@@ -349,11 +355,7 @@ namespace NorreVik
                                 count++;
                             }
                         }
-                        lock (AllItems)
-                        {
-                            AllItems.RemoveAll((Item x) => string.Equals(x.Contentshareunc, contentShare, StringComparison.OrdinalIgnoreCase));
-                            AllItems.AddRange(shareItems);
-                        }
+                        ReplaceShareItems(contentShare, shareItems);
                     }
                 }
                 NorreVik.MainLog.WriteEntryWithId("Applied setup-owned shared content cache fallback with " +
