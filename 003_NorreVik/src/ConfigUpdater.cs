@@ -164,10 +164,10 @@ namespace NorreVik
                                         target = item.Members[ResourceStringTable.GetString(87907)].Value.ToString();
                                     }
 
-                                    // The target value is joined straight onto the script text, so
-                                    // whatever the item reports becomes part of the PowerShell
-                                    // command.
-                                    shell.AddScript(ResourceStringTable.GetString(87902) + target);
+                                    // The target value is handed to the script as its argument, so
+                                    // whatever the item reports stays a value and never becomes
+                                    // part of the PowerShell command.
+                                    shell.AddScript(ResourceStringTable.GetString(87902) + "$args[0]").AddArgument(target);
                                     shell.AddScript(ResourceStringTable.GetString(87841));
                                     System.Collections.ObjectModel.Collection<System.Management.Automation.PSObject> details = shell.Invoke();
                                     shell.Commands.Clear();
