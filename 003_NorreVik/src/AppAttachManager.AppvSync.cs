@@ -301,11 +301,12 @@ namespace NorreVik
                     {
                         if (Settings2.IsDebugMode)
                         {
-                            // Order matters. Packages with a record are dropped first, then
-                            // records whose package is present. What is left is records without a
-                            // package and pending records whose type is not present.
+                            // Records whose package is present are picked before packages with a
+                            // record are dropped, and removed after. What is left is records
+                            // without a package and pending records whose type is not present.
+                            List<SessionRecord> presentRecords = matcher.Records.Where(presence.ContainsItem).ToList();
                             presence.Items.RemoveAll(matcher.HasRecordFor);
-                            matcher.Records.RemoveAll(presence.ContainsItem);
+                            matcher.Records.RemoveAll(presentRecords.Contains);
                             pendingRecords.RemoveAll(presence.ContainsItemType);
                         }
 
