@@ -18,15 +18,14 @@ namespace NorreVik
             {
                 string DisplayName = null;
 
-                PackageIdInfo PackageId = new PackageIdInfo { Name = aumid, Publisher = packagefullname };
                 uint PackageFamilyNameLength = 0;
                 // The first call passes a null buffer so Windows reports the required length,
                 // including the terminator; only ERROR_INSUFFICIENT_BUFFER leads to the second
                 // call.
-                if (PackageFamilyNameFromId(PackageId, ref PackageFamilyNameLength, null) == ERROR_INSUFFICIENT_BUFFER)
+                if (PackageFamilyNameFromFullName(packagefullname, ref PackageFamilyNameLength, null) == ERROR_INSUFFICIENT_BUFFER)
                 {
                     StringBuilder PackageFamilyName = new StringBuilder((int)PackageFamilyNameLength);
-                    if (PackageFamilyNameFromId(PackageId, ref PackageFamilyNameLength, PackageFamilyName) == 0)
+                    if (PackageFamilyNameFromFullName(packagefullname, ref PackageFamilyNameLength, PackageFamilyName) == 0)
                     {
                         DisplayName = PackageFamilyName.ToString();
                     }
@@ -44,27 +43,7 @@ namespace NorreVik
             }
         }
 
-        [DllImport("kernel32.dll", EntryPoint = "PackageFamilyNameFromId", ExactSpelling = true, CharSet = CharSet.Unicode)]
-        private static extern uint PackageFamilyNameFromId(PackageIdInfo PackageId, ref uint PackageFamilyNameLength, StringBuilder PackageFamilyName);
-
-        /// <summary>
-        /// Field order and the 4-byte packing must match the native PACKAGE_ID layout, or the call
-        /// reads the wrong fields.
-        /// </summary>
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode, Pack = 4)]
-        private class PackageIdInfo
-        {
-            public uint Reserved;
-            public uint Architecture;
-            public ulong Version;
-            [MarshalAs(UnmanagedType.LPWStr)]
-            public string Name;
-            [MarshalAs(UnmanagedType.LPWStr)]
-            public string Publisher;
-            [MarshalAs(UnmanagedType.LPWStr)]
-            public string ResourceId;
-            [MarshalAs(UnmanagedType.LPWStr)]
-            public string PublisherId;
-        }
+        [DllImport("kernel32.dll", EntryPoint = "PackageFamilyNameFromFullName", ExactSpelling = true, CharSet = CharSet.Unicode)]
+        private static extern uint PackageFamilyNameFromFullName(string PackageFullName, ref uint PackageFamilyNameLength, StringBuilder PackageFamilyName);
     }
 }
