@@ -236,21 +236,19 @@ namespace ValnoTix.Storage
 
             AuthMode mode;
             TokenCredential? cred;
-            // Both values are read under the lock and used outside it, so the client below is
-            // always built from one configuration's credential.
+            // Both values are read and the client is cached under the lock, so a Configure call
+            // that clears the cache never leaves a client of the replaced credential in it.
             lock (s_Lock)
             {
                 mode = s_Mode;
                 cred = s_Credential;
-            }
 
-            if (mode == AuthMode.TokenCredential || mode == AuthMode.ClientCertificate)
-            {
-                // Under contention GetOrAdd may run the factory more than once, but only one
-                // client is stored and every caller gets that one.
-                client = s_Clients.GetOrAdd(accountName, _ =>
-                    new BlobServiceClient(new Uri(OnlineStoragePath(accountName)), cred));
-                return true;
+                if (mode == AuthMode.TokenCredential || mode == AuthMode.ClientCertificate)
+                {
+                    client = s_Clients.GetOrAdd(accountName, _ =>
+                        new BlobServiceClient(new Uri(OnlineStoragePath(accountName)), cred));
+                    return true;
+                }
             }
 
             // Reached in both NotConfigured and Sas mode; SAS access exists only per container,
@@ -272,14 +270,14 @@ namespace ValnoTix.Storage
                 mode = s_Mode;
                 sasProvider = s_SasProvider;
                 cred = s_Credential;
-            }
 
-            // Uses the same cache as TryGetBlobServiceClient, so both hand out containers from one
-            // client per account.
-            if (mode == AuthMode.TokenCredential || mode == AuthMode.ClientCertificate)
-                return s_Clients.GetOrAdd(accountName, _ =>
-                        new BlobServiceClient(new Uri(OnlineStoragePath(accountName)), cred))
-                    .GetBlobContainerClient(containerName);
+                // Uses the same cache as TryGetBlobServiceClient, so both hand out containers from
+                // one client per account.
+                if (mode == AuthMode.TokenCredential || mode == AuthMode.ClientCertificate)
+                    return s_Clients.GetOrAdd(accountName, _ =>
+                            new BlobServiceClient(new Uri(OnlineStoragePath(accountName)), cred))
+                        .GetBlobContainerClient(containerName);
+            }
 
             // SAS container clients are never cached. The provider runs on every call, so each
             // returned client carries the token supplied at that moment.
